@@ -1,0 +1,49 @@
+using System;
+using HarmonyLib;
+using SimpleSell.Core;
+using UnityEngine;
+
+namespace SimpleSell.Features;
+
+/// <summary>
+/// Ship-layout validation: moves must be local and sane.
+/// </summary>
+[HarmonyPatch(typeof(StartOfRound), nameof(StartOfRound.PlaceShipObjectServerRpc))]
+internal static class PlaceObjectGuard
+{
+    internal static bool Prefix(Vector3 newPosition, int playerWhoMoved)
+    {
+        try
+        {
+            if (!RpcFirewall.Remote(out ulong sender, out var p))
+            {
+                return true;
+            }
+            if (p == null)
+            {
+                RpcFirewall.Refuse(sender, null, nameof(StartOfRound.PlaceShipObjectServerRpc), "sender is not a registered player yet");
+                return false;
+            }
+            if (playerWhoMoved != (int)p.playerClientId)
+            {
+                RpcFirewall.Forged(sender, p, nameof(StartOfRound.PlaceShipObjectServerRpc),
+                    $"claimed player #{playerWhoMoved}, sender is #{p.playerClientId}");
+                return false;
+            }
+            string why = RpcFirewall.OverRate(sender, "place", 10, 5f) ? "rate limit 10 / 5 s"
+                       : !RpcFirewall.InsideShipRoom(newPosition) ? $"target {newPosition} is outside the ship room"
+                       : null;
+            if (why is not null)
+            {
+                RpcFirewall.Refuse(sender, p, nameof(StartOfRound.PlaceShipObjectServerRpc), why);
+                return false;
+            }
+            return true;
+        }
+        catch (Exception e)
+        {
+            Plugin.Logger.LogError($"[PlaceObjectGuard] {e}");
+            return true;
+        }
+    }
+}

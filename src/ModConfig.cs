@@ -1,0 +1,152 @@
+using BepInEx.Configuration;
+using System;
+using System.Collections.Generic;
+using System.IO;
+
+namespace SimpleSell
+{
+    internal static class ModConfig
+    {
+        internal static ConfigEntry<int> MaxQuantityPerCommand { get; private set; }
+        internal static ConfigEntry<bool> ConfirmLargePurchases { get; private set; }
+        internal static ConfigEntry<int> ConfirmThreshold { get; private set; }
+        internal static ConfigEntry<bool> AllowMultiItemBuy { get; private set; }
+        internal static ConfigEntry<bool> ShowOrderCode { get; private set; }
+        internal static ConfigEntry<bool> BatchLargeOrders { get; private set; }
+        internal static ConfigEntry<int> MaxBatchedOrderItems { get; private set; }
+        internal static ConfigEntry<bool> CompanyDropshipFastLeave { get; private set; }
+        internal static ConfigEntry<bool> FastBuy { get; private set; }
+        internal static ConfigEntry<float> CompanyDropshipLeaveDelay { get; private set; }
+        internal static ConfigEntry<float> NextBatchArrivalSeconds { get; private set; }
+        internal static ConfigEntry<string> CommandPrefix { get; private set; }
+        internal static ConfigEntry<string> ExcludedItems { get; private set; }
+        internal static ConfigEntry<UpdateDisplayMode> UpdateMode { get; private set; }
+        internal static ConfigEntry<bool> AutoMergeOnOrbit { get; private set; }
+        internal static ConfigEntry<bool> DefaultExclusionsSeeded { get; private set; }
+        internal static ConfigEntry<bool> RetiredSeedsDropped { get; private set; }
+        internal static ConfigEntry<string> EquipShipAnchor { get; private set; }
+        internal static ConfigEntry<string> EquipCruiserAnchor { get; private set; }
+        internal static ConfigEntry<string> EquipItemAnchors { get; private set; }
+        internal static ConfigEntry<bool> GroupShotgunsByShells { get; private set; }
+        internal static ConfigEntry<bool> StackLeastFullOnTop { get; private set; }
+        internal static ConfigEntry<string> ScrapItemAnchors { get; private set; }
+        internal static ConfigEntry<bool> AutoReturnBeamedItems { get; private set; }
+        internal static ConfigEntry<float> DeskGuardRange { get; private set; }
+        internal static ConfigEntry<bool> DeskSettingsMoved { get; private set; }
+        internal static ConfigEntry<float> CruiserTransferRange { get; private set; }
+
+        internal static ConfigEntry<bool> DayBriefing { get; private set; }
+        internal static ConfigEntry<bool> DayBriefingBroadcast { get; private set; }
+        internal static ConfigEntry<bool> ConfirmSellAll { get; private set; }
+        internal static ConfigEntry<string> MergeExcludeKeywords { get; private set; }
+        internal static ConfigEntry<string> EquipmentNonGearKeywords { get; private set; }
+        internal static ConfigEntry<string> GearItems { get; private set; }
+        internal static ConfigEntry<bool> GearSeeded { get; private set; }
+
+        internal static ConfigEntry<bool> WeaponExclusionsMigrated { get; private set; }
+
+        internal static void Init(ConfigFile file)
+        {
+            MaxQuantityPerCommand = file.Bind("Buying", "MaxQuantityPerCommand", 12,
+                "Most of one item a single /buy line can order (per item in a multi-buy too). Vanilla dropship cap is 12 total.");
+            ConfirmLargePurchases = file.Bind("Buying", "ConfirmLargePurchases", true,
+                "Ask for /buy confirm before an expensive order.");
+            ConfirmThreshold = file.Bind("Buying", "ConfirmThreshold", 500,
+                "An order costing at least this many credits asks for confirmation.");
+            AllowMultiItemBuy = file.Bind("Buying", "AllowMultiItemBuy", true,
+                "Allow one /buy line to order several items (e.g. /buy 2 stun 2 weed 4 belt). Off = legacy single-item syntax only (/buy <item> [qty]).");
+            ShowOrderCode = file.Bind("Buying", "ShowOrderCode", true,
+                "Show a reorder code (e.g. ORD-XXXX-XXXX) after a successful /buy. /buy <code> orders the same again in any lobby. Off only hides it in the receipt; codes and /buy save still work.");
+            BatchLargeOrders = file.Bind("Buying", "BatchLargeOrders", true,
+                "Orders over the vanilla 12-item dropship cap are sent in batches of up to 12; each next batch is ordered (and charged) once the previous dropship has been opened. Off = refuse orders over the cap (0.1.35 behaviour).");
+            MaxBatchedOrderItems = file.Bind("Buying", "MaxBatchedOrderItems", 60,
+                new ConfigDescription("Most items one batched /buy can order in total.", new AcceptableValueRange<int>(12, 255)));
+            CompanyDropshipFastLeave = file.Bind("Buying", "CompanyDropshipFastLeave", true,
+                "At the Company, the item dropship takes off right after its doors are opened and the items dropped, instead of idling for vanilla's 30 seconds. Host-side, synced to clients with the vanilla leave RPC. The cruiser drop is untouched.");
+            CompanyDropshipLeaveDelay = file.Bind("Buying", "CompanyDropshipLeaveDelay", 2f,
+                new ConfigDescription("Seconds after the doors open before the dropship leaves (fast leave).", new AcceptableValueRange<float>(0.5f, 30f)));
+            FastBuy = file.Bind("Buying", "FastBuy", false,
+                "OFF by default, and remembered. When on, ordinary paid item purchases made in orbit or at the Company are placed on the ship floor instead of waiting for the delivery dropship. The game still charges, once. Vehicles still use the dropship. Other moons are unchanged. Host only: /ss fastbuy on|off or /fastbuy on|off.");
+            NextBatchArrivalSeconds = file.Bind("Buying", "NextBatchArrivalSeconds", 15f,
+                new ConfigDescription("With fast leave, roughly how many seconds after take-off the next batch lands (vanilla wait is 40s per order).", new AcceptableValueRange<float>(8f, 40f)));
+            CommandPrefix = file.Bind("General", "CommandPrefix", "/",
+                "Prefix for chat commands (e.g. /sell). (SimpleLobby has its own, copied from this one.)");
+            DayBriefing = file.Bind("General", "DayBriefing", false,
+                "Post a summary when the ship lands: interior type, scrap count + value, hives. Off every launch (session toggle). Turn on in-game: /briefing live | private.");
+            DayBriefingBroadcast = file.Bind("General", "DayBriefingBroadcast", false,
+                "If true the day briefing goes to the whole crew; if false (default), host-only. In-game: /briefing live | private.");
+            ConfirmSellAll = file.Bind("Selling", "ConfirmSellAll", false,
+                "If true, /sell all shows the count/value and requires /sell confirm within 15s. Default off: /sell all fires immediately.");
+            MergeExcludeKeywords = file.Bind("Merge", "ExcludeKeywords", "",
+                "Comma-separated name keywords /merge never touches (normalized: lowercase, no spaces — e.g. 'goldbar, pickle'). Empty by default.");
+            EquipmentNonGearKeywords = file.Bind("Equipment", "NonGearKeywords", "clipboard, sticky note",
+                "Comma-separated name keywords treated as NOT equipment (excluded from /gear and /organize equipment). Defaults cover the ship's clipboard and sticky note.");
+            GearItems = file.Bind("Gear", "Items", "",
+                "Comma-separated item names declared as gear (may include scrap). Gear-listed items show in /gear, organize as equipment, and are excluded from selling, /merge, and /organize scrap. Managed in-game via /gear add|remove.");
+            GearSeeded = file.Bind("Gear", "Seeded", false,
+                "Internal flag — do not edit. (One-time seeding of the four weapons into the gear list.)");
+            // Stored weapon sell-exclusions = retired (Round 25). One-time removal, then the gear list is the source of truth.
+            WeaponExclusionsMigrated = file.Bind("Gear", "WeaponExclusionsMigrated", false,
+                "Internal flag — do not edit. (One-time removal of the Round 25 weapon sell-exclusions; the gear list is their single source of truth now.)");
+            CruiserTransferRange = file.Bind("General", "CruiserTransferRange", 30f,
+                "Max distance (meters) between cruiser and ship for moving items between them (/e o cross-moves, /merge cruiser sweep). Beyond this the cruiser counts as 'away' and items stay put — no beaming across the map. Magnetted always counts as docked.");
+            ExcludedItems = file.Bind("Selling", "ExcludedItems", "",
+                "Comma-separated item names permanently excluded from selling. Managed in-game via /sell exclude, /sell include, /sell exclusions.");
+            UpdateMode = file.Bind("ScrapUpdate", "DisplayMode", UpdateDisplayMode.Combined,
+                "What the hourly scrap update line shows. Ship = ship only, Cruiser = cruiser only, Combined = one total, Breakdown = ship + cruiser + total. Changeable in-game: /s u ship | cruiser | both | split");
+            AutoMergeOnOrbit = file.Bind("Merge", "AutoMergeOnOrbit", false,
+                "OFF by default (Round 65). When on, cruiser scrap is moved to piles by the ship door every time the ship reaches orbit, the same as typing /merge. Toggle in-game: /merge auto. Placement is network-synced (Round 26) — all players see items move.");
+            RetiredSeedsDropped = file.Bind("Selling", "RetiredSeedsDropped", false,
+                "Internal: one-time removal of protections SimpleSell no longer seeds (the Homemade flashbang). /sell exclude puts anything back for good.");
+            DefaultExclusionsSeeded = file.Bind("Selling", "DefaultExclusionsSeeded", false,
+                "Internal flag — do not edit.");
+            EquipShipAnchor = file.Bind("Equipment", "ShipAnchor", "",
+                "Ship gear-stack spot as x,y,z in ship-local space. Set in-game: put any item down on the ship where gear without its own spot should go, then /equipment set ship.");
+            EquipCruiserAnchor = file.Bind("Equipment", "CruiserAnchor", "",
+                "Cruiser gear-stack spot as x,y,z in the cruiser's item space. Set in-game: put any item down in the cruiser, then /equipment set cruiser.");
+            EquipItemAnchors = file.Bind("Equipment", "ItemAnchors", "",
+                "Per-item gear spots as 'Item Name|ship|x,y,z|pile;...' ('|exact' = keep that height). Managed in-game: put the item where you want it, then /e set <item> [pile|stack] (or /organize set); /e remove <item>, /e anchors. A shotgun can also have one spot per shells loaded: 'Shotgun@2', 'Shotgun@1', 'Shotgun@0' (/organize set shotgun@2); a gun without its own @ spot uses the plain 'Shotgun' spot.");
+            StackLeastFullOnTop = file.Bind("Organize", "StackLeastFullOnTop", true,
+                "Stack-mode spots (/organize set <item> stack): the item with the LEAST left goes on top, so it's the one you grab first, and the fullest is at the bottom. 'Left' = battery charge (flashlights, walkie-talkies, jetpack, boombox, zap gun, radar booster...; dead battery = 0), shotgun shells loaded, spray paint / weed killer tank, TZP fuel. Items without any of these keep their order, under the ones that have them. Host's values. false = unsorted, as before 0.1.33. Pile mode is not affected.");
+            GroupShotgunsByShells = file.Bind("Equipment", "GroupShotgunsByShells", true,
+                "When shotguns with different shells loaded share one spot (the plain Shotgun spot, the Two-handed spot or the default gear spot), /organize lays them out as separate groups: 2 shells at the spot, then 1, then 0 beside it. false = one pile, as before 0.1.32. Applies to gear and scrap spots alike.");
+            ScrapItemAnchors = file.Bind("Scrap", "ItemAnchors", "",
+                "Per-item SCRAP spots, same format as Equipment ItemAnchors (Shotgun@N spots included). Managed in-game via put the item where you want it, then /scrap set <item> [pile|stack] (or /organize set); /scrap remove <item>, /scrap anchors. Anchored scrap types are skipped by /merge and moved by /scrap organize.");
+            AutoReturnBeamedItems = file.Bind("Selling", "AutoReturnBeamedItems", true,
+                "Put items back on the ship automatically when a modded client beams them to the sell desk and the guard refuses the sale, so they aren't stranded on the counter.");
+            DeskGuardRange = file.Bind("Selling", "DeskGuardRange", 12f,
+                "Max distance (meters) an item may be from the sell desk when a client places it on the counter. Vanilla physical placement is always within a few meters; modded clients beaming items from the ship get blocked. (With SimpleLobby's item firewall on, SimpleLobby checks desk deposits instead, with its own [Lobby] DeskGuardRange.)");
+            DeskSettingsMoved = file.Bind("Selling", "DeskSettingsMoved", false,
+                "Internal flag — do not edit. (SimpleSell 0.1.40 one-time copy of DeskGuardRange and AutoReturnBeamedItems from the old [Lobby] section.)");
+
+            // One-time copy of the desk settings from the old [Lobby] section, done with plain text reads.
+            if (!DeskSettingsMoved.Value)
+            {
+                try
+                {
+                    var lobbyFile = ReadCfg(file.ConfigFilePath);
+                    if (lobbyFile.TryGetValue(("Lobby", "DeskGuardRange"), out var desk)) DeskGuardRange.SetSerializedValue(desk);
+                    if (lobbyFile.TryGetValue(("Lobby", "AutoReturnBeamedItems"), out var ret)) AutoReturnBeamedItems.SetSerializedValue(ret);
+                }
+                catch (Exception ex) { Plugin.Logger.LogError($"[Config] couldn't copy the old [Lobby] desk settings: {ex.Message}"); }
+                DeskSettingsMoved.Value = true;
+            }
+        }
+
+        private static Dictionary<(string section, string key), string> ReadCfg(string path)
+        {
+            var d = new Dictionary<(string, string), string>();
+            if (string.IsNullOrEmpty(path) || !File.Exists(path)) return d;
+            string section = "";
+            foreach (var raw in File.ReadAllLines(path))
+            {
+                string ln = raw.Trim();
+                if (ln.Length == 0 || ln.StartsWith("#") || ln.StartsWith(";")) continue;
+                if (ln.StartsWith("[") && ln.EndsWith("]")) { section = ln.Substring(1, ln.Length - 2).Trim(); continue; }
+                int eq = ln.IndexOf('=');
+                if (eq > 0) d[(section, ln.Substring(0, eq).Trim())] = ln.Substring(eq + 1).Trim();
+            }
+            return d;
+        }
+    }
+}
