@@ -19,6 +19,7 @@ namespace SimpleSell
         internal static ConfigEntry<float> CompanyDropshipLeaveDelay { get; private set; }
         internal static ConfigEntry<float> NextBatchArrivalSeconds { get; private set; }
         internal static ConfigEntry<string> CommandPrefix { get; private set; }
+        internal static ConfigEntry<int> HostChatLimit { get; private set; }
         internal static ConfigEntry<string> ExcludedItems { get; private set; }
         internal static ConfigEntry<UpdateDisplayMode> UpdateMode { get; private set; }
         internal static ConfigEntry<bool> AutoMergeOnOrbit { get; private set; }
@@ -71,6 +72,8 @@ namespace SimpleSell
                 new ConfigDescription("With fast leave, roughly how many seconds after take-off the next batch lands (vanilla wait is 40s per order).", new AcceptableValueRange<float>(8f, 40f)));
             CommandPrefix = file.Bind("General", "CommandPrefix", "/",
                 "Prefix for chat commands (e.g. /sell). (SimpleLobby has its own, copied from this one.)");
+            HostChatLimit = file.Bind("General", "HostChatLimit", 200,
+                "Most characters the host can type and send in one chat message (the game's own limit is 50). Longer text is cut to this length. Other players keep the game's limit.");
             DayBriefing = file.Bind("General", "DayBriefing", false,
                 "Post a summary when the ship lands: interior type, scrap count + value, hives. Off every launch (session toggle). Turn on in-game: /briefing live | private.");
             DayBriefingBroadcast = file.Bind("General", "DayBriefingBroadcast", false,

@@ -18,15 +18,15 @@ internal static class EquipmentCommands
             case "set":
                 // Anchors set here are stored as piles in the equipment store; set parses its own
                 // item name and mode from parts.
-                OrganizeService.SetAnchor(parts, AnchorStore.Equipment, asPile: true, usage:
+                OrganizeService.SetAnchor(parts, AnchorStore.Equipment, allowDefaults: true, usage:
                     "Usage: put the item where you want it, then /e set <item name> [pile|stack]  (bare /e set = default gear spot, from the item you put down last)",
-                    setVerb: "/e set");
+                    cmd: "/e set");
                 return true;
             case "unset": case "clear": case "remove": case "delete": case "rm":
                 OrganizeService.Unset(ItemNameResolver.JoinName(parts, 2), AnchorStore.Equipment);
                 return true;
             case "spots": case "anchors": case "list":
-                OrganizeService.ListAnchors(AnchorStore.Equipment, showFlags: true, setVerb: "/e set");
+                OrganizeService.ListAnchors(AnchorStore.Equipment, showDefaults: true, setHint: "/e set");
                 return true;
             default:
                 // Every path returns true, so /e is always treated as handled even for unknown

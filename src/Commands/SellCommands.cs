@@ -60,7 +60,7 @@ internal static class SellCommands
                 {
                     // The preview counts insured and excluded items too, so the shown total is raw
                     // and may exceed what sells.
-                    var all = ScrapScanner.ScanAll(includeInsured: true, includeExcluded: true);
+                    var all = ScrapScanner.ScanAll(shipAndCruiserOnly: true, applyExclusions: false);
                     int value = all.Sum(x => x.Value);
                     _sellAllConfirmDeadline = Time.realtimeSinceStartup + 15f;
                     ChatUtil.Send($"Selling {all.Count} item(s) (~${value} raw) — /sell confirm within 15s.");

@@ -63,7 +63,7 @@ namespace SimpleSell.Commands
         {
             if (string.IsNullOrWhiteSpace(name))
             {
-                ChatUtil.Send("Usage: /gear add <item name>", showOnLocalChat: false);
+                ChatUtil.Send("Usage: /gear add <item name>", broadcast: false);
                 return;
             }
 
@@ -76,14 +76,14 @@ namespace SimpleSell.Commands
                     // which message is shown.
                     if (GearList.Add(r.Name))
                         ChatUtil.Send($"\"{r.Name}\" is gear now — shows in /gear, organizes as " +
-                                      "equipment, never sold or merged.", showOnLocalChat: false);
+                                      "equipment, never sold or merged.", broadcast: false);
                     else
-                        ChatUtil.Send($"\"{r.Name}\" is already on the gear list.", showOnLocalChat: false);
+                        ChatUtil.Send($"\"{r.Name}\" is already on the gear list.", broadcast: false);
                     break;
 
                 case ItemNameResolver.ResultKind.Ambiguous:
                     ChatUtil.Send("Ambiguous: " + string.Join(", ", r.Candidates) + ". Be more specific.",
-                        showOnLocalChat: false);
+                        broadcast: false);
                     break;
 
                 case ItemNameResolver.ResultKind.Unknown:
@@ -95,11 +95,11 @@ namespace SimpleSell.Commands
                     GearList.Add(r.Name);
                     ChatUtil.Send($"⚠ No item matches \"{name}\" — stored as-is, but it will ONLY match an " +
                                   $"item literally named \"{name}\". Check the spelling; /gear remove drops it.",
-                        showOnLocalChat: false);
+                        broadcast: false);
                     break;
 
                 default:
-                    ChatUtil.Send("Usage: /gear add <item name>", showOnLocalChat: false);
+                    ChatUtil.Send("Usage: /gear add <item name>", broadcast: false);
                     break;
             }
         }
@@ -108,21 +108,21 @@ namespace SimpleSell.Commands
         {
             if (string.IsNullOrWhiteSpace(name))
             {
-                ChatUtil.Send("Usage: /gear remove <item name>", showOnLocalChat: false);
+                ChatUtil.Send("Usage: /gear remove <item name>", broadcast: false);
                 return;
             }
             // Verbatim first (so typo-stored entries can still be removed),
             // then the fuzzy resolution for properly-typed names.
             if (GearList.Remove(name))
             {
-                ChatUtil.Send($"\"{name}\" removed from the gear list.", showOnLocalChat: false);
+                ChatUtil.Send($"\"{name}\" removed from the gear list.", broadcast: false);
                 return;
             }
             var r = ItemNameResolver.Resolve(name);
             if (r.Kind == ItemNameResolver.ResultKind.Ok && GearList.Remove(r.Name))
-                ChatUtil.Send($"\"{r.Name}\" removed from the gear list.", showOnLocalChat: false);
+                ChatUtil.Send($"\"{r.Name}\" removed from the gear list.", broadcast: false);
             else
-                ChatUtil.Send($"\"{name}\" is not on the gear list.", showOnLocalChat: false);
+                ChatUtil.Send($"\"{name}\" is not on the gear list.", broadcast: false);
         }
 
         internal static void GearListShow()
@@ -130,13 +130,13 @@ namespace SimpleSell.Commands
             if (GearList.Count == 0)
             {
                 ChatUtil.Send("Gear list empty — non-scrap items are gear automatically; /gear add <item> declares more.",
-                    showOnLocalChat: false);
+                    broadcast: false);
                 return;
             }
             ChatUtil.SendChunked($"Gear list ({GearList.Count}): " +
                                  string.Join(", ", GearList.All.OrderBy(s => s)) +
                                  " — /gear add|remove <item>",
-                showOnLocalChat: false);
+                broadcast: false);
         }
 
         // Reports the equipment lying in the ship and cruiser.
@@ -166,7 +166,7 @@ namespace SimpleSell.Commands
                     ? $"GEAR — ship: {SummariseGear(ship)}"
                     : $"GEAR — ship: {SummariseGear(ship)} · cruiser: {SummariseGear(cruiser)}";
 
-                ChatUtil.SendChunked(line, showOnLocalChat: false);
+                ChatUtil.SendChunked(line, broadcast: false);
             }
             catch (Exception ex)
             {
@@ -188,9 +188,9 @@ namespace SimpleSell.Commands
 
         internal static void Stock()
         {
-            // This first scan is the default set. Its totals minus the wider scan below give the
-            // "Protected" figure.
-            var shipAndCruiser = ScrapScanner.ScanAll(includeBeamed: true);
+            // This first scan keeps protected items. Its totals minus the counted scan below give
+            // the "Protected" figure.
+            var shipAndCruiser = ScrapScanner.ScanAll(shipAndCruiserOnly: true, applyExclusions: false);
             var vName = UnityEngine.Object.FindObjectOfType<VehicleController>();
             int bodiesFound = shipAndCruiser.Count(x => ScrapScanner.IsBody(x.Object));
             int cruiserItems = shipAndCruiser.Count(x => x.Location == ScrapLocation.Cruiser);
@@ -198,11 +198,11 @@ namespace SimpleSell.Commands
             Plugin.Logger?.LogInfo($"[Stock] vehicleFound={vName != null} magneted={vName?.magnetedToShip} " +
                                    $"bodies={bodiesFound} cruiserItems={cruiserItems} shipItems={shipItems}");
             // Scrap only — gear is the user's to do with as they please.
-            var counted = ScrapScanner.ScanAll(includeBeamed: true, includeUncounted: true);
+            var counted = ScrapScanner.ScanAll(shipAndCruiserOnly: true, applyExclusions: true);
             int shipVal = ScrapScanner.SumValue(counted, ScrapLocation.Ship);
             int cruiserVal = ScrapScanner.SumValue(counted, ScrapLocation.Cruiser);
-            // Protected is the value in the default scan beyond the includeUncounted scan's
-            // totals. It is shown only when positive.
+            // Protected is the value in the first scan beyond the counted scan's totals. It is
+            // shown only when positive.
             int protectedVal = ScrapScanner.SumValue(shipAndCruiser, ScrapLocation.Ship)
                 + ScrapScanner.SumValue(shipAndCruiser, ScrapLocation.Cruiser) - shipVal - cruiserVal;
             int combined = shipVal + cruiserVal;
@@ -220,7 +220,7 @@ namespace SimpleSell.Commands
             string protectedSuffix = protectedVal > 0 ? $"  |  Protected: ${protectedVal}" : "";
             ChatUtil.Send(
                 $"Ship: ${shipVal}  |  Cruiser: ${cruiserVal}{bankSuffix}  |  Total: ${combined}  |  Quota left: ${quotaRemaining}{protectedSuffix}",
-                showOnLocalChat: false);
+                broadcast: false);
         }
 
         internal static void Overtime(string arg = "")
@@ -228,7 +228,7 @@ namespace SimpleSell.Commands
             var tod = TimeOfDay.Instance;
             if (tod == null)
             {
-                ChatUtil.Send("No quota data right now.", showOnLocalChat: false);
+                ChatUtil.Send("No quota data right now.", broadcast: false);
                 return;
             }
             int target = tod.profitQuota;
@@ -255,7 +255,7 @@ namespace SimpleSell.Commands
                 // Below target the day count pays nothing either: the quota has
                 // to be met before any bonus exists. Say that instead of
                 // presenting the negative day-part as if it were money coming.
-                var inv = ScrapScanner.ScanAll(includeBeamed: true);
+                var inv = ScrapScanner.ScanAll(shipAndCruiserOnly: true, applyExclusions: true);
                 int onHand = ScrapScanner.SumValue(inv, ScrapLocation.Ship)
                     + ScrapScanner.SumValue(inv, ScrapLocation.Cruiser);
                 if (BankBridge.TryGet(out int bankBalance, out _)) onHand += bankBalance;
@@ -264,11 +264,11 @@ namespace SimpleSell.Commands
                 int projAfterSale = Mathf.Max(0, Mathf.Max(0, fulfilled + onHand - target) / 5 + dayPart);
                 ChatUtil.Send($"Quota ${shortfall} short — no bonus until it's met. " +
                               $"Days pay ${dayPart} ({daysAtPayout} x 15; {daysNote}).",
-                    showOnLocalChat: false);
+                    broadcast: false);
                 ChatUtil.Send(onHand >= shortfall
                         ? $"Selling everything on hand (${onHand}) clears it and pays ~${projAfterSale}."
                         : $"Everything on hand (${onHand}) still leaves ${shortfall - onHand} to find.",
-                    showOnLocalChat: false);
+                    broadcast: false);
                 return;
             }
 
@@ -283,7 +283,7 @@ namespace SimpleSell.Commands
             ChatUtil.Send(
                 $"Overtime now ${bonus}: ${overshoot / 5} from ${overshoot} overshoot " +
                 dayLine + $" ({daysNote})." + wasteLine,
-                showOnLocalChat: false);
+                broadcast: false);
 
             // /overtime <target> asks the reverse question: with the days left
             // already paying <dayPart>, what overshoot does the target need,
@@ -292,7 +292,7 @@ namespace SimpleSell.Commands
             {
                 ChatUtil.Send("Each day early is worth $15; every whole $5 of overshoot adds $1. " +
                               "/overtime <target> works out what's left to sell.",
-                    showOnLocalChat: false);
+                    broadcast: false);
                 return;
             }
             // A leading "$" is accepted, so "/overtime $1500" parses. Zero or a negative target is
@@ -300,13 +300,13 @@ namespace SimpleSell.Commands
             if (!int.TryParse(arg.TrimStart('$'), out int need) || need <= 0)
             {
                 ChatUtil.Send("Usage: /overtime <target bonus>, for example /overtime 1500",
-                    showOnLocalChat: false);
+                    broadcast: false);
                 return;
             }
             if (need <= dayPart)
             {
                 ChatUtil.Send($"The days left already pay ${dayPart}, so ${need} needs no overshoot.",
-                    showOnLocalChat: false);
+                    broadcast: false);
                 return;
             }
             // The target is inverted at $5 of overshoot per $1 of bonus. A target of 100 with
@@ -316,7 +316,7 @@ namespace SimpleSell.Commands
             if (shortfallToSell <= 0)
             {
                 ChatUtil.Send($"Already there: ${bonus} is at or above ${need}.",
-                    showOnLocalChat: false);
+                    broadcast: false);
                 return;
             }
             float rate = StartOfRound.Instance != null
@@ -329,7 +329,7 @@ namespace SimpleSell.Commands
                     ? $"For ${need}: sell ${shortfallToSell} more (about ${scrapGross} " +
                       $"of scrap at today's {Mathf.RoundToInt(rate * 100f)}% rate). /sell {shortfallToSell}"
                     : $"For ${need}: sell ${shortfallToSell} more. /sell {shortfallToSell}",
-                showOnLocalChat: false);
+                broadcast: false);
         }
 
         // The day count the game pays the overtime bonus for: floor, because
@@ -359,14 +359,14 @@ namespace SimpleSell.Commands
             var vehicle = UnityEngine.Object.FindObjectOfType<VehicleController>();
             if (vehicle == null)
             {
-                if (!quiet) ChatUtil.Send("No cruiser found.", showOnLocalChat: false);
+                if (!quiet) ChatUtil.Send("No cruiser found.", broadcast: false);
                 return;
             }
             // Items are moved only from a cruiser that is docked or near the ship. Nothing is
             // beamed from afar.
             if (!ItemPlacer.IsCruiserDockedOrNearby(vehicle))
             {
-                if (!quiet) ChatUtil.Send("Cruiser is away — bring it to the ship first (no beaming).", showOnLocalChat: false);
+                if (!quiet) ChatUtil.Send("Cruiser is away — bring it to the ship first (no beaming).", broadcast: false);
                 return;
             }
 
@@ -382,7 +382,7 @@ namespace SimpleSell.Commands
             var mergeBounds = ScrapScanner.ComputeVehicleBounds(vehicle);
             // When filtered, uncounted items are left out. A filter only moves counted scrap, but
             // skips the exclusion and anchor checks.
-            var all = ScrapScanner.ScanAll(includeBeamed: false, includeUncounted: !filtered)
+            var all = ScrapScanner.ScanAll(shipAndCruiserOnly: false, applyExclusions: filtered)
                 .Where(x => OrganizeService.ClassifyPhysical(x.Object, vehicle, mergeBounds) == ScrapLocation.Cruiser
                          && !ScrapScanner.IsBody(x.Object))
                 .ToList();
@@ -442,11 +442,11 @@ namespace SimpleSell.Commands
                 if (!quiet)
                 {
                     if (filtered)
-                        ChatUtil.Send($"No \"{itemFilter}\" in the cruiser.", showOnLocalChat: false);
+                        ChatUtil.Send($"No \"{itemFilter}\" in the cruiser.", broadcast: false);
                     else if (protectedCount + anchored > 0)
-                        ChatUtil.Send("Cruiser scrap is all excluded or has /scrap spots — nothing to merge.", showOnLocalChat: false);
+                        ChatUtil.Send("Cruiser scrap is all excluded or has /scrap spots — nothing to merge.", broadcast: false);
                     else
-                        ChatUtil.Send("Cruiser has no scrap to merge.", showOnLocalChat: false);
+                        ChatUtil.Send("Cruiser has no scrap to merge.", broadcast: false);
                 }
                 return;
             }
@@ -456,7 +456,7 @@ namespace SimpleSell.Commands
             var anchor = StartOfRound.Instance?.shipDoorNode ?? StartOfRound.Instance?.elevatorTransform;
             if (anchor == null)
             {
-                ChatUtil.Send("Could not find ship door anchor.", showOnLocalChat: false);
+                ChatUtil.Send("Could not find ship door anchor.", broadcast: false);
                 return;
             }
 
@@ -481,7 +481,7 @@ namespace SimpleSell.Commands
             ItemPlacer.PlaceBatchOnShip(shipPositions);
 
             ChatUtil.Send($"Merging {toMove.Count} item(s) from the cruiser to the ship " +
-                          $"({groups.Count} type(s)).", showOnLocalChat: false);
+                          $"({groups.Count} type(s)).", broadcast: false);
         }
     }
 }

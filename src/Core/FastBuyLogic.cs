@@ -38,6 +38,12 @@ namespace SimpleSell.Core
             return place == Place.Orbit || place == Place.Company;
         }
 
+        internal static bool ShouldRedirectVehicle(bool enabled, bool tournament, Place place)
+        {
+            if (!enabled || tournament) return false;
+            return place == Place.Orbit;
+        }
+
         // Parse/validate only.
         internal static bool TryParseCommand(string[] parts, out SwitchParse parsed)
         {

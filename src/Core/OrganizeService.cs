@@ -183,7 +183,7 @@ namespace SimpleSell.Core
                 ChatUtil.Send("Ambiguous: " + string.Join(", ", res.Candidates) + ". Be more specific.", false);
                 return false;
             }
-            if (res.Kind != ItemNameResolver.ResultKind.Exact)
+            if (res.Kind != ItemNameResolver.ResultKind.Ok)
             {
                 ChatUtil.Send("Unknown item \"" + bare + "\" — /organize [scrap|equipment] <item> to force a list, /organize anchors to see spots.", false);
                 return false;
@@ -276,7 +276,7 @@ namespace SimpleSell.Core
                     ChatUtil.Send(SetUsage, false);
                     return;
                 }
-                string item = ItemNameResolver.JoinName(words.ToArray());
+                string item = ItemNameResolver.JoinName(words.ToArray(), 0);
                 // A category always goes to the scrap store, whatever the items in it are.
                 if (TryCategory(item, out _)) // "set 2h" / "set two-handed" goes to the scrap spots
                 {
@@ -294,7 +294,7 @@ namespace SimpleSell.Core
                     ChatUtil.Send("Ambiguous: " + string.Join(", ", res.Candidates) + ". Be more specific.", false);
                     return;
                 }
-                if (res.Kind != ItemNameResolver.ResultKind.Exact)
+                if (res.Kind != ItemNameResolver.ResultKind.Ok)
                 {
                     ChatUtil.Send("Unknown item \"" + bare + "\" — check the spelling. /organize anchors lists your spots.", false);
                     return;
@@ -464,7 +464,7 @@ namespace SimpleSell.Core
                 // names.
                 if (words.Count == 0 || sub == "ship" || sub == "cruiser") { ChatUtil.Send(usage, false); return; }
 
-                string item = ItemNameResolver.JoinName(words.ToArray());
+                string item = ItemNameResolver.JoinName(words.ToArray(), 0);
                 string canonical;
                 string filterDisplay;
                 string spotSuffix;          // what the hint tells the player to type after the command
@@ -488,7 +488,7 @@ namespace SimpleSell.Core
                         ChatUtil.Send("Ambiguous: " + string.Join(", ", res.Candidates) + ". Be more specific.", false);
                         return;
                     }
-                    if (res.Kind != ItemNameResolver.ResultKind.Exact)
+                    if (res.Kind != ItemNameResolver.ResultKind.Ok)
                     {
                         ChatUtil.Send("Unknown item \"" + bare + "\" — check the spelling. /organize anchors lists your spots.", false);
                         return;
@@ -964,7 +964,7 @@ namespace SimpleSell.Core
             // "no spot set".
             if (!TrySplitShells(name, out string bare, out int shells, out _)) return name;
             ItemNameResolver.ResolveResult res = ItemNameResolver.Resolve(bare);
-            return res.Kind == ItemNameResolver.ResultKind.Exact ? AnchorKey(res.Name, shells) : name;
+            return res.Kind == ItemNameResolver.ResultKind.Ok ? AnchorKey(res.Name, shells) : name;
         }
 
         internal static void ListAnchors(AnchorStore store, bool showDefaults, string setHint)

@@ -103,7 +103,7 @@ internal static class ScrapUpdateFeature
     private static string FormatValueLine(int ship, int cruiser, int total, bool hasVehicle, bool magnetted)
     {
         UpdateDisplayMode mode = ModConfig.UpdateMode.Value;
-        if (mode == UpdateDisplayMode.ShipOnly) return $"ship: ${ship}";
+        if (mode == UpdateDisplayMode.Ship) return $"ship: ${ship}";
         if (mode == UpdateDisplayMode.Cruiser)
         {
             if (!hasVehicle) return "cruiser: no cruiser";

@@ -43,7 +43,7 @@ internal static class BanApprovalPatch
                 response.Reason = "Your client reported a different Steam ID than Steam did.";
                 Plugin.Logger.LogWarning(
                     $"[Ban] refused a join claiming {claimed} from real id {real}.");
-                ChatUtil.Send("⚠ Blocked a player whose client lied about its Steam ID.", hostOnly: false);
+                ChatUtil.Send("⚠ Blocked a player whose client lied about its Steam ID.", broadcast: false);
                 return;
             }
 
@@ -78,7 +78,7 @@ internal static class BanApprovalPatch
             // ban.
             string name = PersistedIdList.Bans.NameOf(screen);
             Plugin.Logger.LogInfo($"[Ban] rejected join from {name} ({screen}).");
-            ChatUtil.Send($"⚠ Blocked banned player {name} from joining.", hostOnly: false);
+            ChatUtil.Send($"⚠ Blocked banned player {name} from joining.", broadcast: false);
         }
         catch (Exception ex)
         {

@@ -104,7 +104,7 @@ internal static class HostChatPatch
             {
                 ChatUtil.SendRaw(
                     "<color=#8a8a8a>(Only you see that: the game doesn't send chat over 50 characters.)</color>",
-                    hostOnly: false);
+                    broadcast: false);
             }
         }
         catch (Exception ex)

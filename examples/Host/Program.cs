@@ -1,0 +1,32 @@
+// The start: reads lines from standard input. A line starting with '/' (or any text after
+// "say ") is typed by the host into the chat; other lines are event words (see README). After
+// each line a few simulated seconds pass; chat lines appear on standard output.
+using System;
+using System.IO;
+
+namespace Host
+{
+    public static class Program
+    {
+        public static int Main(string[] args)
+        {
+            string configDir = args.Length > 0 ? args[0] : Path.Combine(Path.GetTempPath(), "simplesell-host", "config");
+            var host = GameHost.Start(configDir);
+            host.Round.Start();
+            host.Advance(4f);
+            string line;
+            while ((line = Console.ReadLine()) != null)
+            {
+                line = line.Trim();
+                if (line.Length == 0 || line.StartsWith("#")) continue;
+                Console.WriteLine("> " + line);
+                if (line.StartsWith("/")) host.Type(line);
+                else if (line.StartsWith("say ")) host.Type(line.Substring(4));
+                else if (!host.Event(line.Split(' ', StringSplitOptions.RemoveEmptyEntries)))
+                    Console.WriteLine("(unknown event word: " + line + ")");
+                host.Advance(3f);
+            }
+            return 0;
+        }
+    }
+}

@@ -1,0 +1,151 @@
+// Stand-in for the game's round state (StartOfRound, TimeOfDay, RoundManager, levels, the
+// magnet and the Sapsucker nest): plain fields that the host sets, and plain state changes.
+using System;
+using System.Collections.Generic;
+using GameNetcodeStuff;
+using Unity.Netcode;
+using UnityEngine;
+
+public class SelectableLevel
+{
+    public int levelID;
+    public string PlanetName = "";
+    public string sceneName = "";
+    public LevelWeatherType currentWeather = LevelWeatherType.None;
+    public bool planetHasTime = true;
+}
+
+public enum LevelWeatherType { None = -1, DustClouds, Rainy, Stormy, Foggy, Flooded, Eclipsed }
+
+public class AllItemsList : ScriptableObject
+{
+    public List<Item> itemsList = new List<Item>();
+}
+
+public class IndoorMapType
+{
+    public DunGen.Graph.DungeonFlow dungeonFlow;
+}
+
+public class AnimatedObjectTrigger : NetworkBehaviour
+{
+    public bool boolValue;
+    public bool initialBoolState;
+    public bool setInitialState;
+    public void SetInitialState() => boolValue = initialBoolState;
+    public void UpdateAnimClientRpc(bool setBool, bool playSecondaryAudios = false, int playerWhoTriggered = -1) => boolValue = setBool;
+}
+
+public class StartOfRound : NetworkBehaviour
+{
+    public static StartOfRound Instance { get; set; }
+
+    public PlayerControllerB[] allPlayerScripts = new PlayerControllerB[0];
+    public Transform elevatorTransform;
+    public Transform[] playerSpawnPositions = new Transform[0];
+    public Transform shipDoorNode;
+    public Collider shipInnerRoomBounds;
+    public NetworkObject shipAnimatorObject;
+    public int collidersAndRoomMaskAndDefault = ~0;
+
+    public bool inShipPhase = true;
+    public bool shipHasLanded;
+    public bool shipIsLeaving;
+    public bool gameHasStarted;
+    public bool allPlayersDead;
+    public bool isChallengeFile;
+    public float companyBuyingRate = 1f;
+    public SelectableLevel currentLevel;
+    public SelectableLevel[] levels = new SelectableLevel[0];
+    public AllItemsList allItemsList;
+    public Animator shipDoorsAnimator;
+    public bool shipDoorsEnabled;
+
+    public bool magnetOn;
+    public AnimatedObjectTrigger magnetLever;
+    public bool isObjectAttachedToMagnet;
+    public VehicleController attachedVehicle;
+
+    private void Awake() => Instance = this;
+
+    /// <summary>The round object starts when the ship scene loads.</summary>
+    public void Start() { }
+
+    /// <summary>The ship reaches orbit after leaving a moon.</summary>
+    public void ShipHasLeft()
+    {
+        inShipPhase = true;
+        shipHasLanded = false;
+        shipIsLeaving = false;
+    }
+
+    public void SetMagnetOn(bool on) { magnetOn = on; SetMagnetOnClientRpc(on); }
+    public void SetMagnetOnClientRpc(bool on) => magnetOn = on;
+}
+
+public class TimeOfDay : NetworkBehaviour
+{
+    public static TimeOfDay Instance { get; set; }
+
+    public int hour;
+    public int numberOfHours = 7;
+    public float globalTime;
+    public float totalTime = 900f;
+    public float globalTimeAtEndOfDay = 900f;
+    public float normalizedTimeOfDay;
+    public float timeUntilDeadline = 2700f;
+    public int daysUntilDeadline = 3;
+    public int profitQuota = 130;
+    public int quotaFulfilled;
+
+    private void Awake() => Instance = this;
+
+    /// <summary>Each frame: the clock's hour follows the normalized time of day.</summary>
+    public void Update()
+    {
+        hour = (int)(normalizedTimeOfDay * numberOfHours);
+    }
+}
+
+public class RoundManager : NetworkBehaviour
+{
+    public static RoundManager Instance { get; set; }
+    public int currentDungeonType;
+    public float totalScrapValueInLevel;
+    public DunGen.RuntimeDungeon dungeonGenerator;
+    public IndoorMapType[] dungeonFlowTypes = new IndoorMapType[0];
+    public Transform VehiclesContainer;
+
+    private void Awake() => Instance = this;
+
+    /// <summary>Every player has finished generating the moon's level: the ship lands.</summary>
+    public void FinishGeneratingNewLevelClientRpc() { }
+}
+
+public class GiantKiwiAI : NetworkBehaviour
+{
+    /// <summary>The nest lays its eggs, one scrap value each.</summary>
+    public void SpawnEggsClientRpc(int[] eggScrapValues) { }
+}
+
+public class VehicleController : NetworkBehaviour
+{
+    public bool magnetedToShip;
+    public Collider[] Colliders => GetComponentsInChildren<Collider>();
+}
+
+namespace DunGen
+{
+    public class RuntimeDungeon : UnityEngine.MonoBehaviour
+    {
+        public DungeonGenerator Generator = new DungeonGenerator();
+    }
+    public class DungeonGenerator
+    {
+        public Graph.DungeonFlow DungeonFlow;
+    }
+}
+namespace DunGen.Graph
+{
+    public class DungeonFlow : UnityEngine.ScriptableObject { }
+}
