@@ -128,12 +128,6 @@ public class GiantKiwiAI : NetworkBehaviour
     public void SpawnEggsClientRpc(int[] eggScrapValues) { }
 }
 
-public class VehicleController : NetworkBehaviour
-{
-    public bool magnetedToShip;
-    public Collider[] Colliders => GetComponentsInChildren<Collider>();
-}
-
 namespace DunGen
 {
     public class RuntimeDungeon : UnityEngine.MonoBehaviour

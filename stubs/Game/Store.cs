@@ -1,6 +1,6 @@
-// Stand-in for the game's store (Terminal, its nodes and keywords, the item dropship) and the
-// Company desk: the purchase charges and queues the order, the dropship lands and opens when the
-// host says so, and the desk pays scrapValue × companyBuyingRate for what is on its counter.
+// Stand-in for the game's store (Terminal, its nodes and keywords, the item dropship): the
+// purchase charges and queues the order, the dropship lands and opens when the
+// host says so.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -74,16 +74,4 @@ public class ItemDropship : NetworkBehaviour
 
     public void OpenShipDoorsOnServer() { }
     public void ShipLeaveClientRpc() { }
-}
-
-public class DepositItemsDesk : NetworkBehaviour
-{
-    public Collider triggerCollider;
-    public List<GrabbableObject> itemsOnCounter = new List<GrabbableObject>();
-    public List<NetworkObject> itemsOnCounterNetworkObjects = new List<NetworkObject>();
-    public int itemsOnCounterAmount;
-
-    public void AddObjectToDeskServerRpc(NetworkObjectReference grabbableObjectNetObject) { }
-    public void SellItemsOnServer() { }
-    public void SellAndDisplayItemProfits(int profit, int newGroupCredits) { }
 }
