@@ -205,8 +205,40 @@ namespace Host
             switch (words[0])
             {
                 case "start": Round.Start(); return true;
+                case "land": Land(words.Length > 1 ? words[1] : "experimentation", words.Length > 2 ? float.Parse(words[2]) / 100f : 1f); return true;
+                case "orbit": Orbit(); return true;
                 default: return false;
             }
+        }
+
+        public DepositItemsDesk Desk;
+
+        /// <summary>The ship lands on a moon; at the Company the sell desk is there, buying at the given rate.</summary>
+        public void Land(string moon, float companyBuyingRate = 1f)
+        {
+            bool company = moon.StartsWith("comp") || moon.StartsWith("gord");
+            Round.currentLevel = new SelectableLevel { levelID = company ? 3 : 0, PlanetName = company ? "71 Gordion" : "41 Experimentation", planetHasTime = !company };
+            Round.inShipPhase = false;
+            Round.shipHasLanded = true;
+            if (!company) return;
+            Round.companyBuyingRate = companyBuyingRate;
+            var go = new GameObject("DepositItemsDesk");
+            go.AddComponent<NetworkObject>().Spawn();
+            go.transform.position = new Vector3(30, 0, 0);
+            Desk = go.AddComponent<DepositItemsDesk>();
+            var trigger = new GameObject("DeskTrigger");
+            trigger.transform.SetParent(go.transform, false);
+            Desk.triggerCollider = trigger.AddComponent<BoxCollider>();
+            Desk.triggerCollider.isTrigger = true;
+            Desk.triggerCollider.size = new Vector3(2, 1, 1);
+        }
+
+        /// <summary>The ship takes off and reaches orbit: the moon's objects are gone.</summary>
+        public void Orbit()
+        {
+            if (Desk != null) UnityEngine.Object.Destroy(Desk.gameObject);
+            Round.currentLevel = null;
+            Round.ShipHasLeft();
         }
     }
 }
