@@ -33,6 +33,7 @@ namespace Host
             HUDManager.ChatLines.Clear();
             Chainloader.PluginInfos.Clear();
             new Harmony("host.loader").UnpatchAll("local.simplesell"); // a new start is a new process: no patches yet
+            ResetPluginState("SimpleSell.Commands.BuyCommands", "SimpleSell.Core.FavoriteOrders", "SimpleSell.Features.FastBuyService");
             Paths.ConfigPath = configDir;
             Directory.CreateDirectory(configDir);
 
@@ -46,6 +47,15 @@ namespace Host
             };
             host.BuildScene();
             return host;
+        }
+
+        /// <summary>A new process: the named plugin types' changing static state starts empty.</summary>
+        private static void ResetPluginState(params string[] typeNames)
+        {
+            foreach (string name in typeNames)
+                foreach (var f in typeof(SimpleSell.Plugin).Assembly.GetType(name, true)
+                             .GetFields(System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic))
+                    if (!f.IsInitOnly && !f.IsLiteral) f.SetValue(null, null);
         }
 
         private void BuildScene()
@@ -145,6 +155,7 @@ namespace Host
             Terminal.terminalNodes.allKeywords = keywords.ToArray();
             Terminal.buyableItemsList = Items.ToArray();
             Terminal.itemSalesPercentages = Enumerable.Repeat(100, store.Length).ToArray();
+            Terminal.itemSalesPercentages[6] = 50; // the boombox is on sale
             Round.allItemsList = ScriptableObject.CreateInstance<AllItemsList>();
             Round.allItemsList.itemsList.AddRange(Items);
         }
@@ -207,11 +218,23 @@ namespace Host
                 case "start": Round.Start(); return true;
                 case "land": Land(words.Length > 1 ? words[1] : "experimentation", words.Length > 2 ? float.Parse(words[2]) / 100f : 1f); return true;
                 case "orbit": Orbit(); return true;
+                case "dropship" when Dropship != null && words.Length > 1 && words[1] == "land": Dropship.LandWithOrder(Terminal); return true;
+                case "dropship" when Dropship != null && words.Length > 1 && words[1] == "open": Dropship.OpenShipDoorsOnServer(); return true;
+                case "terminal" when words.Length > 2 && words[1] == "buy": TerminalBuy(words[2], words.Length > 3 ? int.Parse(words[3]) : 1); return true;
                 default: return false;
             }
         }
 
         public DepositItemsDesk Desk;
+        public ItemDropship Dropship;
+
+        /// <summary>Someone at the terminal types "buy &lt;item&gt;", an amount, and confirms.</summary>
+        public void TerminalBuy(string noun, int amount)
+        {
+            var buy = Terminal.terminalNodes.allKeywords[0].compatibleNouns.First(n => n.noun.word.StartsWith(noun));
+            Terminal.playerDefinedAmount = amount;
+            Terminal.LoadNewNodeIfAffordable(buy.result.terminalOptions[0].result);
+        }
 
         /// <summary>The ship lands on a moon; at the Company the sell desk is there, buying at the given rate.</summary>
         public void Land(string moon, float companyBuyingRate = 1f)
@@ -220,6 +243,10 @@ namespace Host
             Round.currentLevel = new SelectableLevel { levelID = company ? 3 : 0, PlanetName = company ? "71 Gordion" : "41 Experimentation", planetHasTime = !company };
             Round.inShipPhase = false;
             Round.shipHasLanded = true;
+            var dropship = new GameObject("ItemShip");
+            dropship.AddComponent<NetworkObject>().Spawn();
+            dropship.transform.position = new Vector3(20, 0, 15);
+            Dropship = dropship.AddComponent<ItemDropship>();
             if (!company) return;
             Round.companyBuyingRate = companyBuyingRate;
             var go = new GameObject("DepositItemsDesk");
@@ -237,6 +264,7 @@ namespace Host
         public void Orbit()
         {
             if (Desk != null) UnityEngine.Object.Destroy(Desk.gameObject);
+            if (Dropship != null) UnityEngine.Object.Destroy(Dropship.gameObject);
             Round.currentLevel = null;
             Round.ShipHasLeft();
         }

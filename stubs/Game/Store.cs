@@ -1,6 +1,6 @@
 // Stand-in for the game's store (Terminal, its nodes and keywords, the item dropship): the
-// purchase charges and queues the order, the dropship lands and opens when the
-// host says so.
+// purchase charges and queues the order, the dropship lands with it and opens when the
+// host says so, and leaves when told to.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -57,8 +57,27 @@ public class Terminal : NetworkBehaviour
     public bool vehicleInDropship;
     public bool useCreditsCooldown;
 
-    public void BuyItemsServerRpc(int[] boughtItems, int newGroupCredits, int numItemsInShip) { }
-    public void LoadNewNodeIfAffordable(TerminalNode node) { }
+    /// <summary>An order reaches the server: the items are queued for the dropship, credits and count set.</summary>
+    public void BuyItemsServerRpc(int[] boughtItems, int newGroupCredits, int numItemsInShip)
+    {
+        orderedItemsFromTerminal.AddRange(boughtItems);
+        groupCredits = newGroupCredits;
+        numberOfItemsInDropship = numItemsInShip;
+    }
+
+    /// <summary>
+    /// The terminal buys a node's item: itemCost after the sale percentage, × playerDefinedAmount,
+    /// if the credits cover it and the dropship (12 items) has room; the order goes to the server.
+    /// </summary>
+    public void LoadNewNodeIfAffordable(TerminalNode node)
+    {
+        if (node == null || node.buyItemIndex < 0) return;
+        int percent = node.buyItemIndex < itemSalesPercentages.Length ? itemSalesPercentages[node.buyItemIndex] : 100;
+        int cost = (int)(node.itemCost * (percent / 100f)) * playerDefinedAmount;
+        if (cost > groupCredits || numberOfItemsInDropship + playerDefinedAmount > 12) return;
+        BuyItemsServerRpc(Enumerable.Repeat(node.buyItemIndex, playerDefinedAmount).ToArray(), groupCredits - cost,
+            numberOfItemsInDropship + playerDefinedAmount);
+    }
     public void SyncGroupCreditsClientRpc(int newGroupCredits, int numItemsInShip) { groupCredits = newGroupCredits; numberOfItemsInDropship = numItemsInShip; }
 }
 
@@ -72,6 +91,40 @@ public class ItemDropship : NetworkBehaviour
     public int timesPlayedWithoutTurningOff;
     public List<int> itemsToDeliver = new List<int>();
 
-    public void OpenShipDoorsOnServer() { }
-    public void ShipLeaveClientRpc() { }
+    /// <summary>The dropship lands with the terminal's queued order (the host says when).</summary>
+    public void LandWithOrder(Terminal terminal)
+    {
+        itemsToDeliver = terminal.orderedItemsFromTerminal.ToList();
+        terminal.orderedItemsFromTerminal.Clear();
+        terminal.numberOfItemsInDropship = 0;
+        deliveringOrder = itemsToDeliver.Count > 0;
+        shipLanded = true;
+        shipDoorsOpened = false;
+        Console.WriteLine($"[dropship] landed with {itemsToDeliver.Count} item(s)");
+    }
+
+    /// <summary>Someone opens the landed dropship: its items come out beside it.</summary>
+    public void OpenShipDoorsOnServer()
+    {
+        if (!shipLanded || shipDoorsOpened) return;
+        Terminal terminal = FindObjectOfType<Terminal>();
+        for (int i = 0; i < itemsToDeliver.Count; i++)
+        {
+            GameObject item = Instantiate(terminal.buyableItemsList[itemsToDeliver[i]].spawnPrefab,
+                transform.position + new Vector3(i * 0.5f, 0f, 0f), Quaternion.identity);
+            item.GetComponent<NetworkObject>().Spawn();
+        }
+        Console.WriteLine($"[dropship] doors open: {itemsToDeliver.Count} item(s) delivered");
+        itemsToDeliver.Clear();
+        shipDoorsOpened = true;
+    }
+
+    /// <summary>The dropship flies off.</summary>
+    public void ShipLeaveClientRpc()
+    {
+        deliveringOrder = false;
+        shipLanded = false;
+        shipDoorsOpened = false;
+        Console.WriteLine("[dropship] leaves");
+    }
 }
