@@ -150,6 +150,14 @@ namespace Host
                 nouns.Add(new CompatibleNoun { noun = noun, result = ask });
                 keywords.Add(noun);
             }
+            var cruiser = ScriptableObject.CreateInstance<TerminalKeyword>();
+            cruiser.word = "cruiser";
+            var buyCruiser = ScriptableObject.CreateInstance<TerminalNode>();
+            buyCruiser.buyVehicleIndex = 0;
+            buyCruiser.itemCost = 370;
+            nouns.Add(new CompatibleNoun { noun = cruiser, result = buyCruiser });
+            keywords.Add(cruiser);
+            Terminal.buyableVehicles = new[] { new BuyableVehicle { vehicleDisplayName = "Company Cruiser", creditsWorth = 370 } };
             buy.compatibleNouns = nouns.ToArray();
             Terminal.terminalNodes = ScriptableObject.CreateInstance<TerminalNodesList>();
             Terminal.terminalNodes.allKeywords = keywords.ToArray();

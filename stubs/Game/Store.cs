@@ -68,13 +68,23 @@ public class Terminal : NetworkBehaviour
     /// <summary>
     /// The terminal buys a node's item: itemCost after the sale percentage, × playerDefinedAmount,
     /// if the credits cover it and the dropship (12 items) has room; the order goes to the server.
+    /// A vehicle (sale index after the items) is charged once and waits in the dropship.
     /// </summary>
     public void LoadNewNodeIfAffordable(TerminalNode node)
     {
-        if (node == null || node.buyItemIndex < 0) return;
-        int percent = node.buyItemIndex < itemSalesPercentages.Length ? itemSalesPercentages[node.buyItemIndex] : 100;
-        int cost = (int)(node.itemCost * (percent / 100f)) * playerDefinedAmount;
-        if (cost > groupCredits || numberOfItemsInDropship + playerDefinedAmount > 12) return;
+        int sale = node.buyVehicleIndex >= 0 ? buyableItemsList.Length + node.buyVehicleIndex : node.buyItemIndex;
+        int percent = sale >= 0 && sale < itemSalesPercentages.Length ? itemSalesPercentages[sale] : 100;
+        int cost = (int)(node.itemCost * (percent / 100f)) * (node.buyVehicleIndex >= 0 ? 1 : playerDefinedAmount);
+        if (sale < 0 || cost > groupCredits) return;
+        if (node.buyVehicleIndex >= 0)
+        {
+            if (vehicleInDropship) return;
+            groupCredits -= cost;
+            orderedVehicleFromTerminal = node.buyVehicleIndex;
+            vehicleInDropship = true;
+            return;
+        }
+        if (numberOfItemsInDropship + playerDefinedAmount > 12) return;
         BuyItemsServerRpc(Enumerable.Repeat(node.buyItemIndex, playerDefinedAmount).ToArray(), groupCredits - cost,
             numberOfItemsInDropship + playerDefinedAmount);
     }

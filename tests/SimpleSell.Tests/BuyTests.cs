@@ -144,6 +144,10 @@ namespace SimpleSell.Tests
             Assert.Equal(940, Game.Terminal.groupCredits);
             Assert.Empty(Game.Terminal.orderedItemsFromTerminal);
             Assert.Equal(0, Game.Terminal.numberOfItemsInDropship);
+            Game.Terminal.BuyItemsServerRpc(new[] { 2 }, 910, 1); // a client's terminal order reaching the host
+            Assert.Equal(3, ShovelsOnShipFloor);
+            Assert.Equal(910, Game.Terminal.groupCredits);
+            Assert.Empty(Game.Terminal.orderedItemsFromTerminal);
         }
 
         [Fact]
@@ -212,6 +216,26 @@ namespace SimpleSell.Tests
             Game.Advance(1f);
             Assert.EndsWith("Batched order stopped: the ship isn't landed at the Company. 17 item(s) not ordered (not charged). 1 batch(es) already sent (36 credits).",
                 Plain(Game.ChatSince(from).Single()));
+        }
+
+        [Fact]
+        public void CruiserRulesAndAFullDropshipRefuseTheOrder()
+        {
+            Game.Land("company", 0.8f);
+            Reply("/buy shovel");
+            Assert.Equal("The dropship still has 1 item(s) to deliver; order the cruiser after they arrive.", Reply("/buy cruiser"));
+            Assert.Equal("Order the cruiser alone: /buy cruiser. It can't share a dropship with other items.", Reply("/buy cruiser shovel"));
+            Event("dropship land");
+            Assert.StartsWith("Ordered Company Cruiser x1 for 370 credits. 600 left.", Reply("/buy cruiser 2")); // always one
+            Assert.Equal("A cruiser is already waiting in the dropship.", Reply("/buy cruiser"));
+            Assert.Equal("A cruiser is waiting in the dropship — order other items after it arrives.", Reply("/buy shovel"));
+
+            System.IO.File.WriteAllText(System.IO.Path.Combine(ConfigDir, "local.simplesell.cfg"), ConfigText.Replace("BatchLargeOrders = true", "BatchLargeOrders = false"));
+            Game = GameHost.Start(ConfigDir);
+            Game.Land("company", 0.8f);
+            Game.Terminal.numberOfItemsInDropship = 4;
+            Assert.Equal("Dropship can only take 8 more item(s) (asked for 9; vanilla cap is 12, 4 already on the way). Buy nothing.", Reply("/buy 5 walkie 4 flash"));
+            Assert.Equal("Quantity capped at 12 per item (asked for 13 Walkie-talkie).", Reply("/buy 13 walkie"));
         }
 
         [Fact]
