@@ -97,9 +97,9 @@ namespace SimpleSell
 
         /// <summary>
         /// With no network manager (offline or in menus) this counts as host, so full help and
-        /// organize help are shown.
+        /// organize help are shown. A client's relayed command (an invoker set) does not.
         /// </summary>
-        private static bool IsHost() => NetworkManager.Singleton == null || NetworkManager.Singleton.IsHost;
+        private static bool IsHost() => ChatUtil.Invoker == null && (NetworkManager.Singleton == null || NetworkManager.Singleton.IsHost);
         // Returns true when the message was a command handled here.
         internal static bool Route(string raw)
         {

@@ -5,6 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using BepInEx;
 using BepInEx.Bootstrap;
 using GameNetcodeStuff;
@@ -25,6 +26,7 @@ namespace Host
         public PlayerControllerB HostPlayer;
         public SimpleSell.Plugin Plugin;
         public readonly List<Item> Items = new List<Item>();
+        private GameObject _loader;
 
         /// <summary>The loader's part: a config folder, the plugin table entry, the plugin component.</summary>
         public static GameHost Start(string configDir)
@@ -33,11 +35,15 @@ namespace Host
             HUDManager.ChatLines.Clear();
             Chainloader.PluginInfos.Clear();
             new Harmony("host.loader").UnpatchAll("local.simplesell"); // a new start is a new process: no patches yet
+            // ... and no companion lookups done yet by the plugin's bridges
+            foreach (string bridge in new[] { "LobbyBridge", "BankBridge", "TournamentGate" })
+                foreach (FieldInfo f in typeof(SimpleSell.Plugin).Assembly.GetType("SimpleSell.Core." + bridge).GetFields(BindingFlags.Static | BindingFlags.NonPublic))
+                    if (!f.IsLiteral && !f.IsInitOnly) f.SetValue(null, null);
             Paths.ConfigPath = configDir;
             Directory.CreateDirectory(configDir);
 
             var host = new GameHost();
-            var loader = new GameObject("BepInEx_Manager");
+            var loader = host._loader = new GameObject("BepInEx_Manager");
             host.Plugin = loader.AddComponent<SimpleSell.Plugin>();
             Chainloader.PluginInfos["local.simplesell"] = new BepInEx.PluginInfo
             {
@@ -96,6 +102,7 @@ namespace Host
             p.playerUsername = name;
             p.playerClientId = (ulong)slot;
             p.actualClientId = (ulong)slot;
+            p.playerSteamId = 76561197960265728UL + (ulong)slot;
             p.isPlayerControlled = true;
             p.isInHangarShipRoom = p.isInElevator = true;
             var players = Round.allPlayerScripts.ToList();
@@ -207,9 +214,58 @@ namespace Host
                 case "start": Round.Start(); return true;
                 case "land": Land(words.Length > 1 ? words[1] : "experimentation", words.Length > 2 ? float.Parse(words[2]) / 100f : 1f); return true;
                 case "orbit": Orbit(); return true;
+                case "load": Load(words[1], words.Skip(2).ToArray()); return true;
+                case "client": Client(int.Parse(words[1]), string.Join(" ", words.Skip(2))); return true;
+                case "whitelisted": // what a companion plugin asks SimpleSell
+                    ulong steamId = Player(int.Parse(words[1])).playerSteamId;
+                    Console.WriteLine($"WhitelistInfo.IsWhitelisted({steamId}) = {SimpleSell.WhitelistInfo.IsWhitelisted(steamId)}");
+                    return true;
                 default: return false;
             }
         }
+
+        /// <summary>
+        /// The loader's part for a companion plugin: its plugin table entry and component (SimpleBuy:
+        /// the entry only). Options set up its state: simplelobby trust=1,2 allow=stock,sell;
+        /// simplehq bank=350 tournament=on.
+        /// </summary>
+        public void Load(string name, params string[] options)
+        {
+            var opt = options.Select(o => o.Split('=', 2)).ToDictionary(o => o[0], o => o.Length > 1 ? o[1] : "");
+            switch (name)
+            {
+                case "simplelobby":
+                    var lobby = LoadPlugin<SimpleLobby.SimpleLobbyPlugin>();
+                    if (opt.TryGetValue("trust", out string trust))
+                        foreach (string slot in trust.Split(',')) lobby.Whitelist.Add(Player(int.Parse(slot)).playerSteamId);
+                    if (opt.TryGetValue("allow", out string allow)) lobby.Commands = allow;
+                    break;
+                case "simplehq":
+                    var hq = LoadPlugin<SimpleHQ.SimpleHQPlugin>();
+                    if (opt.TryGetValue("bank", out string bank)) hq.BankTotal = int.Parse(bank);
+                    hq.Tournament = opt.TryGetValue("tournament", out string on) && on != "off";
+                    break;
+                case "simplebuy":
+                    Chainloader.PluginInfos["local.simplebuy"] = new BepInEx.PluginInfo { Metadata = new BepInPlugin("local.simplebuy", "SimpleBuy", "1.0.0") };
+                    break;
+                default: throw new ArgumentException("no companion named " + name);
+            }
+        }
+
+        private T LoadPlugin<T>() where T : BaseUnityPlugin
+        {
+            var plugin = _loader.AddComponent<T>();
+            var meta = (BepInPlugin)Attribute.GetCustomAttribute(typeof(T), typeof(BepInPlugin));
+            Chainloader.PluginInfos[meta.GUID] = new BepInEx.PluginInfo { Metadata = meta, Instance = plugin };
+            return plugin;
+        }
+
+        /// <summary>The player in a slot; a client joins the lobby there if nobody is in it yet.</summary>
+        public PlayerControllerB Player(int slot)
+            => Round.allPlayerScripts.ElementAtOrDefault(slot) ?? AddPlayer("Client" + slot, slot);
+
+        /// <summary>A client's chat line reaches the host through the game's chat RPC.</summary>
+        public void Client(int slot, string text) => Hud.AddPlayerChatMessageServerRpc(text, (int)Player(slot).playerClientId);
 
         public DepositItemsDesk Desk;
 

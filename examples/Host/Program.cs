@@ -1,6 +1,7 @@
 // The start: reads lines from standard input. A line starting with '/' (or any text after
-// "say ") is typed by the host into the chat; other lines are event words (see README). After
-// each line a few simulated seconds pass; chat lines appear on standard output.
+// "say ") is typed by the host into the chat; other lines are event words (see README). Leading
+// "load" lines load companion plugins before the round starts, as the loader does. After each
+// line a few simulated seconds pass; chat lines appear on standard output.
 using System;
 using System.IO;
 
@@ -12,13 +13,20 @@ namespace Host
         {
             string configDir = args.Length > 0 ? args[0] : Path.Combine(Path.GetTempPath(), "simplesell-host", "config");
             var host = GameHost.Start(configDir);
-            host.Round.Start();
-            host.Advance(4f);
+            bool started = false;
+            void StartRound()
+            {
+                if (started) return;
+                started = true;
+                host.Round.Start();
+                host.Advance(4f);
+            }
             string line;
             while ((line = Console.ReadLine()) != null)
             {
                 line = line.Trim();
                 if (line.Length == 0 || line.StartsWith("#")) continue;
+                if (!line.StartsWith("load ")) StartRound();
                 Console.WriteLine("> " + line);
                 if (line.StartsWith("/")) host.Type(line);
                 else if (line.StartsWith("say ")) host.Type(line.Substring(4));
@@ -26,6 +34,7 @@ namespace Host
                     Console.WriteLine("(unknown event word: " + line + ")");
                 host.Advance(3f);
             }
+            StartRound();
             return 0;
         }
     }

@@ -8,7 +8,13 @@ namespace TMPro
 {
     public class TMP_InputField : UnityEngine.MonoBehaviour
     {
-        public string text { get; set; } = "";
+        private string _text = "";
+        /// <summary>The box holds at most characterLimit characters (0: no limit); the rest is cut.</summary>
+        public string text
+        {
+            get => _text;
+            set => _text = characterLimit > 0 && value != null && value.Length > characterLimit ? value.Substring(0, characterLimit) : value ?? "";
+        }
         public int characterLimit { get; set; } = 50;
     }
 }
