@@ -207,8 +207,104 @@ namespace Host
                 case "start": Round.Start(); return true;
                 case "land": Land(words.Length > 1 ? words[1] : "experimentation", words.Length > 2 ? float.Parse(words[2]) / 100f : 1f); return true;
                 case "orbit": Orbit(); return true;
+                case "cruiser": AddCruiser(words[1] == "away" ? new Vector3(90, 0, 60) : words[1] == "magnet" ? new Vector3(-14, 0, 0) : new Vector3(-18, 0, 4), words[1] == "magnet"); return true;
+                case "spawn": Spawn(words[1] == "cruiser", words.Skip(2).ToArray()); return true;
+                case "stand": Stand(words[1] == "cruiser", new Vector3(float.Parse(words[2]), float.Parse(words[3]), float.Parse(words[4]))); return true;
+                case "place": case "drop": PutDown(string.Join(" ", words.Skip(1)), words[0] == "drop"); return true;
+                case "items": foreach (var o in UnityEngine.Object.FindObjectsByType<GrabbableObject>(FindObjectsSortMode.None)) Console.WriteLine("[item] " + Describe(o)); return true;
                 default: return false;
             }
+        }
+
+        public VehicleController Cruiser;
+
+        /// <summary>The cruiser stands at a world position: a body with a solid collider and a bed
+        /// its items ride on. Magneted, the ship's magnet holds it, so it moves with the ship.</summary>
+        public VehicleController AddCruiser(Vector3 position, bool magneted)
+        {
+            if (Cruiser == null)
+            {
+                var go = new GameObject("CompanyCruiser");
+                go.AddComponent<NetworkObject>().Spawn();
+                Cruiser = go.AddComponent<VehicleController>();
+                var body = new GameObject("Body");
+                body.transform.SetParent(go.transform, false);
+                body.AddComponent<BoxCollider>().size = new Vector3(3, 2, 6);
+                var bed = new GameObject("CruiserBed");
+                bed.transform.SetParent(go.transform, false);
+                var region = bed.AddComponent<PlayerPhysicsRegion>();
+                region.physicsTransform = go.transform;
+            }
+            Cruiser.transform.SetParent(magneted ? Round.elevatorTransform : null, false);
+            Cruiser.transform.position = position;
+            Cruiser.magnetedToShip = magneted;
+            Round.magnetOn = Round.isObjectAttachedToMagnet = magneted;
+            Round.attachedVehicle = magneted ? Cruiser : null;
+            return Cruiser;
+        }
+
+        private int _spawned;
+
+        /// <summary>An item on the ship floor or in the cruiser, spawned from its kind's prefab: scrap
+        /// worth n, a shotgun with n shells loaded, or a store item with a battery charged n %.</summary>
+        public GrabbableObject Spawn(bool inCruiser, string[] words)
+        {
+            bool hasN = int.TryParse(words[words.Length - 1], out int n);
+            string name = string.Join(" ", hasN ? words.Take(words.Length - 1) : words);
+            Item kind = Items.FirstOrDefault(i => i.itemName.Equals(name, StringComparison.OrdinalIgnoreCase));
+            if (kind == null)
+            {
+                kind = MakeItem(name, true);
+                if (name.Equals("shotgun", StringComparison.OrdinalIgnoreCase))
+                {
+                    UnityEngine.Object.Destroy(kind.spawnPrefab.GetComponent<GrabbableObject>());
+                    kind.spawnPrefab.AddComponent<ShotgunItem>().itemProperties = kind;
+                }
+            }
+            int k = _spawned++;
+            Transform parent = inCruiser ? Cruiser.transform : Round.elevatorTransform;
+            var go = UnityEngine.Object.Instantiate(kind.spawnPrefab, parent);
+            go.transform.localPosition = inCruiser ? new Vector3(k % 5 * 0.4f - 0.8f, 0.5f, k / 5 % 5 * 0.5f - 1f) : new Vector3(k % 8 * 0.5f - 4f, 0, -3f - k / 8 % 4 * 0.5f);
+            go.GetComponent<NetworkObject>().Spawn();
+            var obj = go.GetComponent<GrabbableObject>();
+            obj.isInShipRoom = obj.isInElevator = !inCruiser;
+            if (obj is ShotgunItem gun) { gun.shellsLoaded = n; obj.scrapValue = 30; }
+            else if (kind.isScrap) obj.scrapValue = hasN ? n : 10;
+            else if (hasN) { kind.requiresBattery = true; obj.insertedBattery = new Battery(n <= 0, n / 100f); }
+            return obj;
+        }
+
+        /// <summary>The host walks to a spot on the ship floor or in the cruiser (local position).</summary>
+        public void Stand(bool inCruiser, Vector3 local)
+        {
+            HostPlayer.transform.SetParent(inCruiser ? Cruiser.transform : Round.elevatorTransform, false);
+            HostPlayer.transform.localPosition = local;
+            HostPlayer.isInHangarShipRoom = HostPlayer.isInElevator = !inCruiser;
+        }
+
+        /// <summary>The host picks up the newest item of that name and puts it down where they stand:
+        /// placed on the surface there (PlaceGrabbableObject) or dropped (SetObjectAsNoLongerHeld).</summary>
+        public GrabbableObject PutDown(string name, bool drop)
+        {
+            var obj = UnityEngine.Object.FindObjectsByType<GrabbableObject>(FindObjectsSortMode.None)
+                .LastOrDefault(o => !o.isHeld && o.itemProperties.itemName.Equals(name, StringComparison.OrdinalIgnoreCase));
+            if (obj == null) { Console.WriteLine("(no " + name + " to pick up)"); return null; }
+            obj.isHeld = obj.heldByPlayerOnServer = true;
+            obj.playerHeldBy = HostPlayer;
+            obj.transform.SetParent(HostPlayer.transform, false);
+            Transform at = HostPlayer.transform;
+            if (!drop) HostPlayer.PlaceGrabbableObject(at.parent, at.localPosition, false, obj);
+            else if (HostPlayer.isInElevator) HostPlayer.SetObjectAsNoLongerHeld(true, HostPlayer.isInHangarShipRoom, at.localPosition, obj);
+            else HostPlayer.SetObjectAsNoLongerHeld(false, false, at.position, obj);
+            return obj;
+        }
+
+        /// <summary>"Gold bar $80 on ship (2.00, 0.00, 1.00)": what the host sees of an item and where it lies.</summary>
+        public static string Describe(GrabbableObject o)
+        {
+            string where = o.transform.parent == null ? "loose" : o.transform.parent.GetComponent<VehicleController>() != null ? "in cruiser" : "on ship";
+            string extra = o is ShotgunItem gun ? " @" + gun.shellsLoaded : o.insertedBattery != null ? " " + Mathf.RoundToInt(o.insertedBattery.charge * 100) + "%" : " $" + o.scrapValue;
+            return o.itemProperties.itemName + extra + " " + where + " " + o.transform.localPosition;
         }
 
         public DepositItemsDesk Desk;

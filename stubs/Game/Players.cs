@@ -31,9 +31,11 @@ namespace GameNetcodeStuff
             placeObject.heldByPlayerOnServer = false;
         }
 
-        /// <summary>The player lets go of the held item where it is.</summary>
+        /// <summary>The player lets go of the held item: it lies on the ship floor (ship-local position) or loose in the world.</summary>
         public void SetObjectAsNoLongerHeld(bool droppedInElevator, bool droppedInShipRoom, Vector3 targetFloorPosition, GrabbableObject dropObject, int floorYRot = -1)
         {
+            dropObject.transform.SetParent(droppedInElevator && StartOfRound.Instance != null ? StartOfRound.Instance.elevatorTransform : null, false);
+            dropObject.targetFloorPosition = targetFloorPosition;
             dropObject.isInElevator = droppedInElevator;
             dropObject.isInShipRoom = droppedInShipRoom;
             dropObject.isHeld = false;

@@ -1,10 +1,9 @@
-// Stand-in for the game's cruiser (VehicleController): a transform with solid colliders and the
-// magnet flag.
+// Stand-in for the game's cruiser (VehicleController): a transform whose solid child colliders
+// give its bounds, and the flag set while the ship's magnet holds it.
 using UnityEngine;
 using Unity.Netcode;
 
 public class VehicleController : NetworkBehaviour
 {
     public bool magnetedToShip;
-    public Collider[] Colliders => GetComponentsInChildren<Collider>();
 }
