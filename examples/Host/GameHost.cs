@@ -5,6 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using BepInEx;
 using BepInEx.Bootstrap;
 using GameNetcodeStuff;
@@ -33,6 +34,7 @@ namespace Host
             HUDManager.ChatLines.Clear();
             Chainloader.PluginInfos.Clear();
             new Harmony("host.loader").UnpatchAll("local.simplesell"); // a new start is a new process: no patches yet
+            ForgetPluginCaches();
             Paths.ConfigPath = configDir;
             Directory.CreateDirectory(configDir);
 
@@ -46,6 +48,19 @@ namespace Host
             };
             host.BuildScene();
             return host;
+        }
+
+        /// <summary>A new process: the plugin's lists, spots and placements are read afresh from its config.</summary>
+        private static void ForgetPluginCaches()
+        {
+            const BindingFlags Static = BindingFlags.Static | BindingFlags.NonPublic;
+            Assembly plugin = typeof(SimpleSell.Plugin).Assembly;
+            plugin.GetType("SimpleSell.Core.GearList").GetField("_set", Static).SetValue(null, null);
+            plugin.GetType("SimpleSell.Core.ExclusionList").GetField("_set", Static).SetValue(null, null);
+            Type anchors = plugin.GetType("SimpleSell.Core.AnchorStore");
+            foreach (string store in new[] { "Equipment", "Scrap" })
+                anchors.GetField("_map", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(anchors.GetField(store, Static).GetValue(null), null);
+            ((System.Collections.IDictionary)plugin.GetType("SimpleSell.Core.PlacementTracker").GetField("Records", Static).GetValue(null)).Clear();
         }
 
         private void BuildScene()
@@ -207,9 +222,9 @@ namespace Host
                 case "start": Round.Start(); return true;
                 case "land": Land(words.Length > 1 ? words[1] : "experimentation", words.Length > 2 ? float.Parse(words[2]) / 100f : 1f); return true;
                 case "orbit": Orbit(); return true;
-                case "cruiser": AddCruiser(words[1] == "away" ? new Vector3(90, 0, 60) : words[1] == "magnet" ? new Vector3(-14, 0, 0) : new Vector3(-18, 0, 4), words[1] == "magnet"); return true;
-                case "spawn": Spawn(words[1] == "cruiser", words.Skip(2).ToArray()); return true;
-                case "stand": Stand(words[1] == "cruiser", new Vector3(float.Parse(words[2]), float.Parse(words[3]), float.Parse(words[4]))); return true;
+                case "cruiser": AddCruiser(words.ElementAtOrDefault(1) == "away" ? new Vector3(90, 0, 60) : words.ElementAtOrDefault(1) == "magnet" ? new Vector3(-14, 0, 0) : CruiserParking, words.ElementAtOrDefault(1) == "magnet"); return true;
+                case "spawn": if (words.Length < 3) return false; Spawn(words[1] == "cruiser", words.Skip(2).ToArray()); return true;
+                case "stand": if (words.Length < 5) return false; Stand(words[1] == "cruiser", new Vector3(float.Parse(words[2]), float.Parse(words[3]), float.Parse(words[4]))); return true;
                 case "place": case "drop": PutDown(string.Join(" ", words.Skip(1)), words[0] == "drop"); return true;
                 case "items": foreach (var o in UnityEngine.Object.FindObjectsByType<GrabbableObject>(FindObjectsSortMode.None)) Console.WriteLine("[item] " + Describe(o)); return true;
                 default: return false;
@@ -217,6 +232,8 @@ namespace Host
         }
 
         public VehicleController Cruiser;
+        /// <summary>Where the cruiser parks by the ship door, within the transfer range.</summary>
+        public static readonly Vector3 CruiserParking = new Vector3(-18, 0, 4);
 
         /// <summary>The cruiser stands at a world position: a body with a solid collider and a bed
         /// its items ride on. Magneted, the ship's magnet holds it, so it moves with the ship.</summary>
@@ -262,7 +279,7 @@ namespace Host
                 }
             }
             int k = _spawned++;
-            Transform parent = inCruiser ? Cruiser.transform : Round.elevatorTransform;
+            Transform parent = inCruiser ? (Cruiser != null ? Cruiser : AddCruiser(CruiserParking, false)).transform : Round.elevatorTransform;
             var go = UnityEngine.Object.Instantiate(kind.spawnPrefab, parent);
             go.transform.localPosition = inCruiser ? new Vector3(k % 5 * 0.4f - 0.8f, 0.5f, k / 5 % 5 * 0.5f - 1f) : new Vector3(k % 8 * 0.5f - 4f, 0, -3f - k / 8 % 4 * 0.5f);
             go.GetComponent<NetworkObject>().Spawn();
@@ -277,7 +294,7 @@ namespace Host
         /// <summary>The host walks to a spot on the ship floor or in the cruiser (local position).</summary>
         public void Stand(bool inCruiser, Vector3 local)
         {
-            HostPlayer.transform.SetParent(inCruiser ? Cruiser.transform : Round.elevatorTransform, false);
+            HostPlayer.transform.SetParent(inCruiser ? (Cruiser != null ? Cruiser : AddCruiser(CruiserParking, false)).transform : Round.elevatorTransform, false);
             HostPlayer.transform.localPosition = local;
             HostPlayer.isInHangarShipRoom = HostPlayer.isInElevator = !inCruiser;
         }
@@ -289,6 +306,11 @@ namespace Host
             var obj = UnityEngine.Object.FindObjectsByType<GrabbableObject>(FindObjectsSortMode.None)
                 .LastOrDefault(o => !o.isHeld && o.itemProperties.itemName.Equals(name, StringComparison.OrdinalIgnoreCase));
             if (obj == null) { Console.WriteLine("(no " + name + " to pick up)"); return null; }
+            return PutDown(obj, drop);
+        }
+
+        public GrabbableObject PutDown(GrabbableObject obj, bool drop)
+        {
             obj.isHeld = obj.heldByPlayerOnServer = true;
             obj.playerHeldBy = HostPlayer;
             obj.transform.SetParent(HostPlayer.transform, false);
