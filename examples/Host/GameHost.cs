@@ -33,6 +33,9 @@ namespace Host
             HUDManager.ChatLines.Clear();
             Chainloader.PluginInfos.Clear();
             new Harmony("host.loader").UnpatchAll("local.simplesell"); // a new start is a new process: no patches yet
+            ResetPluginState("SimpleSell.Core.TournamentGate", "SimpleSell.Patches.TimeOfDayUpdatePatch",
+                "SimpleSell.Features.TimeAnnounceFeature", "SimpleSell.Features.ScrapUpdateFeature", "SimpleSell.Features.DayBriefingFeature");
+            SimpleHQ.TournamentInfo.Active = false; // SimpleHQ's assembly is read in, its plugin joins only when installed
             Paths.ConfigPath = configDir;
             Directory.CreateDirectory(configDir);
 
@@ -48,6 +51,15 @@ namespace Host
             return host;
         }
 
+        /// <summary>A new process: the named plugin types' changing static state starts empty.</summary>
+        private static void ResetPluginState(params string[] typeNames)
+        {
+            foreach (string name in typeNames)
+                foreach (var f in typeof(SimpleSell.Plugin).Assembly.GetType(name, true)
+                             .GetFields(System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic))
+                    if (!f.IsInitOnly && !f.IsLiteral) f.SetValue(null, null);
+        }
+
         private void BuildScene()
         {
             Net = new GameObject("NetworkManager").AddComponent<NetworkManager>();
@@ -56,7 +68,14 @@ namespace Host
             var gnm = new GameObject("GameNetworkManager").AddComponent<GameNetworkManager>();
             Round = new GameObject("StartOfRound").AddComponent<StartOfRound>();
             Clock = new GameObject("TimeOfDay").AddComponent<TimeOfDay>();
-            new GameObject("RoundManager").AddComponent<RoundManager>();
+            var rm = new GameObject("RoundManager").AddComponent<RoundManager>();
+            rm.dungeonGenerator = new GameObject("DungeonGenerator").AddComponent<DunGen.RuntimeDungeon>();
+            rm.dungeonFlowTypes = new[] { "Level1Flow", "Level2Flow", "Level3Flow" }.Select(n =>
+            {
+                var flow = ScriptableObject.CreateInstance<DunGen.Graph.DungeonFlow>();
+                flow.name = n;
+                return new IndoorMapType { dungeonFlow = flow };
+            }).ToArray();
 
             // The ship: its floor is the elevator transform; the room is a 20 × 6 × 10 box.
             var ship = new GameObject("HangarShip");
@@ -74,6 +93,8 @@ namespace Host
             var spawn = new GameObject("PlayerSpawn");
             spawn.transform.SetParent(ship.transform, false);
             Round.playerSpawnPositions = new[] { spawn.transform };
+            Round.shipDoorsAnimator = ship.AddComponent<Animator>();
+            Round.shipDoorsAnimator.SetBool("Closed", true);
 
             HostPlayer = AddPlayer("Host", 0);
             HostPlayer.isHostPlayerObject = true;
@@ -207,6 +228,10 @@ namespace Host
                 case "start": Round.Start(); return true;
                 case "land": Land(words.Length > 1 ? words[1] : "experimentation", words.Length > 2 ? float.Parse(words[2]) / 100f : 1f); return true;
                 case "orbit": Orbit(); return true;
+                case "hour": Clock.globalTime = (words.Length > 1 ? int.Parse(words[1]) : Clock.hour + 1) * Clock.totalTime / Clock.numberOfHours; return true;
+                case "eggs": LayEggs(words.Skip(1).Select(int.Parse).ToArray()); return true;
+                case "quota": SetQuota(int.Parse(words[1]), words.Length > 2 ? int.Parse(words[2]) : Clock.profitQuota, words.Length > 3 ? int.Parse(words[3]) : Clock.daysUntilDeadline); return true;
+                case "tournament": SimpleHQ.TournamentInfo.Active = words.Length < 2 || words[1] == "on"; return true;
                 default: return false;
             }
         }
@@ -220,7 +245,7 @@ namespace Host
             Round.currentLevel = new SelectableLevel { levelID = company ? 3 : 0, PlanetName = company ? "71 Gordion" : "41 Experimentation", planetHasTime = !company };
             Round.inShipPhase = false;
             Round.shipHasLanded = true;
-            if (!company) return;
+            if (!company) { BuildMoon(moon); return; }
             Round.companyBuyingRate = companyBuyingRate;
             var go = new GameObject("DepositItemsDesk");
             go.AddComponent<NetworkObject>().Spawn();
@@ -237,8 +262,48 @@ namespace Host
         public void Orbit()
         {
             if (Desk != null) UnityEngine.Object.Destroy(Desk.gameObject);
+            if (Moon != null) UnityEngine.Object.Destroy(Moon);
             Round.currentLevel = null;
             Round.ShipHasLeft();
+        }
+
+        public GameObject Moon;
+
+        /// <summary>The moon's level is generated: its interior, scrap and a hive outside the ship; then
+        /// every player has finished generating it and the ship lands (doors opening a few seconds later).</summary>
+        private void BuildMoon(string moon)
+        {
+            Moon = new GameObject("Moon");
+            Moon.transform.position = new Vector3(100, 0, 0);
+            RoundManager.Instance.currentDungeonType = Math.Max(0, Array.IndexOf(new[] { "experimentation", "rend", "titan" }, moon));
+            SpawnScrap("Cash register", 80, new Vector3(0, 0, 5), Moon.transform);
+            SpawnScrap("Brass bell", 48, new Vector3(2, 0, 5), Moon.transform);
+            SpawnScrap("Hive", 60, new Vector3(-10, 0, 20), Moon.transform);
+            RoundManager.Instance.FinishGeneratingNewLevelClientRpc();
+        }
+
+        /// <summary>A Sapsucker nest on the moon lays its eggs.</summary>
+        public void LayEggs(int[] values)
+        {
+            var nest = UnityEngine.Object.FindObjectOfType<GiantKiwiAI>();
+            if (nest == null)
+            {
+                var go = new GameObject("GiantKiwi");
+                go.AddComponent<NetworkObject>().Spawn();
+                go.transform.SetParent(Moon?.transform, false);
+                nest = go.AddComponent<GiantKiwiAI>();
+                nest.eggProperties = MakeItem("Egg", true);
+            }
+            nest.SpawnEggsClientRpc(values);
+        }
+
+        /// <summary>The quota figures: sold so far, the quota, days before the deadline (at a day's start).</summary>
+        public void SetQuota(int fulfilled, int quota, int days)
+        {
+            Clock.quotaFulfilled = fulfilled;
+            Clock.profitQuota = quota;
+            Clock.daysUntilDeadline = days;
+            Clock.timeUntilDeadline = days * Clock.totalTime;
         }
     }
 }

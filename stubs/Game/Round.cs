@@ -1,6 +1,7 @@
 // Stand-in for the game's round state (StartOfRound, TimeOfDay, RoundManager, levels, the
 // magnet and the Sapsucker nest): plain fields that the host sets, and plain state changes.
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using GameNetcodeStuff;
 using Unity.Netcode;
@@ -88,7 +89,7 @@ public class TimeOfDay : NetworkBehaviour
     public static TimeOfDay Instance { get; set; }
 
     public int hour;
-    public int numberOfHours = 7;
+    public int numberOfHours = 16;
     public float globalTime;
     public float totalTime = 900f;
     public float globalTimeAtEndOfDay = 900f;
@@ -100,9 +101,10 @@ public class TimeOfDay : NetworkBehaviour
 
     private void Awake() => Instance = this;
 
-    /// <summary>Each frame: the clock's hour follows the normalized time of day.</summary>
+    /// <summary>Each frame: the time of day and the clock's hour follow the global time.</summary>
     public void Update()
     {
+        normalizedTimeOfDay = globalTime / totalTime;
         hour = (int)(normalizedTimeOfDay * numberOfHours);
     }
 }
@@ -118,14 +120,38 @@ public class RoundManager : NetworkBehaviour
 
     private void Awake() => Instance = this;
 
-    /// <summary>Every player has finished generating the moon's level: the ship lands.</summary>
-    public void FinishGeneratingNewLevelClientRpc() { }
+    /// <summary>Every player has finished generating the moon's level: the ship lands, its doors
+    /// opening a few seconds later.</summary>
+    public void FinishGeneratingNewLevelClientRpc() => StartCoroutine(OpenShipDoorsAfterLanding());
+
+    private IEnumerator OpenShipDoorsAfterLanding()
+    {
+        var round = StartOfRound.Instance;
+        round.shipDoorsEnabled = false;
+        round.shipDoorsAnimator.SetBool("Closed", true);
+        yield return new WaitForSeconds(5f);
+        round.shipDoorsEnabled = true;
+        round.shipDoorsAnimator.SetBool("Closed", false);
+    }
 }
 
 public class GiantKiwiAI : NetworkBehaviour
 {
-    /// <summary>The nest lays its eggs, one scrap value each.</summary>
-    public void SpawnEggsClientRpc(int[] eggScrapValues) { }
+    public Item eggProperties;
+
+    /// <summary>The nest lays its eggs, one scrap value each: egg items in the nest.</summary>
+    public void SpawnEggsClientRpc(int[] eggScrapValues)
+    {
+        foreach (int value in eggScrapValues)
+        {
+            var go = new GameObject("KiwiBabyItem");
+            go.AddComponent<NetworkObject>().Spawn();
+            go.transform.SetParent(transform, false);
+            var egg = go.AddComponent<KiwiBabyItem>();
+            egg.itemProperties = eggProperties;
+            egg.SetScrapValue(value);
+        }
+    }
 }
 
 namespace DunGen
