@@ -75,7 +75,14 @@ namespace Host
             var gnm = new GameObject("GameNetworkManager").AddComponent<GameNetworkManager>();
             Round = new GameObject("StartOfRound").AddComponent<StartOfRound>();
             Clock = new GameObject("TimeOfDay").AddComponent<TimeOfDay>();
-            new GameObject("RoundManager").AddComponent<RoundManager>();
+            var rm = new GameObject("RoundManager").AddComponent<RoundManager>();
+            rm.dungeonGenerator = new GameObject("DungeonGenerator").AddComponent<DunGen.RuntimeDungeon>();
+            rm.dungeonFlowTypes = new[] { "Level1Flow", "Level2Flow", "Level3Flow" }.Select(n =>
+            {
+                var flow = ScriptableObject.CreateInstance<DunGen.Graph.DungeonFlow>();
+                flow.name = n;
+                return new IndoorMapType { dungeonFlow = flow };
+            }).ToArray();
 
             // The ship: its floor is the elevator transform; the room is a 20 × 6 × 10 box.
             var ship = new GameObject("HangarShip");
@@ -93,6 +100,8 @@ namespace Host
             var spawn = new GameObject("PlayerSpawn");
             spawn.transform.SetParent(ship.transform, false);
             Round.playerSpawnPositions = new[] { spawn.transform };
+            Round.shipDoorsAnimator = ship.AddComponent<Animator>();
+            Round.shipDoorsAnimator.SetBool("Closed", true);
 
             HostPlayer = AddPlayer("Host", 0);
             HostPlayer.isHostPlayerObject = true;
@@ -250,6 +259,10 @@ namespace Host
                 case "stand": if (words.Length < 5) return false; Stand(words[1] == "cruiser", new Vector3(float.Parse(words[2]), float.Parse(words[3]), float.Parse(words[4]))); return true;
                 case "place": case "drop": PutDown(string.Join(" ", words.Skip(1)), words[0] == "drop"); return true;
                 case "items": foreach (var o in UnityEngine.Object.FindObjectsByType<GrabbableObject>(FindObjectsSortMode.None)) Console.WriteLine("[item] " + Describe(o)); return true;
+                case "hour": Clock.globalTime = (words.Length > 1 ? int.Parse(words[1]) : Clock.hour + 1) * Clock.totalTime / Clock.numberOfHours; return true;
+                case "eggs": LayEggs(words.Skip(1).Select(int.Parse).ToArray()); return true;
+                case "quota": SetQuota(int.Parse(words[1]), words.Length > 2 ? int.Parse(words[2]) : Clock.profitQuota, words.Length > 3 ? int.Parse(words[3]) : Clock.daysUntilDeadline); return true;
+                case "tournament": (_loader.GetComponent<SimpleHQ.SimpleHQPlugin>() ?? LoadPlugin<SimpleHQ.SimpleHQPlugin>()).Tournament = words.Length < 2 || words[1] == "on"; return true;
                 default: return false;
             }
         }
@@ -416,7 +429,7 @@ namespace Host
             dropship.AddComponent<NetworkObject>().Spawn();
             dropship.transform.position = new Vector3(20, 0, 15);
             Dropship = dropship.AddComponent<ItemDropship>();
-            if (!company) return;
+            if (!company) { BuildMoon(moon); return; }
             Round.companyBuyingRate = companyBuyingRate;
             var go = new GameObject("DepositItemsDesk");
             go.AddComponent<NetworkObject>().Spawn();
@@ -434,8 +447,48 @@ namespace Host
         {
             if (Desk != null) UnityEngine.Object.Destroy(Desk.gameObject);
             if (Dropship != null) UnityEngine.Object.Destroy(Dropship.gameObject);
+            if (Moon != null) UnityEngine.Object.Destroy(Moon);
             Round.currentLevel = null;
             Round.ShipHasLeft();
+        }
+
+        public GameObject Moon;
+
+        /// <summary>The moon's level is generated: its interior, scrap and a hive outside the ship; then
+        /// every player has finished generating it and the ship lands (doors opening a few seconds later).</summary>
+        private void BuildMoon(string moon)
+        {
+            Moon = new GameObject("Moon");
+            Moon.transform.position = new Vector3(100, 0, 0);
+            RoundManager.Instance.currentDungeonType = Math.Max(0, Array.IndexOf(new[] { "experimentation", "rend", "titan" }, moon));
+            SpawnScrap("Cash register", 80, new Vector3(0, 0, 5), Moon.transform);
+            SpawnScrap("Brass bell", 48, new Vector3(2, 0, 5), Moon.transform);
+            SpawnScrap("Hive", 60, new Vector3(-10, 0, 20), Moon.transform);
+            RoundManager.Instance.FinishGeneratingNewLevelClientRpc();
+        }
+
+        /// <summary>A Sapsucker nest on the moon lays its eggs.</summary>
+        public void LayEggs(int[] values)
+        {
+            var nest = UnityEngine.Object.FindObjectOfType<GiantKiwiAI>();
+            if (nest == null)
+            {
+                var go = new GameObject("GiantKiwi");
+                go.AddComponent<NetworkObject>().Spawn();
+                go.transform.SetParent(Moon?.transform, false);
+                nest = go.AddComponent<GiantKiwiAI>();
+                nest.eggProperties = MakeItem("Egg", true);
+            }
+            nest.SpawnEggsClientRpc(values);
+        }
+
+        /// <summary>The quota figures: sold so far, the quota, days before the deadline (at a day's start).</summary>
+        public void SetQuota(int fulfilled, int quota, int days)
+        {
+            Clock.quotaFulfilled = fulfilled;
+            Clock.profitQuota = quota;
+            Clock.daysUntilDeadline = days;
+            Clock.timeUntilDeadline = days * Clock.totalTime;
         }
     }
 }
