@@ -81,6 +81,8 @@ namespace Host
 
             Hud = new GameObject("HUD").AddComponent<HUDManager>();
             Hud.chatTextField = new GameObject("ChatTextField").AddComponent<TMP_InputField>();
+            Hud.moneyRewardsListText = new GameObject("MoneyRewardsList").AddComponent<TextMeshProUGUI>();
+            Hud.moneyRewardsTotalText = new GameObject("MoneyRewardsTotal").AddComponent<TextMeshProUGUI>();
 
             BuildStore();
             SpawnScrap("Gold bar", 120, new Vector3(2, 0, 1));
@@ -207,6 +209,10 @@ namespace Host
                 case "start": Round.Start(); return true;
                 case "land": Land(words.Length > 1 ? words[1] : "experimentation", words.Length > 2 ? float.Parse(words[2]) / 100f : 1f); return true;
                 case "orbit": Orbit(); return true;
+                case "scrap": AddScrap(words); return true;
+                case "body": SpawnBody(words.Length > 1 ? int.Parse(words[1]) : 5); return true;
+                case "cruiser": AddCruiser(new Vector3(-16, 0, 0), words.Length > 1 && words[1] == "magnet"); return true;
+                case "desk": ClientPutsOnDesk(FindItem(string.Join(" ", words, 1, words.Length - 2)), float.Parse(words[words.Length - 1])); return true;
                 default: return false;
             }
         }
@@ -239,6 +245,63 @@ namespace Host
             if (Desk != null) UnityEngine.Object.Destroy(Desk.gameObject);
             Round.currentLevel = null;
             Round.ShipHasLeft();
+        }
+
+        private int _spawned;
+
+        /// <summary>A free spot on the ship floor (or the cruiser bed) for the next spawned item.</summary>
+        private Vector3 NextSpot() { _spawned++; return new Vector3(-6 + _spawned % 12, 0, -3 + _spawned / 12 % 6); }
+
+        /// <summary>scrap &lt;name&gt; &lt;value&gt; [ship|cruiser]: a scrap item on the ship floor or in the cruiser.</summary>
+        private void AddScrap(string[] words)
+        {
+            bool cruiser = words[words.Length - 1] == "cruiser";
+            int last = words[words.Length - 1] == "ship" || cruiser ? words.Length - 2 : words.Length - 1;
+            Transform parent = null;
+            if (cruiser) parent = (UnityEngine.Object.FindObjectOfType<VehicleController>() ?? AddCruiser(new Vector3(-16, 0, 0), false)).transform;
+            SpawnScrap(string.Join(" ", words, 1, last - 1), int.Parse(words[last]), NextSpot() * (cruiser ? 0.2f : 1f), parent);
+        }
+
+        /// <summary>A dead player's body lying on the ship floor.</summary>
+        public GrabbableObject SpawnBody(int value)
+        {
+            var go = new GameObject("Body");
+            go.AddComponent<NetworkObject>().Spawn();
+            var body = go.AddComponent<RagdollGrabbableObject>();
+            body.itemProperties = MakeItem("Body", false);
+            body.scrapValue = value;
+            go.transform.SetParent(Round.elevatorTransform, false);
+            go.transform.localPosition = NextSpot();
+            body.isInShipRoom = body.isInElevator = true;
+            return body;
+        }
+
+        /// <summary>The cruiser: a vehicle with a solid body of a few metres, magneted to the ship or parked.</summary>
+        public VehicleController AddCruiser(Vector3 position, bool magneted)
+        {
+            var go = new GameObject("CompanyCruiser");
+            go.AddComponent<NetworkObject>().Spawn();
+            go.transform.position = position;
+            var cruiser = go.AddComponent<VehicleController>();
+            cruiser.magnetedToShip = magneted;
+            var frame = new GameObject("CruiserBody");
+            frame.transform.SetParent(go.transform, false);
+            frame.AddComponent<BoxCollider>().size = new Vector3(3, 2, 6);
+            return cruiser;
+        }
+
+        /// <summary>The first item of that name (case-insensitive prefix) not on the desk.</summary>
+        public GrabbableObject FindItem(string name) => UnityEngine.Object.FindObjectsByType<GrabbableObject>(FindObjectsSortMode.None)
+            .First(o => o.itemProperties != null && o.itemProperties.itemName.StartsWith(name, StringComparison.OrdinalIgnoreCase) && (Desk == null || !Desk.itemsOnCounter.Contains(o)));
+
+        /// <summary>Client 1, standing the given distance from the desk, puts the item on it: its server RPC reaches the host.</summary>
+        public void ClientPutsOnDesk(GrabbableObject item, float metres)
+        {
+            item.transform.SetParent(null, false);
+            item.transform.position = Desk.triggerCollider.bounds.center - new Vector3(metres, 0, 0);
+            item.isInShipRoom = item.isInElevator = false;
+            var rpcParams = new __RpcParams { Server = new ServerRpcParams { Receive = new ServerRpcReceiveParams { SenderClientId = 1 } } };
+            DepositItemsDesk.__rpc_handler_4001(Desk, new FastBufferReader((NetworkObjectReference)item.NetworkObject), rpcParams);
         }
     }
 }

@@ -224,7 +224,7 @@ namespace SimpleSell.Core {
 
         private static int ComputeTargetRaw(Mode mode, int amount)
         {
-            if (mode == Mode.Quota) return QuotaInfo.Remaining;
+            if (mode == Mode.Quota) amount = QuotaInfo.Remaining;
             // Rate floors at 0.01 to avoid dividing by zero. For example, amount 100 at rate 0.3
             // gives ceil(333.33)=334, and (int)(334*0.3)=100 meets it.
             float rate = StartOfRound.Instance != null ? Mathf.Max(0.01f, StartOfRound.Instance.companyBuyingRate) : 1f;
