@@ -109,6 +109,8 @@ namespace Host
 
             Hud = new GameObject("HUD").AddComponent<HUDManager>();
             Hud.chatTextField = new GameObject("ChatTextField").AddComponent<TMP_InputField>();
+            Hud.moneyRewardsListText = new GameObject("MoneyRewardsList").AddComponent<TextMeshProUGUI>();
+            Hud.moneyRewardsTotalText = new GameObject("MoneyRewardsTotal").AddComponent<TextMeshProUGUI>();
 
             BuildStore();
             SpawnScrap("Gold bar", 120, new Vector3(2, 0, 1));
@@ -263,6 +265,8 @@ namespace Host
                 case "eggs": LayEggs(words.Skip(1).Select(int.Parse).ToArray()); return true;
                 case "quota": SetQuota(int.Parse(words[1]), words.Length > 2 ? int.Parse(words[2]) : Clock.profitQuota, words.Length > 3 ? int.Parse(words[3]) : Clock.daysUntilDeadline); return true;
                 case "tournament": (_loader.GetComponent<SimpleHQ.SimpleHQPlugin>() ?? LoadPlugin<SimpleHQ.SimpleHQPlugin>()).Tournament = words.Length < 2 || words[1] == "on"; return true;
+                case "body": SpawnBody(words.Length > 1 ? int.Parse(words[1]) : 5); return true;
+                case "desk": ClientPutsOnDesk(FindItem(string.Join(" ", words, 1, words.Length - 2)), float.Parse(words[words.Length - 1])); return true;
                 default: return false;
             }
         }
@@ -489,6 +493,37 @@ namespace Host
             Clock.profitQuota = quota;
             Clock.daysUntilDeadline = days;
             Clock.timeUntilDeadline = days * Clock.totalTime;
+        }
+
+        /// <summary>A free spot on the ship floor for the next body.</summary>
+        private Vector3 NextSpot() { _spawned++; return new Vector3(-6 + _spawned % 12, 0, -3 + _spawned / 12 % 6); }
+
+        /// <summary>A dead player's body lying on the ship floor.</summary>
+        public GrabbableObject SpawnBody(int value)
+        {
+            var go = new GameObject("Body");
+            go.AddComponent<NetworkObject>().Spawn();
+            var body = go.AddComponent<RagdollGrabbableObject>();
+            body.itemProperties = MakeItem("Body", false);
+            body.scrapValue = value;
+            go.transform.SetParent(Round.elevatorTransform, false);
+            go.transform.localPosition = NextSpot();
+            body.isInShipRoom = body.isInElevator = true;
+            return body;
+        }
+
+        /// <summary>The first item of that name (case-insensitive prefix) not on the desk.</summary>
+        public GrabbableObject FindItem(string name) => UnityEngine.Object.FindObjectsByType<GrabbableObject>(FindObjectsSortMode.None)
+            .First(o => o.itemProperties != null && o.itemProperties.itemName.StartsWith(name, StringComparison.OrdinalIgnoreCase) && (Desk == null || !Desk.itemsOnCounter.Contains(o)));
+
+        /// <summary>Client 1, standing the given distance from the desk, puts the item on it: its server RPC reaches the host.</summary>
+        public void ClientPutsOnDesk(GrabbableObject item, float metres)
+        {
+            item.transform.SetParent(null, false);
+            item.transform.position = Desk.triggerCollider.bounds.center - new Vector3(metres, 0, 0);
+            item.isInShipRoom = item.isInElevator = false;
+            var rpcParams = new __RpcParams { Server = new ServerRpcParams { Receive = new ServerRpcReceiveParams { SenderClientId = 1 } } };
+            DepositItemsDesk.__rpc_handler_4001(Desk, new FastBufferReader((NetworkObjectReference)item.NetworkObject), rpcParams);
         }
     }
 }
