@@ -264,7 +264,7 @@ namespace Host
                 case "hour": Clock.globalTime = (words.Length > 1 ? int.Parse(words[1]) : Clock.hour + 1) * Clock.totalTime / Clock.numberOfHours; return true;
                 case "eggs": LayEggs(words.Skip(1).Select(int.Parse).ToArray()); return true;
                 case "quota": SetQuota(int.Parse(words[1]), words.Length > 2 ? int.Parse(words[2]) : Clock.profitQuota, words.Length > 3 ? int.Parse(words[3]) : Clock.daysUntilDeadline); return true;
-                case "tournament": (_loader.GetComponent<SimpleHQ.SimpleHQPlugin>() ?? LoadPlugin<SimpleHQ.SimpleHQPlugin>()).Tournament = words.Length < 2 || words[1] == "on"; return true;
+                case "tournament": (_loader.GetComponent<SimpleHQ.SimpleHQPlugin>() ?? throw new InvalidOperationException("SimpleHQ isn't loaded (load simplehq)")).Tournament = words.Length < 2 || words[1] == "on"; return true;
                 case "body": SpawnBody(words.Length > 1 ? int.Parse(words[1]) : 5); return true;
                 case "desk": ClientPutsOnDesk(FindItem(string.Join(" ", words, 1, words.Length - 2)), float.Parse(words[words.Length - 1])); return true;
                 default: return false;

@@ -28,10 +28,17 @@ namespace Host
                 if (line.Length == 0 || line.StartsWith("#")) continue;
                 if (!line.StartsWith("load ")) StartRound();
                 Console.WriteLine("> " + line);
-                if (line.StartsWith("/")) host.Type(line);
-                else if (line.StartsWith("say ")) host.Type(line.Substring(4));
-                else if (!host.Event(line.Split(' ', StringSplitOptions.RemoveEmptyEntries)))
-                    Console.WriteLine("(unknown event word: " + line + ")");
+                try
+                {
+                    if (line.StartsWith("/")) host.Type(line);
+                    else if (line.StartsWith("say ")) host.Type(line.Substring(4));
+                    else if (!host.Event(line.Split(' ', StringSplitOptions.RemoveEmptyEntries)))
+                        Console.WriteLine("(unknown event word: " + line + ")");
+                }
+                catch (Exception e) when (e is FormatException || e is IndexOutOfRangeException || e is InvalidOperationException)
+                {
+                    Console.WriteLine("(can't do that: " + e.Message + ")");
+                }
                 host.Advance(3f);
             }
             StartRound();

@@ -50,14 +50,6 @@ namespace SimpleSell.Tests
         }
 
         [Fact]
-        public void C22_TournamentRefusesModCommandsButNotHelp()
-        {
-            Game.Load("simplehq", "tournament=on");
-            Assert.Equal(new[] { "[chat] SimpleSell: Tournament mode: mod commands are off until the run ends." }, Say("/stock"));
-            Assert.Equal(new[] { "[chat] SimpleSell: SimpleSell — /help sell" }, Say("/help"));
-        }
-
-        [Fact]
         public void C23_BuyAndCreditsLeftToSimpleBuy()
         {
             Game.Load("simplebuy");

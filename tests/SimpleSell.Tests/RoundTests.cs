@@ -59,6 +59,7 @@ namespace SimpleSell.Tests
         [Fact]
         public void E1_HourLinesFireOncePerHourAndNotDuringATournament()
         {
+            Game.Load("simplehq");
             Event("land experimentation");
             Say("/s u p");
             Say("/time update p");
@@ -141,6 +142,7 @@ namespace SimpleSell.Tests
         [Fact]
         public void C22_TournamentRefusesModCommandsButNotHelp()
         {
+            Game.Load("simplehq");
             Say("/briefing l");
             Event("tournament on");
             const string refusal = "[chat] SimpleSell: Tournament mode: mod commands are off until the run ends.";
