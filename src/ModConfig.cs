@@ -46,6 +46,24 @@ namespace SimpleSell
 
         internal static ConfigEntry<bool> WeaponExclusionsMigrated { get; private set; }
 
+        internal static ConfigEntry<GuardEnforcement> GuardMode { get; private set; }
+        internal static ConfigEntry<string> WhitelistedPlayers { get; private set; }
+        internal static ConfigEntry<string> BannedPlayers { get; private set; }
+        internal static ConfigEntry<bool> RefuseForgedSteamId { get; private set; }
+        internal static ConfigEntry<bool> FixCrewList { get; private set; }
+        internal static ConfigEntry<bool> AllowLateJoin { get; private set; }
+        internal static ConfigEntry<bool> HideLobbyModTag { get; private set; }
+        internal static ConfigEntry<bool> FirewallEnabled { get; private set; }
+        internal static ConfigEntry<bool> BanForgedRpc { get; private set; }
+        internal static ConfigEntry<bool> FirewallLogAllowed { get; private set; }
+        internal static ConfigEntry<float> TerminalRange { get; private set; }
+        internal static ConfigEntry<float> LeverRange { get; private set; }
+        internal static ConfigEntry<float> LeverPullWindowSeconds { get; private set; }
+        internal static ConfigEntry<bool> BanLeverlessStart { get; private set; }
+        internal static ConfigEntry<float> FurnitureBoundsMargin { get; private set; }
+        internal static ConfigEntry<int> MaxItemsPerOrder { get; private set; }
+        internal static ConfigEntry<int> MaxChatLength { get; private set; }
+
         internal static void Init(ConfigFile file)
         {
             MaxQuantityPerCommand = file.Bind("Buying", "MaxQuantityPerCommand", 12,
@@ -121,6 +139,41 @@ namespace SimpleSell
                 "Max distance (meters) an item may be from the sell desk when a client places it on the counter. Vanilla physical placement is always within a few meters; modded clients beaming items from the ship get blocked. (With SimpleLobby's item firewall on, SimpleLobby checks desk deposits instead, with its own [Lobby] DeskGuardRange.)");
             DeskSettingsMoved = file.Bind("Selling", "DeskSettingsMoved", false,
                 "Internal flag — do not edit. (SimpleSell 0.1.40 one-time copy of DeskGuardRange and AutoReturnBeamedItems from the old [Lobby] section.)");
+
+            GuardMode = file.Bind("Lobby", "GuardMode", GuardEnforcement.Warn,
+                "What happens to a non-whitelisted player flagged for modded network traffic. Warn = alert only (the host removes them); Kick = auto-remove. The desk beam-block is independent of this.");
+            WhitelistedPlayers = file.Bind("Lobby", "WhitelistedPlayers", "",
+                "Trusted players as 'steamId|name;...'. Never auto-banned. Managed in-game; a hand edit while the game runs is overwritten by the next change.");
+            BannedPlayers = file.Bind("Lobby", "BannedPlayers", "",
+                "Banned players as 'steamId|name;...'. Refused when they try to join and kicked if they get in. Managed in-game; a hand edit while the game runs is overwritten by the next change.");
+            RefuseForgedSteamId = file.Bind("Lobby", "RefuseForgedSteamId", true,
+                "Refuse a join whose client reports a different Steam ID than Steam verified for the connection.");
+            FixCrewList = file.Bind("Lobby", "FixCrewList", true,
+                "Keep the pause menu's crew list identical to the real roster: after each join, leave or disconnect, stale names are removed and missing ones restored.");
+            AllowLateJoin = file.Bind("Lobby", "AllowLateJoin", false,
+                "Let players join after the game has started, while the ship is in orbit. The Steam lobby is kept open for it; a join while landed is refused with the reason.");
+            HideLobbyModTag = file.Bind("Lobby", "HideLobbyModTag", false,
+                "Strip the mod tag from the Steam lobby when it is created, so the lobby presents as vanilla.");
+            FirewallEnabled = file.Bind("Firewall", "FirewallEnabled", true,
+                "Check the server RPCs remote clients send (lever, start/end game, unlockables, storage, route, store purchases, credits, ship objects, chat, debug RPCs, desk deposits) and refuse the ones they could not legitimately send.");
+            BanForgedRpc = file.Bind("Firewall", "BanForgedRpc", true,
+                "Auto-ban (by Steam id) and kick a client that sends a forged RPC, e.g. chat posted as another player. Off = such clients are only flagged as modded (GuardMode applies). Whitelisted players are never banned.");
+            FirewallLogAllowed = file.Bind("Firewall", "FirewallLogAllowed", false,
+                "Also log the checked RPCs that were allowed (debugging).");
+            TerminalRange = file.Bind("Firewall", "TerminalRange", 8f,
+                "Max distance (meters) from the terminal for a client's purchase, route change or storage RPC.");
+            LeverRange = file.Bind("Firewall", "LeverRange", 8f,
+                "Max distance (meters) from the start lever for a client's start or end of the round.");
+            LeverPullWindowSeconds = file.Bind("Firewall", "LeverPullWindowSeconds", 10f,
+                "Seconds after a lever pull within which a client's start of the round is accepted.");
+            BanLeverlessStart = file.Bind("Firewall", "BanLeverlessStart", false,
+                "Treat a client's start of the round when nobody pulled the lever as forged (auto-ban). Off = refused only.");
+            FurnitureBoundsMargin = file.Bind("Firewall", "FurnitureBoundsMargin", 2f,
+                "Meters the ship room is grown by on each side when checking where a client moves furniture.");
+            MaxItemsPerOrder = file.Bind("Firewall", "MaxItemsPerOrder", 12,
+                "Most items one client store order may hold (vanilla dropship cap is 12).");
+            MaxChatLength = file.Bind("Firewall", "MaxChatLength", 50,
+                "Longest chat line a client may send (the game's own limit is 50).");
 
             // One-time copy of the desk settings from the old [Lobby] section, done with plain text reads.
             if (!DeskSettingsMoved.Value)

@@ -31,6 +31,7 @@ namespace SimpleSell
             // config file holds.
             ModConfig.DayBriefing.Value = false; // session toggle
             _harmony.PatchAll();
+            Features.RpcFirewall.Install(_harmony);
             Logger.LogInfo("SimpleSell v0.1.44 loaded. Host-only chat commands armed.");
         }
     }

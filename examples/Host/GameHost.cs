@@ -11,6 +11,7 @@ using GameNetcodeStuff;
 using HarmonyLib;
 using TMPro;
 using Unity.Netcode;
+using Unity.Netcode.Transports;
 using UnityEngine;
 
 namespace Host
@@ -51,9 +52,12 @@ namespace Host
         private void BuildScene()
         {
             Net = new GameObject("NetworkManager").AddComponent<NetworkManager>();
+            Net.NetworkConfig.NetworkTransport = Net.gameObject.AddComponent<SteamTransport>();
             Net.StartHost();
 
             var gnm = new GameObject("GameNetworkManager").AddComponent<GameNetworkManager>();
+            Net.OnClientDisconnectCallback += gnm.Singleton_OnClientDisconnectCallback;
+            gnm.SteamMatchmaking_OnLobbyCreated(Steamworks.Result.OK, new Steamworks.Data.Lobby(1));
             Round = new GameObject("StartOfRound").AddComponent<StartOfRound>();
             Clock = new GameObject("TimeOfDay").AddComponent<TimeOfDay>();
             new GameObject("RoundManager").AddComponent<RoundManager>();
@@ -77,10 +81,23 @@ namespace Host
 
             HostPlayer = AddPlayer("Host", 0);
             HostPlayer.isHostPlayerObject = true;
+            HostPlayer.playerSteamId = 76561190000000000;
             gnm.localPlayerController = HostPlayer;
 
             Hud = new GameObject("HUD").AddComponent<HUDManager>();
+            Hud.gameObject.AddComponent<NetworkObject>().Spawn();
             Hud.chatTextField = new GameObject("ChatTextField").AddComponent<TMP_InputField>();
+
+            // The start lever by the ship door and the pause menu's crew list (four slots).
+            var lever = new GameObject("StartGameLever");
+            lever.transform.SetParent(ship.transform, false);
+            lever.transform.localPosition = new Vector3(-4, 0, 2);
+            lever.AddComponent<NetworkObject>().Spawn();
+            lever.AddComponent<StartMatchLever>();
+            var menu = new GameObject("QuickMenu").AddComponent<QuickMenuManager>();
+            menu.playerListSlots = Enumerable.Range(0, 4).Select(i => new PlayerListSlot { slotContainer = new GameObject("Slot" + i) }).ToArray();
+            foreach (var slot in menu.playerListSlots) slot.slotContainer.SetActive(false);
+            menu.AddUserToPlayerList(HostPlayer.playerSteamId, HostPlayer.playerUsername, 0);
 
             BuildStore();
             SpawnScrap("Gold bar", 120, new Vector3(2, 0, 1));
@@ -104,6 +121,7 @@ namespace Host
             Round.allPlayerScripts = players.ToArray();
             if (!Net.ConnectedClients.ContainsKey((ulong)slot))
                 Net.ConnectedClients[(ulong)slot] = new NetworkClient { ClientId = (ulong)slot };
+            Round.ClientPlayerList[(ulong)slot] = slot;
             return p;
         }
 
@@ -207,6 +225,10 @@ namespace Host
                 case "start": Round.Start(); return true;
                 case "land": Land(words.Length > 1 ? words[1] : "experimentation", words.Length > 2 ? float.Parse(words[2]) / 100f : 1f); return true;
                 case "orbit": Orbit(); return true;
+                case "join": Join(ulong.Parse(words[1]), ulong.Parse(words[2]), ulong.Parse(words.Length > 3 ? words[3] : words[2])); return true;
+                case "kick": Round.KickPlayer(int.Parse(words[1])); return true;
+                case "msg": Message(ulong.Parse(words[1]), words[2] == "named", string.Join(" ", words.Skip(3))); return true;
+                case "rpc": Rpc(ulong.Parse(words[1]), words[2], words.Skip(3).ToArray()); return true;
                 default: return false;
             }
         }
@@ -216,6 +238,7 @@ namespace Host
         /// <summary>The ship lands on a moon; at the Company the sell desk is there, buying at the given rate.</summary>
         public void Land(string moon, float companyBuyingRate = 1f)
         {
+            Round.StartGame();
             bool company = moon.StartsWith("comp") || moon.StartsWith("gord");
             Round.currentLevel = new SelectableLevel { levelID = company ? 3 : 0, PlanetName = company ? "71 Gordion" : "41 Experimentation", planetHasTime = !company };
             Round.inShipPhase = false;
@@ -238,7 +261,68 @@ namespace Host
         {
             if (Desk != null) UnityEngine.Object.Destroy(Desk.gameObject);
             Round.currentLevel = null;
+            Round.ShipLeave();
             Round.ShipHasLeft();
+            Round.SetShipReadyToLand();
+        }
+
+        /// <summary>A client asks to join: its Steam-verified connection, approval (payload
+        /// "version,claimedId"), then the host connects it to a free seat and Steam lists it.</summary>
+        public bool Join(ulong client, ulong steamId, ulong claimedId)
+        {
+            ((SteamTransport)Net.NetworkConfig.NetworkTransport).Connect(client, steamId);
+            var request = new NetworkManager.ConnectionApprovalRequest { ClientNetworkId = client, Payload = System.Text.Encoding.ASCII.GetBytes("v1," + claimedId) };
+            var response = new NetworkManager.ConnectionApprovalResponse();
+            GameNetworkManager.Instance.ConnectionApproval(request, response);
+            if (!response.Approved)
+            {
+                Console.WriteLine($"[net] client {client} refused: {response.Reason}");
+                return false;
+            }
+            int slot = Array.FindIndex(Round.allPlayerScripts, p => p != null && !p.isPlayerControlled);
+            if (slot >= 0) UnityEngine.Object.Destroy(Round.allPlayerScripts[slot].gameObject);
+            var seat = AddPlayer("Player" + client, slot >= 0 ? slot : Round.allPlayerScripts.Length);
+            seat.isPlayerControlled = false;
+            seat.playerSteamId = claimedId;
+            Net.ConnectedClients.Remove(seat.playerClientId);
+            Round.ClientPlayerList.Remove(seat.playerClientId);
+            Net.ConnectedClients[client] = new NetworkClient { ClientId = client };
+            Round.OnClientConnect(client);
+            GameNetworkManager.Instance.SteamMatchmaking_OnLobbyMemberJoined(GameNetworkManager.Instance.currentLobby ?? default, steamId);
+            return true;
+        }
+
+        /// <summary>A client's named (by name hash) or unnamed custom message reaches the host.</summary>
+        public void Message(ulong client, bool named, string name)
+        {
+            if (named) Net.CustomMessagingManager.InvokeNamedMessage(XXHash.Hash64(name), client, new FastBufferReader());
+            else Net.CustomMessagingManager.InvokeUnnamedMessage(client, new FastBufferReader());
+        }
+
+        /// <summary>A client's server RPC ("Type.Method" and its arguments) reaches the host through the
+        /// type's __rpc_handler. int[] as "1,2,3", an object reference as the object's name; a string
+        /// or reference argument takes the spare words.</summary>
+        public void Rpc(ulong client, string typeAndMethod, string[] args)
+        {
+            string[] tm = typeAndMethod.Split('.');
+            Type type = typeof(StartOfRound).Assembly.GetType(tm[0]);
+            var ps = type.GetMethod(tm[1]).GetParameters();
+            var values = new List<object>();
+            int a = 0;
+            foreach (var p in ps)
+            {
+                Type t = p.ParameterType;
+                bool wide = t == typeof(string) || t == typeof(NetworkObjectReference);
+                string word = wide ? string.Join(" ", args.Skip(a).Take(args.Length - ps.Length + 1)) : args[a];
+                a += wide ? args.Length - ps.Length + 1 : 1;
+                values.Add(t == typeof(int[]) ? word.Split(',').Select(int.Parse).ToArray()
+                    : t == typeof(NetworkObjectReference) ? (object)(NetworkObjectReference)UnityEngine.Object.FindObjectsByType<NetworkObject>(FindObjectsSortMode.None).First(o => o.gameObject.name == word)
+                    : t == typeof(string) ? word : Convert.ChangeType(word, t, System.Globalization.CultureInfo.InvariantCulture));
+            }
+            var target = UnityEngine.Object.FindObjectsByType<NetworkBehaviour>(FindObjectsSortMode.None).First(b => b.GetType() == type);
+            var handler = type.GetMethod("__rpc_handler_" + XXHash.Hash32(tm[1]), System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+            var rpcParams = new __RpcParams { Server = new ServerRpcParams { Receive = new ServerRpcReceiveParams { SenderClientId = client } } };
+            handler.Invoke(null, new object[] { target, new FastBufferReader(values.ToArray()), rpcParams });
         }
     }
 }

@@ -13,7 +13,6 @@ namespace SimpleSell.Features;
 /// terminal, and orders are rate-limited. A refused order is answered with a
 /// resync of the host's credits.
 /// </summary>
-[HarmonyPatch(typeof(Terminal), nameof(Terminal.BuyItemsServerRpc))]
 internal static class BuyItemsGuard
 {
     private static readonly int[] BundleItems = { 5, 1, 1, 1, 1, 6, 6, 6, 6 };

@@ -7,7 +7,6 @@ namespace SimpleSell.Features;
 /// <summary>
 /// The vehicle equivalent of the items guard: price and warranty check out.
 /// </summary>
-[HarmonyPatch(typeof(Terminal), nameof(Terminal.BuyVehicleServerRpc))]
 internal static class BuyVehicleGuard
 {
     internal static bool Prefix(Terminal __instance, int vehicleID, int newGroupCredits, bool useWarranty)

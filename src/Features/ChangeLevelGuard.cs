@@ -9,7 +9,6 @@ namespace SimpleSell.Features;
 /// <summary>
 /// Route-change validation.
 /// </summary>
-[HarmonyPatch(typeof(StartOfRound), nameof(StartOfRound.ChangeLevelServerRpc))]
 internal static class ChangeLevelGuard
 {
     internal static bool Prefix(StartOfRound __instance, int levelID, int newGroupCreditsAmount)

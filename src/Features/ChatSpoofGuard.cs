@@ -7,7 +7,6 @@ namespace SimpleSell.Features;
 /// <summary>
 /// Chat-sender validation.
 /// </summary>
-[HarmonyPatch(typeof(HUDManager), nameof(HUDManager.AddPlayerChatMessageServerRpc))]
 internal static class ChatSpoofGuard
 {
     internal static bool Prefix(ref string chatMessage, int playerId)

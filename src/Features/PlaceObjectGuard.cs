@@ -8,7 +8,6 @@ namespace SimpleSell.Features;
 /// <summary>
 /// Ship-layout validation: moves must be local and sane.
 /// </summary>
-[HarmonyPatch(typeof(StartOfRound), nameof(StartOfRound.PlaceShipObjectServerRpc))]
 internal static class PlaceObjectGuard
 {
     internal static bool Prefix(Vector3 newPosition, int playerWhoMoved)
@@ -21,12 +20,12 @@ internal static class PlaceObjectGuard
             }
             if (p == null)
             {
-                RpcFirewall.Refuse(sender, null, nameof(StartOfRound.PlaceShipObjectServerRpc), "sender is not a registered player yet");
+                RpcFirewall.Refuse(sender, null, nameof(ShipBuildModeManager.PlaceShipObjectServerRpc), "sender is not a registered player yet");
                 return false;
             }
             if (playerWhoMoved != (int)p.playerClientId)
             {
-                RpcFirewall.Forged(sender, p, nameof(StartOfRound.PlaceShipObjectServerRpc),
+                RpcFirewall.Forged(sender, p, nameof(ShipBuildModeManager.PlaceShipObjectServerRpc),
                     $"claimed player #{playerWhoMoved}, sender is #{p.playerClientId}");
                 return false;
             }
@@ -35,7 +34,7 @@ internal static class PlaceObjectGuard
                        : null;
             if (why is not null)
             {
-                RpcFirewall.Refuse(sender, p, nameof(StartOfRound.PlaceShipObjectServerRpc), why);
+                RpcFirewall.Refuse(sender, p, nameof(ShipBuildModeManager.PlaceShipObjectServerRpc), why);
                 return false;
             }
             return true;

@@ -24,7 +24,7 @@ namespace SimpleSell.Features
         [ThreadStatic] private static ulong? _currentSender;
         [ThreadStatic] private static bool _consumed; // claim-the-sender-once; see Remote()
 
-        /// <summary>Installs the RPC seam + guards (called from SimpleSell.Patches.Init()).</summary>
+        /// <summary>Installs the RPC seam + guards (called from Plugin.Awake).</summary>
         internal static void Install(Harmony harmony)
         {
             int installed = 0;

@@ -7,7 +7,6 @@ namespace SimpleSell.Features;
 /// <summary>
 /// Ship-layout validation: must be in the ship to store.
 /// </summary>
-[HarmonyPatch(typeof(StartOfRound), nameof(StartOfRound.StoreObjectServerRpc))]
 internal static class StoreObjectGuard
 {
     internal static bool Prefix(int playerWhoStored)
@@ -20,18 +19,18 @@ internal static class StoreObjectGuard
             }
             if (p == null)
             {
-                RpcFirewall.Refuse(sender, null, nameof(StartOfRound.StoreObjectServerRpc), "sender is not a registered player yet");
+                RpcFirewall.Refuse(sender, null, nameof(ShipBuildModeManager.StoreObjectServerRpc), "sender is not a registered player yet");
                 return false;
             }
             if (playerWhoStored != (int)p.playerClientId)
             {
-                RpcFirewall.Forged(sender, p, nameof(StartOfRound.StoreObjectServerRpc),
+                RpcFirewall.Forged(sender, p, nameof(ShipBuildModeManager.StoreObjectServerRpc),
                     $"claimed player #{playerWhoStored}, sender is #{p.playerClientId}");
                 return false;
             }
             if (!RpcFirewall.InShip(p))
             {
-                RpcFirewall.Refuse(sender, p, nameof(StartOfRound.StoreObjectServerRpc), "sender is not in the ship");
+                RpcFirewall.Refuse(sender, p, nameof(ShipBuildModeManager.StoreObjectServerRpc), "sender is not in the ship");
                 return false;
             }
             return true;

@@ -7,7 +7,6 @@ namespace SimpleSell.Features;
 /// <summary>
 /// Bank-raise refusal.
 /// </summary>
-[HarmonyPatch(typeof(Terminal), nameof(Terminal.SyncGroupCreditsServerRpc))]
 internal static class SyncCreditsGuard
 {
     internal static bool Prefix(Terminal __instance, int newGroupCredits)

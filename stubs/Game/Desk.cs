@@ -16,4 +16,11 @@ public class DepositItemsDesk : NetworkBehaviour
     public void AddObjectToDeskServerRpc(NetworkObjectReference grabbableObjectNetObject) { }
     public void SellItemsOnServer() { }
     public void SellAndDisplayItemProfits(int profit, int newGroupCredits) { }
+
+    /// <summary>A client puts an item on the counter.</summary>
+    private static void __rpc_handler_1395070072(NetworkBehaviour target, FastBufferReader reader, __RpcParams rpcParams)
+    {
+        reader.ReadValueSafe(out NetworkObjectReference grabbableObjectNetObject);
+        ((DepositItemsDesk)target).AddObjectToDeskServerRpc(grabbableObjectNetObject);
+    }
 }

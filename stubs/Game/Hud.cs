@@ -74,4 +74,20 @@ public class HUDManager : NetworkBehaviour
 
     public void DisplayCreditsEarning(int creditsEarned, GrabbableObject[] objectsSold, int newGroupCredits)
         => Console.WriteLine($"[popup] +{creditsEarned} credits ({objectsSold?.Length ?? 0} items), {newGroupCredits} total");
+
+    /// <summary>A client's chat line reaches the host.</summary>
+    private static void __rpc_handler_323801329(NetworkBehaviour target, FastBufferReader reader, __RpcParams rpcParams)
+    {
+        reader.ReadValueSafe(out string chatMessage);
+        reader.ReadValueSafe(out int playerId);
+        ((HUDManager)target).AddPlayerChatMessageServerRpc(chatMessage, playerId);
+    }
+
+    /// <summary>AddTextMessageClientRpc arriving on a client: the line shows in its chat.</summary>
+    private static void __rpc_handler_1568596901(NetworkBehaviour target, FastBufferReader reader, __RpcParams rpcParams)
+    {
+        reader.ReadValueSafe(out bool _);
+        reader.ReadValueSafe(out string chatMessage);
+        ((HUDManager)target).AddChatMessage(chatMessage);
+    }
 }

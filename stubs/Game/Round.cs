@@ -81,6 +81,64 @@ public class StartOfRound : NetworkBehaviour
 
     public void SetMagnetOn(bool on) { magnetOn = on; SetMagnetOnClientRpc(on); }
     public void SetMagnetOnClientRpc(bool on) => magnetOn = on;
+
+    // Lobby and RPC firewall: the connected players' seats, kicks, the lever's start, unlockables.
+    public Dictionary<ulong, int> ClientPlayerList = new Dictionary<ulong, int>();
+    public List<ulong> KickedClientIds = new List<ulong>();
+    public UnlockablesList unlockablesList = new UnlockablesList();
+
+    /// <summary>The lever's landing: the ship leaves orbit; the game has started, the Steam lobby closes.</summary>
+    public void StartGame()
+    {
+        inShipPhase = false;
+        var gnm = GameNetworkManager.Instance;
+        if (gnm == null) return;
+        gnm.gameHasStarted = true;
+        gnm.LeaveLobbyAtGameStart();
+        gnm.SetLobbyJoinable(false);
+    }
+
+    public void ShipLeave() => shipIsLeaving = true;
+    public void SetShipReadyToLand() { }
+
+    /// <summary>The host has connected a client: it takes the first free seat.</summary>
+    public void OnClientConnect(ulong clientId)
+    {
+        int slot = Array.FindIndex(allPlayerScripts, p => p != null && !p.isPlayerControlled);
+        if (slot >= 0) OnPlayerConnectedClientRpc(clientId, slot);
+    }
+
+    /// <summary>Everyone learns of the new player; vanilla re-rolls every level's weather here.</summary>
+    public void OnPlayerConnectedClientRpc(ulong clientId, int assignedPlayerObjectId)
+    {
+        var p = allPlayerScripts[assignedPlayerObjectId];
+        p.actualClientId = clientId;
+        p.isPlayerControlled = true;
+        ClientPlayerList[clientId] = assignedPlayerObjectId;
+        foreach (var level in levels)
+            if (level != null) level.currentWeather = level.currentWeather == LevelWeatherType.Eclipsed ? LevelWeatherType.None : level.currentWeather + 1;
+        Console.WriteLine($"[net] {p.playerUsername} (client {clientId}) connected as player #{assignedPlayerObjectId}");
+    }
+
+    public void KickPlayer(int playerObjToKick)
+    {
+        var p = allPlayerScripts[playerObjToKick];
+        if (p == null || !p.isPlayerControlled) return;
+        if (!KickedClientIds.Contains(p.playerSteamId)) KickedClientIds.Add(p.playerSteamId);
+        NetworkManager.Singleton.DisconnectClient(p.actualClientId, "kicked");
+    }
+
+    public void StartGameServerRpc() => StartGame();
+    public void EndGameServerRpc(int playerClientId) { }
+    public void PlayerLoadedServerRpc(ulong clientId) { }
+    public void BuyShipUnlockableServerRpc(int unlockableID, int newGroupCreditsAmount) { }
+    public void BuyShipUnlockableClientRpc(int newGroupCreditsAmount, int unlockableID) { }
+    public void ReturnUnlockableFromStorageServerRpc(int unlockableID) { }
+    public void ChangeLevelServerRpc(int levelID, int newGroupCreditsAmount) { }
+    public void CancelChangeLevelClientRpc(int newGroupCreditsAmount) { }
+
+    private static void __rpc_handler_963024962(NetworkBehaviour target, FastBufferReader reader, __RpcParams rpcParams)
+        => ((StartOfRound)target).StartGameServerRpc();
 }
 
 public class TimeOfDay : NetworkBehaviour
@@ -97,6 +155,7 @@ public class TimeOfDay : NetworkBehaviour
     public int daysUntilDeadline = 3;
     public int profitQuota = 130;
     public int quotaFulfilled;
+    public LevelWeatherType currentLevelWeather = LevelWeatherType.None;
 
     private void Awake() => Instance = this;
 

@@ -25,6 +25,9 @@ public class TerminalNode : ScriptableObject
 {
     public int buyItemIndex = -1;
     public int buyVehicleIndex = -1;
+    public int buyRerouteToMoon = -1;
+    public int shipUnlockableID = -1;
+    public bool buyUnlockable;
     public int itemCost;
     public bool isConfirmationNode;
     public CompatibleNoun[] terminalOptions;
@@ -57,9 +60,31 @@ public class Terminal : NetworkBehaviour
     public bool vehicleInDropship;
     public bool useCreditsCooldown;
 
-    public void BuyItemsServerRpc(int[] boughtItems, int newGroupCredits, int numItemsInShip) { }
+    public void BuyItemsServerRpc(int[] boughtItems, int newGroupCredits, int numItemsInShip)
+    {
+        groupCredits = newGroupCredits;
+        orderedItemsFromTerminal.AddRange(boughtItems);
+        numberOfItemsInDropship += boughtItems.Length;
+    }
     public void LoadNewNodeIfAffordable(TerminalNode node) { }
     public void SyncGroupCreditsClientRpc(int newGroupCredits, int numItemsInShip) { groupCredits = newGroupCredits; numberOfItemsInDropship = numItemsInShip; }
+
+    // A client's purchases reach the host through these RPCs; the RPC firewall reads the rest.
+    public Component terminalUIScreen;
+    public List<TerminalNode> ShipDecorSelection = new List<TerminalNode>();
+    public bool hasWarrantyTicket;
+    public void BuyVehicleServerRpc(int vehicleID, int newGroupCredits, bool useWarranty) { }
+    public void SyncGroupCreditsServerRpc(int newGroupCredits, int numItemsInShip) { }
+
+    /// <summary>A client's order: vanilla takes its new credits as sent and queues the items.</summary>
+    private static void __rpc_handler_908870131(NetworkBehaviour target, FastBufferReader reader, __RpcParams rpcParams)
+    {
+        reader.ReadValueSafe(out int[] boughtItems);
+        reader.ReadValueSafe(out int newGroupCredits);
+        reader.ReadValueSafe(out int numItemsInShip);
+        var term = (Terminal)target;
+        term.BuyItemsServerRpc(boughtItems, newGroupCredits, numItemsInShip);
+    }
 }
 
 public class ItemDropship : NetworkBehaviour

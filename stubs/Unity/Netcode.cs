@@ -1,5 +1,8 @@
 // Stand-in for the engine's networking library (Unity.Netcode): one host process with a list of
 // connected clients, object ids given on Spawn, and object references resolved through them.
+// A remote client's server RPC reaches the host through the game type's static
+// __rpc_handler_<id>(target, reader, rpcParams), id = XXHash.Hash32 of the RPC's name; a client
+// RPC sent to chosen clients is printed as a line for each of them ("[to client N] …").
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -26,6 +29,32 @@ namespace Unity.Netcode
         private readonly Dictionary<string, HandleNamedMessageDelegate> _handlers = new Dictionary<string, HandleNamedMessageDelegate>();
         public void RegisterNamedMessageHandler(string name, HandleNamedMessageDelegate callback) => _handlers[name] = callback;
         public void UnregisterNamedMessageHandler(string name) => _handlers.Remove(name);
+
+        /// <summary>A named message arrives: the handler registered under that name's hash runs.</summary>
+        public void InvokeNamedMessage(ulong hash, ulong sender, FastBufferReader reader, int serializedHeaderSize = 0)
+        {
+            foreach (var h in _handlers)
+                if (XXHash.Hash64(h.Key) == hash || XXHash.Hash32(h.Key) == hash) h.Value(sender, reader);
+        }
+
+        /// <summary>An unnamed message arrives: nobody here listens for them.</summary>
+        public void InvokeUnnamedMessage(ulong clientId, FastBufferReader reader, int serializedHeaderSize = 0) { }
+    }
+
+    public static class XXHash
+    {
+        public static uint Hash32(string text) => System.IO.Hashing.XxHash32.HashToUInt32(System.Text.Encoding.UTF8.GetBytes(text));
+        public static ulong Hash64(string text) => System.IO.Hashing.XxHash64.HashToUInt64(System.Text.Encoding.UTF8.GetBytes(text));
+    }
+
+    public enum RpcDelivery { Reliable, Unreliable }
+
+    public struct FastBufferWriter
+    {
+        public struct ForPrimitives { }
+        internal List<object> Values;
+        public void WriteValueSafe(string s, bool oneByteChars = false) => (Values ??= new List<object>()).Add(s);
+        public void WriteValueSafe<T>(in T value, ForPrimitives unused = default) => (Values ??= new List<object>()).Add(value);
     }
 
     public class NetworkManager : MonoBehaviour
@@ -55,11 +84,17 @@ namespace Unity.Netcode
             return true;
         }
 
+        public event Action<ulong> OnClientDisconnectCallback;
+
+        /// <summary>Client RPC lines delivered to single clients ("[to client N] …"), oldest first.</summary>
+        public static readonly List<string> ClientLines = new List<string>();
+
         public void DisconnectClient(ulong clientId) => DisconnectClient(clientId, "");
         public void DisconnectClient(ulong clientId, string reason)
         {
-            if (ConnectedClients.Remove(clientId))
-                Console.WriteLine($"[net] client {clientId} disconnected{(string.IsNullOrEmpty(reason) ? "" : ": " + reason)}");
+            if (!ConnectedClients.Remove(clientId)) return;
+            Console.WriteLine($"[net] client {clientId} disconnected{(string.IsNullOrEmpty(reason) ? "" : ": " + reason)}");
+            OnClientDisconnectCallback?.Invoke(clientId);
         }
 
         public class ConnectionApprovalRequest
@@ -111,6 +146,20 @@ namespace Unity.Netcode
         public bool IsOwner => true;
         public bool IsSpawned => NetworkObject != null && NetworkObject.IsSpawned;
         public ulong NetworkObjectId => NetworkObject != null ? NetworkObject.NetworkObjectId : 0;
+
+        public FastBufferWriter __beginSendClientRpc(uint rpcMethodId, ClientRpcParams clientRpcParams, RpcDelivery rpcDelivery)
+            => new FastBufferWriter { Values = new List<object>() };
+
+        /// <summary>The client RPC reaches each target client: printed as a line for that client.</summary>
+        public void __endSendClientRpc(ref FastBufferWriter bufferWriter, uint rpcMethodId, ClientRpcParams clientRpcParams, RpcDelivery rpcDelivery)
+        {
+            foreach (ulong id in clientRpcParams.Send.TargetClientIds ?? new ulong[0])
+            {
+                string line = $"[to client {id}] " + string.Join(" ", bufferWriter.Values.FindAll(v => v is string));
+                NetworkManager.ClientLines.Add(line);
+                Console.WriteLine(line);
+            }
+        }
     }
 
     public struct NetworkObjectReference

@@ -69,6 +69,7 @@ namespace UnityEngine
         public void Encapsulate(Vector3 p) => SetMinMax(Vector3.Min(min, p), Vector3.Max(max, p));
         public void Encapsulate(Bounds b) { Encapsulate(b.min); Encapsulate(b.max); }
         public void Expand(Vector3 amount) => size += amount;
+        public void Expand(float amount) => size += new Vector3(amount, amount, amount);
         public void SetMinMax(Vector3 lo, Vector3 hi) { size = hi - lo; center = lo + size * 0.5f; }
         public Vector3 ClosestPoint(Vector3 p) => Vector3.Max(min, Vector3.Min(max, p));
     }

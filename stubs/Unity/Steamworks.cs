@@ -1,0 +1,48 @@
+// Stand-in for the platform SDK (Steamworks, Steamworks.Data) and the engine networking's Steam
+// transport: a lobby with its data and visibility, and a transport that records the Steam id
+// each connection was verified with.
+using System.Collections.Generic;
+
+namespace Steamworks
+{
+    public enum Result { None = 0, OK = 1, Fail = 2 }
+}
+
+namespace Steamworks.Data
+{
+    public struct Lobby
+    {
+        private sealed class State
+        {
+            public readonly Dictionary<string, string> Data = new Dictionary<string, string>();
+            public int Members = 1;
+            public string Visibility = "public";
+        }
+
+        private readonly State _state;
+        public Lobby(ulong id) { Id = id; _state = new State(); }
+
+        public ulong Id { get; }
+        public int MemberCount => _state.Members;
+        public string Visibility => _state.Visibility;
+        public string GetData(string key) => _state.Data.TryGetValue(key, out var v) ? v : "";
+        public bool SetData(string key, string value) { _state.Data[key] = value; return true; }
+        public void SetPublic() => _state.Visibility = "public";
+        public void SetFriendsOnly() => _state.Visibility = "friends";
+        public void SetPrivate() => _state.Visibility = "private";
+    }
+}
+
+namespace Unity.Netcode.Transports
+{
+    /// <summary>The Steam transport: each connection's Steam id, as Steam verified it.</summary>
+    public class SteamTransport : NetworkTransport
+    {
+        public class Connection { public ulong steamId; }
+
+        private readonly Dictionary<ulong, Connection> connectedClients = new Dictionary<ulong, Connection>();
+
+        /// <summary>A client's connection arrives, verified by Steam as the given account.</summary>
+        public void Connect(ulong clientId, ulong steamId) => connectedClients[clientId] = new Connection { steamId = steamId };
+    }
+}
