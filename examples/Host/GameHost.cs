@@ -57,7 +57,6 @@ namespace Host
 
             var gnm = new GameObject("GameNetworkManager").AddComponent<GameNetworkManager>();
             Net.OnClientDisconnectCallback += gnm.Singleton_OnClientDisconnectCallback;
-            gnm.SteamMatchmaking_OnLobbyCreated(Steamworks.Result.OK, new Steamworks.Data.Lobby(1));
             Round = new GameObject("StartOfRound").AddComponent<StartOfRound>();
             Clock = new GameObject("TimeOfDay").AddComponent<TimeOfDay>();
             new GameObject("RoundManager").AddComponent<RoundManager>();
@@ -98,6 +97,7 @@ namespace Host
             menu.playerListSlots = Enumerable.Range(0, 4).Select(i => new PlayerListSlot { slotContainer = new GameObject("Slot" + i) }).ToArray();
             foreach (var slot in menu.playerListSlots) slot.slotContainer.SetActive(false);
             menu.AddUserToPlayerList(HostPlayer.playerSteamId, HostPlayer.playerUsername, 0);
+            gnm.SteamMatchmaking_OnLobbyCreated(Steamworks.Result.OK, new Steamworks.Data.Lobby(1));
 
             BuildStore();
             SpawnScrap("Gold bar", 120, new Vector3(2, 0, 1));
@@ -279,13 +279,17 @@ namespace Host
                 Console.WriteLine($"[net] client {client} refused: {response.Reason}");
                 return false;
             }
-            int slot = Array.FindIndex(Round.allPlayerScripts, p => p != null && !p.isPlayerControlled);
-            if (slot >= 0) UnityEngine.Object.Destroy(Round.allPlayerScripts[slot].gameObject);
-            var seat = AddPlayer("Player" + client, slot >= 0 ? slot : Round.allPlayerScripts.Length);
-            seat.isPlayerControlled = false;
+            // The client takes the first free seat (a new one when all are taken), with its name and claimed id.
+            var seat = Round.allPlayerScripts.FirstOrDefault(p => p != null && !p.isPlayerControlled);
+            if (seat == null)
+            {
+                seat = AddPlayer("", Round.allPlayerScripts.Length);
+                seat.isPlayerControlled = false;
+                Net.ConnectedClients.Remove(seat.playerClientId);
+                Round.ClientPlayerList.Remove(seat.playerClientId);
+            }
+            seat.playerUsername = seat.gameObject.name = "Player" + client;
             seat.playerSteamId = claimedId;
-            Net.ConnectedClients.Remove(seat.playerClientId);
-            Round.ClientPlayerList.Remove(seat.playerClientId);
             Net.ConnectedClients[client] = new NetworkClient { ClientId = client };
             Round.OnClientConnect(client);
             GameNetworkManager.Instance.SteamMatchmaking_OnLobbyMemberJoined(GameNetworkManager.Instance.currentLobby ?? default, steamId);

@@ -57,6 +57,12 @@ namespace Unity.Netcode
         public void WriteValueSafe<T>(in T value, ForPrimitives unused = default) => (Values ??= new List<object>()).Add(value);
     }
 
+    /// <summary>The connection manager's map of client ids to the transport's ids (the same numbers here).</summary>
+    public class NetworkConnectionManager
+    {
+        internal ulong ClientIdToTransportId(ulong clientId) => clientId;
+    }
+
     public class NetworkManager : MonoBehaviour
     {
         public static NetworkManager Singleton { get; set; }
@@ -70,6 +76,7 @@ namespace Unity.Netcode
         public NetworkConfig NetworkConfig { get; set; } = new NetworkConfig();
         public CustomMessagingManager CustomMessagingManager { get; set; } = new CustomMessagingManager();
         public Dictionary<ulong, NetworkClient> ConnectedClients { get; } = new Dictionary<ulong, NetworkClient>();
+        internal NetworkConnectionManager ConnectionManager { get; } = new NetworkConnectionManager();
         public IReadOnlyList<ulong> ConnectedClientsIds => new List<ulong>(ConnectedClients.Keys);
         internal ulong NextObjectId = 1;
         internal readonly Dictionary<ulong, NetworkObject> Spawned = new Dictionary<ulong, NetworkObject>();

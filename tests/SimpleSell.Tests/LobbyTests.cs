@@ -65,12 +65,16 @@ namespace SimpleSell.Tests
         public void L2_LateJoinInOrbitIsLetInAndOnAMoonRefusedWithTheReason()
         {
             Restart("[Lobby]\nAllowLateJoin = true\n");
-            string o = Run("land experimentation", "orbit", "join 1 111");
-            Assert.Contains("[net] Player1 (client 1) connected as player #1", o);
-            Assert.Contains("[LateJoin] brought client 1 up to date: 1000 credits", o);
+            Run("join 1 111", "land experimentation", "kick 1", "orbit");
+            Game.Round.levels = new[] { new SelectableLevel { currentWeather = LevelWeatherType.Rainy } };
+            string o = Run("join 2 222");
+            Assert.Contains("[net] Player2 (client 2) connected as player #1", o);
+            Assert.Contains("[LateJoin] cleared a stale 'disconnected mid game' mark on slot 1.", o);
+            Assert.Contains("[LateJoin] brought client 2 up to date: 1000 credits", o);
+            Assert.Equal(LevelWeatherType.Rainy, Game.Round.levels[0].currentWeather);
             Assert.Equal("true", GameNetworkManager.Instance.currentLobby.Value.GetData("joinable"));
-            o = Run("land experimentation", "join 2 222");
-            Assert.Contains("[net] client 2 refused: The ship is on a moon. Late joins open when it is back in orbit — try again then.", o);
+            o = Run("land experimentation", "join 3 333");
+            Assert.Contains("[net] client 3 refused: The ship is on a moon. Late joins open when it is back in orbit — try again then.", o);
         }
 
         [Fact]
@@ -132,6 +136,14 @@ namespace SimpleSell.Tests
             Assert.Equal(new[] { "[to client 1] " + "[Lobby Guard] Items go on the sell desk by hand in this lobby: beamed deposits are refused." },
                 NetworkManager.ClientLines.Skip(from).Select(Plain));
             Assert.Contains("[chat] (to Player1 only) [Lobby Guard] Items go on the sell desk by hand", o);
+        }
+
+        [Fact]
+        public void L6_LobbyModTagHiddenWhenConfigured()
+        {
+            Restart("[Lobby]\nHideLobbyModTag = true\n");
+            Assert.Contains(HUDManager.ChatLines.Select(Plain), l => l.EndsWith("Lobby now presents as vanilla."));
+            Assert.Equal("f", GameNetworkManager.Instance.currentLobby.Value.GetData("dmods"));
         }
 
         [Fact]
