@@ -5,7 +5,6 @@ using UnityEngine;
 
 public class HostSettings
 {
-    public string lobbyName = "";
     public bool isLobbyPublic = true;
 }
 

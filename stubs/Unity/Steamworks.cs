@@ -24,7 +24,6 @@ namespace Steamworks.Data
 
         public ulong Id { get; }
         public int MemberCount => _state.Members;
-        public string Visibility => _state.Visibility;
         public string GetData(string key) => _state.Data.TryGetValue(key, out var v) ? v : "";
         public bool SetData(string key, string value) { _state.Data[key] = value; return true; }
         public void SetPublic() => _state.Visibility = "public";
