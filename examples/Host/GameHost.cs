@@ -12,6 +12,7 @@ using GameNetcodeStuff;
 using HarmonyLib;
 using TMPro;
 using Unity.Netcode;
+using Unity.Netcode.Transports;
 using UnityEngine;
 
 namespace Host
@@ -70,9 +71,11 @@ namespace Host
         private void BuildScene()
         {
             Net = new GameObject("NetworkManager").AddComponent<NetworkManager>();
+            Net.NetworkConfig.NetworkTransport = Net.gameObject.AddComponent<SteamTransport>();
             Net.StartHost();
 
             var gnm = new GameObject("GameNetworkManager").AddComponent<GameNetworkManager>();
+            Net.OnClientDisconnectCallback += gnm.Singleton_OnClientDisconnectCallback;
             Round = new GameObject("StartOfRound").AddComponent<StartOfRound>();
             Clock = new GameObject("TimeOfDay").AddComponent<TimeOfDay>();
             var rm = new GameObject("RoundManager").AddComponent<RoundManager>();
@@ -105,12 +108,26 @@ namespace Host
 
             HostPlayer = AddPlayer("Host", 0);
             HostPlayer.isHostPlayerObject = true;
+            HostPlayer.playerSteamId = 76561190000000000;
             gnm.localPlayerController = HostPlayer;
 
             Hud = new GameObject("HUD").AddComponent<HUDManager>();
+            Hud.gameObject.AddComponent<NetworkObject>().Spawn();
             Hud.chatTextField = new GameObject("ChatTextField").AddComponent<TMP_InputField>();
             Hud.moneyRewardsListText = new GameObject("MoneyRewardsList").AddComponent<TextMeshProUGUI>();
             Hud.moneyRewardsTotalText = new GameObject("MoneyRewardsTotal").AddComponent<TextMeshProUGUI>();
+
+            // The start lever by the ship door and the pause menu's crew list (four slots).
+            var lever = new GameObject("StartGameLever");
+            lever.transform.SetParent(ship.transform, false);
+            lever.transform.localPosition = new Vector3(-4, 0, 2);
+            lever.AddComponent<NetworkObject>().Spawn();
+            lever.AddComponent<StartMatchLever>();
+            var menu = new GameObject("QuickMenu").AddComponent<QuickMenuManager>();
+            menu.playerListSlots = Enumerable.Range(0, 4).Select(i => new PlayerListSlot { slotContainer = new GameObject("Slot" + i) }).ToArray();
+            foreach (var slot in menu.playerListSlots) slot.slotContainer.SetActive(false);
+            menu.AddUserToPlayerList(HostPlayer.playerSteamId, HostPlayer.playerUsername, 0);
+            gnm.SteamMatchmaking_OnLobbyCreated(Steamworks.Result.OK, new Steamworks.Data.Lobby(1));
 
             BuildStore();
             SpawnScrap("Gold bar", 120, new Vector3(2, 0, 1));
@@ -135,6 +152,7 @@ namespace Host
             Round.allPlayerScripts = players.ToArray();
             if (!Net.ConnectedClients.ContainsKey((ulong)slot))
                 Net.ConnectedClients[(ulong)slot] = new NetworkClient { ClientId = (ulong)slot };
+            Round.ClientPlayerList[(ulong)slot] = slot;
             return p;
         }
 
@@ -267,6 +285,10 @@ namespace Host
                 case "tournament": (_loader.GetComponent<SimpleHQ.SimpleHQPlugin>() ?? throw new InvalidOperationException("SimpleHQ isn't loaded (load simplehq)")).Tournament = words.Length < 2 || words[1] == "on"; return true;
                 case "body": SpawnBody(words.Length > 1 ? int.Parse(words[1]) : 5); return true;
                 case "desk": ClientPutsOnDesk(FindItem(string.Join(" ", words, 1, words.Length - 2)), float.Parse(words[words.Length - 1])); return true;
+                case "join": Join(ulong.Parse(words[1]), ulong.Parse(words[2]), ulong.Parse(words.Length > 3 ? words[3] : words[2])); return true;
+                case "kick": Round.KickPlayer(int.Parse(words[1])); return true;
+                case "msg": Message(ulong.Parse(words[1]), words[2] == "named", string.Join(" ", words.Skip(3))); return true;
+                case "rpc": Rpc(ulong.Parse(words[1]), words[2], words.Skip(3).ToArray()); return true;
                 default: return false;
             }
         }
@@ -425,6 +447,7 @@ namespace Host
         /// <summary>The ship lands on a moon; at the Company the sell desk is there, buying at the given rate.</summary>
         public void Land(string moon, float companyBuyingRate = 1f)
         {
+            Round.StartGame();
             bool company = moon.StartsWith("comp") || moon.StartsWith("gord");
             Round.currentLevel = new SelectableLevel { levelID = company ? 3 : 0, PlanetName = company ? "71 Gordion" : "41 Experimentation", planetHasTime = !company };
             Round.inShipPhase = false;
@@ -453,7 +476,72 @@ namespace Host
             if (Dropship != null) UnityEngine.Object.Destroy(Dropship.gameObject);
             if (Moon != null) UnityEngine.Object.Destroy(Moon);
             Round.currentLevel = null;
+            Round.ShipLeave();
             Round.ShipHasLeft();
+            Round.SetShipReadyToLand();
+        }
+
+        /// <summary>A client asks to join: its Steam-verified connection, approval (payload
+        /// "version,claimedId"), then the host connects it to a free seat and Steam lists it.</summary>
+        public bool Join(ulong client, ulong steamId, ulong claimedId)
+        {
+            ((SteamTransport)Net.NetworkConfig.NetworkTransport).Connect(client, steamId);
+            var request = new NetworkManager.ConnectionApprovalRequest { ClientNetworkId = client, Payload = System.Text.Encoding.ASCII.GetBytes("v1," + claimedId) };
+            var response = new NetworkManager.ConnectionApprovalResponse();
+            GameNetworkManager.Instance.ConnectionApproval(request, response);
+            if (!response.Approved)
+            {
+                Console.WriteLine($"[net] client {client} refused: {response.Reason}");
+                return false;
+            }
+            // The client takes the first free seat (a new one when all are taken), with its name and claimed id.
+            var seat = Round.allPlayerScripts.FirstOrDefault(p => p != null && !p.isPlayerControlled);
+            if (seat == null)
+            {
+                seat = AddPlayer("", Round.allPlayerScripts.Length);
+                seat.isPlayerControlled = false;
+                Net.ConnectedClients.Remove(seat.playerClientId);
+                Round.ClientPlayerList.Remove(seat.playerClientId);
+            }
+            seat.playerUsername = seat.gameObject.name = "Player" + client;
+            seat.playerSteamId = claimedId;
+            Net.ConnectedClients[client] = new NetworkClient { ClientId = client };
+            Round.OnClientConnect(client);
+            GameNetworkManager.Instance.SteamMatchmaking_OnLobbyMemberJoined(GameNetworkManager.Instance.currentLobby ?? default, steamId);
+            return true;
+        }
+
+        /// <summary>A client's named (by name hash) or unnamed custom message reaches the host.</summary>
+        public void Message(ulong client, bool named, string name)
+        {
+            if (named) Net.CustomMessagingManager.InvokeNamedMessage(XXHash.Hash64(name), client, new FastBufferReader());
+            else Net.CustomMessagingManager.InvokeUnnamedMessage(client, new FastBufferReader());
+        }
+
+        /// <summary>A client's server RPC ("Type.Method" and its arguments) reaches the host through the
+        /// type's __rpc_handler. int[] as "1,2,3", an object reference as the object's name; a string
+        /// or reference argument takes the spare words.</summary>
+        public void Rpc(ulong client, string typeAndMethod, string[] args)
+        {
+            string[] tm = typeAndMethod.Split('.');
+            Type type = typeof(StartOfRound).Assembly.GetType(tm[0]);
+            var ps = type.GetMethod(tm[1]).GetParameters();
+            var values = new List<object>();
+            int a = 0;
+            foreach (var p in ps)
+            {
+                Type t = p.ParameterType;
+                bool wide = t == typeof(string) || t == typeof(NetworkObjectReference);
+                string word = wide ? string.Join(" ", args.Skip(a).Take(args.Length - ps.Length + 1)) : args[a];
+                a += wide ? args.Length - ps.Length + 1 : 1;
+                values.Add(t == typeof(int[]) ? word.Split(',').Select(int.Parse).ToArray()
+                    : t == typeof(NetworkObjectReference) ? (object)(NetworkObjectReference)UnityEngine.Object.FindObjectsByType<NetworkObject>(FindObjectsSortMode.None).First(o => o.gameObject.name == word)
+                    : t == typeof(string) ? word : Convert.ChangeType(word, t, System.Globalization.CultureInfo.InvariantCulture));
+            }
+            var target = UnityEngine.Object.FindObjectsByType<NetworkBehaviour>(FindObjectsSortMode.None).First(b => b.GetType() == type);
+            var handler = type.GetMethod("__rpc_handler_" + XXHash.Hash32(tm[1]), System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+            var rpcParams = new __RpcParams { Server = new ServerRpcParams { Receive = new ServerRpcReceiveParams { SenderClientId = client } } };
+            handler.Invoke(null, new object[] { target, new FastBufferReader(values.ToArray()), rpcParams });
         }
 
         public GameObject Moon;
@@ -516,14 +604,17 @@ namespace Host
         public GrabbableObject FindItem(string name) => UnityEngine.Object.FindObjectsByType<GrabbableObject>(FindObjectsSortMode.None)
             .First(o => o.itemProperties != null && o.itemProperties.itemName.StartsWith(name, StringComparison.OrdinalIgnoreCase) && (Desk == null || !Desk.itemsOnCounter.Contains(o)));
 
-        /// <summary>Client 1, standing the given distance from the desk, puts the item on it: its server RPC reaches the host.</summary>
+        /// <summary>Client 1, standing at the desk, puts an item lying the given distance away on it: its server RPC reaches the host.</summary>
         public void ClientPutsOnDesk(GrabbableObject item, float metres)
         {
+            Transform client = Player(1).transform;
+            client.SetParent(null, false);
+            client.position = Desk.triggerCollider.bounds.center;
             item.transform.SetParent(null, false);
             item.transform.position = Desk.triggerCollider.bounds.center - new Vector3(metres, 0, 0);
             item.isInShipRoom = item.isInElevator = false;
             var rpcParams = new __RpcParams { Server = new ServerRpcParams { Receive = new ServerRpcReceiveParams { SenderClientId = 1 } } };
-            DepositItemsDesk.__rpc_handler_4001(Desk, new FastBufferReader((NetworkObjectReference)item.NetworkObject), rpcParams);
+            DepositItemsDesk.__rpc_handler_1395070072(Desk, new FastBufferReader((NetworkObjectReference)item.NetworkObject), rpcParams);
         }
     }
 }
