@@ -525,6 +525,8 @@ namespace Host
         {
             string[] tm = typeAndMethod.Split('.');
             Type type = typeof(StartOfRound).Assembly.GetType(tm[0]);
+            var handler = type?.GetMethod("__rpc_handler_" + XXHash.Hash32(tm[1]), System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)
+                ?? throw new InvalidOperationException("no server RPC " + typeAndMethod);
             var ps = type.GetMethod(tm[1]).GetParameters();
             var values = new List<object>();
             int a = 0;
@@ -539,7 +541,6 @@ namespace Host
                     : t == typeof(string) ? word : Convert.ChangeType(word, t, System.Globalization.CultureInfo.InvariantCulture));
             }
             var target = UnityEngine.Object.FindObjectsByType<NetworkBehaviour>(FindObjectsSortMode.None).First(b => b.GetType() == type);
-            var handler = type.GetMethod("__rpc_handler_" + XXHash.Hash32(tm[1]), System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
             var rpcParams = new __RpcParams { Server = new ServerRpcParams { Receive = new ServerRpcReceiveParams { SenderClientId = client } } };
             handler.Invoke(null, new object[] { target, new FastBufferReader(values.ToArray()), rpcParams });
         }
