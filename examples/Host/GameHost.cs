@@ -36,9 +36,9 @@ namespace Host
             HUDManager.ChatLines.Clear();
             Chainloader.PluginInfos.Clear();
             new Harmony("host.loader").UnpatchAll("local.simplesell"); // a new start is a new process: no patches yet
-            ResetPluginState();
             Paths.ConfigPath = configDir;
             Directory.CreateDirectory(configDir);
+            ResetPluginState();
 
             var host = new GameHost();
             var loader = host._loader = new GameObject("BepInEx_Manager");

@@ -19,11 +19,6 @@ namespace SimpleSell.Tests
         {
             File.WriteAllText(Path.Combine(ConfigDir, "local.simplesell.cfg"), cfg);
             Game = Host.GameHost.Start(ConfigDir);
-            var asm = typeof(SimpleSell.Plugin).Assembly;
-            asm.GetType("SimpleSell.Features.LobbyGuard").GetMethod("Reset", Any).Invoke(null, null);
-            var list = asm.GetType("SimpleSell.Core.PersistedIdList");
-            foreach (var name in new[] { "Whitelist", "Bans" })
-                list.GetField("_map", Any).SetValue(list.GetField(name, Any).GetValue(null), null);
         }
 
         /// <summary>Runs the events; returns what they printed (chat, log, net lines), colour tags removed.</summary>
@@ -153,6 +148,17 @@ namespace SimpleSell.Tests
             string o = Run("join 1 111 555", "kick 1", "join 2 111");
             Assert.Contains("[Kick] also barred Steam id 111 (the client reported 555).", o);
             Assert.Contains("[net] client 2 refused: You cannot rejoin after being kicked.", o);
+        }
+
+        [Fact]
+        public void L3_PlayerConnectedWritesTheJoinLogAndKicksBannedPlayers()
+        {
+            Restart("[Lobby]\nBannedPlayers = 222|Eve\n");
+            Game.AddPlayer("Eve", 2).playerSteamId = 222; // already aboard when the ban list was written
+            string o = Run("join 1 111");
+            Assert.Contains("[chat] SimpleSell: ⚠ Eve is banned: kicked.", o);
+            Assert.Contains("[net] client 2 disconnected", o);
+            Assert.Matches(@"\|111\|Player1\r?\n", File.ReadAllText(Path.Combine(ConfigDir, "SimpleSell.playerlog.txt")));
         }
 
         [Fact]
