@@ -335,6 +335,7 @@ namespace Host
 
         /// <summary>A client's chat line reaches the host through the game's chat RPC.</summary>
         public void Client(int slot, string text) => Hud.AddPlayerChatMessageServerRpc(text, (int)Player(slot).playerClientId);
+
         public VehicleController Cruiser;
         /// <summary>Where the cruiser parks by the ship door, within the transfer range.</summary>
         public static readonly Vector3 CruiserParking = new Vector3(-18, 0, 4);
