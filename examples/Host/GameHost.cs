@@ -526,9 +526,7 @@ namespace Host
         {
             string[] tm = typeAndMethod.Split('.');
             Type type = typeof(StartOfRound).Assembly.GetType(tm[0]);
-            var handler = type?.GetMethod("__rpc_handler_" + XXHash.Hash32(tm[1]), System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)
-                ?? throw new InvalidOperationException("no server RPC " + typeAndMethod);
-            var ps = type.GetMethod(tm[1]).GetParameters();
+            var ps = type?.GetMethod(tm[1])?.GetParameters() ?? throw new InvalidOperationException("no server RPC " + typeAndMethod);
             var values = new List<object>();
             int a = 0;
             foreach (var p in ps)
@@ -542,8 +540,16 @@ namespace Host
                     : t == typeof(string) ? word : Convert.ChangeType(word, t, System.Globalization.CultureInfo.InvariantCulture));
             }
             var target = UnityEngine.Object.FindObjectsByType<NetworkBehaviour>(FindObjectsSortMode.None).First(b => b.GetType() == type);
+            ServerRpc(client, target, tm[1], values.ToArray());
+        }
+
+        /// <summary>A client's server RPC on the target reaches the host through its type's __rpc_handler, with the sender's id.</summary>
+        public static void ServerRpc(ulong client, NetworkBehaviour target, string method, params object[] values)
+        {
+            var handler = target.GetType().GetMethod("__rpc_handler_" + XXHash.Hash32(method), BindingFlags.NonPublic | BindingFlags.Static)
+                ?? throw new InvalidOperationException("no server RPC " + target.GetType().Name + "." + method);
             var rpcParams = new __RpcParams { Server = new ServerRpcParams { Receive = new ServerRpcReceiveParams { SenderClientId = client } } };
-            handler.Invoke(null, new object[] { target, new FastBufferReader(values.ToArray()), rpcParams });
+            handler.Invoke(null, new object[] { target, new FastBufferReader(values), rpcParams });
         }
 
         public GameObject Moon;
@@ -615,8 +621,7 @@ namespace Host
             item.transform.SetParent(null, false);
             item.transform.position = Desk.triggerCollider.bounds.center - new Vector3(metres, 0, 0);
             item.isInShipRoom = item.isInElevator = false;
-            var rpcParams = new __RpcParams { Server = new ServerRpcParams { Receive = new ServerRpcReceiveParams { SenderClientId = 1 } } };
-            DepositItemsDesk.__rpc_handler_1395070072(Desk, new FastBufferReader((NetworkObjectReference)item.NetworkObject), rpcParams);
+            ServerRpc(1, Desk, nameof(DepositItemsDesk.AddObjectToDeskServerRpc), (NetworkObjectReference)item.NetworkObject);
         }
     }
 }

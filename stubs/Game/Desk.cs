@@ -14,7 +14,7 @@ public class DepositItemsDesk : NetworkBehaviour
     public int itemsOnCounterAmount;
 
     /// <summary>A remote client's AddObjectToDeskServerRpc reaching the host.</summary>
-    public static void __rpc_handler_1395070072(NetworkBehaviour target, FastBufferReader reader, __RpcParams rpcParams)
+    private static void __rpc_handler_1395070072(NetworkBehaviour target, FastBufferReader reader, __RpcParams rpcParams)
     {
         reader.ReadValueSafe(out NetworkObjectReference grabbableObjectNetObject);
         ((DepositItemsDesk)target).AddObjectToDeskServerRpc(grabbableObjectNetObject);
