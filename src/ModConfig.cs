@@ -143,9 +143,9 @@ namespace SimpleSell
             GuardMode = file.Bind("Lobby", "GuardMode", GuardEnforcement.Warn,
                 "What happens to a non-whitelisted player flagged for modded network traffic. Warn = alert only (the host removes them); Kick = auto-remove. The desk beam-block is independent of this.");
             WhitelistedPlayers = file.Bind("Lobby", "WhitelistedPlayers", "",
-                "Trusted players as 'steamId|name;...'. Never auto-banned. Managed in-game; a hand edit while the game runs is overwritten by the next change.");
+                "Trusted players as 'steamId|name;...'. Never auto-banned. Edit this file while the game is not running.");
             BannedPlayers = file.Bind("Lobby", "BannedPlayers", "",
-                "Banned players as 'steamId|name;...'. Refused when they try to join and kicked if they get in. Managed in-game; a hand edit while the game runs is overwritten by the next change.");
+                "Banned players as 'steamId|name;...'. Refused when they try to join and kicked if they get in. Senders of forged RPCs are added automatically; a hand edit while the game runs is overwritten by the next one.");
             RefuseForgedSteamId = file.Bind("Lobby", "RefuseForgedSteamId", true,
                 "Refuse a join whose client reports a different Steam ID than Steam verified for the connection.");
             FixCrewList = file.Bind("Lobby", "FixCrewList", true,

@@ -71,12 +71,12 @@ internal static class DeskReturnCommands
             if (!string.IsNullOrWhiteSpace(arg) && float.TryParse(arg.Trim(), out var r)) range = Mathf.Clamp(r, 1f, 60f);
             Vector3 deskPos = desk.triggerCollider != null ? desk.triggerCollider.bounds.center : desk.transform.position;
 
-            // near the desk, or flagged as beamed there
+            // flagged as beamed there, or (a typed /return) near the desk
             var missing = Object.FindObjectsByType<GrabbableObject>(FindObjectsSortMode.None)
                 .Where(o => o != null && o.itemProperties != null && o.NetworkObject != null && o.NetworkObject.IsSpawned)
                 .Where(o => !o.isHeld && !o.isPocketed && !(o is RagdollGrabbableObject))
                 .Where(o => _blocked.Contains(o.NetworkObject.NetworkObjectId) ||
-                            Vector3.Distance(o.transform.position, deskPos) <= range)
+                            !automatic && Vector3.Distance(o.transform.position, deskPos) <= range)
                 .ToList();
             if (missing.Count == 0)
             {

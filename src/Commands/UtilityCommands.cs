@@ -405,11 +405,11 @@ namespace SimpleSell.Commands
                 }
                 else
                 {
-                    // merge-exclude keywords and the sell exclusion list keep
-                    // scrap in the cruiser
+                    // merge-exclude keywords, the sell exclusion list and the gear
+                    // list keep scrap in the cruiser
                     if (IsExcludedFromMerge(item.Object))
                         continue;
-                    if (ExclusionList.Contains(name))
+                    if (ExclusionList.Contains(name) || GearList.Contains(name))
                     {
                         protectedCount++;
                         continue;

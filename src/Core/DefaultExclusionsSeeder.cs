@@ -29,6 +29,8 @@ namespace SimpleSell.Core
             int added = 0;
             foreach (var (query, fallback) in DefaultWeapons)
             {
+                // Once their exclusions were lifted, the gear list governs the weapons.
+                if (ModConfig.WeaponExclusionsMigrated.Value) break;
                 string name = ResolveName(query, fallback);
                 // Add returns false when the name is already present, and that is not counted as
                 // new.

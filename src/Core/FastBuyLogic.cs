@@ -38,11 +38,9 @@ namespace SimpleSell.Core
             return place == Place.Orbit || place == Place.Company;
         }
 
+        // The cruiser is unchanged: it keeps the dropship, as ShouldRedirect rules for a vehicle.
         internal static bool ShouldRedirectVehicle(bool enabled, bool tournament, Place place)
-        {
-            if (!enabled || tournament) return false;
-            return place == Place.Orbit;
-        }
+            => ShouldRedirect(enabled, tournament, place, vehiclePurchase: true, boughtCount: 1);
 
         // Parse/validate only.
         internal static bool TryParseCommand(string[] parts, out SwitchParse parsed)

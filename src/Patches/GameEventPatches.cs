@@ -43,9 +43,12 @@ namespace SimpleSell.Patches
             try
             {
                 // Runs on every StartOfRound.Start, so new lobbies get the one-time seeding and
-                // reset desk guard state.
+                // reset desk guard, lobby guard, join log and desk return state.
                 Core.DefaultExclusionsSeeder.TrySeed();
                 Features.DeskGuard.Reset();
+                Features.LobbyGuard.Reset();
+                Features.PlayerJoinLog.ResetSession();
+                Commands.DeskReturnCommands.Reset();
                 Core.TournamentGate.Register();
                 // Intro line three seconds after the ship's Start().
                 Core.CoroutineRunner.Instance.StartCoroutine(StartupLine());

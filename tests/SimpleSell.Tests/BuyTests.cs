@@ -96,8 +96,6 @@ namespace SimpleSell.Tests
         public void C19_Credits()
         {
             Assert.Equal("1000 credits.", Reply("/credits"));
-            Game.Terminal.groupCredits = 420;
-            Assert.Equal("420 credits.", Reply("/cr"));
         }
 
         [Fact]

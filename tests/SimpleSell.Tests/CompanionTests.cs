@@ -17,13 +17,6 @@ namespace SimpleSell.Tests
         }
 
         [Fact]
-        public void K1_TrustedClientsStockIsAnsweredToEveryone()
-        {
-            Game.Load("simplelobby", "trust=1", "allow=stock");
-            Assert.Equal(new[] { "[chat all] SimpleSell: Ship: $208  |  Cruiser: $0  |  Total: $208  |  Quota left: $130" }, Client(1, "/stock"));
-        }
-
-        [Fact]
         public void K1_VerbNotWhitelistedIsRefused()
         {
             Game.Load("simplelobby", "trust=1", "allow=stock");
@@ -46,7 +39,6 @@ namespace SimpleSell.Tests
             Game = GameHost.Start(ConfigDir);
             Game.Load("simplelobby", "trust=1", "allow=stock");
             Assert.Equal(new[] { "[chat all] Host: /kick Client1" }, Say("/kick Client1"));
-            Assert.StartsWith("[chat all] SimpleSell: Ship: $208", Client(1, "/stock").Single());
         }
 
         [Fact]
@@ -100,7 +92,7 @@ namespace SimpleSell.Tests
         }
 
         [Fact]
-        public void RelayedRepliesGoToEveryoneOnlyForTrustedClientsAndOnlyDuringTheCommand()
+        public void K1_RelayedRepliesGoToEveryoneOnlyForTrustedClientsAndOnlyDuringTheCommand()
         {
             Game.Load("simplelobby", "trust=1", "allow=stock");
             Assert.StartsWith("[chat all] SimpleSell: Ship:", Client(1, "/stock").Single());

@@ -90,6 +90,14 @@ namespace SimpleSell.Tests
         }
 
         [Fact]
+        public void L5_ANewRoundWarnsAgain()
+        {
+            Run("join 1 111", "msg 1 named SomeMod.Sync");
+            Assert.DoesNotContain("networked mods", Run("msg 1 named SomeMod.Sync"));
+            Assert.Contains("⚠ Player1 is running networked mods (named message).", Run("start", "msg 1 named SomeMod.Sync"));
+        }
+
+        [Fact]
         public void L8_RemoteOrderRaisingCreditsIsRefusedCreditsUnchanged()
         {
             string o = Run("join 1 111", "rpc 1 Terminal.BuyItemsServerRpc 0,0 5000 0");

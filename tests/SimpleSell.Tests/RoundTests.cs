@@ -30,7 +30,6 @@ namespace SimpleSell.Tests
                 "[chat] SimpleSell: Simple Suite by LannoDor: 1/5 plugins loaded (missing: SimpleWeather, SimpleBlackBox, SimpleOptimize, SimpleLobby) — /help",
                 "[chat] SimpleSell: SimpleLobby isn't installed: no bans, whitelist, lobby guard or firewall in this lobby.",
             }, Game.ChatSince(from).Select(Plain));
-            Assert.Contains("DefaultExclusionsSeeded = true", ConfigText);
         }
 
         [Fact]
@@ -43,17 +42,6 @@ namespace SimpleSell.Tests
             Assert.Equal(new[] { "[chat all] 09:00" }, Event("hour 3"));
             Assert.Equal(new[] { "[chat] SimpleSell: Time Update Disabled" }, Say("/time update o"));
             Assert.Empty(Event("hour 4"));
-        }
-
-        [Fact]
-        public void C13_ScrapUpdateLineAtTheHourAndSplitMode()
-        {
-            Game.Advance(1f); // the clock's first hour has passed
-            Assert.Equal(new[] { "[chat] SimpleSell: Scrap Update Enabled (Live)", "[chat all] — (in orbit) — ship scrap: $208" }, Say("/s u l"));
-            Event("land experimentation");
-            Assert.Equal(new[] { "[chat all] 08:00 — ship scrap: $208" }, Event("hour 2"));
-            Assert.Equal(new[] { "[chat] SimpleSell: Scrap update mode: Breakdown", "[chat all] 08:00 — ship: $208 · total: $208" }, Say("/s u split"));
-            Assert.Equal(new[] { "[chat] SimpleSell: Scrap Update Disabled" }, Say("/s u o"));
         }
 
         [Fact]

@@ -136,6 +136,16 @@ namespace SimpleSell.Tests
         }
 
         [Fact]
+        public void C5_AWeaponTakenOffTheGearListSellsOnAFreshConfig()
+        {
+            Game.Round.Start();
+            Game.Land("company", 1f);
+            Game.SpawnScrap("Shotgun", 60, new Vector3(3, 0, 0));
+            Say("/gear remove shotgun");
+            Assert.Contains(P + "Shotgun x1 ($60)", Say("/sell shotgun"));
+        }
+
+        [Fact]
         public void C6_ExcludeIncludeAndList()
         {
             Game.SpawnScrap("Golden cup", 40, new Vector3(1, 0, 0));
@@ -188,6 +198,19 @@ namespace SimpleSell.Tests
             Assert.Single(lines, l => l.Contains("Blocked"));
             Assert.Contains(P + "⚠ Blocked 2 item(s) beamed to the sell desk by a modded client. They go back on the ship by themselves.", lines);
             Assert.True(OnShip(Item("Airhorn")) && OnShip(Item("Large axle")));
+        }
+
+        [Fact]
+        public void E6_AutomaticReturnLeavesHandPlacedItemsOnTheCounter()
+        {
+            Game.Land("company", 1f);
+            Game.Advance(6f);
+            GrabbableObject axle = Item("Large axle");
+            Game.ClientPutsOnDesk(axle, 2);
+            Game.ClientPutsOnDesk(Item("Gold bar"), 20);
+            Game.Advance(3f);
+            Assert.Equal(new[] { axle }, Game.Desk.itemsOnCounter);
+            Assert.True(OnShip(Item("Gold bar")));
         }
 
         [Fact]

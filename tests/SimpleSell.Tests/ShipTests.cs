@@ -86,6 +86,16 @@ namespace SimpleSell.Tests
         }
 
         [Fact]
+        public void C10_FullMergeLeavesGearListedScrap()
+        {
+            Park();
+            var axle = Spawn("cruiser Large axle 36");
+            Say("/gear add large axle");
+            Assert.Equal("Cruiser scrap is all excluded or has /scrap spots — nothing to merge.", Reply(Say("/merge")));
+            Assert.Same(Game.Cruiser.transform, axle.transform.parent);
+        }
+
+        [Fact]
         public void E3_ReachingOrbitMergesWhenAutoMergeIsOn()
         {
             Park();
@@ -165,6 +175,9 @@ namespace SimpleSell.Tests
             Assert.Equal("Airhorn → ship (7,1.2,-2) pile exact", Reply(Say("/scrap anchors")));
             Assert.Equal("Removed the spot for \"airhorn\".", Reply(Say("/scrap remove airhorn")));
             Assert.StartsWith("Usage: put the item where you want it, then /scrap set", Reply(Say("/scrap set")));
+            Say("/s u l");
+            Assert.EndsWith("— ship: $208 · total: $208", Say("/s u split")[1]);   // no cruiser: no cruiser part
+            Say("/s u both");
 
             Park();
             Spawn("cruiser Gold bar 80");
@@ -207,7 +220,7 @@ namespace SimpleSell.Tests
         [Fact]
         public void S2_DefaultExclusionsAndGearAreSeededOnce()
         {
-            Assert.Contains("ExcludedItems = ammo,kitchen knife,shotgun", ConfigText);
+            Assert.Contains("ExcludedItems = \n", ConfigText);   // the gear list governs the weapons
             Assert.Contains("Items = ammo,kitchen knife,shotgun", ConfigText);
             Assert.Contains("DefaultExclusionsSeeded = true", ConfigText);
             Say("/gear remove shotgun");
