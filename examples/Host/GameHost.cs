@@ -87,10 +87,14 @@ namespace Host
                 return new IndoorMapType { dungeonFlow = flow };
             }).ToArray();
 
-            // The ship: its floor is the elevator transform; the room is a 20 × 6 × 10 box.
+            // The ship: its floor is the elevator transform, the top of a solid 20 × 1 × 10 box; the room is a 20 × 6 × 10 box.
             var ship = new GameObject("HangarShip");
             ship.AddComponent<NetworkObject>().Spawn();
             Round.elevatorTransform = ship.transform;
+            var floor = new GameObject("ShipFloor").AddComponent<BoxCollider>();
+            floor.transform.SetParent(ship.transform, false);
+            floor.center = new Vector3(0, -0.5f, 0);
+            floor.size = new Vector3(20, 1, 10);
             var room = new GameObject("ShipInnerRoomBounds");
             room.transform.SetParent(ship.transform, false);
             Round.shipInnerRoomBounds = room.AddComponent<BoxCollider>();

@@ -1,6 +1,7 @@
 // Stand-in for the Unity engine (UnityEngine): a plain in-memory registry of live objects, a
-// translation-only transform hierarchy, components with Awake/Update, coroutines and simulated
-// time. Only what the plugin and the host example call; time moves only through EngineLoop.
+// translation-only transform hierarchy, components with Awake/Update, raycasts against box
+// colliders, coroutines and simulated time. Only what the plugin and the host example call;
+// time moves only through EngineLoop.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -352,14 +353,29 @@ namespace UnityEngine
 
     public static class Physics
     {
-        /// <summary>There is no world to hit here.</summary>
+        /// <summary>The nearest enabled non-trigger collider's box the ray enters within maxDistance
+        /// (a ray starting inside a box does not hit it; layers are not modelled).</summary>
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
             hitInfo = default;
-            return false;
+            Vector3 d = direction.normalized;
+            float[] o = { origin.x, origin.y, origin.z }, dir = { d.x, d.y, d.z };
+            foreach (var c in Object.FindObjectsOfType<Collider>().Where(c => c.enabled && !c.isTrigger))
+            {
+                Bounds b = c.bounds;
+                float[] lo = { b.min.x, b.min.y, b.min.z }, hi = { b.max.x, b.max.y, b.max.z };
+                float enter = float.NegativeInfinity, exit = maxDistance;
+                for (int i = 0; i < 3; i++)
+                {
+                    if (dir[i] == 0) { if (o[i] < lo[i] || o[i] > hi[i]) enter = float.PositiveInfinity; continue; }
+                    enter = Math.Max(enter, ((dir[i] > 0 ? lo[i] : hi[i]) - o[i]) / dir[i]);
+                    exit = Math.Min(exit, ((dir[i] > 0 ? hi[i] : lo[i]) - o[i]) / dir[i]);
+                }
+                if (enter < 0 || enter > exit || (hitInfo.collider != null && enter >= hitInfo.distance)) continue;
+                hitInfo = new RaycastHit { point = origin + d * enter, collider = c, distance = enter };
+            }
+            return hitInfo.collider != null;
         }
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance)
-            => Raycast(origin, direction, out hitInfo, maxDistance, ~0);
     }
 
     public struct RaycastHit

@@ -76,12 +76,12 @@ namespace SimpleSell.Tests
             var robot = Spawn("cruiser Toy robot 40");
             Assert.Equal("Merging 1 item(s) from the cruiser to the ship (1 type(s)).", Reply(Say("/merge gold")));
             Assert.Same(Game.Round.elevatorTransform, gold.transform.parent);
-            Assert.Equal(new Vector3(-9, 0, 1), gold.transform.localPosition);
+            Assert.Equal(new Vector3(-9, 0.05f, 1), gold.transform.localPosition);
             Game.AddCruiser(new Vector3(90, 0, 60), false);
             Assert.Equal("Cruiser is away — bring it to the ship first (no beaming).", Reply(Say("/m")));
             Park();
             Assert.Equal("Merging 1 item(s) from the cruiser to the ship (1 type(s)).", Reply(Say("/m")));
-            Assert.Equal(new Vector3(-9, 0, 1), robot.transform.localPosition);
+            Assert.Equal(new Vector3(-9, 0.05f, 1), robot.transform.localPosition);
             Assert.Equal("Cruiser has no scrap to merge.", Reply(Say("/m")));
         }
 
@@ -152,8 +152,8 @@ namespace SimpleSell.Tests
             Assert.Equal("Removed the spot for \"flashlight\".", Reply(Say("/e remove flashlight")));
             var walkie = Spawn("ship Walkie-talkie 80");
             Assert.Equal("Organized 2 item(s).", Reply(Say("/organize equipment")));
-            Assert.Equal(new Vector3(4, 0, -4), light.transform.localPosition);
-            Assert.Equal(new Vector3(4.25f, 0, -4), walkie.transform.localPosition);
+            Assert.Equal(new Vector3(4, 0.05f, -4), light.transform.localPosition);
+            Assert.Equal(new Vector3(4.25f, 0.05f, -4), walkie.transform.localPosition);
             Assert.StartsWith("Usage: /e set [item] [pile|stack]", Reply(Say("/e")));
         }
 
@@ -246,7 +246,7 @@ namespace SimpleSell.Tests
             Assert.Equal("Airhorn → ship (1.5,0.2,-3) stack floor · Toy robot → cruiser (1,0.5,2) pile exact", Reply(Say("/scrap anchors")));
             var horn = Find("Airhorn");
             Assert.Equal("Organized 1 item(s).", Reply(Say("/organize airhorn")));
-            Assert.Equal(new Vector3(1.5f, 0.2f, -3), horn.transform.localPosition);
+            Assert.Equal(new Vector3(1.5f, 0.05f, -3), horn.transform.localPosition);
 
             PutAt(Find("Large axle"), false, 2.004f, 0, -1.25f);
             Say("/scrap set large axle");
