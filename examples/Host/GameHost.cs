@@ -131,7 +131,7 @@ namespace Host
             menu.playerListSlots = Enumerable.Range(0, 4).Select(i => new PlayerListSlot { slotContainer = new GameObject("Slot" + i) }).ToArray();
             foreach (var slot in menu.playerListSlots) slot.slotContainer.SetActive(false);
             menu.AddUserToPlayerList(HostPlayer.playerSteamId, HostPlayer.playerUsername, 0);
-            gnm.SteamMatchmaking_OnLobbyCreated(Steamworks.Result.OK, new Steamworks.Data.Lobby(1));
+            gnm.SteamMatchmaking_OnLobbyCreated(Steamworks.Result.OK, new Steamworks.Data.Lobby(1, HostPlayer.playerSteamId));
 
             BuildStore();
             SpawnScrap("Gold bar", 120, new Vector3(2, 0, 1));
@@ -512,6 +512,7 @@ namespace Host
             seat.playerSteamId = claimedId;
             Net.ConnectedClients[client] = new NetworkClient { ClientId = client };
             Round.OnClientConnect(client);
+            GameNetworkManager.Instance.currentLobby?.AddMember(steamId);
             GameNetworkManager.Instance.SteamMatchmaking_OnLobbyMemberJoined(GameNetworkManager.Instance.currentLobby ?? default, steamId);
             return true;
         }

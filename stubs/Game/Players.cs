@@ -92,6 +92,7 @@ public class GameNetworkManager : MonoBehaviour
         currentLobby = lobby;
         lobby.SetData("name", steamLobbyName);
         lobby.SetData("joinable", "true");
+        lobby.SetData("dmods", "t");
     }
 
     /// <summary>A Steam member joined: the pause menu lists the player with that Steam id.</summary>
@@ -119,11 +120,7 @@ public class GameNetworkManager : MonoBehaviour
         round.allPlayerScripts[slot].disconnectedMidGame = gameHasStarted;
     }
 
-    public void SetLobbyJoinable(bool joinable)
-    {
-        currentLobby?.SetData("joinable", joinable ? "true" : "false");
-        Console.WriteLine("[lobby] joinable: " + (joinable ? "yes" : "no"));
-    }
+    public void SetLobbyJoinable(bool joinable) => currentLobby?.SetData("joinable", joinable ? "true" : "false");
 
     public void LeaveLobbyAtGameStart()
     {

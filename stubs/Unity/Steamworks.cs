@@ -1,6 +1,7 @@
 // Stand-in for the platform SDK (Steamworks, Steamworks.Data) and the engine networking's Steam
-// transport: a lobby with its data and visibility, and a transport that records the Steam id
-// each connection was verified with.
+// transport: a lobby with its data (each change printed: "[lobby] data key = value") and its
+// members, and a transport that records the Steam id each connection was verified with.
+using System;
 using System.Collections.Generic;
 
 namespace Steamworks
@@ -15,20 +16,26 @@ namespace Steamworks.Data
         private sealed class State
         {
             public readonly Dictionary<string, string> Data = new Dictionary<string, string>();
-            public int Members = 1;
-            public string Visibility = "public";
+            public readonly HashSet<ulong> Members = new HashSet<ulong>();
         }
 
         private readonly State _state;
-        public Lobby(ulong id) { Id = id; _state = new State(); }
+        public Lobby(ulong id, ulong ownerSteamId) { Id = id; _state = new State(); _state.Members.Add(ownerSteamId); }
 
         public ulong Id { get; }
-        public int MemberCount => _state.Members;
+        public int MemberCount => _state.Members.Count;
+        /// <summary>A player enters the lobby (Steam's part, before the member-joined callback).</summary>
+        public void AddMember(ulong steamId) => _state.Members.Add(steamId);
         public string GetData(string key) => _state.Data.TryGetValue(key, out var v) ? v : "";
-        public bool SetData(string key, string value) { _state.Data[key] = value; return true; }
-        public void SetPublic() => _state.Visibility = "public";
-        public void SetFriendsOnly() => _state.Visibility = "friends";
-        public void SetPrivate() => _state.Visibility = "private";
+        public bool SetData(string key, string value)
+        {
+            if (GetData(key) != value) Console.WriteLine($"[lobby] data {key} = {value}");
+            _state.Data[key] = value;
+            return true;
+        }
+        public void SetPublic() { }
+        public void SetFriendsOnly() { }
+        public void SetPrivate() { }
     }
 }
 
