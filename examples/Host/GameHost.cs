@@ -137,6 +137,31 @@ namespace Host
             SpawnScrap("Gold bar", 120, new Vector3(2, 0, 1));
             SpawnScrap("Airhorn", 52, new Vector3(3, 0, -1));
             SpawnScrap("Large axle", 36, new Vector3(4, 0, 2));
+
+            // The moons (levelID = index, the Company last), each with its weather and the price of the route there.
+            var moons = new (string name, LevelWeatherType weather, int route)[]
+                { ("Experimentation", LevelWeatherType.Rainy, 0), ("Rend", LevelWeatherType.Foggy, 450), ("Titan", LevelWeatherType.Stormy, 650), ("Gordion", LevelWeatherType.None, 0) };
+            Round.levels = moons.Select((m, i) => new SelectableLevel { levelID = i, PlanetName = m.name, currentWeather = m.weather, planetHasTime = i < 3 }).ToArray();
+            for (int i = 0; i < moons.Length; i++)
+            {
+                var route = ScriptableObject.CreateInstance<TerminalNode>();
+                route.buyRerouteToMoon = i;
+                route.itemCost = moons[i].route;
+            }
+
+            // Build mode and the unlockables: a cupboard standing in the ship, a table in today's decor selection.
+            new GameObject("ShipBuildMode").AddComponent<ShipBuildModeManager>();
+            var cupboard = new GameObject("Cupboard");
+            cupboard.transform.SetParent(ship.transform, false);
+            cupboard.transform.localPosition = new Vector3(6, 0, -4);
+            cupboard.AddComponent<NetworkObject>().Spawn();
+            Round.unlockablesList.unlockables.Add(new UnlockableItem { unlockableName = "Cupboard", alreadyUnlocked = true, shipObject = cupboard });
+            Round.unlockablesList.unlockables.Add(new UnlockableItem { unlockableName = "Table" });
+            var table = ScriptableObject.CreateInstance<TerminalNode>();
+            table.shipUnlockableID = 1;
+            table.buyUnlockable = true;
+            table.itemCost = 120;
+            Terminal.ShipDecorSelection.Add(table);
         }
 
         public PlayerControllerB AddPlayer(string name, int slot)
@@ -205,7 +230,7 @@ namespace Host
             Terminal.terminalNodes = ScriptableObject.CreateInstance<TerminalNodesList>();
             Terminal.terminalNodes.allKeywords = keywords.ToArray();
             Terminal.buyableItemsList = Items.ToArray();
-            Terminal.itemSalesPercentages = Enumerable.Repeat(100, store.Length).ToArray();
+            Terminal.itemSalesPercentages = Enumerable.Repeat(100, store.Length + 1).ToArray(); // the items, then the cruiser
             Terminal.itemSalesPercentages[6] = 50; // the boombox is on sale
             Round.allItemsList = ScriptableObject.CreateInstance<AllItemsList>();
             Round.allItemsList.itemsList.AddRange(Items);
@@ -454,7 +479,7 @@ namespace Host
         {
             Round.StartGame();
             bool company = moon.StartsWith("comp") || moon.StartsWith("gord");
-            Round.currentLevel = new SelectableLevel { levelID = company ? 3 : 0, PlanetName = company ? "71 Gordion" : "41 Experimentation", planetHasTime = !company };
+            Round.currentLevel = Round.levels[company ? 3 : Math.Max(0, Array.IndexOf(new[] { "experimentation", "rend", "titan" }, moon))];
             Round.inShipPhase = false;
             Round.shipHasLanded = true;
             var dropship = new GameObject("ItemShip");
@@ -525,8 +550,8 @@ namespace Host
         }
 
         /// <summary>A client's server RPC ("Type.Method" and its arguments) reaches the host through the
-        /// type's __rpc_handler. int[] as "1,2,3", an object reference as the object's name; a string
-        /// or reference argument takes the spare words.</summary>
+        /// type's __rpc_handler. int[] as "1,2,3", a Vector3 as "x,y,z", an object reference as the
+        /// object's name; a string or reference argument takes the spare words.</summary>
         public void Rpc(ulong client, string typeAndMethod, string[] args)
         {
             string[] tm = typeAndMethod.Split('.');
@@ -541,11 +566,19 @@ namespace Host
                 string word = wide ? string.Join(" ", args.Skip(a).Take(args.Length - ps.Length + 1)) : args[a];
                 a += wide ? args.Length - ps.Length + 1 : 1;
                 values.Add(t == typeof(int[]) ? word.Split(',').Select(int.Parse).ToArray()
+                    : t == typeof(Vector3) ? (object)Vector(word)
                     : t == typeof(NetworkObjectReference) ? (object)(NetworkObjectReference)UnityEngine.Object.FindObjectsByType<NetworkObject>(FindObjectsSortMode.None).First(o => o.gameObject.name == word)
                     : t == typeof(string) ? word : Convert.ChangeType(word, t, System.Globalization.CultureInfo.InvariantCulture));
             }
             var target = UnityEngine.Object.FindObjectsByType<NetworkBehaviour>(FindObjectsSortMode.None).First(b => b.GetType() == type);
             ServerRpc(client, target, tm[1], values.ToArray());
+        }
+
+        /// <summary>"x,y,z" as a Vector3.</summary>
+        private static Vector3 Vector(string xyz)
+        {
+            float[] f = xyz.Split(',').Select(s => float.Parse(s, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
+            return new Vector3(f[0], f[1], f[2]);
         }
 
         /// <summary>A client's server RPC on the target reaches the host through its type's __rpc_handler, with the sender's id.</summary>
@@ -565,7 +598,7 @@ namespace Host
         {
             Moon = new GameObject("Moon");
             Moon.transform.position = new Vector3(100, 0, 0);
-            RoundManager.Instance.currentDungeonType = Math.Max(0, Array.IndexOf(new[] { "experimentation", "rend", "titan" }, moon));
+            RoundManager.Instance.currentDungeonType = Round.currentLevel.levelID;
             SpawnScrap("Cash register", 80, new Vector3(0, 0, 5), Moon.transform);
             SpawnScrap("Brass bell", 48, new Vector3(2, 0, 5), Moon.transform);
             SpawnScrap("Hive", 60, new Vector3(-10, 0, 20), Moon.transform);

@@ -3,6 +3,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Linq;
 using GameNetcodeStuff;
 using Unity.Netcode;
 using UnityEngine;
@@ -118,7 +119,8 @@ public class StartOfRound : NetworkBehaviour
         ClientPlayerList[clientId] = assignedPlayerObjectId;
         foreach (var level in levels)
             if (level != null) level.currentWeather = level.currentWeather == LevelWeatherType.Eclipsed ? LevelWeatherType.None : level.currentWeather + 1;
-        Console.WriteLine($"[net] {p.playerUsername} (client {clientId}) connected as player #{assignedPlayerObjectId}");
+        Console.WriteLine($"[net] {p.playerUsername} (client {clientId}) connected as player #{assignedPlayerObjectId}; weather re-rolled: "
+            + string.Join(", ", levels.Where(l => l != null).Select(l => l.PlanetName + " " + l.currentWeather)));
     }
 
     public void KickPlayer(int playerObjToKick)
@@ -130,16 +132,105 @@ public class StartOfRound : NetworkBehaviour
     }
 
     public void StartGameServerRpc() => StartGame();
-    public void EndGameServerRpc(int playerClientId) { }
-    public void PlayerLoadedServerRpc(ulong clientId) { }
-    public void BuyShipUnlockableServerRpc(int unlockableID, int newGroupCreditsAmount) { }
-    public void BuyShipUnlockableClientRpc(int newGroupCreditsAmount, int unlockableID) { }
-    public void ReturnUnlockableFromStorageServerRpc(int unlockableID) { }
-    public void ChangeLevelServerRpc(int levelID, int newGroupCreditsAmount) { }
-    public void CancelChangeLevelClientRpc(int newGroupCreditsAmount) { }
+
+    /// <summary>The lever is pulled on a moon: the ship leaves.</summary>
+    public void EndGameServerRpc(int playerClientId)
+    {
+        ShipLeave();
+        Console.WriteLine($"[round] player #{playerClientId} ends the day: the ship is leaving");
+    }
+
+    public void PlayerLoadedServerRpc(ulong clientId) => Console.WriteLine($"[net] client {clientId} has loaded");
+
+    /// <summary>An unlockable is bought: vanilla takes the credits as sent and tells everyone.</summary>
+    public void BuyShipUnlockableServerRpc(int unlockableID, int newGroupCreditsAmount) => BuyShipUnlockableClientRpc(newGroupCreditsAmount, unlockableID);
+
+    /// <summary>Everyone takes the credits; the unlockable is the crew's (-1: the purchase failed).</summary>
+    public void BuyShipUnlockableClientRpc(int newGroupCreditsAmount, int unlockableID)
+    {
+        FindObjectOfType<Terminal>().groupCredits = newGroupCreditsAmount;
+        if (unlockableID < 0) return;
+        unlockablesList.unlockables[unlockableID].hasBeenUnlockedByPlayer = true;
+        Console.WriteLine($"[ship] {unlockablesList.unlockables[unlockableID].unlockableName} bought: {newGroupCreditsAmount} credits left");
+    }
+
+    /// <summary>A stored unlockable comes out of storage: its furniture is back in the ship.</summary>
+    public void ReturnUnlockableFromStorageServerRpc(int unlockableID)
+    {
+        var u = unlockablesList.unlockables[unlockableID];
+        u.inStorage = false;
+        u.shipObject?.SetActive(true);
+        Console.WriteLine($"[ship] {u.unlockableName} taken out of storage");
+    }
+
+    /// <summary>The ship is routed to another moon: vanilla takes the credits as sent.</summary>
+    public void ChangeLevelServerRpc(int levelID, int newGroupCreditsAmount)
+    {
+        currentLevel = levels[levelID];
+        FindObjectOfType<Terminal>().groupCredits = newGroupCreditsAmount;
+        Console.WriteLine($"[route] the ship is routed to {currentLevel.PlanetName}: {newGroupCreditsAmount} credits left");
+    }
+
+    /// <summary>A route change did not happen: everyone's credits go back.</summary>
+    public void CancelChangeLevelClientRpc(int newGroupCreditsAmount)
+    {
+        FindObjectOfType<Terminal>().groupCredits = newGroupCreditsAmount;
+        Console.WriteLine($"[route] route change cancelled: {newGroupCreditsAmount} credits");
+    }
+
+    // The game's debug RPCs.
+    public void Debug_EnableTestRoomServerRpc() => Console.WriteLine("[debug] test room enabled");
+    public void Debug_ToggleAllowDeathServerRpc() => Console.WriteLine("[debug] player death toggled");
+
+    public void Debug_ReviveAllPlayersServerRpc()
+    {
+        foreach (var p in allPlayerScripts) if (p != null) p.isPlayerDead = false;
+        Console.WriteLine("[debug] all players revived");
+    }
 
     private static void __rpc_handler_963024962(NetworkBehaviour target, FastBufferReader reader, __RpcParams rpcParams)
         => ((StartOfRound)target).StartGameServerRpc();
+
+    private static void __rpc_handler_4204415698(NetworkBehaviour target, FastBufferReader reader, __RpcParams rpcParams)
+    {
+        reader.ReadValueSafe(out int playerClientId);
+        ((StartOfRound)target).EndGameServerRpc(playerClientId);
+    }
+
+    private static void __rpc_handler_3318989508(NetworkBehaviour target, FastBufferReader reader, __RpcParams rpcParams)
+    {
+        reader.ReadValueSafe(out ulong clientId);
+        ((StartOfRound)target).PlayerLoadedServerRpc(clientId);
+    }
+
+    private static void __rpc_handler_1631503181(NetworkBehaviour target, FastBufferReader reader, __RpcParams rpcParams)
+    {
+        reader.ReadValueSafe(out int unlockableID);
+        reader.ReadValueSafe(out int newGroupCreditsAmount);
+        ((StartOfRound)target).BuyShipUnlockableServerRpc(unlockableID, newGroupCreditsAmount);
+    }
+
+    private static void __rpc_handler_2665299067(NetworkBehaviour target, FastBufferReader reader, __RpcParams rpcParams)
+    {
+        reader.ReadValueSafe(out int unlockableID);
+        ((StartOfRound)target).ReturnUnlockableFromStorageServerRpc(unlockableID);
+    }
+
+    private static void __rpc_handler_313333872(NetworkBehaviour target, FastBufferReader reader, __RpcParams rpcParams)
+    {
+        reader.ReadValueSafe(out int levelID);
+        reader.ReadValueSafe(out int newGroupCreditsAmount);
+        ((StartOfRound)target).ChangeLevelServerRpc(levelID, newGroupCreditsAmount);
+    }
+
+    private static void __rpc_handler_279577699(NetworkBehaviour target, FastBufferReader reader, __RpcParams rpcParams)
+        => ((StartOfRound)target).Debug_EnableTestRoomServerRpc();
+
+    private static void __rpc_handler_2929968201(NetworkBehaviour target, FastBufferReader reader, __RpcParams rpcParams)
+        => ((StartOfRound)target).Debug_ToggleAllowDeathServerRpc();
+
+    private static void __rpc_handler_2528297891(NetworkBehaviour target, FastBufferReader reader, __RpcParams rpcParams)
+        => ((StartOfRound)target).Debug_ReviveAllPlayersServerRpc();
 }
 
 public class TimeOfDay : NetworkBehaviour

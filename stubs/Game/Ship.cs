@@ -29,8 +29,40 @@ public class StartMatchLever : NetworkBehaviour
 
 public class ShipBuildModeManager : NetworkBehaviour
 {
-    public void PlaceShipObjectServerRpc(Vector3 newPosition, Vector3 newRotation, NetworkObjectReference objectRef, int playerWhoMoved) { }
-    public void StoreObjectServerRpc(NetworkObjectReference objectRef, int playerWhoStored) { }
+    /// <summary>A piece of furniture is moved: it stands at the new position.</summary>
+    public void PlaceShipObjectServerRpc(Vector3 newPosition, Vector3 newRotation, NetworkObjectReference objectRef, int playerWhoMoved)
+    {
+        if (!objectRef.TryGet(out var obj)) return;
+        obj.transform.position = newPosition;
+        Console.WriteLine($"[build] {obj.name} placed at {newPosition}");
+    }
+
+    /// <summary>A piece of furniture goes into storage: it leaves the ship, its unlockable is stored.</summary>
+    public void StoreObjectServerRpc(NetworkObjectReference objectRef, int playerWhoStored)
+    {
+        if (!objectRef.TryGet(out var obj)) return;
+        var u = StartOfRound.Instance.unlockablesList.unlockables.Find(x => x.shipObject == obj.gameObject);
+        if (u == null) return;
+        u.inStorage = true;
+        obj.gameObject.SetActive(false);
+        Console.WriteLine($"[build] {u.unlockableName} stored");
+    }
+
+    private static void __rpc_handler_2029438458(NetworkBehaviour target, FastBufferReader reader, __RpcParams rpcParams)
+    {
+        reader.ReadValueSafe(out Vector3 newPosition);
+        reader.ReadValueSafe(out Vector3 newRotation);
+        reader.ReadValueSafe(out NetworkObjectReference objectRef);
+        reader.ReadValueSafe(out int playerWhoMoved);
+        ((ShipBuildModeManager)target).PlaceShipObjectServerRpc(newPosition, newRotation, objectRef, playerWhoMoved);
+    }
+
+    private static void __rpc_handler_2210854268(NetworkBehaviour target, FastBufferReader reader, __RpcParams rpcParams)
+    {
+        reader.ReadValueSafe(out NetworkObjectReference objectRef);
+        reader.ReadValueSafe(out int playerWhoStored);
+        ((ShipBuildModeManager)target).StoreObjectServerRpc(objectRef, playerWhoStored);
+    }
 }
 
 public class UnlockableItem
@@ -41,6 +73,7 @@ public class UnlockableItem
     public bool alwaysInStock;
     public bool inStorage;
     public TerminalNode shopSelectionNode;
+    public GameObject shipObject; // its furniture in the ship, if it has one
 }
 
 public class UnlockablesList

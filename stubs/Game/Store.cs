@@ -97,8 +97,22 @@ public class Terminal : NetworkBehaviour
     public Component terminalUIScreen;
     public List<TerminalNode> ShipDecorSelection = new List<TerminalNode>();
     public bool hasWarrantyTicket;
-    public void BuyVehicleServerRpc(int vehicleID, int newGroupCredits, bool useWarranty) { }
-    public void SyncGroupCreditsServerRpc(int newGroupCredits, int numItemsInShip) { }
+
+    /// <summary>A vehicle is bought: vanilla takes the credits as sent; it waits in the dropship.</summary>
+    public void BuyVehicleServerRpc(int vehicleID, int newGroupCredits, bool useWarranty)
+    {
+        groupCredits = newGroupCredits;
+        orderedVehicleFromTerminal = vehicleID;
+        vehicleInDropship = true;
+        Console.WriteLine($"[terminal] {buyableVehicles[vehicleID].vehicleDisplayName} bought: {groupCredits} credits left");
+    }
+
+    /// <summary>A client's credits reach everyone as sent.</summary>
+    public void SyncGroupCreditsServerRpc(int newGroupCredits, int numItemsInShip)
+    {
+        SyncGroupCreditsClientRpc(newGroupCredits, numItemsInShip);
+        Console.WriteLine($"[terminal] credits set to {groupCredits}");
+    }
 
     /// <summary>A client's order: vanilla takes its new credits as sent and queues the items.</summary>
     private static void __rpc_handler_908870131(NetworkBehaviour target, FastBufferReader reader, __RpcParams rpcParams)
@@ -108,6 +122,21 @@ public class Terminal : NetworkBehaviour
         reader.ReadValueSafe(out int numItemsInShip);
         var term = (Terminal)target;
         term.BuyItemsServerRpc(boughtItems, newGroupCredits, numItemsInShip);
+    }
+
+    private static void __rpc_handler_1324977472(NetworkBehaviour target, FastBufferReader reader, __RpcParams rpcParams)
+    {
+        reader.ReadValueSafe(out int vehicleID);
+        reader.ReadValueSafe(out int newGroupCredits);
+        reader.ReadValueSafe(out bool useWarranty);
+        ((Terminal)target).BuyVehicleServerRpc(vehicleID, newGroupCredits, useWarranty);
+    }
+
+    private static void __rpc_handler_4280110296(NetworkBehaviour target, FastBufferReader reader, __RpcParams rpcParams)
+    {
+        reader.ReadValueSafe(out int newGroupCredits);
+        reader.ReadValueSafe(out int numItemsInShip);
+        ((Terminal)target).SyncGroupCreditsServerRpc(newGroupCredits, numItemsInShip);
     }
 }
 
