@@ -887,7 +887,7 @@ namespace SimpleSell.Core
         }
 
         // raycasts down from just above the shifted point onto the surface below it;
-        // with no surface there the spot's own height is kept
+        // with no surface there the fallback is used
         private static Vector3 SurfaceNear(Vector3 shifted, Vector3 fallback)
         {
             // A mask of -1 hits every layer when there is no StartOfRound.
@@ -898,7 +898,7 @@ namespace SimpleSell.Core
             if (UnityEngine.Physics.Raycast(shifted + Vector3.up * 0.25f, Vector3.down,
                                             out RaycastHit hit, 0.6f, mask, QueryTriggerInteraction.Ignore))
                 return new Vector3(shifted.x, hit.point.y + 0.03f, shifted.z);
-            return new Vector3(shifted.x, fallback.y, shifted.z);
+            return fallback;
         }
 
         private static int PlaceAtDefault(List<GrabbableObject> items, ScrapLocation loc, Vector3 anchorLocal, Transform ship, VehicleController vehicle)
