@@ -9,7 +9,6 @@ using System.Reflection;
 using BepInEx;
 using BepInEx.Bootstrap;
 using GameNetcodeStuff;
-using HarmonyLib;
 using TMPro;
 using Unity.Netcode;
 using Unity.Netcode.Transports;
@@ -32,13 +31,8 @@ namespace Host
         /// <summary>The loader's part: a config folder, the plugin table entry, the plugin component.</summary>
         public static GameHost Start(string configDir)
         {
-            EngineLoop.Reset();
-            HUDManager.ChatLines.Clear();
-            Chainloader.PluginInfos.Clear();
-            new Harmony("host.loader").UnpatchAll("local.simplesell"); // a new start is a new process: no patches yet
             Paths.ConfigPath = configDir;
             Directory.CreateDirectory(configDir);
-            ResetPluginState();
 
             var host = new GameHost();
             var loader = host._loader = new GameObject("BepInEx_Manager");
@@ -50,22 +44,6 @@ namespace Host
             };
             host.BuildScene();
             return host;
-        }
-
-        /// <summary>A new process: every static field of the plugin starts from its initializer again.</summary>
-        private static void ResetPluginState()
-        {
-            foreach (System.Type t in typeof(SimpleSell.Plugin).Assembly.GetTypes().Where(t => !t.ContainsGenericParameters))
-            {
-                foreach (FieldInfo f in t.GetFields(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                    if (!f.IsLiteral && !f.IsInitOnly) f.SetValue(null, f.FieldType.IsValueType ? Activator.CreateInstance(f.FieldType) : null);
-                if (t.TypeInitializer == null) continue;
-                var rerun = new System.Reflection.Emit.DynamicMethod("rerun", null, System.Type.EmptyTypes, t.Module, true);
-                var il = rerun.GetILGenerator();
-                il.Emit(System.Reflection.Emit.OpCodes.Call, t.TypeInitializer); // reflection runs a type initializer only once
-                il.Emit(System.Reflection.Emit.OpCodes.Ret);
-                rerun.Invoke(null, null);
-            }
         }
 
         private void BuildScene()

@@ -85,7 +85,7 @@ namespace SimpleSell.Tests
             Assert.StartsWith("Ordered Shovel x2 for 60 credits. 820 left.", Reply("/buy kit"));
             Assert.Equal("Favourites: kit ORD-RY9C-6G", Reply("/buy favs"));
 
-            Game = GameHost.Start(ConfigDir);
+            Game = Start();
             Assert.Equal("Favourites: kit ORD-RY9C-6G", Reply("/buy favs"));
             Assert.Equal("Deleted favourite 'kit'.", Reply("/buy delete kit"));
             Assert.Equal("Favourites: none yet. /buy save <name> after an order.", Reply("/buy favs"));
@@ -107,7 +107,7 @@ namespace SimpleSell.Tests
             Assert.StartsWith("FastBuy ON — paid items bought in orbit or at the Company appear on the ship floor", Reply("/fastbuy on"));
             Assert.Contains("FastBuy = true", ConfigText);
             Assert.Equal("Usage: /ss fastbuy on|off  or  /fastbuy on|off", Reply("/ss fastbuy maybe"));
-            Game = GameHost.Start(ConfigDir);
+            Game = Start();
             Assert.StartsWith("FastBuy is ON (saved).", Reply("/ss fastbuy"));
             Assert.StartsWith("FastBuy OFF", Reply("/ss fastbuy off"));
         }
@@ -231,7 +231,7 @@ namespace SimpleSell.Tests
             Assert.Equal("A cruiser is waiting in the dropship — order other items after it arrives.", Reply("/buy shovel"));
 
             System.IO.File.WriteAllText(System.IO.Path.Combine(ConfigDir, "local.simplesell.cfg"), ConfigText.Replace("BatchLargeOrders = true", "BatchLargeOrders = false"));
-            Game = GameHost.Start(ConfigDir);
+            Game = Start();
             Game.Land("company", 0.8f);
             Game.Terminal.numberOfItemsInDropship = 4;
             Assert.Equal("Dropship can only take 8 more item(s) (asked for 9; vanilla cap is 12, 4 already on the way). Buy nothing.", Reply("/buy 5 walkie 4 flash"));

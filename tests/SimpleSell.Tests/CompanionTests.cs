@@ -43,7 +43,7 @@ namespace SimpleSell.Tests
             Assert.Equal(new[] { "[chat] SimpleSell: /kick moved to the SimpleLobby plugin (SimpleSell 0.1.40). Install SimpleLobby to use it." }, Say("/kick Client1"));
             Assert.Equal(new[] { "[chat all] Client1: /stock" }, Client(1, "/stock"));
 
-            Game = GameHost.Start(ConfigDir);
+            Game = Start();
             Game.Load("simplelobby", "trust=1", "allow=stock");
             Assert.Equal(new[] { "[chat all] Host: /kick Client1" }, Say("/kick Client1"));
             Assert.StartsWith("[chat all] SimpleSell: Ship: $208", Client(1, "/stock").Single());
@@ -61,7 +61,7 @@ namespace SimpleSell.Tests
         public void C23_SellBankLeftToSimpleHQAndHintedWithout()
         {
             Assert.Equal(new[] { "[chat] SimpleSell: Selling from the bank needs the SimpleHQ mod." }, Say("/sell bank"));
-            Game = GameHost.Start(ConfigDir);
+            Game = Start();
             Game.Load("simplehq", "bank=350");
             Assert.Empty(Say("/sell bank"));
         }
@@ -77,7 +77,7 @@ namespace SimpleSell.Tests
         public void A2_WhitelistInfoAsksSimpleLobby()
         {
             Assert.False(WhitelistInfo.IsWhitelisted(Game.Player(1).playerSteamId));
-            Game = GameHost.Start(ConfigDir);
+            Game = Start();
             Game.Load("simplelobby", "trust=1");
             Assert.True(WhitelistInfo.IsWhitelisted(Game.Player(1).playerSteamId));
             Assert.False(WhitelistInfo.IsWhitelisted(Game.HostPlayer.playerSteamId));

@@ -18,7 +18,7 @@ namespace SimpleSell.Tests
         private void Restart(string cfg)
         {
             File.WriteAllText(Path.Combine(ConfigDir, "local.simplesell.cfg"), cfg);
-            Game = Host.GameHost.Start(ConfigDir);
+            Game = Start();
         }
 
         /// <summary>Runs the events; returns what they printed (chat, log, net lines), colour tags removed.</summary>

@@ -17,7 +17,7 @@ namespace SimpleSell.Tests
         {
             Directory.CreateDirectory(ConfigDir);
             File.WriteAllText(Path.Combine(ConfigDir, "local.simplesell.cfg"), "[Selling]\n" + selling + "\n");
-            Game = GameHost.Start(ConfigDir);
+            Game = Start();
         }
 
         private GrabbableObject Item(string name) => Game.FindItem(name);

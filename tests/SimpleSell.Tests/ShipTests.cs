@@ -15,7 +15,7 @@ namespace SimpleSell.Tests
         private void Restart(string cfg = null)
         {
             if (cfg != null) File.WriteAllText(Path.Combine(ConfigDir, "local.simplesell.cfg"), cfg);
-            Game = Host.GameHost.Start(ConfigDir);
+            Game = Start();
             Begin();
         }
 

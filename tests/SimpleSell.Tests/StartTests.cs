@@ -15,7 +15,7 @@ namespace SimpleSell.Tests
             Assert.Contains("Auto-merge ON", string.Join("\n", Say("/merge auto")));
             Assert.Contains("AutoMergeOnOrbit = true", ConfigText);
 
-            Game = GameHost.Start(ConfigDir);
+            Game = Start();
             Assert.Contains("Auto-merge OFF", string.Join("\n", Say("/merge auto")));
         }
 
@@ -25,7 +25,7 @@ namespace SimpleSell.Tests
             Directory.CreateDirectory(ConfigDir);
             File.WriteAllText(Path.Combine(ConfigDir, "local.simplesell.cfg"),
                 "[General]\nDayBriefing = true\n[Selling]\nDeskSettingsMoved = false\n[Lobby]\nDeskGuardRange = 20\nAutoReturnBeamedItems = false\n");
-            Game = GameHost.Start(ConfigDir);
+            Game = Start();
             string cfg = ConfigText;
             Assert.Contains("DeskGuardRange = 20", cfg);
             Assert.Contains("AutoReturnBeamedItems = false", cfg);
