@@ -11,7 +11,6 @@ public class Item : ScriptableObject
     public int itemId;
     public bool isScrap;
     public int creditsWorth;
-    public int minValue, maxValue;
     public bool requiresBattery;
     public bool twoHanded;
     public GameObject spawnPrefab;
@@ -35,7 +34,6 @@ public class GrabbableObject : NetworkBehaviour
     public PlayerControllerB playerHeldBy;
     public bool isInElevator;
     public bool isInShipRoom;
-    public bool isInFactory;
     public Transform parentObject;
     public Vector3 originalScale = Vector3.one;
     public Vector3 startFallingPosition;
@@ -43,7 +41,6 @@ public class GrabbableObject : NetworkBehaviour
     public float fallTime = 1f;
     public int floorYRot = -1;
     public Battery insertedBattery;
-    public bool deactivated;
 
     public void EnablePhysics(bool enable) { }
     public void EnableItemMeshes(bool enable) { }

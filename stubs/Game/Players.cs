@@ -20,7 +20,6 @@ namespace GameNetcodeStuff
         public bool isInHangarShipRoom;
         public int currentItemSlot;
         public Camera gameplayCamera;
-        public GrabbableObject[] ItemSlots = new GrabbableObject[4];
         public bool disconnectedMidGame;
 
         /// <summary>The player puts the held item down on a surface (a parent and a local position).</summary>

@@ -11,7 +11,6 @@ public class SelectableLevel
 {
     public int levelID;
     public string PlanetName = "";
-    public string sceneName = "";
     public LevelWeatherType currentWeather = LevelWeatherType.None;
     public bool planetHasTime = true;
 }
@@ -30,11 +29,10 @@ public class IndoorMapType
 
 public class AnimatedObjectTrigger : NetworkBehaviour
 {
-    public bool boolValue;
     public bool initialBoolState;
     public bool setInitialState;
-    public void SetInitialState() => boolValue = initialBoolState;
-    public void UpdateAnimClientRpc(bool setBool, bool playSecondaryAudios = false, int playerWhoTriggered = -1) => boolValue = setBool;
+    public void SetInitialState() { }
+    public void UpdateAnimClientRpc(bool setBool, bool playSecondaryAudios = false, int playerWhoTriggered = -1) { }
 }
 
 public class StartOfRound : NetworkBehaviour

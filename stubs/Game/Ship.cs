@@ -7,18 +7,13 @@ using UnityEngine;
 
 public class StartMatchLever : NetworkBehaviour
 {
-    public bool leverHasBeenPulled;
     public Component triggerScript;
     public Component leverAnimatorObject;
 
-    public void PlayLeverPullEffectsServerRpc(bool leverPulled) => leverHasBeenPulled = leverPulled;
+    public void PlayLeverPullEffectsServerRpc(bool leverPulled) { }
 
     /// <summary>The lever goes back up on every client: the start did not happen.</summary>
-    public void CancelStartGameClientRpc()
-    {
-        leverHasBeenPulled = false;
-        Console.WriteLine("[lever] start cancelled: the lever is back up");
-    }
+    public void CancelStartGameClientRpc() => Console.WriteLine("[lever] start cancelled: the lever is back up");
 
     private static void __rpc_handler_4146448675(NetworkBehaviour target, FastBufferReader reader, __RpcParams rpcParams)
     {

@@ -12,7 +12,6 @@ namespace Unity.Netcode
     public class NetworkClient
     {
         public ulong ClientId;
-        public NetworkObject PlayerObject;
     }
 
     public class NetworkConfig
@@ -28,7 +27,6 @@ namespace Unity.Netcode
     {
         private readonly Dictionary<string, HandleNamedMessageDelegate> _handlers = new Dictionary<string, HandleNamedMessageDelegate>();
         public void RegisterNamedMessageHandler(string name, HandleNamedMessageDelegate callback) => _handlers[name] = callback;
-        public void UnregisterNamedMessageHandler(string name) => _handlers.Remove(name);
 
         /// <summary>A named message arrives: the handler registered under that name's hash runs.</summary>
         public void InvokeNamedMessage(ulong hash, ulong sender, FastBufferReader reader, int serializedHeaderSize = 0)
@@ -77,7 +75,6 @@ namespace Unity.Netcode
         public CustomMessagingManager CustomMessagingManager { get; set; } = new CustomMessagingManager();
         public Dictionary<ulong, NetworkClient> ConnectedClients { get; } = new Dictionary<ulong, NetworkClient>();
         internal NetworkConnectionManager ConnectionManager { get; } = new NetworkConnectionManager();
-        public IReadOnlyList<ulong> ConnectedClientsIds => new List<ulong>(ConnectedClients.Keys);
         internal ulong NextObjectId = 1;
         internal readonly Dictionary<ulong, NetworkObject> Spawned = new Dictionary<ulong, NetworkObject>();
 
@@ -123,7 +120,6 @@ namespace Unity.Netcode
     {
         public ulong NetworkObjectId { get; private set; }
         public bool IsSpawned { get; private set; }
-        public ulong OwnerClientId { get; set; }
 
         public void Spawn(bool destroyWithScene = false)
         {
@@ -150,7 +146,6 @@ namespace Unity.Netcode
         public NetworkManager NetworkManager => NetworkManager.Singleton;
         public bool IsServer => NetworkManager.Singleton != null && NetworkManager.Singleton.IsServer;
         public bool IsHost => NetworkManager.Singleton != null && NetworkManager.Singleton.IsHost;
-        public bool IsOwner => true;
         public bool IsSpawned => NetworkObject != null && NetworkObject.IsSpawned;
         public ulong NetworkObjectId => NetworkObject != null ? NetworkObject.NetworkObjectId : 0;
 

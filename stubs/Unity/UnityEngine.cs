@@ -74,7 +74,6 @@ namespace UnityEngine
             GameObject source = original as GameObject ?? (original as Component)?.gameObject;
             if (source == null) throw new ArgumentException("Instantiate needs a GameObject or a component");
             GameObject copy = source.Clone(parent);
-            copy.transform.rotation = rotation;
             copy.transform.position = position;
             if (original is GameObject) return copy as T;
             int index = source.Components.IndexOf((Component)(object)original);
@@ -99,8 +98,6 @@ namespace UnityEngine
         private bool _active = true;
         public Transform transform { get; }
         public GameObject gameObject => this;
-        public string tag { get; set; } = "Untagged";
-        public int layer { get; set; }
 
         public GameObject() : this("New Game Object") { }
         public GameObject(string name)
@@ -158,7 +155,6 @@ namespace UnityEngine
         private GameObject _gameObject;
         public GameObject gameObject { get => _gameObject; internal set { _gameObject = value; name = value.name; } }
         public Transform transform => gameObject.transform;
-        public string tag => gameObject.tag;
 
         public T GetComponent<T>() => gameObject.Components.Where(c => !c.Destroyed).OfType<T>().FirstOrDefault();
         public T[] GetComponents<T>() => gameObject.Components.Where(c => !c.Destroyed).OfType<T>().ToArray();
@@ -185,15 +181,10 @@ namespace UnityEngine
         internal readonly List<Transform> Children = new List<Transform>();
         private Transform _parent;
         public Vector3 localPosition { get; set; }
-        public Quaternion rotation { get; set; } = Quaternion.identity;
-        public Quaternion localRotation { get => rotation; set => rotation = value; }
-        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
         public Vector3 localScale { get; set; } = Vector3.one;
 
         public Transform parent { get => _parent; set => SetParent(value); }
         public Transform root => _parent == null ? this : _parent.root;
-        public int childCount => Children.Count;
-        public Transform GetChild(int index) => Children[index];
 
         public Vector3 position
         {
@@ -225,7 +216,6 @@ namespace UnityEngine
     public class Behaviour : Component
     {
         public bool enabled { get; set; } = true;
-        public bool isActiveAndEnabled => enabled && gameObject.activeInHierarchy;
     }
 
     public class Collider : Component
@@ -258,7 +248,6 @@ namespace UnityEngine
         internal readonly float Until;
         public WaitForSecondsRealtime(float time) { Until = Time.realtimeSinceStartup + time; }
     }
-    public class WaitForEndOfFrame : YieldInstruction { }
 
     public class MonoBehaviour : Behaviour
     {
@@ -271,7 +260,6 @@ namespace UnityEngine
             return co;
         }
         public void StopCoroutine(Coroutine routine) { if (routine != null) routine.Done = true; }
-        public void StopAllCoroutines() { foreach (var c in EngineLoop.Coroutines.Where(c => c.Owner == this)) c.Done = true; }
 
         internal void Invoke(string method)
         {
@@ -288,7 +276,6 @@ namespace UnityEngine
         public static float time { get; internal set; }
         public static float deltaTime { get; internal set; }
         public static float realtimeSinceStartup { get; internal set; }
-        public static float unscaledTime => realtimeSinceStartup;
         public static int frameCount { get; internal set; }
     }
 
@@ -368,13 +355,6 @@ namespace UnityEngine
         public Vector3 normal { get; set; }
         public Collider collider { get; set; }
         public float distance { get; set; }
-    }
-
-    public static class Debug
-    {
-        public static void Log(object message) => Console.WriteLine(message);
-        public static void LogWarning(object message) => Console.WriteLine(message);
-        public static void LogError(object message) => Console.Error.WriteLine(message);
     }
 }
 

@@ -1,5 +1,5 @@
-// Stand-in for the Unity engine's math types (Vector3, Quaternion, Bounds, Mathf): plain values,
-// with rotations only stored (the stand-in's transforms translate and do not rotate).
+// Stand-in for the Unity engine's math types (Vector3, Quaternion, Bounds, Mathf): plain values;
+// rotations are not kept (the stand-in's transforms translate and do not rotate).
 using System;
 
 namespace UnityEngine
@@ -29,7 +29,6 @@ namespace UnityEngine
             if (d < 1e-15f) return 0f;
             return (float)(Math.Acos(Mathf.Clamp(Dot(from, to) / d, -1f, 1f)) * 180.0 / Math.PI);
         }
-        public static Vector3 Lerp(Vector3 a, Vector3 b, float t) { t = Mathf.Clamp01(t); return a + (b - a) * t; }
         public static Vector3 Min(Vector3 a, Vector3 b) => new Vector3(Math.Min(a.x, b.x), Math.Min(a.y, b.y), Math.Min(a.z, b.z));
         public static Vector3 Max(Vector3 a, Vector3 b) => new Vector3(Math.Max(a.x, b.x), Math.Max(a.y, b.y), Math.Max(a.z, b.z));
 
@@ -48,12 +47,8 @@ namespace UnityEngine
 
     public struct Quaternion
     {
-        private Vector3 _euler;
-        private bool _set;
         public static Quaternion identity => default;
-        public static Quaternion Euler(float x, float y, float z) => new Quaternion { _euler = new Vector3(x, y, z), _set = true };
-        public static Quaternion Euler(Vector3 euler) => Euler(euler.x, euler.y, euler.z);
-        public Vector3 eulerAngles => _set ? _euler : Vector3.zero;
+        public static Quaternion Euler(float x, float y, float z) => default;
     }
 
     public struct Bounds
@@ -67,11 +62,9 @@ namespace UnityEngine
         public bool Contains(Vector3 p)
             => p.x >= min.x && p.x <= max.x && p.y >= min.y && p.y <= max.y && p.z >= min.z && p.z <= max.z;
         public void Encapsulate(Vector3 p) => SetMinMax(Vector3.Min(min, p), Vector3.Max(max, p));
-        public void Encapsulate(Bounds b) { Encapsulate(b.min); Encapsulate(b.max); }
         public void Expand(Vector3 amount) => size += amount;
         public void Expand(float amount) => size += new Vector3(amount, amount, amount);
         public void SetMinMax(Vector3 lo, Vector3 hi) { size = hi - lo; center = lo + size * 0.5f; }
-        public Vector3 ClosestPoint(Vector3 p) => Vector3.Max(min, Vector3.Min(max, p));
     }
 
     public static class Mathf
@@ -83,17 +76,9 @@ namespace UnityEngine
         public static float Clamp(float v, float lo, float hi) => v < lo ? lo : v > hi ? hi : v;
         public static int Clamp(int v, int lo, int hi) => v < lo ? lo : v > hi ? hi : v;
         public static float Clamp01(float v) => Clamp(v, 0f, 1f);
-        public static float Abs(float v) => Math.Abs(v);
         public static float Floor(float v) => (float)Math.Floor(v);
         public static int FloorToInt(float v) => (int)Math.Floor(v);
         public static int CeilToInt(float v) => (int)Math.Ceiling(v);
         public static int RoundToInt(float v) => (int)Math.Round(v, MidpointRounding.ToEven);
-        public static float Sqrt(float v) => (float)Math.Sqrt(v);
-    }
-
-    public struct Color
-    {
-        public float r, g, b, a;
-        public Color(float r, float g, float b, float a = 1f) { this.r = r; this.g = g; this.b = b; this.a = a; }
     }
 }
