@@ -273,7 +273,7 @@ namespace Host
 
         /// <summary>
         /// The loader's part for a companion plugin: its plugin table entry and component (SimpleBuy:
-        /// the entry only). Options set up its state: simplelobby trust=1,2 allow=stock,sell;
+        /// the entry only). Options set up its state: simplelobby trust=1,2 allow=stock,sell firewall=on;
         /// simplehq bank=350 tournament=on.
         /// </summary>
         public void Load(string name, params string[] options)
@@ -286,6 +286,7 @@ namespace Host
                     if (opt.TryGetValue("trust", out string trust))
                         foreach (string slot in trust.Split(',')) lobby.Whitelist.Add(Player(int.Parse(slot)).playerSteamId);
                     if (opt.TryGetValue("allow", out string allow)) lobby.Commands = allow;
+                    lobby.ItemFirewall = opt.TryGetValue("firewall", out string firewall) && firewall != "off";
                     break;
                 case "simplehq":
                     var hq = LoadPlugin<SimpleHQ.SimpleHQPlugin>();
@@ -521,13 +522,17 @@ namespace Host
             ServerRpc(client, target, tm[1], values.ToArray());
         }
 
-        /// <summary>A client's server RPC on the target reaches the host through its type's __rpc_handler, with the sender's id.</summary>
+        /// <summary>A client's server RPC on the target reaches the host through its type's __rpc_handler, with the
+        /// sender's id; SimpleLobby, when loaded, knows the sender while the handler runs.</summary>
         public static void ServerRpc(ulong client, NetworkBehaviour target, string method, params object[] values)
         {
             var handler = target.GetType().GetMethod("__rpc_handler_" + XXHash.Hash32(method), BindingFlags.NonPublic | BindingFlags.Static)
                 ?? throw new InvalidOperationException("no server RPC " + target.GetType().Name + "." + method);
             var rpcParams = new __RpcParams { Server = new ServerRpcParams { Receive = new ServerRpcReceiveParams { SenderClientId = client } } };
-            handler.Invoke(null, new object[] { target, new FastBufferReader(values), rpcParams });
+            var lobby = UnityEngine.Object.FindObjectOfType<SimpleLobby.SimpleLobbyPlugin>();
+            if (lobby != null) lobby.RemoteSender = client;
+            try { handler.Invoke(null, new object[] { target, new FastBufferReader(values), rpcParams }); }
+            finally { if (lobby != null) lobby.RemoteSender = ulong.MaxValue; }
         }
 
         public GameObject Moon;

@@ -1,7 +1,9 @@
 // Stand-in for the SimpleLobby companion plugin: its plugin (GUID local.simplelobby) and the public
 // static API SimpleSell binds by reflection (SimpleLobby.LobbyApi). Its state is set up by the host:
-// the whitelisted Steam ids, the commands trusted clients may run and the alternate command prefix.
-// The API answers from the live plugin only, so with no plugin loaded it answers as if absent.
+// the whitelisted Steam ids, the commands trusted clients may run, the alternate command prefix,
+// its item firewall on or off, and the client whose server RPC the host is handling. Modded traffic
+// reported to it is printed ("[simplelobby] client N: <kind>"). The API answers from the live
+// plugin only, so with no plugin loaded it answers as if absent.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -18,6 +20,9 @@ namespace SimpleLobby
         /// <summary>Comma list of the verbs trusted clients may run.</summary>
         public string Commands = "";
         public string AltPrefix = "!";
+        public bool ItemFirewall;
+        /// <summary>The client whose server RPC is being handled; ulong.MaxValue when none.</summary>
+        public ulong RemoteSender = ulong.MaxValue;
 
         private void Awake() => Instance = this;
     }
@@ -26,14 +31,29 @@ namespace SimpleLobby
     {
         private static SimpleLobbyPlugin Lobby => SimpleLobbyPlugin.Instance != null ? SimpleLobbyPlugin.Instance : null;
 
+        public static bool Active => Lobby != null;
+
         public static bool IsWhitelisted(ulong steamId) => Lobby != null && Lobby.Whitelist.Contains(steamId);
+
+        private static GameNetcodeStuff.PlayerControllerB Player(ulong clientId) => StartOfRound.Instance?.allPlayerScripts
+            .FirstOrDefault(p => p != null && p.isPlayerControlled && p.actualClientId == clientId);
 
         /// <summary>A connected player whose Steam id is whitelisted.</summary>
         public static bool IsTrustedClient(ulong clientId)
         {
-            var player = StartOfRound.Instance?.allPlayerScripts
-                .FirstOrDefault(p => p != null && p.isPlayerControlled && p.actualClientId == clientId);
+            var player = Player(clientId);
             return player != null && IsWhitelisted(player.playerSteamId);
+        }
+
+        public static string PlayerName(ulong clientId) => Lobby != null ? Player(clientId)?.playerUsername : null;
+
+        public static bool ItemFirewallActive() => Lobby != null && Lobby.ItemFirewall;
+
+        public static ulong CurrentRemoteSender() => Lobby?.RemoteSender ?? ulong.MaxValue;
+
+        public static void ReportModdedTraffic(ulong clientId, string kind)
+        {
+            if (Lobby != null) Console.WriteLine($"[simplelobby] client {clientId}: {kind}");
         }
 
         /// <summary>The text after "/" or the alternate prefix; null when the line is no command.</summary>
