@@ -174,7 +174,7 @@ namespace Host
             buyCruiser.itemCost = 370;
             nouns.Add(new CompatibleNoun { noun = cruiser, result = buyCruiser });
             keywords.Add(cruiser);
-            Terminal.buyableVehicles = new[] { new BuyableVehicle { vehicleDisplayName = "Company Cruiser", creditsWorth = 370 } };
+            Terminal.buyableVehicles = new[] { new BuyableVehicle { vehicleDisplayName = "Company Cruiser", creditsWorth = 370, vehiclePrefab = CruiserPrefab() } };
             buy.compatibleNouns = nouns.ToArray();
             Terminal.terminalNodes = ScriptableObject.CreateInstance<TerminalNodesList>();
             Terminal.terminalNodes.allKeywords = keywords.ToArray();
@@ -319,22 +319,33 @@ namespace Host
         /// <summary>Where the cruiser parks by the ship door, within the transfer range.</summary>
         public static readonly Vector3 CruiserParking = new Vector3(-18, 0, 4);
 
-        /// <summary>The cruiser stands at a world position: a body with a solid collider and a bed
-        /// its items ride on. Magneted, the ship's magnet holds it, so it moves with the ship.</summary>
+        /// <summary>The cruiser the store sells (an inactive prefab): a body with a solid collider and a bed its items ride on.</summary>
+        private static GameObject CruiserPrefab()
+        {
+            var go = new GameObject("CompanyCruiser");
+            go.AddComponent<NetworkObject>();
+            go.AddComponent<VehicleController>();
+            var body = new GameObject("Body");
+            body.transform.SetParent(go.transform, false);
+            body.AddComponent<BoxCollider>().size = new Vector3(3, 2, 6);
+            var bed = new GameObject("CruiserBed");
+            bed.transform.SetParent(go.transform, false);
+            var region = bed.AddComponent<PlayerPhysicsRegion>();
+            region.physicsTransform = go.transform;
+            go.SetActive(false);
+            return go;
+        }
+
+        /// <summary>The cruiser (the one here, else a new one) stands at a world position. Magneted, the
+        /// ship's magnet holds it, so it moves with the ship.</summary>
         public VehicleController AddCruiser(Vector3 position, bool magneted)
         {
+            if (Cruiser == null) Cruiser = UnityEngine.Object.FindObjectOfType<VehicleController>();
             if (Cruiser == null)
             {
-                var go = new GameObject("CompanyCruiser");
-                go.AddComponent<NetworkObject>().Spawn();
-                Cruiser = go.AddComponent<VehicleController>();
-                var body = new GameObject("Body");
-                body.transform.SetParent(go.transform, false);
-                body.AddComponent<BoxCollider>().size = new Vector3(3, 2, 6);
-                var bed = new GameObject("CruiserBed");
-                bed.transform.SetParent(go.transform, false);
-                var region = bed.AddComponent<PlayerPhysicsRegion>();
-                region.physicsTransform = go.transform;
+                var go = UnityEngine.Object.Instantiate(Terminal.buyableVehicles[0].vehiclePrefab);
+                go.GetComponent<NetworkObject>().Spawn();
+                Cruiser = go.GetComponent<VehicleController>();
             }
             Cruiser.transform.SetParent(magneted ? Round.elevatorTransform : null, false);
             Cruiser.transform.position = position;

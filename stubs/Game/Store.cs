@@ -1,6 +1,7 @@
 // Stand-in for the game's store (Terminal, its nodes and keywords, the item dropship): the
-// purchase charges and queues the order, the dropship lands with it and opens when the
-// host says so, and leaves when told to.
+// purchase charges and queues the order; while the ship is landed the dropship's timer counts up
+// with an order waiting and it lands at 40 s (or at once when the host says so); it opens when the
+// host says so (the items and a bought cruiser come out) and leaves 30 s later or when told to.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -120,20 +121,33 @@ public class ItemDropship : NetworkBehaviour
     public float shipTimer;
     public int timesPlayedWithoutTurningOff;
     public List<int> itemsToDeliver = new List<int>();
+    private float _openFor;
 
-    /// <summary>The dropship lands with the terminal's queued order (the host says when).</summary>
+    /// <summary>Each frame while the ship is landed: with an order waiting (items or the cruiser) the timer
+    /// counts up and the dropship lands at 40 s; landed and open, it leaves after 30 s.</summary>
+    private void Update()
+    {
+        if (shipLanded) { if (shipDoorsOpened && (_openFor += Time.deltaTime) >= 30f) ShipLeaveClientRpc(); return; }
+        Terminal terminal = FindObjectOfType<Terminal>();
+        if (StartOfRound.Instance.shipHasLanded && terminal != null && (terminal.orderedItemsFromTerminal.Count > 0 || terminal.vehicleInDropship)
+            && (shipTimer += Time.deltaTime) >= 40f) LandWithOrder(terminal);
+    }
+
+    /// <summary>The dropship lands with the terminal's queued order and a bought cruiser; its timer starts again.</summary>
     public void LandWithOrder(Terminal terminal)
     {
         itemsToDeliver = terminal.orderedItemsFromTerminal.ToList();
         terminal.orderedItemsFromTerminal.Clear();
         terminal.numberOfItemsInDropship = 0;
         deliveringOrder = itemsToDeliver.Count > 0;
+        deliveringVehicle = terminal.vehicleInDropship;
         shipLanded = true;
         shipDoorsOpened = false;
-        Console.WriteLine($"[dropship] landed with {itemsToDeliver.Count} item(s)");
+        shipTimer = _openFor = 0f;
+        Console.WriteLine($"[dropship] landed with {itemsToDeliver.Count} item(s){(deliveringVehicle ? " and the cruiser" : "")}");
     }
 
-    /// <summary>Someone opens the landed dropship: its items come out beside it.</summary>
+    /// <summary>Someone opens the landed dropship: its items come out beside it, the cruiser where it stands.</summary>
     public void OpenShipDoorsOnServer()
     {
         if (!shipLanded || shipDoorsOpened) return;
@@ -144,7 +158,13 @@ public class ItemDropship : NetworkBehaviour
                 transform.position + new Vector3(i * 0.5f, 0f, 0f), Quaternion.identity);
             item.GetComponent<NetworkObject>().Spawn();
         }
-        Console.WriteLine($"[dropship] doors open: {itemsToDeliver.Count} item(s) delivered");
+        if (deliveringVehicle)
+        {
+            Instantiate(terminal.buyableVehicles[terminal.orderedVehicleFromTerminal].vehiclePrefab, transform.position, Quaternion.identity).GetComponent<NetworkObject>().Spawn();
+            terminal.orderedVehicleFromTerminal = -1;
+            terminal.vehicleInDropship = false;
+        }
+        Console.WriteLine($"[dropship] doors open: {itemsToDeliver.Count} item(s){(deliveringVehicle ? " and the cruiser" : "")} delivered");
         itemsToDeliver.Clear();
         shipDoorsOpened = true;
     }
@@ -152,7 +172,7 @@ public class ItemDropship : NetworkBehaviour
     /// <summary>The dropship flies off.</summary>
     public void ShipLeaveClientRpc()
     {
-        deliveringOrder = false;
+        deliveringOrder = deliveringVehicle = false;
         shipLanded = false;
         shipDoorsOpened = false;
         Console.WriteLine("[dropship] leaves");

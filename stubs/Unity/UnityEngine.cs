@@ -125,9 +125,23 @@ namespace UnityEngine
         public T GetComponentInChildren<T>() => transform.GetComponentInChildren<T>();
         public T[] GetComponentsInChildren<T>() => transform.GetComponentsInChildren<T>();
 
+        /// <summary>A copy of this object, its components and children; references to objects inside it point at their copies.</summary>
         internal GameObject Clone(Transform parent)
         {
+            var copies = new Dictionary<Object, Object>();
+            GameObject copy = Clone(parent, copies);
+            foreach (var cc in copies.Values.OfType<Component>().Where(c => !(c is Transform)))
+                foreach (var f in AllFields(cc.GetType()))
+                    if (f.GetValue(cc) is Object o && copies.TryGetValue(o, out Object to)) f.SetValue(cc, to);
+            foreach (var cc in copies.Values.OfType<MonoBehaviour>()) cc.Invoke("Awake");
+            return copy;
+        }
+
+        private GameObject Clone(Transform parent, Dictionary<Object, Object> copies)
+        {
             var copy = new GameObject(name);
+            copies[this] = copy;
+            copies[transform] = copy.transform;
             copy.transform.SetParent(parent, false);
             copy.transform.localPosition = transform.localPosition;
             foreach (var c in Components.Where(c => !(c is Transform)))
@@ -136,9 +150,9 @@ namespace UnityEngine
                 foreach (var f in AllFields(c.GetType())) f.SetValue(cc, f.GetValue(c));
                 cc.gameObject = copy;
                 copy.Components.Add(cc);
+                copies[c] = cc;
             }
-            foreach (var child in transform.Children.ToArray()) child.gameObject.Clone(copy.transform);
-            foreach (var cc in copy.Components.OfType<MonoBehaviour>().ToArray()) cc.Invoke("Awake");
+            foreach (var child in transform.Children.ToArray()) child.gameObject.Clone(copy.transform, copies);
             return copy;
         }
 

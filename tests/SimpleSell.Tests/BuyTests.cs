@@ -63,7 +63,7 @@ namespace SimpleSell.Tests
             int from = HUDManager.ChatLines.Count;
             Event("dropship open", 3f);
             Assert.Equal(640, Game.Terminal.groupCredits);
-            Assert.Equal(25f, Game.Dropship.shipTimer); // sent off early, back sooner for the next batch
+            Assert.InRange(Game.Dropship.shipTimer, 25f, 26.5f); // sent off early, its timer counting on from 25 s: back sooner for the next batch
             Event("dropship land");
             Event("dropship open", 3f);
             Event("dropship land");
