@@ -252,6 +252,7 @@ namespace Host
                     ulong steamId = Player(int.Parse(words[1])).playerSteamId;
                     Console.WriteLine($"WhitelistInfo.IsWhitelisted({steamId}) = {SimpleSell.WhitelistInfo.IsWhitelisted(steamId)}");
                     return true;
+                case "sellapi" when words.Length > 1: return CallSellApi(words[1], string.Join(" ", words.Skip(2)));
                 case "cruiser": AddCruiser(words.ElementAtOrDefault(1) == "away" ? new Vector3(90, 0, 60) : words.ElementAtOrDefault(1) == "magnet" ? new Vector3(-14, 0, 0) : CruiserParking, words.ElementAtOrDefault(1) == "magnet"); return true;
                 case "spawn": if (words.Length < 3) return false; Spawn(words[1] == "cruiser", words.Skip(2).ToArray()); return true;
                 case "stand": if (words.Length < 5) return false; Stand(words[1] == "cruiser", new Vector3(float.Parse(words[2]), float.Parse(words[3]), float.Parse(words[4]))); return true;
@@ -269,6 +270,21 @@ namespace Host
                 case "rpc": Rpc(ulong.Parse(words[1]), words[2], words.Skip(3).ToArray()); return true;
                 default: return false;
             }
+        }
+
+        /// <summary>What a companion plugin calls on SellApi: the gear list, or NoteDeskBlocked / ForgetPlacement
+        /// on the newest item of that name.</summary>
+        public bool CallSellApi(string call, string name)
+        {
+            if (call == "gear") { Console.WriteLine("SellApi.GearItems() = " + string.Join(", ", SimpleSell.SellApi.GearItems())); return true; }
+            if (call != "blocked" && call != "forget") return false;
+            var obj = UnityEngine.Object.FindObjectsByType<GrabbableObject>(FindObjectsSortMode.None)
+                .LastOrDefault(o => o.itemProperties.itemName.Equals(name, StringComparison.OrdinalIgnoreCase))
+                ?? throw new InvalidOperationException("no " + name);
+            if (call == "blocked") SimpleSell.SellApi.NoteDeskBlocked(obj);
+            else SimpleSell.SellApi.ForgetPlacement(obj);
+            Console.WriteLine($"SellApi.{(call == "blocked" ? "NoteDeskBlocked" : "ForgetPlacement")}({obj.itemProperties.itemName})");
+            return true;
         }
 
         /// <summary>
