@@ -172,7 +172,12 @@ namespace Host
             var buyCruiser = ScriptableObject.CreateInstance<TerminalNode>();
             buyCruiser.buyVehicleIndex = 0;
             buyCruiser.itemCost = 370;
-            nouns.Add(new CompatibleNoun { noun = cruiser, result = buyCruiser });
+            var askCruiser = ScriptableObject.CreateInstance<TerminalNode>();
+            askCruiser.buyVehicleIndex = 0;
+            askCruiser.itemCost = 370;
+            askCruiser.isConfirmationNode = true;
+            askCruiser.terminalOptions = new[] { new CompatibleNoun { noun = cruiser, result = buyCruiser } };
+            nouns.Add(new CompatibleNoun { noun = cruiser, result = askCruiser });
             keywords.Add(cruiser);
             Terminal.buyableVehicles = new[] { new BuyableVehicle { vehicleDisplayName = "Company Cruiser", creditsWorth = 370, vehiclePrefab = CruiserPrefab() } };
             buy.compatibleNouns = nouns.ToArray();

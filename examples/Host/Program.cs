@@ -1,7 +1,8 @@
 // The start: reads lines from standard input. A line starting with '/' (or any text after
 // "say ") is typed by the host into the chat; other lines are event words (see README). Leading
-// "load" lines load companion plugins before the round starts, as the loader does. After each
-// line a few simulated seconds pass; chat lines appear on standard output.
+// "load" lines load companion plugins before the round starts, as the loader does (a later one is
+// refused). A line that can't be done is reported and the run goes on. After each line three
+// simulated seconds pass; chat lines appear on standard output.
 using System;
 using System.IO;
 
@@ -28,6 +29,11 @@ namespace Host
                 if (line.Length == 0 || line.StartsWith("#")) continue;
                 if (!line.StartsWith("load ")) StartRound();
                 Console.WriteLine("> " + line);
+                if (started && line.StartsWith("load "))
+                {
+                    Console.WriteLine("(too late: the loader loads companions before the round starts)");
+                    continue;
+                }
                 try
                 {
                     if (line.StartsWith("/")) host.Type(line);
@@ -35,7 +41,7 @@ namespace Host
                     else if (!host.Event(line.Split(' ', StringSplitOptions.RemoveEmptyEntries)))
                         Console.WriteLine("(unknown event word: " + line + ")");
                 }
-                catch (Exception e) when (e is FormatException || e is IndexOutOfRangeException || e is InvalidOperationException)
+                catch (Exception e)
                 {
                     Console.WriteLine("(can't do that: " + e.Message + ")");
                 }
