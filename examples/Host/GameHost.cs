@@ -9,7 +9,6 @@ using System.Reflection;
 using BepInEx;
 using BepInEx.Bootstrap;
 using GameNetcodeStuff;
-using HarmonyLib;
 using TMPro;
 using Unity.Netcode;
 using Unity.Netcode.Transports;
@@ -32,13 +31,8 @@ namespace Host
         /// <summary>The loader's part: a config folder, the plugin table entry, the plugin component.</summary>
         public static GameHost Start(string configDir)
         {
-            EngineLoop.Reset();
-            HUDManager.ChatLines.Clear();
-            Chainloader.PluginInfos.Clear();
-            new Harmony("host.loader").UnpatchAll("local.simplesell"); // a new start is a new process: no patches yet
             Paths.ConfigPath = configDir;
             Directory.CreateDirectory(configDir);
-            ResetPluginState();
 
             var host = new GameHost();
             var loader = host._loader = new GameObject("BepInEx_Manager");
@@ -50,22 +44,6 @@ namespace Host
             };
             host.BuildScene();
             return host;
-        }
-
-        /// <summary>A new process: every static field of the plugin starts from its initializer again.</summary>
-        private static void ResetPluginState()
-        {
-            foreach (System.Type t in typeof(SimpleSell.Plugin).Assembly.GetTypes().Where(t => !t.ContainsGenericParameters))
-            {
-                foreach (FieldInfo f in t.GetFields(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                    if (!f.IsLiteral && !f.IsInitOnly) f.SetValue(null, f.FieldType.IsValueType ? Activator.CreateInstance(f.FieldType) : null);
-                if (t.TypeInitializer == null) continue;
-                var rerun = new System.Reflection.Emit.DynamicMethod("rerun", null, System.Type.EmptyTypes, t.Module, true);
-                var il = rerun.GetILGenerator();
-                il.Emit(System.Reflection.Emit.OpCodes.Call, t.TypeInitializer); // reflection runs a type initializer only once
-                il.Emit(System.Reflection.Emit.OpCodes.Ret);
-                rerun.Invoke(null, null);
-            }
         }
 
         private void BuildScene()
@@ -223,9 +201,14 @@ namespace Host
             var buyCruiser = ScriptableObject.CreateInstance<TerminalNode>();
             buyCruiser.buyVehicleIndex = 0;
             buyCruiser.itemCost = 370;
-            nouns.Add(new CompatibleNoun { noun = cruiser, result = buyCruiser });
+            var askCruiser = ScriptableObject.CreateInstance<TerminalNode>();
+            askCruiser.buyVehicleIndex = 0;
+            askCruiser.itemCost = 370;
+            askCruiser.isConfirmationNode = true;
+            askCruiser.terminalOptions = new[] { new CompatibleNoun { noun = cruiser, result = buyCruiser } };
+            nouns.Add(new CompatibleNoun { noun = cruiser, result = askCruiser });
             keywords.Add(cruiser);
-            Terminal.buyableVehicles = new[] { new BuyableVehicle { vehicleDisplayName = "Company Cruiser", creditsWorth = 370 } };
+            Terminal.buyableVehicles = new[] { new BuyableVehicle { vehicleDisplayName = "Company Cruiser", creditsWorth = 370, vehiclePrefab = CruiserPrefab() } };
             buy.compatibleNouns = nouns.ToArray();
             Terminal.terminalNodes = ScriptableObject.CreateInstance<TerminalNodesList>();
             Terminal.terminalNodes.allKeywords = keywords.ToArray();
@@ -303,6 +286,7 @@ namespace Host
                     ulong steamId = Player(int.Parse(words[1])).playerSteamId;
                     Console.WriteLine($"WhitelistInfo.IsWhitelisted({steamId}) = {SimpleSell.WhitelistInfo.IsWhitelisted(steamId)}");
                     return true;
+                case "sellapi" when words.Length > 1: return CallSellApi(words[1], string.Join(" ", words.Skip(2)));
                 case "cruiser": AddCruiser(words.ElementAtOrDefault(1) == "away" ? new Vector3(90, 0, 60) : words.ElementAtOrDefault(1) == "magnet" ? new Vector3(-14, 0, 0) : CruiserParking, words.ElementAtOrDefault(1) == "magnet"); return true;
                 case "spawn": if (words.Length < 3) return false; Spawn(words[1] == "cruiser", words.Skip(2).ToArray()); return true;
                 case "stand": if (words.Length < 5) return false; Stand(words[1] == "cruiser", new Vector3(float.Parse(words[2]), float.Parse(words[3]), float.Parse(words[4]))); return true;
@@ -322,9 +306,24 @@ namespace Host
             }
         }
 
+        /// <summary>What a companion plugin calls on SellApi: the gear list, or NoteDeskBlocked / ForgetPlacement
+        /// on the newest item of that name.</summary>
+        public bool CallSellApi(string call, string name)
+        {
+            if (call == "gear") { Console.WriteLine("SellApi.GearItems() = " + string.Join(", ", SimpleSell.SellApi.GearItems())); return true; }
+            if (call != "blocked" && call != "forget") return false;
+            var obj = UnityEngine.Object.FindObjectsByType<GrabbableObject>(FindObjectsSortMode.None)
+                .LastOrDefault(o => o.itemProperties.itemName.Equals(name, StringComparison.OrdinalIgnoreCase))
+                ?? throw new InvalidOperationException("no " + name);
+            if (call == "blocked") SimpleSell.SellApi.NoteDeskBlocked(obj);
+            else SimpleSell.SellApi.ForgetPlacement(obj);
+            Console.WriteLine($"SellApi.{(call == "blocked" ? "NoteDeskBlocked" : "ForgetPlacement")}({obj.itemProperties.itemName})");
+            return true;
+        }
+
         /// <summary>
         /// The loader's part for a companion plugin: its plugin table entry and component (SimpleBuy:
-        /// the entry only). Options set up its state: simplelobby trust=1,2 allow=stock,sell;
+        /// the entry only). Options set up its state: simplelobby trust=1,2 allow=stock,sell firewall=on;
         /// simplehq bank=350 tournament=on.
         /// </summary>
         public void Load(string name, params string[] options)
@@ -337,6 +336,7 @@ namespace Host
                     if (opt.TryGetValue("trust", out string trust))
                         foreach (string slot in trust.Split(',')) lobby.Whitelist.Add(Player(int.Parse(slot)).playerSteamId);
                     if (opt.TryGetValue("allow", out string allow)) lobby.Commands = allow;
+                    lobby.ItemFirewall = opt.TryGetValue("firewall", out string firewall) && firewall != "off";
                     break;
                 case "simplehq":
                     var hq = LoadPlugin<SimpleHQ.SimpleHQPlugin>();
@@ -369,22 +369,33 @@ namespace Host
         /// <summary>Where the cruiser parks by the ship door, within the transfer range.</summary>
         public static readonly Vector3 CruiserParking = new Vector3(-18, 0, 4);
 
-        /// <summary>The cruiser stands at a world position: a body with a solid collider and a bed
-        /// its items ride on. Magneted, the ship's magnet holds it, so it moves with the ship.</summary>
+        /// <summary>The cruiser the store sells (an inactive prefab): a body with a solid collider and a bed its items ride on.</summary>
+        private static GameObject CruiserPrefab()
+        {
+            var go = new GameObject("CompanyCruiser");
+            go.AddComponent<NetworkObject>();
+            go.AddComponent<VehicleController>();
+            var body = new GameObject("Body");
+            body.transform.SetParent(go.transform, false);
+            body.AddComponent<BoxCollider>().size = new Vector3(3, 2, 6);
+            var bed = new GameObject("CruiserBed");
+            bed.transform.SetParent(go.transform, false);
+            var region = bed.AddComponent<PlayerPhysicsRegion>();
+            region.physicsTransform = go.transform;
+            go.SetActive(false);
+            return go;
+        }
+
+        /// <summary>The cruiser (the one here, else a new one) stands at a world position. Magneted, the
+        /// ship's magnet holds it, so it moves with the ship.</summary>
         public VehicleController AddCruiser(Vector3 position, bool magneted)
         {
+            if (Cruiser == null) Cruiser = UnityEngine.Object.FindObjectOfType<VehicleController>();
             if (Cruiser == null)
             {
-                var go = new GameObject("CompanyCruiser");
-                go.AddComponent<NetworkObject>().Spawn();
-                Cruiser = go.AddComponent<VehicleController>();
-                var body = new GameObject("Body");
-                body.transform.SetParent(go.transform, false);
-                body.AddComponent<BoxCollider>().size = new Vector3(3, 2, 6);
-                var bed = new GameObject("CruiserBed");
-                bed.transform.SetParent(go.transform, false);
-                var region = bed.AddComponent<PlayerPhysicsRegion>();
-                region.physicsTransform = go.transform;
+                var go = UnityEngine.Object.Instantiate(Terminal.buyableVehicles[0].vehiclePrefab);
+                go.GetComponent<NetworkObject>().Spawn();
+                Cruiser = go.GetComponent<VehicleController>();
             }
             Cruiser.transform.SetParent(magneted ? Round.elevatorTransform : null, false);
             Cruiser.transform.position = position;
@@ -581,13 +592,17 @@ namespace Host
             return new Vector3(f[0], f[1], f[2]);
         }
 
-        /// <summary>A client's server RPC on the target reaches the host through its type's __rpc_handler, with the sender's id.</summary>
+        /// <summary>A client's server RPC on the target reaches the host through its type's __rpc_handler, with the
+        /// sender's id; SimpleLobby, when loaded, knows the sender while the handler runs.</summary>
         public static void ServerRpc(ulong client, NetworkBehaviour target, string method, params object[] values)
         {
             var handler = target.GetType().GetMethod("__rpc_handler_" + XXHash.Hash32(method), BindingFlags.NonPublic | BindingFlags.Static)
                 ?? throw new InvalidOperationException("no server RPC " + target.GetType().Name + "." + method);
             var rpcParams = new __RpcParams { Server = new ServerRpcParams { Receive = new ServerRpcReceiveParams { SenderClientId = client } } };
-            handler.Invoke(null, new object[] { target, new FastBufferReader(values), rpcParams });
+            var lobby = UnityEngine.Object.FindObjectOfType<SimpleLobby.SimpleLobbyPlugin>();
+            if (lobby != null) lobby.RemoteSender = client;
+            try { handler.Invoke(null, new object[] { target, new FastBufferReader(values), rpcParams }); }
+            finally { if (lobby != null) lobby.RemoteSender = ulong.MaxValue; }
         }
 
         public GameObject Moon;

@@ -75,7 +75,6 @@ namespace UnityEngine
             GameObject source = original as GameObject ?? (original as Component)?.gameObject;
             if (source == null) throw new ArgumentException("Instantiate needs a GameObject or a component");
             GameObject copy = source.Clone(parent);
-            copy.transform.rotation = rotation;
             copy.transform.position = position;
             if (original is GameObject) return copy as T;
             int index = source.Components.IndexOf((Component)(object)original);
@@ -100,8 +99,6 @@ namespace UnityEngine
         private bool _active = true;
         public Transform transform { get; }
         public GameObject gameObject => this;
-        public string tag { get; set; } = "Untagged";
-        public int layer { get; set; }
 
         public GameObject() : this("New Game Object") { }
         public GameObject(string name)
@@ -129,9 +126,23 @@ namespace UnityEngine
         public T GetComponentInChildren<T>() => transform.GetComponentInChildren<T>();
         public T[] GetComponentsInChildren<T>() => transform.GetComponentsInChildren<T>();
 
+        /// <summary>A copy of this object, its components and children; references to objects inside it point at their copies.</summary>
         internal GameObject Clone(Transform parent)
         {
+            var copies = new Dictionary<Object, Object>();
+            GameObject copy = Clone(parent, copies);
+            foreach (var cc in copies.Values.OfType<Component>().Where(c => !(c is Transform)))
+                foreach (var f in AllFields(cc.GetType()))
+                    if (f.GetValue(cc) is Object o && copies.TryGetValue(o, out Object to)) f.SetValue(cc, to);
+            foreach (var cc in copies.Values.OfType<MonoBehaviour>()) cc.Invoke("Awake");
+            return copy;
+        }
+
+        private GameObject Clone(Transform parent, Dictionary<Object, Object> copies)
+        {
             var copy = new GameObject(name);
+            copies[this] = copy;
+            copies[transform] = copy.transform;
             copy.transform.SetParent(parent, false);
             copy.transform.localPosition = transform.localPosition;
             foreach (var c in Components.Where(c => !(c is Transform)))
@@ -140,9 +151,9 @@ namespace UnityEngine
                 foreach (var f in AllFields(c.GetType())) f.SetValue(cc, f.GetValue(c));
                 cc.gameObject = copy;
                 copy.Components.Add(cc);
+                copies[c] = cc;
             }
-            foreach (var child in transform.Children.ToArray()) child.gameObject.Clone(copy.transform);
-            foreach (var cc in copy.Components.OfType<MonoBehaviour>().ToArray()) cc.Invoke("Awake");
+            foreach (var child in transform.Children.ToArray()) child.gameObject.Clone(copy.transform, copies);
             return copy;
         }
 
@@ -159,7 +170,6 @@ namespace UnityEngine
         private GameObject _gameObject;
         public GameObject gameObject { get => _gameObject; internal set { _gameObject = value; name = value.name; } }
         public Transform transform => gameObject.transform;
-        public string tag => gameObject.tag;
 
         public T GetComponent<T>() => gameObject.Components.Where(c => !c.Destroyed).OfType<T>().FirstOrDefault();
         public T[] GetComponents<T>() => gameObject.Components.Where(c => !c.Destroyed).OfType<T>().ToArray();
@@ -186,15 +196,10 @@ namespace UnityEngine
         internal readonly List<Transform> Children = new List<Transform>();
         private Transform _parent;
         public Vector3 localPosition { get; set; }
-        public Quaternion rotation { get; set; } = Quaternion.identity;
-        public Quaternion localRotation { get => rotation; set => rotation = value; }
-        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
         public Vector3 localScale { get; set; } = Vector3.one;
 
         public Transform parent { get => _parent; set => SetParent(value); }
         public Transform root => _parent == null ? this : _parent.root;
-        public int childCount => Children.Count;
-        public Transform GetChild(int index) => Children[index];
 
         public Vector3 position
         {
@@ -226,7 +231,6 @@ namespace UnityEngine
     public class Behaviour : Component
     {
         public bool enabled { get; set; } = true;
-        public bool isActiveAndEnabled => enabled && gameObject.activeInHierarchy;
     }
 
     public class Collider : Component
@@ -259,7 +263,6 @@ namespace UnityEngine
         internal readonly float Until;
         public WaitForSecondsRealtime(float time) { Until = Time.realtimeSinceStartup + time; }
     }
-    public class WaitForEndOfFrame : YieldInstruction { }
 
     public class MonoBehaviour : Behaviour
     {
@@ -272,7 +275,6 @@ namespace UnityEngine
             return co;
         }
         public void StopCoroutine(Coroutine routine) { if (routine != null) routine.Done = true; }
-        public void StopAllCoroutines() { foreach (var c in EngineLoop.Coroutines.Where(c => c.Owner == this)) c.Done = true; }
 
         internal void Invoke(string method)
         {
@@ -289,7 +291,6 @@ namespace UnityEngine
         public static float time { get; internal set; }
         public static float deltaTime { get; internal set; }
         public static float realtimeSinceStartup { get; internal set; }
-        public static float unscaledTime => realtimeSinceStartup;
         public static int frameCount { get; internal set; }
     }
 
@@ -384,13 +385,6 @@ namespace UnityEngine
         public Vector3 normal { get; set; }
         public Collider collider { get; set; }
         public float distance { get; set; }
-    }
-
-    public static class Debug
-    {
-        public static void Log(object message) => Console.WriteLine(message);
-        public static void LogWarning(object message) => Console.WriteLine(message);
-        public static void LogError(object message) => Console.Error.WriteLine(message);
     }
 }
 
