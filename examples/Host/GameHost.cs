@@ -312,9 +312,7 @@ namespace Host
         {
             if (call == "gear") { Console.WriteLine("SellApi.GearItems() = " + string.Join(", ", SimpleSell.SellApi.GearItems())); return true; }
             if (call != "blocked" && call != "forget") return false;
-            var obj = UnityEngine.Object.FindObjectsByType<GrabbableObject>(FindObjectsSortMode.None)
-                .LastOrDefault(o => o.itemProperties.itemName.Equals(name, StringComparison.OrdinalIgnoreCase))
-                ?? throw new InvalidOperationException("no " + name);
+            var obj = Newest(name) ?? throw new InvalidOperationException("no " + name);
             if (call == "blocked") SimpleSell.SellApi.NoteDeskBlocked(obj);
             else SimpleSell.SellApi.ForgetPlacement(obj);
             Console.WriteLine($"SellApi.{(call == "blocked" ? "NoteDeskBlocked" : "ForgetPlacement")}({obj.itemProperties.itemName})");
@@ -448,11 +446,14 @@ namespace Host
         /// placed on the surface there (PlaceGrabbableObject) or dropped (SetObjectAsNoLongerHeld).</summary>
         public GrabbableObject PutDown(string name, bool drop)
         {
-            var obj = UnityEngine.Object.FindObjectsByType<GrabbableObject>(FindObjectsSortMode.None)
-                .LastOrDefault(o => !o.isHeld && o.itemProperties.itemName.Equals(name, StringComparison.OrdinalIgnoreCase));
+            var obj = Newest(name);
             if (obj == null) { Console.WriteLine("(no " + name + " to pick up)"); return null; }
             return PutDown(obj, drop);
         }
+
+        /// <summary>The newest item of that name that nobody holds.</summary>
+        private static GrabbableObject Newest(string name) => UnityEngine.Object.FindObjectsByType<GrabbableObject>(FindObjectsSortMode.None)
+            .LastOrDefault(o => !o.isHeld && o.itemProperties.itemName.Equals(name, StringComparison.OrdinalIgnoreCase));
 
         public GrabbableObject PutDown(GrabbableObject obj, bool drop)
         {
@@ -490,7 +491,7 @@ namespace Host
         {
             Round.StartGame();
             bool company = moon.StartsWith("comp") || moon.StartsWith("gord");
-            Round.currentLevel = Round.levels[company ? 3 : Math.Max(0, Array.IndexOf(new[] { "experimentation", "rend", "titan" }, moon))];
+            Round.currentLevel = Round.levels[company ? 3 : Math.Max(0, Array.FindIndex(Round.levels, l => l.PlanetName.Equals(moon, StringComparison.OrdinalIgnoreCase)))];
             Round.inShipPhase = false;
             Round.shipHasLanded = true;
             var dropship = new GameObject("ItemShip");
