@@ -299,6 +299,9 @@ namespace SimpleSell.Commands
             {
                 if (!_hasPending || _pendingLines == null || _pendingLines.Count == 0)
                 { ChatUtil.Send("Nothing waiting for confirmation."); return; }
+                // A batched run refuses the confirmed order too; it stays pending.
+                if (BatchActive)
+                { ChatUtil.Send("A batched order is still being delivered (" + BatchStatus() + "). Wait for it or /buy cancel."); return; }
                 // The pending order is cleared before it runs, so a second /buy confirm cannot
                 // place it twice.
                 List<OrderLine> pending = _pendingLines;

@@ -316,17 +316,15 @@ namespace SimpleSell.Commands
                     ChatUtil.Send($"{target.playerUsername} has no Steam ID (LAN?) — can't ban persistently. /kick works.");
                     return;
                 }
-                // Both ids are checked, so a whitelisted claimed id also blocks the ban, just as
-                // the verified id does.
-                if (PersistedIdList.Whitelist.Contains(steamId) ||
-                    PersistedIdList.Whitelist.Contains(target.playerSteamId))
+                // Only the id banned is checked: a claimed id can be forged to match a whitelisted one.
+                if (PersistedIdList.Whitelist.Contains(steamId))
                 {
                     ChatUtil.SendPrivate($"{target.playerUsername} is whitelisted — not bannable. /whitelist remove {target.playerUsername} first, then /ban.");
                     return;
                 }
                 PersistedIdList.Bans.Add(steamId, target.playerUsername);
-                // If the claimed id differs from the verified one, ban the claimed id too.
-                if (steamId != target.playerSteamId && target.playerSteamId != 0)
+                // If the claimed id differs from the verified one, ban the claimed id too, unless it is whitelisted.
+                if (steamId != target.playerSteamId && target.playerSteamId != 0 && !PersistedIdList.Whitelist.Contains(target.playerSteamId))
                 {
                     PersistedIdList.Bans.Add(target.playerSteamId, target.playerUsername + " (claimed id)");
                     Plugin.Logger.LogWarning($"[Ban] {target.playerUsername} claimed {target.playerSteamId} but Steam says {steamId}; banned both.");

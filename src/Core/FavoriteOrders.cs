@@ -43,12 +43,21 @@ namespace SimpleSell.Core
                     }
                 }
             }
-            catch (Exception ex) { Plugin.Logger.LogError("[Favorites] load: " + ex.Message); }
+            catch (Exception ex)
+            {
+                Plugin.Logger.LogError("[Favorites] load: " + ex.Message);
+                // A failed read is not kept: the next call reads the file again, and Save never
+                // rewrites the file from what this one got.
+                var partial = _cache;
+                _cache = null;
+                return partial;
+            }
             return _cache;
         }
 
         private static void Save()
         {
+            if (_cache == null) return; // the file couldn't be read, so it is left as it is
             try
             {
                 var lines = new List<string> { "# SimpleSell /buy favourites: name=order code. Edit while the game is closed." };

@@ -584,7 +584,7 @@ namespace SimpleSell.Core
                         return;
                     }
                     // The filter matches a substring after the alias is applied, so "shot" matches
-                    // every item whose name contains it.
+                    // every item whose name contains it; a category word matches its items instead.
                     itemFilter = Normalize(ItemNameResolver.ApplyAlias(bare));
                 }
                 VehicleController vehicle = UnityEngine.Object.FindObjectOfType<VehicleController>();
@@ -627,7 +627,7 @@ namespace SimpleSell.Core
                 SetTally(store, matched.Count);
 
                 List<(GrabbableObject Obj, ScrapLocation Loc)> items = matched
-                    .Where(x => itemFilter == null || Normalize(x.Obj.itemProperties.itemName).Contains(itemFilter))
+                    .Where(x => itemFilter == null || (TryCategory(arg, out _) ? IsTwoHanded(x.Obj) : Normalize(x.Obj.itemProperties.itemName).Contains(itemFilter)))
                     .Where(x => shellFilter < 0 || (x.Obj is ShotgunItem sg && ShellsOf(sg) == shellFilter))
                     .ToList();
 

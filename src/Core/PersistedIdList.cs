@@ -72,7 +72,8 @@ internal sealed class PersistedIdList
         }
         var map = Load();
         bool added = !map.ContainsKey(steamId);
-        map[steamId] = string.IsNullOrWhiteSpace(name) ? "?" : name;
+        // The list's separators become spaces in the name, so it reads back as one entry.
+        map[steamId] = string.IsNullOrWhiteSpace(name) ? "?" : name.Replace(';', ' ').Replace('|', ' ');
         Save();
         return added;
     }

@@ -240,9 +240,9 @@ namespace SimpleSell.Features
             error = null;
             decided = false;
             if (candidates.Count == 0) return false;
-            // Several candidates that share one ItemIndex count as a single match, and the first
-            // one is taken.
-            if (candidates.Select(e => e.ItemIndex).Distinct().Count() == 1)
+            // Several candidates that share one ItemIndex (and are all items or all vehicles) count
+            // as a single match, and the first one is taken.
+            if (candidates.Select(e => (e.ItemIndex, e.IsVehicle)).Distinct().Count() == 1)
             {
                 match = candidates[0];
                 decided = true;

@@ -96,10 +96,9 @@ internal static class LobbyGuard
             // The verified id wins over the claimed one. If neither is known, id stays 0 and only
             // a kick follows.
             ulong id = verified != 0 ? verified : steam;
-            // Never ban anyone on the whitelist, by either id.
-            bool safe = (verified != 0 && PersistedIdList.Whitelist.Contains(verified))
-                     || (steam != 0 && PersistedIdList.Whitelist.Contains(steam));
-            // A whitelist hit on either id stops the whole step: no ban, no flag and no kick.
+            // Never ban a whitelisted id; the one checked is the id banned, as a claimed id can be forged.
+            bool safe = PersistedIdList.Whitelist.Contains(id);
+            // A whitelist hit stops the whole step: no ban, no flag and no kick.
             if (safe)
             {
                 Plugin.Logger.LogWarning($"[RpcFirewall] NOT banning {who} ({id}): whitelisted. Refused only. Reason: {reason}");
@@ -110,8 +109,8 @@ internal static class LobbyGuard
             {
                 PersistedIdList.Bans.Add(id, who + " (auto: forged RPC)");
                 // When the claimed id differs from the verified one, both go on the ban list, so a
-                // rejoin under either id is caught.
-                if (steam != 0 && steam != id)
+                // rejoin under either id is caught; a whitelisted claimed id stays off it.
+                if (steam != 0 && steam != id && !PersistedIdList.Whitelist.Contains(steam))
                     PersistedIdList.Bans.Add(steam, who + " (auto: forged RPC, claimed id)");
                 Plugin.Logger.LogWarning($"[RpcFirewall] AUTO-BAN {who} steam {id}"
                     + (steam != 0 && steam != id ? $" (+claimed {steam})" : "") + $" client {clientId}: {reason}. /unban {who} to lift; [Firewall] BanForgedRpc = false to stop auto-bans.");
@@ -308,9 +307,9 @@ internal static class LobbyTagFeature
                 foreach (string key in ModTagKeys)
                 {
                     string v = l.GetData(key);
-                    // Only non-empty values are saved, so restoring never writes an empty tag
-                    // back.
-                    if (!string.IsNullOrEmpty(v)) _saved[key] = v;
+                    // Only non-empty values other than the placeholder are saved, so restoring never
+                    // writes an empty tag or the placeholder back.
+                    if (!string.IsNullOrEmpty(v) && v != "f") _saved[key] = v;
                     // "f" is written whether or not the key had a value before.
                     l.SetData(key, "f");
                 }

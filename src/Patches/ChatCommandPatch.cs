@@ -35,7 +35,8 @@ namespace SimpleSell.Patches
                 if (players == null || playerId < 0 || playerId >= players.Length) return true;
                 var player = players[playerId];
                 if (player == null || !player.isPlayerControlled) return true;
-                // Trusted clients only.
+                // Trusted clients only, and playerId must be the real sender's where the RPC handler recorded it.
+                if (Features.RpcFirewall.RemoteSender(out ulong sender) && sender != player.actualClientId) return true;
                 if (!Core.LobbyBridge.IsTrustedClient(player.actualClientId)) return true;
                 // Bank sales are left to vanilla.
                 if (CommandRouter.SimpleHQLoaded)

@@ -54,10 +54,12 @@ namespace SimpleSell.Tests
         public void C18_ThirtyItemsGoInBatchesOfTwelveEachChargedWhenSent()
         {
             Game.Land("company", 0.8f);
+            Reply("/buy 2 zap"); // waits for /buy confirm
             var start = Say("/buy 30 flashlight");
             Assert.Contains("Big order: Flashlight x30 = 30 items, 450 credits. Sending in 3 batches of up to 12;", start[0]);
             Assert.EndsWith("Batch 1/3 sent (12 items: Flashlight x12) for 180 credits. 820 left.", start[1]);
             Assert.StartsWith("A batched order is still being delivered (1/3 batches sent, 18 item(s) still queued)", Reply("/buy shovel"));
+            Assert.StartsWith("A batched order is still being delivered (1/3 batches sent, 18 item(s) still queued)", Reply("/buy confirm"));
             Event("dropship land");
             Assert.Equal(820, Game.Terminal.groupCredits); // the next batch waits until this one is opened
             int from = HUDManager.ChatLines.Count;
@@ -86,6 +88,8 @@ namespace SimpleSell.Tests
             Assert.Equal("Favourites: kit ORD-RY9C-6G", Reply("/buy favs"));
 
             Game = Start();
+            using (new System.IO.FileStream(System.IO.Path.Combine(ConfigDir, "SimpleSell.favorites.txt"), System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.None))
+                Assert.Equal("Favourites: none yet. /buy save <name> after an order.", Reply("/buy favs")); // the file can't be read once
             Assert.Equal("Favourites: kit ORD-RY9C-6G", Reply("/buy favs"));
             Assert.Equal("Deleted favourite 'kit'.", Reply("/buy delete kit"));
             Assert.Equal("Favourites: none yet. /buy save <name> after an order.", Reply("/buy favs"));

@@ -191,8 +191,9 @@ namespace SimpleSell.Tests
             Assert.Contains("Blocked banned player ? from joining.", o);
             Assert.Contains("Blocked banned player Mallory from joining.", o);
             Assert.Contains("[net] Player3 (client 3) connected", o);
+            Game.Round.allPlayerScripts.First(p => p.playerUsername == "Player3").playerUsername = "Rock|Paper;Scissors";
             Run("rpc 3 HUDManager.AddPlayerChatMessageServerRpc x 0");
-            Assert.Contains("BannedPlayers = 222|?;111|Mallory;333|Player3 (auto: forged RPC)", ConfigText);
+            Assert.Contains("BannedPlayers = 222|?;111|Mallory;333|Rock Paper Scissors (auto: forged RPC)", ConfigText);
         }
 
         [Fact]

@@ -132,6 +132,13 @@ namespace SimpleSell.Tests
             Assert.Equal("Organized 2 item(s).", Reply(Say("/organize equipment")));
             Assert.Equal("Organized 2 item(s).", Reply(Say("/organize flashlight")));
             Assert.Equal("No spot set for: Gold bar — put one where you want it and run /scrap set <item>.", Reply(Say("/organize gold bar")));
+            var gold = Find("Gold bar");
+            gold.itemProperties.twoHanded = true;
+            PutAt(gold, false, 6, 0, 0);
+            Say("/organize set 2h");
+            gold.transform.localPosition = Vector3.zero;
+            Assert.Equal("Organized 1 item(s).", Reply(Say("/organize 2h")));
+            Assert.Equal(new Vector3(6, 0.03f, 0), gold.transform.localPosition);
             Assert.StartsWith("Unknown item \"bogus\"", Reply(Say("/organize bogus")));
         }
 
