@@ -54,13 +54,13 @@ namespace SimpleSell.Core
             // Without an @ the whole query stays the name and shells stays -1, meaning any shell
             // count.
             if (string.IsNullOrEmpty(query) || query.IndexOf('@') < 0) return true; // no suffix, scope unchanged
-            Match m = ShellSuffix.Match(query.Trim());
-            if (!m.Success)
+            Match match = ShellSuffix.Match(query.Trim());
+            if (!match.Success)
             {
                 error = "@ goes after the gun's name: shotgun@0, shotgun@1 or shotgun@2.";
                 return false;
             }
-            name = m.Groups[1].Value.Trim();
+            name = match.Groups[1].Value.Trim();
             if (name.Length == 0)
             {
                 error = "Put the item before the @: shotgun@0, shotgun@1 or shotgun@2.";
@@ -68,7 +68,7 @@ namespace SimpleSell.Core
             }
             // NumberStyles.None refuses signs, spaces and separators, so only plain digits from 0
             // to MaxShells pass.
-            if (!int.TryParse(m.Groups[2].Value, NumberStyles.None, CultureInfo.InvariantCulture, out shells)
+            if (!int.TryParse(match.Groups[2].Value, NumberStyles.None, CultureInfo.InvariantCulture, out shells)
                 || shells < 0 || shells > MaxShells)
             {
                 shells = -1;
