@@ -202,7 +202,7 @@ namespace SimpleSell.Core
         private static int _lastScrapTally = -1, _lastEquipTally = -1;
 
         internal static int LastTally(AnchorStore store) => store == AnchorStore.Equipment ? _lastEquipTally : _lastScrapTally;
-        private static void SetTally(AnchorStore store, int n) { if (store == AnchorStore.Equipment) _lastEquipTally = n; else _lastScrapTally = n; }
+        private static void SetTally(AnchorStore store, int tally) { if (store == AnchorStore.Equipment) _lastEquipTally = tally; else _lastScrapTally = tally; }
 
         // refills the tallies with a read-only pass over the same classification /organize uses
         internal static void RefreshTallies()
@@ -212,22 +212,22 @@ namespace SimpleSell.Core
                 VehicleController vehicle = UnityEngine.Object.FindObjectOfType<VehicleController>();
                 Bounds? bounds = ScrapScanner.ComputeVehicleBounds(vehicle);
                 bool atCompany = DeskHelper.HasSellDesk();
-                int scrapN = 0, equipN = 0;
+                int scrapCount = 0, equipCount = 0;
                 foreach (GrabbableObject o in UnityEngine.Object.FindObjectsByType<GrabbableObject>(FindObjectsSortMode.None))
                 {
                     if (o == null) continue;
-                    bool isS = IsEligibleScrap(o);
+                    bool isScrap = IsEligibleScrap(o);
                     // An item counts as scrap or as equipment, never both. Scrap is checked first.
-                    bool isE = !isS && IsEligibleEquipment(o);
-                    if (!isS && !isE) continue;
+                    bool isEquip = !isScrap && IsEligibleEquipment(o);
+                    if (!isScrap && !isEquip) continue;
                     ScrapLocation loc = ClassifyForOrganize(o, vehicle, bounds, atCompany);
                     // This uses the same classification as Organize, so the tally stays comparable
                     // with a later matched count.
                     if (loc != ScrapLocation.Ship && loc != ScrapLocation.Cruiser) continue;
-                    if (isS) scrapN++; else equipN++;
+                    if (isScrap) scrapCount++; else equipCount++;
                 }
-                _lastScrapTally = scrapN;
-                _lastEquipTally = equipN;
+                _lastScrapTally = scrapCount;
+                _lastEquipTally = equipCount;
             }
             catch (Exception ex) { Plugin.Logger?.LogError($"[OrganizeService.RefreshTallies] {ex}"); }
         }
