@@ -392,10 +392,10 @@ namespace SimpleSell.Core
             {
                 Vector3 toObj = candidates[i].Obj.transform.position - cam.position;
                 if (toObj.magnitude > LookMaxDistance) continue;
-                float a = Vector3.Angle(cam.forward, toObj);
+                float angle = Vector3.Angle(cam.forward, toObj);
                 // <= lets a later item at an equal angle replace the earlier one. The starting
                 // value of 12 sets the cone's edge.
-                if (a <= bestAngle) { bestAngle = a; lookIdx = i; }
+                if (angle <= bestAngle) { bestAngle = angle; lookIdx = i; }
             }
             return lookIdx < 0 ? (PlacedPick?)null : new PlacedPick { Obj = candidates[lookIdx].Obj, Loc = candidates[lookIdx].Loc, Why = PickWhy.LookedAt };
         }
@@ -405,9 +405,9 @@ namespace SimpleSell.Core
             local = Vector3.zero;
             if (loc == ScrapLocation.Ship)
             {
-                Transform t = StartOfRound.Instance?.elevatorTransform;
-                if (t == null) { ChatUtil.Send("Ship not found.", false); return false; }
-                local = t.InverseTransformPoint(obj.transform.position);
+                Transform ship = StartOfRound.Instance?.elevatorTransform;
+                if (ship == null) { ChatUtil.Send("Ship not found.", false); return false; }
+                local = ship.InverseTransformPoint(obj.transform.position);
                 return true;
             }
             // Any location other than Ship is treated as the cruiser here.
