@@ -589,26 +589,26 @@ namespace SimpleSell.Core
                 }
                 VehicleController vehicle = UnityEngine.Object.FindObjectOfType<VehicleController>();
                 Bounds? vehicleBounds = ScrapScanner.ComputeVehicleBounds(vehicle);
-                GrabbableObject[] grabbed = UnityEngine.Object.FindObjectsByType<GrabbableObject>(FindObjectsSortMode.None);
+                GrabbableObject[] allItems = UnityEngine.Object.FindObjectsByType<GrabbableObject>(FindObjectsSortMode.None);
                 bool atCompany = DeskHelper.HasSellDesk();
                 // items waiting in a delivery at the company count as on the ship
-                List<(GrabbableObject Obj, ScrapLocation Loc)> matched = grabbed
+                List<(GrabbableObject Obj, ScrapLocation Loc)> matched = allItems
                     .Where(o => o != null && eligible(o))
                     .Select(o => (Obj: o, Loc: ClassifyForOrganize(o, vehicle, vehicleBounds, atCompany)))
                     .Where(x => x.Loc == ScrapLocation.Ship || x.Loc == ScrapLocation.Cruiser)
                     .ToList();
 
                 // eligible items that sit in the ship room or belong to the ship or the cruiser
-                Transform ship0 = StartOfRound.Instance?.elevatorTransform;
+                Transform shipTransform = StartOfRound.Instance?.elevatorTransform;
                 // A looser count than matched: anything flagged in the ship room or elevator, or
                 // parented under the ship or the cruiser, whatever its physical classification. It
                 // only lifts the guard's baseline.
-                int universeEligible = grabbed.Count(o => o != null && eligible(o)
+                int eligibleOnBoard = allItems.Count(o => o != null && eligible(o)
                     && (o.isInShipRoom || o.isInElevator
-                        || (ship0 != null && o.transform.IsChildOf(ship0))
+                        || (shipTransform != null && o.transform.IsChildOf(shipTransform))
                         || (vehicle != null && o.transform.IsChildOf(vehicle.transform))));
                 // the abort guard compares against the larger of the last tally and what's on board now
-                int lastTally = Math.Max(LastTally(store), universeEligible);
+                int lastTally = Math.Max(LastTally(store), eligibleOnBoard);
                 string cruiserBox = vehicleBounds.HasValue ? $"{vehicleBounds.Value.size.x:0.0}x{vehicleBounds.Value.size.y:0.0}x{vehicleBounds.Value.size.z:0.0}" : "none";
                 Plugin.Logger?.LogInfo($"[OrganizeService.Organize] store={(store == AnchorStore.Equipment ? "Equipment" : "Scrap")} matched={matched.Count} " +
                     $"(ship={matched.Count(x => x.Loc == ScrapLocation.Ship)} cruiser={matched.Count(x => x.Loc == ScrapLocation.Cruiser)}) " +
@@ -703,8 +703,8 @@ namespace SimpleSell.Core
                         // Without a shell filter, guns are listed under the plain name once rather
                         // than as shotgun@0, @1 and @2. The shotgun hint below then explains the @
                         // keys.
-                        bool showOneNumber = !(shellFilter >= 0) && x.Obj is ShotgunItem;
-                        missing.Add(showOneNumber ? x.Obj.itemProperties.itemName : item);
+                        bool usePlainName = !(shellFilter >= 0) && x.Obj is ShotgunItem;
+                        missing.Add(usePlainName ? x.Obj.itemProperties.itemName : item);
                         if (x.Obj is ShotgunItem) sawShotgun = true;
                     }
                     // else: no spot, no default — left exactly where it is
