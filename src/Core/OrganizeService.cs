@@ -812,10 +812,10 @@ namespace SimpleSell.Core
                 // Inside the cruiser the step points toward local x = 0, so clumps move toward the
                 // middle and away from the side the spot is on. A spot at exactly x = 0 steps to
                 // +x.
-                Vector3 spotAnchor = new Vector3(anchor.LocalPos.x > 0 ? -1f : 1f, 0f, 0f); // "inward" along the cruiser's long axis
+                Vector3 inward = new Vector3(anchor.LocalPos.x > 0 ? -1f : 1f, 0f, 0f); // "inward" along the cruiser's long axis
                 foreach (var g in passes)
                 {
-                    Vector3 shifted = anchor.LocalPos + spotAnchor * (g.Key * ShellGroupSpacing);
+                    Vector3 shifted = anchor.LocalPos + inward * (g.Key * ShellGroupSpacing);
                     int i = 0;
                     foreach (GrabbableObject o in anchor.Stack ? StackOrder(g) : g)
                     {
@@ -874,9 +874,9 @@ namespace SimpleSell.Core
                 Collider inner = StartOfRound.Instance?.shipInnerRoomBounds;
                 if (inner != null)
                 {
-                    float d = steps * ShellGroupSpacing;
-                    bool plusOutside = !inner.bounds.Contains(spotWorld + side * d);
-                    bool minusOutside = !inner.bounds.Contains(spotWorld - side * d);
+                    float distance = steps * ShellGroupSpacing;
+                    bool plusOutside = !inner.bounds.Contains(spotWorld + side * distance);
+                    bool minusOutside = !inner.bounds.Contains(spotWorld - side * distance);
                     // Only flips when exactly the + side leaves the room. If both sides or neither
                     // side leave it, the ship's right is kept.
                     if (plusOutside && !minusOutside) side = -side;
@@ -971,9 +971,9 @@ namespace SimpleSell.Core
         {
             if (showDefaults)
             {
-                string gs = AnchorStore.TryParseVec3(ModConfig.EquipShipAnchor.Value, out Vector3 gsv) ? AnchorStore.FormatVec3(gsv) : "(not set)";
-                string gc = AnchorStore.TryParseVec3(ModConfig.EquipCruiserAnchor.Value, out Vector3 gcv) ? AnchorStore.FormatVec3(gcv) : "(not set)";
-                ChatUtil.Send($"Default spots — ship: {gs} · cruiser: {gc}", false);
+                string shipSpot = AnchorStore.TryParseVec3(ModConfig.EquipShipAnchor.Value, out Vector3 shipPos) ? AnchorStore.FormatVec3(shipPos) : "(not set)";
+                string cruiserSpot = AnchorStore.TryParseVec3(ModConfig.EquipCruiserAnchor.Value, out Vector3 cruiserPos) ? AnchorStore.FormatVec3(cruiserPos) : "(not set)";
+                ChatUtil.Send($"Default spots — ship: {shipSpot} · cruiser: {cruiserSpot}", false);
             }
             var all = store.All.OrderBy(a => a.ItemName).ToList();
             if (all.Count == 0) { ChatUtil.Send("No per-item spots set. Put an item where you want it and run " + setHint + " <item> [pile|stack] (shotguns: shotgun@0|1|2).", false); return; }
