@@ -121,9 +121,9 @@ namespace SimpleSell.Core
             // Size is capped per axis at 8 by 4 by 10 so stray colliders cannot make the box cover
             // the surrounding area.
             result.size = new Vector3(
-                OrganizeGuards.CapSize(result.size.x, 8f),
-                OrganizeGuards.CapSize(result.size.y, 4f),
-                OrganizeGuards.CapSize(result.size.z, 10f));
+                OrganizeGuards.CapSize(result.size.x, OrganizeGuards.MaxBoxX),
+                OrganizeGuards.CapSize(result.size.y, OrganizeGuards.MaxBoxY),
+                OrganizeGuards.CapSize(result.size.z, OrganizeGuards.MaxBoxZ));
             return result;
         }
 
