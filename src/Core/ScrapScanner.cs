@@ -26,10 +26,10 @@ namespace SimpleSell.Core
         {
             if (obj == null) return false;
             if (obj is RagdollGrabbableObject) return true;
-            var n = obj.itemProperties != null ? obj.itemProperties.itemName : null;
+            var name = obj.itemProperties != null ? obj.itemProperties.itemName : null;
             // Any item whose name contains "body", in any case, counts as a body, not just
             // ragdolls.
-            return n != null && n.ToLowerInvariant().Contains("body");
+            return name != null && name.ToLowerInvariant().Contains("body");
         }
 
         internal static List<ScrapItem> ScanAll(bool shipAndCruiserOnly = true, bool applyExclusions = true)
@@ -43,12 +43,12 @@ namespace SimpleSell.Core
                 // rebuilt for each one.
                 Bounds? bounds = ComputeVehicleBounds(vehicle);
                 var all = Object.FindObjectsByType<GrabbableObject>(FindObjectsSortMode.None);
-                foreach (var g in all)
+                foreach (var obj in all)
                 {
-                    if (!IsSellable(g, applyExclusions)) continue;
-                    ScrapLocation loc = ClassifyLocation(g, vehicle, bounds);
+                    if (!IsSellable(obj, applyExclusions)) continue;
+                    ScrapLocation loc = ClassifyLocation(obj, vehicle, bounds);
                     if (shipAndCruiserOnly && loc == ScrapLocation.Other) continue;
-                    found.Add(new ScrapItem { Object = g, IsBody = IsBody(g), Location = loc });
+                    found.Add(new ScrapItem { Object = obj, IsBody = IsBody(obj), Location = loc });
                 }
             }
             catch (System.Exception e)
@@ -129,13 +129,13 @@ namespace SimpleSell.Core
 
         internal static int SumValue(IEnumerable<ScrapItem> items, ScrapLocation? location = null)
         {
-            int s = 0;
+            int sum = 0;
             foreach (var it in items)
             {
                 if (location.HasValue && it.Location != location.Value) continue;
-                s += it.Value;
+                sum += it.Value;
             }
-            return s;
+            return sum;
         }
 
         private static bool IsSellable(GrabbableObject obj, bool applyExclusions = true)
