@@ -74,7 +74,7 @@ internal sealed class AnchorStore
                 _map[name.ToLowerInvariant()] = new ItemAnchor
                 {
                     ItemName = name,
-                    Loc = (ScrapLocation)(parts[1].Trim().ToLowerInvariant() == "cruiser" ? 1 : 0),
+                    Loc = parts[1].Trim().ToLowerInvariant() == "cruiser" ? ScrapLocation.Cruiser : ScrapLocation.Ship,
                     LocalPos = pos,
                     Stack = parts[3].Trim().ToLowerInvariant() == "stack",
                     Exact = parts.Length == 5 && parts[4].Trim().ToLowerInvariant() == "exact"
