@@ -143,14 +143,14 @@ internal sealed class AnchorStore
         }
         // Exactly three parts are required. The invariant format keeps the decimal point from
         // colliding with the separating comma.
-        string[] t = s.Split(',');
-        if (t.Length != 3)
+        string[] coords = s.Split(',');
+        if (coords.Length != 3)
         {
             return false;
         }
-        if (float.TryParse(t[0].Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out float x)
-            && float.TryParse(t[1].Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out float y)
-            && float.TryParse(t[2].Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out float z))
+        if (float.TryParse(coords[0].Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out float x)
+            && float.TryParse(coords[1].Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out float y)
+            && float.TryParse(coords[2].Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out float z))
         {
             v = new Vector3(x, y, z);
             return true;
