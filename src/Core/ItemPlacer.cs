@@ -55,19 +55,19 @@ namespace SimpleSell.Core {
 
         private static void BroadcastShipPlacement(GrabbableObject obj, Vector3 targetLocal) {
             try {
-                PlayerControllerB lp = GameNetworkManager.Instance?.localPlayerController;
-                if (lp == null) {
+                PlayerControllerB localPlayer = GameNetworkManager.Instance?.localPlayerController;
+                if (localPlayer == null) {
                     return;
                 }
-                NetworkObject no = obj.GetComponent<NetworkObject>();
-                if (no == null) {
+                NetworkObject netObject = obj.GetComponent<NetworkObject>();
+                if (netObject == null) {
                     Plugin.Logger.LogWarning(
                         $"[ItemPlacer] {obj.name} has no NetworkObject; clients won't see it move.");
                     return;
                 }
                 // Sent through the local player's throw RPC with the ship as parent, so every
                 // client re-parents the object and sets it at targetLocal.
-                lp.ThrowObjectClientRpc(true, true, targetLocal, no, -1);
+                localPlayer.ThrowObjectClientRpc(true, true, targetLocal, netObject, -1);
             } catch (Exception ex) {
                 Plugin.Logger.LogError($"[ItemPlacer.BroadcastShip] {ex}");
             }
@@ -116,11 +116,11 @@ namespace SimpleSell.Core {
 
             obj.parentObject = null;
             obj.transform.SetParent(parent, true);
-            PlayerControllerB lp = GameNetworkManager.Instance?.localPlayerController;
+            PlayerControllerB localPlayer = GameNetworkManager.Instance?.localPlayerController;
             // The in-ship flags follow the local player's position, since the cruiser may be
             // parked inside or outside the ship room.
-            obj.isInShipRoom = lp != null && lp.isInHangarShipRoom;
-            obj.isInElevator = lp != null && lp.isInElevator;
+            obj.isInShipRoom = localPlayer != null && localPlayer.isInHangarShipRoom;
+            obj.isInElevator = localPlayer != null && localPlayer.isInElevator;
             obj.heldByPlayerOnServer = false;
             obj.EnablePhysics(true);
             obj.EnableItemMeshes(true);
@@ -143,8 +143,8 @@ namespace SimpleSell.Core {
                                                      VehicleController vehicle,
                                                      Vector3 localPos) {
             try {
-                PlayerControllerB lp = GameNetworkManager.Instance?.localPlayerController;
-                if (lp == null) {
+                PlayerControllerB localPlayer = GameNetworkManager.Instance?.localPlayerController;
+                if (localPlayer == null) {
                     return;
                 }
                 NetworkObject itemNo = obj.GetComponent<NetworkObject>();
@@ -159,7 +159,7 @@ namespace SimpleSell.Core {
                 // effect. Its state is recorded here and restored afterwards, so the held-item HUD
                 // does not change.
                 HUDManager hud = HUDManager.Instance;
-                int slot = lp.currentItemSlot;
+                int slot = localPlayer.currentItemSlot;
                 UnityEngine.UI.Image icon = null;
                 if (hud != null) {
                     if (slot == ItemOnlySlot) {
@@ -170,7 +170,7 @@ namespace SimpleSell.Core {
                     }
                 }
                 bool originalIconEnabled = icon != null && icon.enabled;
-                lp.PlaceObjectClientRpc(vehNo, localPos, false, itemNo);
+                localPlayer.PlaceObjectClientRpc(vehNo, localPos, false, itemNo);
                 if (icon != null && icon.enabled != originalIconEnabled) {
                     icon.enabled = originalIconEnabled;
                 }
@@ -191,7 +191,7 @@ namespace SimpleSell.Core {
         /// Items already held by someone are skipped.
         /// </summary>
         private static IEnumerator PlaceBatchRoutine(List<(GrabbableObject obj, Vector3 worldPos)> batch) {
-            int n = 0;
+            int count = 0;
             foreach ((GrabbableObject obj, Vector3 worldPos) in batch) {
                 try {
                     if (obj != null && !obj.isHeld) {
@@ -200,7 +200,7 @@ namespace SimpleSell.Core {
                 } catch (Exception ex) {
                     Plugin.Logger.LogError($"[ItemPlacer.PlaceBatch] {ex}");
                 }
-                if (++n % PlacementsPerFrame == 0) {
+                if (++count % PlacementsPerFrame == 0) {
                     yield return null;
                 }
             }
@@ -227,8 +227,8 @@ namespace SimpleSell.Core {
                 // Spreads items over a 5 x 5 grid, 0.35 apart, centred on the first spawn point.
                 // For example i = 7 gives an offset of (0, 0.1, -0.35). Index 25 onward wraps back
                 // onto the grid.
-                Vector3 jitter = new Vector3((i % 5 - 2) * 0.35f, 0.1f, (i / 5 % 5 - 2) * 0.35f);
-                batch.Add((obj, SnapToFloor(spawn + jitter)));
+                Vector3 gridOffset = new Vector3((i % 5 - 2) * 0.35f, 0.1f, (i / 5 % 5 - 2) * 0.35f);
+                batch.Add((obj, SnapToFloor(spawn + gridOffset)));
             }
             PlaceBatchOnShip(batch);
             return batch.Count;
