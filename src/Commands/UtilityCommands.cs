@@ -68,21 +68,21 @@ namespace SimpleSell.Commands
             }
 
             // Same alias + fuzzy resolution every player command uses.
-            var r = ItemNameResolver.Resolve(name);
-            switch (r.Kind)
+            var res = ItemNameResolver.Resolve(name);
+            switch (res.Kind)
             {
                 case ItemNameResolver.ResultKind.Ok:
                     // Add returns false for a name already on the list, and that result picks
                     // which message is shown.
-                    if (GearList.Add(r.Name))
-                        ChatUtil.Send($"\"{r.Name}\" is gear now — shows in /gear, organizes as " +
+                    if (GearList.Add(res.Name))
+                        ChatUtil.Send($"\"{res.Name}\" is gear now — shows in /gear, organizes as " +
                                       "equipment, never sold or merged.", broadcast: false);
                     else
-                        ChatUtil.Send($"\"{r.Name}\" is already on the gear list.", broadcast: false);
+                        ChatUtil.Send($"\"{res.Name}\" is already on the gear list.", broadcast: false);
                     break;
 
                 case ItemNameResolver.ResultKind.Ambiguous:
-                    ChatUtil.Send("Ambiguous: " + string.Join(", ", r.Candidates) + ". Be more specific.",
+                    ChatUtil.Send("Ambiguous: " + string.Join(", ", res.Candidates) + ". Be more specific.",
                         broadcast: false);
                     break;
 
@@ -92,7 +92,7 @@ namespace SimpleSell.Commands
                     // but say plainly that it won't do anything yet. A typo
                     // doing nothing silently is exactly the foot-gun the
                     // rest of the mod's commands avoid.
-                    GearList.Add(r.Name);
+                    GearList.Add(res.Name);
                     ChatUtil.Send($"⚠ No item matches \"{name}\" — stored as-is, but it will ONLY match an " +
                                   $"item literally named \"{name}\". Check the spelling; /gear remove drops it.",
                         broadcast: false);
@@ -118,9 +118,9 @@ namespace SimpleSell.Commands
                 ChatUtil.Send($"\"{name}\" removed from the gear list.", broadcast: false);
                 return;
             }
-            var r = ItemNameResolver.Resolve(name);
-            if (r.Kind == ItemNameResolver.ResultKind.Ok && GearList.Remove(r.Name))
-                ChatUtil.Send($"\"{r.Name}\" removed from the gear list.", broadcast: false);
+            var res = ItemNameResolver.Resolve(name);
+            if (res.Kind == ItemNameResolver.ResultKind.Ok && GearList.Remove(res.Name))
+                ChatUtil.Send($"\"{res.Name}\" removed from the gear list.", broadcast: false);
             else
                 ChatUtil.Send($"\"{name}\" is not on the gear list.", broadcast: false);
         }
@@ -191,11 +191,11 @@ namespace SimpleSell.Commands
             // This first scan keeps protected items. Its totals minus the counted scan below give
             // the "Protected" figure.
             var shipAndCruiser = ScrapScanner.ScanAll(shipAndCruiserOnly: true, applyExclusions: false);
-            var vName = UnityEngine.Object.FindObjectOfType<VehicleController>();
+            var vehicle = UnityEngine.Object.FindObjectOfType<VehicleController>();
             int bodiesFound = shipAndCruiser.Count(x => ScrapScanner.IsBody(x.Object));
             int cruiserItems = shipAndCruiser.Count(x => x.Location == ScrapLocation.Cruiser);
             int shipItems = shipAndCruiser.Count(x => x.Location == ScrapLocation.Ship);
-            Plugin.Logger?.LogInfo($"[Stock] vehicleFound={vName != null} magneted={vName?.magnetedToShip} " +
+            Plugin.Logger?.LogInfo($"[Stock] vehicleFound={vehicle != null} magneted={vehicle?.magnetedToShip} " +
                                    $"bodies={bodiesFound} cruiserItems={cruiserItems} shipItems={shipItems}");
             // Scrap only — gear is the user's to do with as they please.
             var counted = ScrapScanner.ScanAll(shipAndCruiserOnly: true, applyExclusions: true);
@@ -469,12 +469,12 @@ namespace SimpleSell.Commands
             var shipPositions = new List<(GrabbableObject obj, Vector3 pos)>();
             for (int g = 0; g < groups.Count; g++)
             {
-                Vector3 gp = origin + right * (g * 0.125f);
+                Vector3 stackPos = origin + right * (g * 0.125f);
                 // Every item of a type shares one floor-snapped point, so the items pile up there.
-                gp = ItemPlacer.SnapToFloor(gp);
+                stackPos = ItemPlacer.SnapToFloor(stackPos);
 
                 foreach (var item in groups[g])
-                    shipPositions.Add((item.Object, gp));
+                    shipPositions.Add((item.Object, stackPos));
             }
 
             // Placement is done in a single batch after all positions are worked out.
