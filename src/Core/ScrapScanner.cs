@@ -99,8 +99,8 @@ namespace SimpleSell.Core
                 if (col == null || !col.enabled || col.isTrigger) continue;
                 if (col.GetComponentInParent<GrabbableObject>() != null) continue;
                 if (col.GetComponentInParent<PlayerControllerB>() != null) continue;
-                Bounds b = col.bounds;
-                Vector3 mn = b.min, mx = b.max;
+                Bounds colBounds = col.bounds;
+                Vector3 mn = colBounds.min, mx = colBounds.max;
                 // Converts all eight corners of the world-space AABB into vehicle-local space, so
                 // the local box holds a rotated collider completely.
                 for (int i = 0; i < 8; i++)
