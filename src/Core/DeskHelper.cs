@@ -34,8 +34,8 @@ namespace SimpleSell.Core
             // Credits are read before the coroutine starts so the summary can report the
             // group-credits delta over the whole sale.
             int creditsBefore = GetGroupCredits();
-            bool ann = ChatUtil.BroadcastReplies;
-            CoroutineRunner.Instance.StartCoroutine(SellInBatches(desk, chosen, creditsBefore, ann));
+            bool announce = ChatUtil.BroadcastReplies;
+            CoroutineRunner.Instance.StartCoroutine(SellInBatches(desk, chosen, creditsBefore, announce));
         }
 
         private static IEnumerator SellInBatches(DepositItemsDesk desk, List<ScrapItem> chosen, int creditsBefore, bool announce)
