@@ -92,9 +92,9 @@ namespace SimpleSell.Core
             appended = Clamp(appended, result.Count);
             if (appended <= 0) return result;
 
-            int frontierCount = result.Count - appended;
-            var frontier = result.GetRange(0, frontierCount);
-            var suffix = result.GetRange(frontierCount, appended);
+            int prefixCount = result.Count - appended;
+            var prefix = result.GetRange(0, prefixCount);
+            var suffix = result.GetRange(prefixCount, appended);
             // Removal per id is capped both by what actually spawned and by what SelectToSpawn
             // would have chosen, so ids that never spawned stay queued.
             var allowed = Cap(CountOf(spawnedOk), CountOf(SelectToSpawn(result, appended, bought)));
@@ -107,9 +107,9 @@ namespace SimpleSell.Core
                     // remaining allowance is re-appended to the front part so it can still be
                     // delivered.
                     if (allowed.TryGetValue(item, out int have) && have > 0) allowed[item] = have - 1;
-                    else frontier.Add(item);
+                    else prefix.Add(item);
                 }
-                return frontier;
+                return prefix;
             }
 
             // Walks backwards so RemoveAt keeps the lower indices valid, and the latest matching
@@ -123,8 +123,8 @@ namespace SimpleSell.Core
                     suffix.RemoveAt(i);
                 }
             }
-            frontier.AddRange(suffix);
-            return frontier;
+            prefix.AddRange(suffix);
+            return prefix;
         }
 
         // Subtract the spawned count, floored at 0.
@@ -207,11 +207,11 @@ namespace SimpleSell.Core
             if (used == null) return result;
             foreach (var pair in used)
             {
-                allowed.TryGetValue(pair.Key, out int ok);
+                allowed.TryGetValue(pair.Key, out int allowedCount);
                 // Negative counts are treated as zero, and ids missing from "allowed" cap to 0 and
                 // are dropped.
                 int capped = pair.Value < 0 ? 0 : pair.Value;
-                if (capped > ok) capped = ok;
+                if (capped > allowedCount) capped = allowedCount;
                 if (capped > 0) result[pair.Key] = capped;
             }
             return result;
