@@ -44,8 +44,8 @@ namespace SimpleSell.Core {
                 => new ResolveResult(ResultKind.Empty, null, null);
             internal static ResolveResult Ok(string name)
                 => new ResolveResult(ResultKind.Ok, name, null);
-            internal static ResolveResult Ambiguous(IReadOnlyList<string> c)
-                => new ResolveResult(ResultKind.Ambiguous, null, c);
+            internal static ResolveResult Ambiguous(IReadOnlyList<string> candidates)
+                => new ResolveResult(ResultKind.Ambiguous, null, candidates);
             internal static ResolveResult Unknown(string raw)
                 => new ResolveResult(ResultKind.Unknown, raw, null);
         }
