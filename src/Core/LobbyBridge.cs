@@ -15,13 +15,13 @@ namespace SimpleSell.Core {
         private static Func<ulong, bool> _isWhitelisted;
         private static Func<ulong, bool> _isTrustedClient;
         private static Func<string, string> _commandText;
-        private static Func<string> _alt;
+        private static Func<string> _altCommandPrefix;
         private static Func<string> _whitelistedCommands;
         private static Func<string, bool> _isCommandAllowed;
         private static Func<bool> _itemFirewall;
-        private static Func<ulong> _sender;
-        private static Action<ulong, string> _report;
-        private static Func<ulong, string> _name;
+        private static Func<ulong> _currentRemoteSender;
+        private static Action<ulong, string> _reportModdedTraffic;
+        private static Func<ulong, string> _playerName;
 
         internal static bool Loaded => Chainloader.PluginInfos.ContainsKey("local.simplelobby");
 
@@ -50,13 +50,13 @@ namespace SimpleSell.Core {
                     _isWhitelisted = Bind<Func<ulong, bool>>(api, "IsWhitelisted");
                     _isTrustedClient = Bind<Func<ulong, bool>>(api, "IsTrustedClient");
                     _commandText = Bind<Func<string, string>>(api, "CommandText");
-                    _alt = Bind<Func<string>>(api, "AltCommandPrefix");
+                    _altCommandPrefix = Bind<Func<string>>(api, "AltCommandPrefix");
                     _whitelistedCommands = Bind<Func<string>>(api, "WhitelistedCommands");
                     _isCommandAllowed = Bind<Func<string, bool>>(api, "IsCommandAllowed");
                     _itemFirewall = Bind<Func<bool>>(api, "ItemFirewallActive");
-                    _sender = Bind<Func<ulong>>(api, "CurrentRemoteSender");
-                    _report = Bind<Action<ulong, string>>(api, "ReportModdedTraffic");
-                    _name = Bind<Func<ulong, string>>(api, "PlayerName");
+                    _currentRemoteSender = Bind<Func<ulong>>(api, "CurrentRemoteSender");
+                    _reportModdedTraffic = Bind<Action<ulong, string>>(api, "ReportModdedTraffic");
+                    _playerName = Bind<Func<ulong, string>>(api, "PlayerName");
                     _looked = true;
                     Plugin.Logger.LogInfo("[LobbyBridge] SimpleLobby found: whitelist, guard and firewall are shared.");
                     break;
@@ -123,7 +123,7 @@ namespace SimpleSell.Core {
         internal static string AltCommandPrefix() {
             Look();
             try {
-                return _alt?.Invoke() ?? "";
+                return _altCommandPrefix?.Invoke() ?? "";
             } catch {
                 return "";
             }
@@ -161,7 +161,7 @@ namespace SimpleSell.Core {
             try {
                 // The add-on signals "no remote sender" with ulong.MaxValue, which is mapped to
                 // null here.
-                ulong sender = _sender?.Invoke() ?? ulong.MaxValue;
+                ulong sender = _currentRemoteSender?.Invoke() ?? ulong.MaxValue;
                 return sender != ulong.MaxValue ? sender : (ulong?)null;
             } catch {
                 return null;
@@ -171,7 +171,7 @@ namespace SimpleSell.Core {
         internal static void ReportModdedTraffic(ulong clientId, string kind) {
             Look();
             try {
-                _report?.Invoke(clientId, kind);
+                _reportModdedTraffic?.Invoke(clientId, kind);
             } catch (Exception ex) {
                 Plugin.Logger.LogError($"[LobbyBridge.Report] {ex}");
             }
@@ -181,7 +181,7 @@ namespace SimpleSell.Core {
             Look();
             try {
                 // Falls back to "client <id>" when no name is available.
-                return _name?.Invoke(clientId) ?? $"client {clientId}";
+                return _playerName?.Invoke(clientId) ?? $"client {clientId}";
             } catch {
                 return $"client {clientId}";
             }
