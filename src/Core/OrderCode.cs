@@ -126,7 +126,7 @@ static class OrderCode
 
         // v1 keeps every previously emitted code byte-for-byte stable.
         bool v1 = merged.Count <= MaxLines
-                  && merged.All(l => l.Count <= 15);
+                  && merged.All(l => l.Count <= MaxCount);
         var bits = new System.Collections.Generic.List<int>();
         foreach (var l in merged)
         {
@@ -253,7 +253,7 @@ static class OrderCode
         // v2 rejects orders that v1 could have carried, so each order has one code.
         if (countBits == 8
             && n <= MaxLines
-            && list.All(x => x.Count <= 15)) return false;
+            && list.All(x => x.Count <= MaxCount)) return false;
         lines = list;
         return true;
     }
