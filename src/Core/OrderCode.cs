@@ -154,8 +154,8 @@ static class OrderCode
     // True when the text carries the prefix and at least 4 code characters.
     internal static bool LooksLikeCode(string text)
     {
-        var s = Strip(text, requirePrefix: true);
-        return s != null && s.Length >= 4;
+        var code = Strip(text, requirePrefix: true);
+        return code != null && code.Length >= 4;
     }
 
     // Strip prefix/dashes/spaces, upper-case. Lenient when the prefix is
@@ -164,15 +164,14 @@ static class OrderCode
     {
         if (string.IsNullOrWhiteSpace(text)) return null;
         var sb = new System.Text.StringBuilder();
-        var up = text.ToUpperInvariant();
-        foreach (var ch in up) if (ch != '-' && ch != ' ' && ch != '_') sb.Append(ch);
-        var s = sb.ToString();
+        foreach (var ch in text.ToUpperInvariant()) if (ch != '-' && ch != ' ' && ch != '_') sb.Append(ch);
+        var code = sb.ToString();
         // Prefix letters include O, so it is removed before the alphabet check, which would map O
         // to 0.
-        if (s.StartsWith(Prefix)) s = s.Substring(Prefix.Length);
+        if (code.StartsWith(Prefix)) code = code.Substring(Prefix.Length);
         else if (requirePrefix) return null;
-        foreach (var ch in s) if (Value(ch) < 0) return null;
-        return s;
+        foreach (var ch in code) if (Value(ch) < 0) return null;
+        return code;
     }
 
     static int Value(char ch)
@@ -190,27 +189,27 @@ static class OrderCode
     {
         lines = null;
         error = null;
-        var s = Strip(text, requirePrefix: false);
-        if (s == null || s.Length == 0)
+        var code = Strip(text, requirePrefix: false);
+        if (code == null || code.Length == 0)
         {
             error = "That isn't an order code (codes look like ORD-XXXX-XXXX).";
             return false;
         }
         var bits = new System.Collections.Generic.List<int>();
-        foreach (var ch in s) Push(bits, Value(ch), 5);
+        foreach (var ch in code) Push(bits, Value(ch), 5);
 
         bool sawLength = false;
         // v1 and v2 lengths can coincide, e.g. 41 chars is v1 with 12 rows and v2 never (4n+3
         // gives 39 or 43), but any shared length is tried both ways and the checksum picks.
         for (int n = 1; n <= MaxLines; n++)
         {
-            if (CharCount(n) != s.Length) continue;
+            if (CharCount(n) != code.Length) continue;
             sawLength = true;
             if (TryUnpack(bits, n, 4, 10, FormatSalt, out lines)) return true;
         }
         for (int n = 1; n <= MaxLinesV2; n++)
         {
-            if (CharCountV2(n) != s.Length) continue;
+            if (CharCountV2(n) != code.Length) continue;
             sawLength = true;
             if (TryUnpack(bits, n, 8, 15, FormatSaltV2, out lines)) return true;
         }
@@ -225,34 +224,34 @@ static class OrderCode
 
     // countBits 4 with sumBits 10 is v1;
     // countBits 8 with sumBits 15 is v2 and adds the reverse guard.
-    static bool TryUnpack(System.Collections.Generic.List<int> bits, int n, int countBits, int sumBits, uint salt, out System.Collections.Generic.List<Line> lines)
+    static bool TryUnpack(System.Collections.Generic.List<int> bits, int lineCount, int countBits, int sumBits, uint salt, out System.Collections.Generic.List<Line> lines)
     {
         lines = null;
         int rowBits = MaxLines + countBits;
-        if (bits.Count < rowBits * n + sumBits) return false;
+        if (bits.Count < rowBits * lineCount + sumBits) return false;
         // Tail bits beyond the real payload must be zero (padding).
-        var payload = bits.GetRange(0, rowBits * n);
+        var payload = bits.GetRange(0, rowBits * lineCount);
         int sum = 0;
         // The checksum field sits directly after the rows, read most-significant bit first like
         // Push writes it.
-        for (int i = 0; i < sumBits; i++) sum = (sum << 1) | bits[rowBits * n + i];
-        for (int i = rowBits * n + sumBits; i < bits.Count; i++)
+        for (int i = 0; i < sumBits; i++) sum = (sum << 1) | bits[rowBits * lineCount + i];
+        for (int i = rowBits * lineCount + sumBits; i < bits.Count; i++)
             if (bits[i] != 0) return false;
         if (ChecksumBits(payload, salt, sumBits) != sum) return false;
 
-        var list = new System.Collections.Generic.List<Line>(n);
-        for (int i = 0; i < n; i++)
+        var list = new System.Collections.Generic.List<Line>(lineCount);
+        for (int i = 0; i < lineCount; i++)
         {
-            int h = 0, c = 0;
-            for (int k = 0; k < MaxLines; k++) h = (h << 1) | bits[i * rowBits + k];
-            for (int k = MaxLines; k < rowBits; k++) c = (c << 1) | bits[i * rowBits + k];
+            int hash = 0, count = 0;
+            for (int k = 0; k < MaxLines; k++) hash = (hash << 1) | bits[i * rowBits + k];
+            for (int k = MaxLines; k < rowBits; k++) count = (count << 1) | bits[i * rowBits + k];
             // Encode never emits a count below 1, so a zero is treated as a misread.
-            if (c == 0) return false; // zero count is never a valid emitted row
-            list.Add(new Line { NameHash = (ushort)h, Count = c });
+            if (count == 0) return false; // zero count is never a valid emitted row
+            list.Add(new Line { NameHash = (ushort)hash, Count = count });
         }
         // v2 rejects orders that v1 could have carried, so each order has one code.
         if (countBits == 8
-            && n <= MaxLines
+            && lineCount <= MaxLines
             && list.All(x => x.Count <= MaxCount)) return false;
         lines = list;
         return true;
