@@ -76,7 +76,7 @@ static class OrderCode
         var h = Fnv(bytes, salt);
         // Folds the hash into width bits, e.g. width 10 keeps bits 0-9 mixed with bits 10-19 and
         // 20-29.
-        return (int)((h ^ ((int)(h >> width)) ^ ((int)(h >> (width * 2)))) & ((1 << width) - 1));
+        return (int)((h ^ (h >> width) ^ (h >> (width * 2))) & ((1 << width) - 1));
     }
 
     static void Push(System.Collections.Generic.List<int> bits, int value, int width)
