@@ -60,7 +60,7 @@ internal sealed class PersistedIdList
 
     internal string NameOf(ulong steamId)
     {
-        return Load().TryGetValue(steamId, out string n) ? n : $"steam:{steamId}";
+        return Load().TryGetValue(steamId, out string name) ? name : $"steam:{steamId}";
     }
 
     /// <summary>false when the id was already listed (its name is refreshed).</summary>
@@ -101,11 +101,11 @@ internal sealed class PersistedIdList
             found.Add(new KeyValuePair<ulong, string>(asId, Load()[asId]));
             return found;
         }
-        string q = query.Replace(" ", "").ToLowerInvariant();
+        string wanted = query.Replace(" ", "").ToLowerInvariant();
         foreach (var kv in Load())
         {
-            string n = (kv.Value ?? "").Replace(" ", "").ToLowerInvariant();
-            if (n.Contains(q))
+            string name = (kv.Value ?? "").Replace(" ", "").ToLowerInvariant();
+            if (name.Contains(wanted))
             {
                 found.Add(kv);
             }
