@@ -47,17 +47,17 @@ namespace SimpleSell.Core {
             }
 
             var chosen = SelectForTarget(bodies, scrap, targetRaw);
-            int newTotal = chosen.Sum(x => x.Value);
-            if (newTotal < targetRaw)
+            int chosenTotal = chosen.Sum(x => x.Value);
+            if (chosenTotal < targetRaw)
             {
                 // Rescanning without exclusions shows whether the shortfall comes from the
                 // exclusion list or from a real lack of scrap.
                 int looseLimit = ComputeAchievableRaw(bodies, scrap, targetRaw, applyExclusions: false);
                 if (looseLimit >= targetRaw)
                 {
-                    if (newTotal > 0)
+                    if (chosenTotal > 0)
                     {
-                        ChatUtil.Send($"Target ${targetRaw} — best achievable is ${newTotal} with current exclusions "
+                        ChatUtil.Send($"Target ${targetRaw} — best achievable is ${chosenTotal} with current exclusions "
                             + $"({ExclusionList.Count} item types excluded).");
                         SellChosen(chosen);
                         return;
@@ -67,7 +67,7 @@ namespace SimpleSell.Core {
                     return;
                 }
                 // This path sells nothing, even when some partial value was found.
-                ChatUtil.Send($"Not enough scrap (have {newTotal} raw value, need {targetRaw}).");
+                ChatUtil.Send($"Not enough scrap (have {chosenTotal} raw value, need {targetRaw}).");
             }
             else
                 SellChosen(chosen);
@@ -99,7 +99,7 @@ namespace SimpleSell.Core {
                     // A trailing "all" or positive number is read as a count; anything else stays
                     // part of the name, so "/sell gold 0" searches for "gold 0".
                     if (tail == "all") { countLimit = int.MaxValue; namePart = string.Join(" ", words, 0, words.Length - 1); }
-                    else if (int.TryParse(tail, out int n) && n > 0) { countLimit = n; namePart = string.Join(" ", words, 0, words.Length - 1); }
+                    else if (int.TryParse(tail, out int count) && count > 0) { countLimit = count; namePart = string.Join(" ", words, 0, words.Length - 1); }
                 }
 
                 namePart = ItemNameResolver.ApplyAlias(namePart);
@@ -228,9 +228,9 @@ namespace SimpleSell.Core {
             // Rate floors at 0.01 to avoid dividing by zero. For example, amount 100 at rate 0.3
             // gives ceil(333.33)=334, and (int)(334*0.3)=100 meets it.
             float rate = StartOfRound.Instance != null ? Mathf.Max(0.01f, StartOfRound.Instance.companyBuyingRate) : 1f;
-            int times = Mathf.CeilToInt(amount / rate);
-            while ((int)(times * rate) < amount) times++;
-            return times;
+            int raw = Mathf.CeilToInt(amount / rate);
+            while ((int)(raw * rate) < amount) raw++;
+            return raw;
         }
 
         private static List<ScrapItem> SelectForTarget(List<ScrapItem> bodies, List<ScrapItem> scrap, int targetRaw)
