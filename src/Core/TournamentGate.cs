@@ -72,9 +72,9 @@ namespace SimpleSell.Core
                     foreach (var asm in AppDomain.CurrentDomain.GetAssemblies())
                     {
                         if (asm.GetName().Name != "SimpleHQ") continue;
-                        var m = asm.GetType("SimpleHQ.TournamentInfo")
+                        var activeGetter = asm.GetType("SimpleHQ.TournamentInfo")
                                   ?.GetProperty("Active", BindingFlags.Public | BindingFlags.Static)?.GetGetMethod();
-                        if (m != null) _hostActive = (Func<bool>)Delegate.CreateDelegate(typeof(Func<bool>), m);
+                        if (activeGetter != null) _hostActive = (Func<bool>)Delegate.CreateDelegate(typeof(Func<bool>), activeGetter);
                         // Only the first assembly named SimpleHQ is examined.
                         break;
                     }
