@@ -48,9 +48,9 @@ internal static class TrueSteamId
             {
                 _lookedMap = true;
                 _connectionManager = AccessTools.Property(typeof(NetworkManager), "ConnectionManager");
-                var t = _connectionManager?.PropertyType;
-                _clientIdToTransportId = t != null
-                    ? AccessTools.Method(t, "ClientIdToTransportId", new[] { typeof(ulong) })
+                var managerType = _connectionManager?.PropertyType;
+                _clientIdToTransportId = managerType != null
+                    ? AccessTools.Method(managerType, "ClientIdToTransportId", new[] { typeof(ulong) })
                     : null;
                 if (_clientIdToTransportId == null)
                 {
@@ -89,7 +89,7 @@ internal static class TrueSteamId
             {
                 _looked = true;
                 _connectedClients = AccessTools.Field(transport.GetType(), "connectedClients");
-                var entryType = _connectedClients?.FieldType.GetGenericArguments() is { Length: 2 } a ? a[1] : null;
+                var entryType = _connectedClients?.FieldType.GetGenericArguments() is { Length: 2 } typeArgs ? typeArgs[1] : null;
                 _clientSteamId = entryType != null ? AccessTools.Field(entryType, "steamId") : null;
                 if (_connectedClients == null || _clientSteamId == null)
                 {
@@ -107,15 +107,15 @@ internal static class TrueSteamId
                 return 0;
             }
             // Keyed by the transport id, else by the client id directly.
-            ulong wanted = TransportIdFor(clientId);
-            object federation = map.Contains(wanted) ? map[wanted]
+            ulong transportId = TransportIdFor(clientId);
+            object connection = map.Contains(transportId) ? map[transportId]
                                : map.Contains(clientId) ? map[clientId]
                                : null;
-            if (federation is null)
+            if (connection is null)
             {
                 return 0;
             }
-            return (ulong)_clientSteamId.GetValue(federation);
+            return (ulong)_clientSteamId.GetValue(connection);
         }
         catch (Exception e)
         {
@@ -150,7 +150,7 @@ internal static class TrueSteamId
         try
         {
             string[] parts = Encoding.ASCII.GetString(payload ?? Array.Empty<byte>()).Split(',');
-            return parts.Length >= 2 && ulong.TryParse(parts[1], out ulong s) ? s : 0;
+            return parts.Length >= 2 && ulong.TryParse(parts[1], out ulong steamId) ? steamId : 0;
         }
         catch
         {
