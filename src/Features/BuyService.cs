@@ -106,14 +106,14 @@ namespace SimpleSell.Features
                     var noun = buyVerb.compatibleNouns[i];
                     var res = noun.result;
                     if (res == null || noun.noun == null) continue;
-                    int idx = res.buyItemIndex;
-                    int vehicle = res.buyVehicleIndex;
+                    int itemIndex = res.buyItemIndex;
+                    int vehicleIndex = res.buyVehicleIndex;
                     // A noun counts as a vehicle when its vehicle index is inside buyableVehicles;
                     // its item index is then ignored.
-                    bool isVehicle = vehicle >= 0 && terminal.buyableVehicles != null && vehicle < terminal.buyableVehicles.Length;
+                    bool isVehicle = vehicleIndex >= 0 && terminal.buyableVehicles != null && vehicleIndex < terminal.buyableVehicles.Length;
                     // Item indices outside buyableItemsList are skipped, so the later
-                    // buyableItemsList[idx] reads stay in bounds.
-                    if (!isVehicle && (idx < 0 || idx >= terminal.buyableItemsList.Length)) continue;
+                    // buyableItemsList[itemIndex] reads stay in bounds.
+                    if (!isVehicle && (itemIndex < 0 || itemIndex >= terminal.buyableItemsList.Length)) continue;
                     var purchase = ResolvePurchaseNode(res);
                     if (purchase == null)
                     {
@@ -123,25 +123,25 @@ namespace SimpleSell.Features
                     }
                     if (isVehicle)
                     {
-                        var buyable = terminal.buyableVehicles[vehicle];
+                        var buyable = terminal.buyableVehicles[vehicleIndex];
                         string vehicleName = string.IsNullOrEmpty(buyable?.vehicleDisplayName) ? noun.noun.word : buyable.vehicleDisplayName;
                         // A vehicle gets one entry per vehicle index, however many nouns name it.
-                        if (!store.Exists((StoreEntry x) => x.IsVehicle && x.ItemIndex == vehicle))
-                            store.Add(new StoreEntry(vehicleName, purchase, vehicle, purchase.itemCost,
-                                terminal.buyableItemsList.Length + vehicle, true));
+                        if (!store.Exists((StoreEntry x) => x.IsVehicle && x.ItemIndex == vehicleIndex))
+                            store.Add(new StoreEntry(vehicleName, purchase, vehicleIndex, purchase.itemCost,
+                                terminal.buyableItemsList.Length + vehicleIndex, true));
                         continue;
                     }
-                    string itemName = terminal.buyableItemsList[idx]?.itemName ?? noun.noun.word;
+                    string itemName = terminal.buyableItemsList[itemIndex]?.itemName ?? noun.noun.word;
                     // Several nouns can name the same item; the first one wins.
-                    if (store.Exists((StoreEntry x) => !x.IsVehicle && x.ItemIndex == idx))
+                    if (store.Exists((StoreEntry x) => !x.IsVehicle && x.ItemIndex == itemIndex))
                     {
                         Plugin.Logger.LogDebug($"[BuyService] '{noun.noun.word}' is another name for {itemName}, skipped.");
                         continue;
                     }
                     // An item's base cost is its creditsWorth, while a vehicle's comes from its
                     // purchase node's itemCost.
-                    store.Add(new StoreEntry(itemName, purchase, idx,
-                        terminal.buyableItemsList[idx]?.creditsWorth ?? 0, idx, false));
+                    store.Add(new StoreEntry(itemName, purchase, itemIndex,
+                        terminal.buyableItemsList[itemIndex]?.creditsWorth ?? 0, itemIndex, false));
                 }
             }
             catch (Exception ex) { Plugin.Logger.LogError($"[BuyService.GetStore] {ex}"); }
@@ -159,28 +159,28 @@ namespace SimpleSell.Features
             TerminalNode confirmByName = null;
             foreach (var o in node.terminalOptions)
             {
-                var r = o?.result;
-                if (r == null || r.isConfirmationNode) continue;
+                var result = o?.result;
+                if (result == null || result.isConfirmationNode) continue;
                 // A matching buy index returns at once and wins over a "confirm" option seen
                 // earlier.
-                if (r.buyItemIndex >= 0 && r.buyItemIndex == node.buyItemIndex) return r;
-                if (r.buyVehicleIndex >= 0 && r.buyVehicleIndex == node.buyVehicleIndex) return r;
+                if (result.buyItemIndex >= 0 && result.buyItemIndex == node.buyItemIndex) return result;
+                if (result.buyVehicleIndex >= 0 && result.buyVehicleIndex == node.buyVehicleIndex) return result;
                 // Only the first option named "confirm" is kept as the fallback.
-                if (confirmByName == null && o.noun != null && o.noun.word == "confirm") confirmByName = r;
+                if (confirmByName == null && o.noun != null && o.noun.word == "confirm") confirmByName = result;
             }
             return confirmByName;
         }
 
-        internal static int UnitPrice(Terminal terminal, in StoreEntry e)
+        internal static int UnitPrice(Terminal terminal, in StoreEntry entry)
         {
             try
             {
                 int percent = 100;
-                if (terminal.itemSalesPercentages != null && e.SaleIndex >= 0 &&
-                    e.SaleIndex < terminal.itemSalesPercentages.Length)
-                    percent = terminal.itemSalesPercentages[e.SaleIndex];
+                if (terminal.itemSalesPercentages != null && entry.SaleIndex >= 0 &&
+                    entry.SaleIndex < terminal.itemSalesPercentages.Length)
+                    percent = terminal.itemSalesPercentages[entry.SaleIndex];
                 // The cast truncates toward zero: a base of 25 at 50 percent gives 12, not 13.
-                return (int)(e.BaseCost * (percent / 100f));
+                return (int)(entry.BaseCost * (percent / 100f));
             }
             catch (Exception ex)
             {
@@ -189,15 +189,15 @@ namespace SimpleSell.Features
             }
         }
 
-        internal static int SalePercent(Terminal terminal, in StoreEntry e)
+        internal static int SalePercent(Terminal terminal, in StoreEntry entry)
         {
             try
             {
-                if (terminal.itemSalesPercentages == null || e.SaleIndex < 0 ||
-                    e.SaleIndex >= terminal.itemSalesPercentages.Length)
+                if (terminal.itemSalesPercentages == null || entry.SaleIndex < 0 ||
+                    entry.SaleIndex >= terminal.itemSalesPercentages.Length)
                     return 100;
                 // The raw percentage is returned; 100 means no sale on this entry.
-                return terminal.itemSalesPercentages[e.SaleIndex];
+                return terminal.itemSalesPercentages[entry.SaleIndex];
             }
             catch
             {
@@ -211,8 +211,8 @@ namespace SimpleSell.Features
             match = default;
             error = null;
             // Matching ignores case and surrounding spaces.
-            string q = (query ?? "").Trim().ToLowerInvariant();
-            if (q.Length == 0)
+            string normalized = (query ?? "").Trim().ToLowerInvariant();
+            if (normalized.Length == 0)
             {
                 error = "Nothing to buy — try /buy list.";
                 return false;
@@ -222,11 +222,11 @@ namespace SimpleSell.Features
             bool decided;
             // When TryPick returns true the search stops and decided is the result; when it
             // returns false the next tier is tried.
-            if (TryPick(System.Linq.Enumerable.ToList(System.Linq.Enumerable.Where(store, (StoreEntry e) => e.Name.ToLowerInvariant() == q)), query, out match, out error, out decided))
+            if (TryPick(System.Linq.Enumerable.ToList(System.Linq.Enumerable.Where(store, (StoreEntry e) => e.Name.ToLowerInvariant() == normalized)), query, out match, out error, out decided))
                 return decided;
-            if (TryPick(System.Linq.Enumerable.ToList(System.Linq.Enumerable.Where(store, (StoreEntry e) => e.Name.ToLowerInvariant().StartsWith(q))), query, out match, out error, out decided))
+            if (TryPick(System.Linq.Enumerable.ToList(System.Linq.Enumerable.Where(store, (StoreEntry e) => e.Name.ToLowerInvariant().StartsWith(normalized))), query, out match, out error, out decided))
                 return decided;
-            if (TryPick(System.Linq.Enumerable.ToList(System.Linq.Enumerable.Where(store, (StoreEntry e) => e.Name.ToLowerInvariant().Contains(q))), query, out match, out error, out decided))
+            if (TryPick(System.Linq.Enumerable.ToList(System.Linq.Enumerable.Where(store, (StoreEntry e) => e.Name.ToLowerInvariant().Contains(normalized))), query, out match, out error, out decided))
                 return decided;
             error = $"No store item matches '{query}'. /buy list shows what's available.";
             return false;
@@ -256,7 +256,7 @@ namespace SimpleSell.Features
         }
 
         // Buys through the terminal and returns the credits spent.
-        internal static int Purchase(Terminal terminal, in StoreEntry e, int quantity, out int creditsAfter)
+        internal static int Purchase(Terminal terminal, in StoreEntry entry, int quantity, out int creditsAfter)
         {
             int before = terminal.groupCredits;
             creditsAfter = before;
@@ -265,7 +265,7 @@ namespace SimpleSell.Features
                 // The terminal reads the quantity from playerDefinedAmount.
                 int prev = terminal.playerDefinedAmount;
                 terminal.playerDefinedAmount = quantity;
-                terminal.LoadNewNodeIfAffordable(e.Node);
+                terminal.LoadNewNodeIfAffordable(entry.Node);
                 // The previous amount is put back so later terminal reads see the player's own
                 // value.
                 terminal.playerDefinedAmount = prev;
