@@ -437,12 +437,12 @@ internal static class FastBuyService
     /// </summary>
     private static UnityEngine.Transform FindShipNetworkParent(StartOfRound sor)
     {
-        UnityEngine.Transform launcher = sor.elevatorTransform;
-        if (launcher != null)
+        UnityEngine.Transform elevator = sor.elevatorTransform;
+        if (elevator != null)
         {
             // The NetworkObject on the elevator itself, or else on its nearest ancestor.
-            Unity.Netcode.NetworkObject launcherNetwork = launcher.GetComponent<Unity.Netcode.NetworkObject>() ?? launcher.GetComponentInParent<Unity.Netcode.NetworkObject>();
-            if (IsReplicatedAnchor(launcherNetwork)) return launcherNetwork.transform;
+            Unity.Netcode.NetworkObject elevatorNetwork = elevator.GetComponent<Unity.Netcode.NetworkObject>() ?? elevator.GetComponentInParent<Unity.Netcode.NetworkObject>();
+            if (IsReplicatedAnchor(elevatorNetwork)) return elevatorNetwork.transform;
         }
 
         if (IsReplicatedAnchor(sor.shipAnimatorObject)) return sor.shipAnimatorObject.transform;
@@ -512,8 +512,8 @@ internal static class FastBuyService
             grabbable.heldByPlayerOnServer = false;
             grabbable.floorYRot = -1;
 
-            UnityEngine.Transform shipLocal = FindShipNetworkParent(sor);
-            if (shipLocal == null)
+            UnityEngine.Transform shipParent = FindShipNetworkParent(sor);
+            if (shipParent == null)
             {
                 Plugin.Logger.LogWarning($"[FastBuy] item {itemIndex} has no spawned ship NetworkObject; left on the dropship.");
                 UnityEngine.Object.Destroy(go);
@@ -522,7 +522,7 @@ internal static class FastBuyService
             }
 
             // Parent while unspawned, keeping the world position, then spawn from the parented state.
-            go.transform.SetParent(shipLocal, true);
+            go.transform.SetParent(shipParent, true);
 
             // Read after parenting, so these positions are local to the ship root rather than
             // world positions.
@@ -533,7 +533,7 @@ internal static class FastBuyService
             // A spawn without an id or without a parent counts as failed: remove it and leave the item queued.
             bool parented = grabbable.transform.parent != null;
             // An unspawned object is treated as id 0, which never counts as replicated.
-            if (!FastBuyLogic.CountsAsReplicated((ulong)(net.IsSpawned ? (long)net.NetworkObjectId : 0L), parented))
+            if (!FastBuyLogic.CountsAsReplicated(net.IsSpawned ? net.NetworkObjectId : 0UL, parented))
             {
                 Plugin.Logger.LogWarning($"[FastBuy] item {itemIndex} did not replicate (spawned {net.IsSpawned}, id {net.NetworkObjectId}, parent {parented}); left on the dropship.");
                 if (net.IsSpawned) net.Despawn(true);
@@ -549,7 +549,7 @@ internal static class FastBuyService
             grabbable.isInShipRoom = true;
             grabbable.EnablePhysics(true);
             grabbable.EnableItemMeshes(true);
-            Plugin.Logger.LogInfo($"[FastBuy] item {itemIndex} network id {net.NetworkObjectId} parented to {shipLocal.name}.");
+            Plugin.Logger.LogInfo($"[FastBuy] item {itemIndex} network id {net.NetworkObjectId} parented to {shipParent.name}.");
             return true;
         }
         catch (Exception e)
