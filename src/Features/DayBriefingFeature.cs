@@ -50,15 +50,15 @@ namespace SimpleSell.Features
             string how = "time limit";
             while (waited < DoorWaitLimit)
             {
-                var ssr = StartOfRound.Instance;
-                var animator = ssr?.shipDoorsAnimator;
+                var startOfRound = StartOfRound.Instance;
+                var animator = startOfRound?.shipDoorsAnimator;
                 // Animator bool "Closed" being false means the doors are open.
                 if (animator != null && !animator.GetBool("Closed"))
                 {
                     how = "doors open";
                     break;
                 }
-                if (ssr != null && ssr.shipDoorsEnabled)
+                if (startOfRound != null && startOfRound.shipDoorsEnabled)
                 {
                     // Enabled time adds up across frames and isn't reset when the doors are
                     // disabled again; 1.5 s in total is enough.
@@ -106,13 +106,13 @@ namespace SimpleSell.Features
             string interior = GetInteriorName();
             if (interior != null) parts.Add(interior);
             // Only scrap outside the ship counts; hives and eggs are listed on their own.
-            int count = 0, sum = 0, hiveCount = 0, hiveSum = 0;
-            int cargoCount = 0, cargoSum = 0;
+            int scrapCount = 0, scrapSum = 0, hiveCount = 0, hiveSum = 0;
+            int eggCount = 0, eggSum = 0;
             int excluded = 0;
             var vehicle = UnityEngine.Object.FindObjectOfType<VehicleController>();
             var vehicleBounds = ScrapScanner.ComputeVehicleBounds(vehicle);
-            var arr = UnityEngine.Object.FindObjectsByType<GrabbableObject>(FindObjectsSortMode.None);
-            foreach (var obj in arr)
+            var items = UnityEngine.Object.FindObjectsByType<GrabbableObject>(FindObjectsSortMode.None);
+            foreach (var obj in items)
             {
                 // Non-scrap, anything in the ship room or elevator, and worthless items are
                 // skipped without being counted.
@@ -124,20 +124,20 @@ namespace SimpleSell.Features
                     excluded++;
                     continue;
                 }
-                string nm = obj.itemProperties.itemName;
+                string itemName = obj.itemProperties.itemName;
                 // KiwiBabyItem is checked first, so eggs are never counted as hives or scrap.
-                if (obj is KiwiBabyItem) { cargoCount++; cargoSum += obj.scrapValue; continue; }
+                if (obj is KiwiBabyItem) { eggCount++; eggSum += obj.scrapValue; continue; }
                 // Any item whose name contains "hive", in any case, is listed as a hive.
-                if (nm != null && nm.ToLowerInvariant().Contains("hive")) { hiveCount++; hiveSum += obj.scrapValue; }
-                else { count++; sum += obj.scrapValue; }
+                if (itemName != null && itemName.ToLowerInvariant().Contains("hive")) { hiveCount++; hiveSum += obj.scrapValue; }
+                else { scrapCount++; scrapSum += obj.scrapValue; }
             }
-            if (count > 0) parts.Add($"{count} scrap (${sum})");
+            if (scrapCount > 0) parts.Add($"{scrapCount} scrap (${scrapSum})");
             if (hiveCount > 0) parts.Add($"{hiveCount} hive{(hiveCount == 1 ? "" : "s")} (${hiveSum})");
-            if (cargoCount > 0) parts.Add($"{cargoCount} egg{(cargoCount == 1 ? "" : "s")} (${cargoSum})");
+            if (eggCount > 0) parts.Add($"{eggCount} egg{(eggCount == 1 ? "" : "s")} (${eggSum})");
             if (RoundManager.Instance != null)
                 Plugin.Logger?.LogInfo(
-                    $"[DayBriefing] scan: count={count} value={sum} hives={hiveCount} (${hiveSum}) " +
-                    $"eggs={cargoCount} (${cargoSum}) " +
+                    $"[DayBriefing] scan: count={scrapCount} value={scrapSum} hives={hiveCount} (${hiveSum}) " +
+                    $"eggs={eggCount} (${eggSum}) " +
                     $"excludedAboard={excluded} " +
                     $"(RoundManager.totalScrapValueInLevel={RoundManager.Instance.totalScrapValueInLevel:0})");
             // With no interior and no counts found, nothing is sent.
@@ -196,12 +196,12 @@ namespace SimpleSell.Features
                     : round.dungeonGenerator?.Generator?.DungeonFlow?.name;
 
                 if (string.IsNullOrEmpty(flowName)) return null;
-                var f = flowName.ToLowerInvariant();
+                var lowerName = flowName.ToLowerInvariant();
 
                 // Vanilla levels map to their pretty names.
-                if (f.Contains("level1") || f.Contains("factory")) return "Factory";
-                if (f.Contains("level2") || f.Contains("manor") || f.Contains("mansion")) return "Mansion";
-                if (f.Contains("level3") || f.Contains("mineshaft") || f.Contains("mine")) return "Mineshaft";
+                if (lowerName.Contains("level1") || lowerName.Contains("factory")) return "Factory";
+                if (lowerName.Contains("level2") || lowerName.Contains("manor") || lowerName.Contains("mansion")) return "Mansion";
+                if (lowerName.Contains("level3") || lowerName.Contains("mineshaft") || lowerName.Contains("mine")) return "Mineshaft";
 
                 return flowName;
             }
