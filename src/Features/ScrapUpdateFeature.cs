@@ -61,7 +61,7 @@ internal static class ScrapUpdateFeature
         bool hasVehicle = vehicle != null;
         bool magnetted = hasVehicle && vehicle.magnetedToShip;
 
-        int shipTotal = 0, cruiserTotal = 0, protectedCount = 0;
+        int shipTotal = 0, cruiserTotal = 0, protectedValue = 0;
         try
         {
             // Filtered and unfiltered scans over the same places. Their difference is the value
@@ -72,7 +72,7 @@ internal static class ScrapUpdateFeature
             cruiserTotal = ScrapScanner.SumValue(all, ScrapLocation.Cruiser);
             // This holds a dollar value, not an item count. For example, 500 unfiltered against
             // 420 filtered gives 80.
-            protectedCount = ScrapScanner.SumValue(allUnfiltered, ScrapLocation.Ship)
+            protectedValue = ScrapScanner.SumValue(allUnfiltered, ScrapLocation.Ship)
                            + ScrapScanner.SumValue(allUnfiltered, ScrapLocation.Cruiser) - shipTotal - cruiserTotal;
             Plugin.Logger?.LogInfo($"[ScrapUpdate] mode={ModConfig.UpdateMode.Value} ship={shipTotal} cruiser={cruiserTotal} magneted={magnetted}");
         }
@@ -88,9 +88,9 @@ internal static class ScrapUpdateFeature
         string scrapLine = FormatValueLine(shipTotal, cruiserTotal, total, hasVehicle, magnetted);
 
         // Protected equipment never rides counts, and a line that hides a laid value would read as whole.
-        if (protectedCount > 0)
+        if (protectedValue > 0)
         {
-            scrapLine += $" (+${protectedCount} protected)";
+            scrapLine += $" (+${protectedValue} protected)";
         }
 
         ChatUtil.SendRaw($"<color=#5fe35f>{time} — {scrapLine}</color>", Broadcast);
