@@ -28,12 +28,12 @@ namespace SimpleSell.Features
         // Everything not in the snapshot counts as delivered; destroyed entries are dropped.
         internal static void RecordNew(HashSet<int> before)
         {
-            int n = 0;
+            int added = 0;
             foreach (var o in Object.FindObjectsByType<GrabbableObject>(FindObjectsSortMode.None))
-                if (!before.Contains(o.GetInstanceID())) { Delivered.Add(o); n++; }
+                if (!before.Contains(o.GetInstanceID())) { Delivered.Add(o); added++; }
             // Destroyed items are dropped after the new ones are added.
             Delivered.RemoveWhere(o => o == null);
-            if (n > 0) Plugin.Logger.LogInfo($"[Dropship] tracked {n} delivered item(s)");
+            if (added > 0) Plugin.Logger.LogInfo($"[Dropship] tracked {added} delivered item(s)");
         }
 
         // Delivered and not held by anyone.
