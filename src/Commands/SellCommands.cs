@@ -71,8 +71,8 @@ internal static class SellCommands
             }
         }
         // Only a lone positive integer is an amount; "0" or "-5" are sold by name.
-        if (parts.Length == 2 && int.TryParse(sub, out int n) && n > 0)
-        { SellService.Execute(SellService.Mode.Amount, n); return true; }
+        if (parts.Length == 2 && int.TryParse(sub, out int amount) && amount > 0)
+        { SellService.Execute(SellService.Mode.Amount, amount); return true; }
 
         // The name keeps the original casing and spacing from index 1.
         string name = string.Join(" ", parts, 1, parts.Length - 1);
@@ -83,20 +83,20 @@ internal static class SellCommands
     private static void HandleExclude(string name)
     {
         if (string.IsNullOrWhiteSpace(name)) { ChatUtil.Send("Usage: /sell exclude <item name>"); return; }
-        var r = ItemNameResolver.Resolve(name);
-        switch (r.Kind)
+        var resolved = ItemNameResolver.Resolve(name);
+        switch (resolved.Kind)
         {
             case ItemNameResolver.ResultKind.Ok:
-                if (ExclusionList.Add(r.Name)) ChatUtil.Send($"Excluded \"{r.Name}\" from selling.");
-                else ChatUtil.Send($"\"{r.Name}\" is already excluded.");
+                if (ExclusionList.Add(resolved.Name)) ChatUtil.Send($"Excluded \"{resolved.Name}\" from selling.");
+                else ChatUtil.Send($"\"{resolved.Name}\" is already excluded.");
                 break;
             case ItemNameResolver.ResultKind.Ambiguous:
-                ChatUtil.Send($"Ambiguous: {string.Join(", ", r.Candidates)}. Be more specific.");
+                ChatUtil.Send($"Ambiguous: {string.Join(", ", resolved.Candidates)}. Be more specific.");
                 break;
             case ItemNameResolver.ResultKind.Unknown:
                 // Unresolved names are stored anyway so items that aren't loaded yet can still be
                 // excluded.
-                ExclusionList.Add(r.Name);
+                ExclusionList.Add(resolved.Name);
                 ChatUtil.Send($"No known item \"{name}\" — stored anyway (modded items may not be loaded yet).");
                 break;
             default:
@@ -108,19 +108,19 @@ internal static class SellCommands
     private static void HandleInclude(string name)
     {
         if (string.IsNullOrWhiteSpace(name)) { ChatUtil.Send("Usage: /sell include <item name>"); return; }
-        var r = ItemNameResolver.Resolve(name);
-        string? target = r.Kind switch
+        var resolved = ItemNameResolver.Resolve(name);
+        string? target = resolved.Kind switch
         {
-            ItemNameResolver.ResultKind.Ok => r.Name,
-            ItemNameResolver.ResultKind.Unknown => r.Name,
+            ItemNameResolver.ResultKind.Ok => resolved.Name,
+            ItemNameResolver.ResultKind.Unknown => resolved.Name,
             ItemNameResolver.ResultKind.Ambiguous => null,
             _ => null,
         };
         // Ambiguity is checked apart from the switch so candidates can be listed before the usage
         // fallback.
-        if (r.Kind == ItemNameResolver.ResultKind.Ambiguous)
+        if (resolved.Kind == ItemNameResolver.ResultKind.Ambiguous)
         {
-            ChatUtil.Send($"Ambiguous: {string.Join(", ", r.Candidates)}. Be more specific.");
+            ChatUtil.Send($"Ambiguous: {string.Join(", ", resolved.Candidates)}. Be more specific.");
             return;
         }
         if (string.IsNullOrEmpty(target)) { ChatUtil.Send("Usage: /sell include <item name>"); return; }
