@@ -68,17 +68,17 @@ internal static class DeskReturnCommands
             float range = 12f;
             // A non-numeric argument keeps the 12m default; numbers are clamped, e.g. "100" gives
             // 60 and "0" gives 1.
-            if (!string.IsNullOrWhiteSpace(arg) && float.TryParse(arg.Trim(), out var r)) range = Mathf.Clamp(r, 1f, 60f);
+            if (!string.IsNullOrWhiteSpace(arg) && float.TryParse(arg.Trim(), out var requested)) range = Mathf.Clamp(requested, 1f, 60f);
             Vector3 deskPos = desk.triggerCollider != null ? desk.triggerCollider.bounds.center : desk.transform.position;
 
             // flagged as beamed there, or (a typed /return) near the desk
-            var missing = Object.FindObjectsByType<GrabbableObject>(FindObjectsSortMode.None)
+            var candidates = Object.FindObjectsByType<GrabbableObject>(FindObjectsSortMode.None)
                 .Where(o => o != null && o.itemProperties != null && o.NetworkObject != null && o.NetworkObject.IsSpawned)
                 .Where(o => !o.isHeld && !o.isPocketed && !(o is RagdollGrabbableObject))
                 .Where(o => _blocked.Contains(o.NetworkObject.NetworkObjectId) ||
                             !automatic && Vector3.Distance(o.transform.position, deskPos) <= range)
                 .ToList();
-            if (missing.Count == 0)
+            if (candidates.Count == 0)
             {
                 if (!automatic) ChatUtil.Send($"Nothing to bring back from the desk (looked within {range:0}m).");
                 return;
@@ -87,15 +87,15 @@ internal static class DeskReturnCommands
             // Counter removal happens before the move so the desk has already stopped counting an
             // item when it leaves.
             int uncounted = 0;
-            foreach (var obj in missing)
+            foreach (var obj in candidates)
                 if (TakeOffCounter(desk, obj)) uncounted++;
-            int moved = ItemPlacer.ReturnToShip(missing);
+            int moved = ItemPlacer.ReturnToShip(candidates);
             // Ids are cleared for every candidate, not only the moved ones, so the set cannot grow
             // with items that failed to move.
-            foreach (var obj in missing)
+            foreach (var obj in candidates)
                 if (obj?.NetworkObject != null) _blocked.Remove(obj.NetworkObject.NetworkObjectId);
             // Sums all scrap found, whether or not it was moved.
-            int value = missing.Where(o => o.itemProperties.isScrap).Sum(o => o.scrapValue);
+            int value = candidates.Where(o => o.itemProperties.isScrap).Sum(o => o.scrapValue);
             ChatUtil.Send((automatic ? "Put " : "Brought ") +
                           $"{moved} item(s) back on the ship" + (automatic ? " that were beamed to the desk" : " from the desk") +
                           (value > 0 ? $" (${value})" : "") +
