@@ -14,10 +14,9 @@ internal static class FastBuyCommands
     {
         // Parsing comes first so a malformed command gets usage help rather than the host-only
         // refusal.
-        var parsed = FastBuyLogic.TryParseCommand(parts, out var sw);
-        if (!parsed) { ChatUtil.Send("Usage: /ss fastbuy on|off  or  /fastbuy on|off"); return; }
+        if (!FastBuyLogic.TryParseCommand(parts, out var choice)) { ChatUtil.Send("Usage: /ss fastbuy on|off  or  /fastbuy on|off"); return; }
         if (!HostTyping()) { ChatUtil.Send("FastBuy is host-only."); return; }
-        switch (sw)
+        switch (choice)
         {
             case FastBuyLogic.SwitchParse.Status:
                 ChatUtil.Send(Status());
