@@ -35,7 +35,7 @@ namespace SimpleSell.Commands
                 ? $"{_batch.BatchesSent}/{TotalBatchesEstimate()} batches sent, {PendingItems} item(s) still queued"
                 : "idle";
 
-        private static void StartBatches(Terminal t, List<OrderLine> lines)
+        private static void StartBatches(Terminal terminal, List<OrderLine> lines)
         {
             if (NetworkManager.Singleton == null || !NetworkManager.Singleton.IsServer)
             {
@@ -94,11 +94,11 @@ namespace SimpleSell.Commands
         }
 
         // Why the run must stop, or null to keep going.
-        private static string CancelReason(Terminal t)
+        private static string CancelReason(Terminal terminal)
         {
             var net = NetworkManager.Singleton;
             if (net == null || !net.IsListening || !net.IsServer) return "lost host/connection.";
-            if (t == null) return "terminal gone.";
+            if (terminal == null) return "terminal gone.";
             var round = StartOfRound.Instance;
             if (round == null) return "game ended.";
             if (round.allPlayersDead) return "everyone is dead.";
@@ -115,9 +115,9 @@ namespace SimpleSell.Commands
             var wait = new WaitForSeconds(0.5f);
             while (_batch != null)
             {
-                Terminal t = BuyService.FindTerminal();
+                Terminal terminal = BuyService.FindTerminal();
                 string reason = null;
-                try { reason = CancelReason(t); }
+                try { reason = CancelReason(terminal); }
                 catch (Exception ex) { reason = "error: " + ex.Message; }
                 if (reason != null)
                 {
@@ -127,7 +127,7 @@ namespace SimpleSell.Commands
                     yield break;
                 }
                 bool keepGoing;
-                try { keepGoing = BatchStep(t); }
+                try { keepGoing = BatchStep(terminal); }
                 catch (Exception ex)
                 {
                     Plugin.Logger.LogError($"[Buy] batch step: {ex}");
@@ -141,7 +141,7 @@ namespace SimpleSell.Commands
         }
 
         // One state-machine step: watch for the previous batch, then send the next.
-        private static bool BatchStep(Terminal t)
+        private static bool BatchStep(Terminal terminal)
         {
             var b = _batch;
             ItemDropship ship = UnityEngine.Object.FindObjectOfType<ItemDropship>();
@@ -151,7 +151,7 @@ namespace SimpleSell.Commands
             {
                 // The terminal still holds the items, so this batch has not left yet; keep polling
                 // until the list empties.
-                if (t.orderedItemsFromTerminal.Count > 0) return true; // not sent yet
+                if (terminal.orderedItemsFromTerminal.Count > 0) return true; // not sent yet
                 // Seeing the dropship in flight with closed doors is what marks this batch as
                 // landed. The cases below use that flag to tell a lost batch from one that was
                 // opened.
@@ -181,13 +181,13 @@ namespace SimpleSell.Commands
             }
 
             // Wait while a cruiser occupies the dropship or the terminal is still busy.
-            if (t.vehicleInDropship || ship.deliveringVehicle || t.useCreditsCooldown) return true;
+            if (terminal.vehicleInDropship || ship.deliveringVehicle || terminal.useCreditsCooldown) return true;
             // Let any in-flight delivery land first.
             if (ship.deliveringOrder && !ship.shipDoorsOpened) return true;
 
             // No free slots means something else is already in the dropship; wait rather than
             // fail.
-            int free = BuyService.RemainingDropshipSlots(t);
+            int free = BuyService.RemainingDropshipSlots(terminal);
             if (free <= 0) return true;
 
             // Clear the signal before purchasing, so that any signal seen on later ticks can only
@@ -197,20 +197,20 @@ namespace SimpleSell.Commands
             List<(int Index, int Qty)> plan =
                 BatchPlanner.SplitBatch(_batch.Pending.Select(l => l.Qty).ToList(), free);
             var sent = new List<OrderLine>();
-            int sentCost = 0, credits = t.groupCredits;
+            int sentCost = 0, credits = terminal.groupCredits;
             string stopReason = null;
             foreach ((int i, int q) in plan)
             {
                 OrderLine l = _batch.Pending[i];
-                int unit = BuyService.UnitPrice(t, l.Entry);
+                int unit = BuyService.UnitPrice(terminal, l.Entry);
                 // The check uses live credits for each line, so an earlier line in the same slice
                 // is already paid for. A shortfall stops the whole run after the lines already
                 // sent are accounted for.
-                if (unit * q > t.groupCredits) { stopReason = $"{l.Entry.Name} x{q} costs {unit * q}, only {t.groupCredits} credits left."; break; }
+                if (unit * q > terminal.groupCredits) { stopReason = $"{l.Entry.Name} x{q} costs {unit * q}, only {terminal.groupCredits} credits left."; break; }
                 // Leaving the loop without a stopReason keeps the run alive. The remaining
                 // quantities stay in Pending for the next tick.
-                if (t.useCreditsCooldown) break; // terminal busy — try again next tick
-                int cost = BuyService.Purchase(t, l.Entry, q, out credits);
+                if (terminal.useCreditsCooldown) break; // terminal busy — try again next tick
+                int cost = BuyService.Purchase(terminal, l.Entry, q, out credits);
                 if (cost <= 0) { stopReason = $"the store refused {l.Entry.Name} x{q}."; break; }
                 sentCost += cost;
                 sent.Add(new OrderLine { Entry = l.Entry, Qty = q, Unit = unit });
@@ -245,8 +245,8 @@ namespace SimpleSell.Commands
         }
 
         // True while a batch runs and the terminal still holds items not yet sent.
-        internal static bool BatchWantsQuickReturn(Terminal t)
-            => _batch != null && t != null && t.orderedItemsFromTerminal.Count > 0;
+        internal static bool BatchWantsQuickReturn(Terminal terminal)
+            => _batch != null && terminal != null && terminal.orderedItemsFromTerminal.Count > 0;
 
         internal static void ResetBatchesSilently(string why)
         {
@@ -260,9 +260,9 @@ namespace SimpleSell.Commands
 
         private static void HandleCredits()
         {
-            Terminal t = BuyService.FindTerminal();
-            if (t == null) { ChatUtil.Send("No terminal found."); return; }
-            ChatUtil.Send($"{t.groupCredits} credits.");
+            Terminal terminal = BuyService.FindTerminal();
+            if (terminal == null) { ChatUtil.Send("No terminal found."); return; }
+            ChatUtil.Send($"{terminal.groupCredits} credits.");
         }
 
         // ---- buy ---------------------------------------------------------------
@@ -281,18 +281,18 @@ namespace SimpleSell.Commands
         // /buy confirm, /buy cancel, /buy save|delete <name>, /buy list.
         private static void HandleBuy(string[] parts)
         {
-            Terminal t = BuyService.FindTerminal();
-            if (t == null) { ChatUtil.Send("No terminal found."); return; }
+            Terminal terminal = BuyService.FindTerminal();
+            if (terminal == null) { ChatUtil.Send("No terminal found."); return; }
 
             // The subcommand is lowercased, so favourite lookups and reserved words are matched
             // without regard to case.
             string sub = parts.Length >= 2 ? parts[1].ToLowerInvariant() : "";
 
-            if (sub == "") { ChatUtil.Send($"{t.groupCredits} credits. Usage: /buy <item> [qty] · /buy 2 stun 2 weed · /buy ORD-code · /buy <fav> · /buy list · /buy help"); return; }
+            if (sub == "") { ChatUtil.Send($"{terminal.groupCredits} credits. Usage: /buy <item> [qty] · /buy 2 stun 2 weed · /buy ORD-code · /buy <fav> · /buy list · /buy help"); return; }
             if (sub == "help") { SendHelp(); return; }
-            if (sub == "list" || sub == "items" || sub == "l") { ListStore(t); ListFavorites(); return; }
+            if (sub == "list" || sub == "items" || sub == "l") { ListStore(terminal); ListFavorites(); return; }
             if (sub == "favs" || sub == "fav" || sub == "favorites" || sub == "favourites") { ListFavorites(); return; }
-            if (sub == "save") { SaveFavorite(t, parts); return; }
+            if (sub == "save") { SaveFavorite(terminal, parts); return; }
             if (sub == "delete" || sub == "del" || sub == "remove" || sub == "rm") { DeleteFavorite(parts); return; }
 
             if (sub == "confirm" || sub == "y")
@@ -306,7 +306,7 @@ namespace SimpleSell.Commands
                 // place it twice.
                 List<OrderLine> pending = _pendingLines;
                 _hasPending = false; _pendingLines = null;
-                ExecuteOrder(t, pending);
+                ExecuteOrder(terminal, pending);
                 return;
             }
 
@@ -329,7 +329,7 @@ namespace SimpleSell.Commands
             if (BatchActive)
             { ChatUtil.Send("A batched order is still being delivered (" + BatchStatus() + "). Wait for it or /buy cancel."); return; }
 
-            List<BuyService.StoreEntry> store = BuyService.GetStore(t);
+            List<BuyService.StoreEntry> store = BuyService.GetStore(terminal);
             if (store.Count == 0) { ChatUtil.Send("Store list unavailable right now."); return; }
 
             // Resolve what to buy: an order code, a favourite, or an inline item list.
@@ -342,7 +342,7 @@ namespace SimpleSell.Commands
             { if (!TryLinesFromCode(fav, store, out raw, out string err)) { ChatUtil.Send("Favourite '" + sub + "': " + err); return; } }
             else if (!TryParseOrder(parts, store, out raw, out string err)) { ChatUtil.Send(err); return; }
 
-            List<OrderLine> lines = WithPrices(t, raw); // unit = catalogue price
+            List<OrderLine> lines = WithPrices(terminal, raw); // unit = catalogue price
             if (!BuyService.AtCompany())
             {
                 string what = lines.Count == 1 ? lines[0].Entry.Name : "Those items";
@@ -354,12 +354,12 @@ namespace SimpleSell.Commands
                 // The cruiser rides the dropship alone.
                 if (lines.Count > 1)
                 { ChatUtil.Send("Order the cruiser alone: /buy cruiser. It can't share a dropship with other items."); return; }
-                if (!BuyService.VehicleOrderAllowed(t, out string block)) { ChatUtil.Send(block); return; }
+                if (!BuyService.VehicleOrderAllowed(terminal, out string block)) { ChatUtil.Send(block); return; }
                 // A cruiser is always ordered as one unit, whatever quantity was typed, and its
                 // price is taken fresh.
-                var v = lines[0]; v.Qty = 1; v.Unit = BuyService.UnitPrice(t, v.Entry); lines[0] = v;
+                var v = lines[0]; v.Qty = 1; v.Unit = BuyService.UnitPrice(terminal, v.Entry); lines[0] = v;
             }
-            else if (t.vehicleInDropship)
+            else if (terminal.vehicleInDropship)
             { ChatUtil.Send("A cruiser is waiting in the dropship — order other items after it arrives."); return; }
 
             bool batching = ModConfig.BatchLargeOrders.Value;
@@ -379,7 +379,7 @@ namespace SimpleSell.Commands
             int slots = lines.Where(l => !l.Entry.IsVehicle).Sum(l => l.Slots);
             if (slots > 0)
             {
-                int free = BuyService.RemainingDropshipSlots(t);
+                int free = BuyService.RemainingDropshipSlots(terminal);
                 // Above the batch cap the whole order is refused. Below it, an order too big for
                 // the free slots is allowed through to ExecuteOrder, which starts batches.
                 if (batching && slots > ModConfig.MaxBatchedOrderItems.Value)
@@ -387,12 +387,12 @@ namespace SimpleSell.Commands
                 if (slots > free && !batching)
                 { ChatUtil.Send($"Dropship can only take {free} more item(s) " +
                                 $"(asked for {slots}; vanilla cap is {12}, " +
-                                $"{t.numberOfItemsInDropship} already on the way). Buy nothing."); return; }
+                                $"{terminal.numberOfItemsInDropship} already on the way). Buy nothing."); return; }
             }
 
             int total = lines.Sum(l => l.LineTotal);
-            if (total > t.groupCredits)
-            { ChatUtil.Send($"That order costs {total} — you have {t.groupCredits}. Buy nothing."); return; }
+            if (total > terminal.groupCredits)
+            { ChatUtil.Send($"That order costs {total} — you have {terminal.groupCredits}. Buy nothing."); return; }
 
             // Orders at or above the threshold wait for /buy confirm. A new order replaces any
             // earlier pending one.
@@ -400,11 +400,11 @@ namespace SimpleSell.Commands
             {
                 _pendingLines = lines;
                 _hasPending = true;
-                ChatUtil.Send($"{ReceiptItems(lines)} = {total} credits ({t.groupCredits} available). " +
+                ChatUtil.Send($"{ReceiptItems(lines)} = {total} credits ({terminal.groupCredits} available). " +
                               "/buy confirm to order, /buy cancel to drop it.");
                 return;
             }
-            ExecuteOrder(t, lines);
+            ExecuteOrder(terminal, lines);
         }
 
         // Multi-item parser: `[qty] <item> [qty]` repeated. Falls back to the single-item
@@ -418,8 +418,8 @@ namespace SimpleSell.Commands
             // parts[0] is the keyword; the item list starts at index 1.
             for (int i = 1; i < parts.Length; i++)
             {
-                string t = parts[i]?.Trim();
-                if (!string.IsNullOrEmpty(t)) tokens.Add(t);
+                string token = parts[i]?.Trim();
+                if (!string.IsNullOrEmpty(token)) tokens.Add(token);
             }
             if (tokens.Count == 0) { error = "Nothing to buy — try /buy list."; return false; }
             int k = 0;
@@ -540,14 +540,14 @@ namespace SimpleSell.Commands
         }
 
         // Catalogue prices for parsed lines.
-        private static List<OrderLine> WithPrices(Terminal t, List<OrderLine> raw)
+        private static List<OrderLine> WithPrices(Terminal terminal, List<OrderLine> raw)
         {
             var lines = new List<OrderLine>(raw.Count);
-            foreach (var l in raw) { var x = l; lines.Add(new OrderLine { Entry = x.Entry, Qty = x.Qty, Unit = BuyService.UnitPrice(t, x.Entry) }); }
+            foreach (var l in raw) { var x = l; lines.Add(new OrderLine { Entry = x.Entry, Qty = x.Qty, Unit = BuyService.UnitPrice(terminal, x.Entry) }); }
             return lines;
         }
 
-        private static void ExecuteOrder(Terminal t, List<OrderLine> lines)
+        private static void ExecuteOrder(Terminal terminal, List<OrderLine> lines)
         {
             if (!BuyService.AtCompany())
             {
@@ -555,51 +555,51 @@ namespace SimpleSell.Commands
                 ChatUtil.Send(what + " can only be ordered at the Company. Route there and try again.");
                 return;
             }
-            if (t.useCreditsCooldown)
+            if (terminal.useCreditsCooldown)
             { ChatUtil.Send("The terminal is still processing your last order. Try again in a second."); return; }
 
             // Re-price at the current store prices.
             for (int i = 0; i < lines.Count; i++)
             {
                 var l = lines[i];
-                l.Unit = BuyService.UnitPrice(t, l.Entry);
+                l.Unit = BuyService.UnitPrice(terminal, l.Entry);
                 lines[i] = l;
             }
 
             int total = lines.Sum(l => l.LineTotal);
-            if (total > t.groupCredits)
-            { ChatUtil.Send($"That order costs {total} — you have {t.groupCredits}. Buy nothing."); return; }
+            if (total > terminal.groupCredits)
+            { ChatUtil.Send($"That order costs {total} — you have {terminal.groupCredits}. Buy nothing."); return; }
 
             int slots = lines.Where(l => !l.Entry.IsVehicle).Sum(l => l.Slots);
             // Batching applies only to orders without a vehicle. A cruiser order that does not fit
             // is refused below.
-            if (slots > BuyService.RemainingDropshipSlots(t) && ModConfig.BatchLargeOrders.Value
+            if (slots > BuyService.RemainingDropshipSlots(terminal) && ModConfig.BatchLargeOrders.Value
                 && lines.All(l => !l.Entry.IsVehicle))
-            { StartBatches(t, lines); return; }
-            if (slots > BuyService.RemainingDropshipSlots(t))
-            { ChatUtil.Send($"Dropship can only take {BuyService.RemainingDropshipSlots(t)} more item(s) now. Buy nothing."); return; }
+            { StartBatches(terminal, lines); return; }
+            if (slots > BuyService.RemainingDropshipSlots(terminal))
+            { ChatUtil.Send($"Dropship can only take {BuyService.RemainingDropshipSlots(terminal)} more item(s) now. Buy nothing."); return; }
 
             bool hasVehicle = lines.Any(l => l.Entry.IsVehicle);
-            if (hasVehicle && !BuyService.VehicleOrderAllowed(t, out string vehErr))
+            if (hasVehicle && !BuyService.VehicleOrderAllowed(terminal, out string vehErr))
             { ChatUtil.Send(vehErr); return; }
 
             int spent = 0;
-            int left = t.groupCredits;
+            int left = terminal.groupCredits;
             var done = new List<string>();
             var failed = new List<string>();
             var boughtLines = new List<OrderLine>();
             foreach (var line in lines)
             {
-                if (t.useCreditsCooldown)
+                if (terminal.useCreditsCooldown)
                 { failed.Add($"{line.Entry.Name} x{line.Qty}"); ChatUtil.Send("The terminal is still processing — remaining items were not ordered."); break; }
                 // A refused line does not stop the loop; later lines are still tried and the
                 // refused ones are reported.
-                int cost = BuyService.Purchase(t, line.Entry, line.Qty, out left);
+                int cost = BuyService.Purchase(terminal, line.Entry, line.Qty, out left);
                 if (cost <= 0)
                 {
                     failed.Add($"{line.Entry.Name} x{line.Qty}");
                     Plugin.Logger.LogWarning($"[Buy] refused: {line.Entry.Name} x{line.Qty}, credits {left}, " +
-                                             $"dropship items {t.numberOfItemsInDropship}, vehicleInDropship {t.vehicleInDropship}.");
+                                             $"dropship items {terminal.numberOfItemsInDropship}, vehicleInDropship {terminal.vehicleInDropship}.");
                     continue;
                 }
                 spent += cost;
@@ -690,12 +690,12 @@ namespace SimpleSell.Commands
         }
 
         // /buy save <name> — name the last order after placing it.
-        private static void SaveFavorite(Terminal t, string[] parts)
+        private static void SaveFavorite(Terminal terminal, string[] parts)
         {
             if (parts.Length != 3) { ChatUtil.Send("Usage: /buy save <name> (one word: letters, digits, - or _)."); return; }
             string name = parts[2].Trim().ToLowerInvariant();
             if (_lastOrderCode == null) { ChatUtil.Send("No order to save yet — place an order first, then /buy save <name>."); return; }
-            if (!NameUsable(t, name, out string why)) { ChatUtil.Send(why); return; }
+            if (!NameUsable(terminal, name, out string why)) { ChatUtil.Send(why); return; }
             bool existed = FavoriteOrders.TryGet(name, out _);
             FavoriteOrders.Set(name, _lastOrderCode);
             ChatUtil.Send((existed ? "Updated" : "Saved") + " favourite '" + name + "' = " + _lastOrderText
@@ -713,7 +713,7 @@ namespace SimpleSell.Commands
         }
 
         // A favourite name must be one word and not a command word, quantity, order code or item name.
-        internal static bool NameUsable(Terminal t, string name, out string why)
+        internal static bool NameUsable(Terminal terminal, string name, out string why)
         {
             why = null;
             if (!FavoriteOrders.ValidName(name))
@@ -726,7 +726,7 @@ namespace SimpleSell.Commands
             // for an order code.
             if (name.StartsWith("ord") || OrderCode.LooksLikeCode(name))
             { why = "'" + name + "' could be read as an order code (names can't start with 'ord')."; return false; }
-            var store = BuyService.GetStore(t);
+            var store = BuyService.GetStore(terminal);
             // Without a store list, a clash with an item name cannot be ruled out.
             if (store.Count == 0) // can't check without a store list, so refuse
             { why = "Store list unavailable right now, so the name can't be checked. Try again in a moment."; return false; }
@@ -764,22 +764,22 @@ namespace SimpleSell.Commands
             internal List<OrderLine> Bought = new List<OrderLine>();
         }
 
-        private static void ListStore(Terminal t)
+        private static void ListStore(Terminal terminal)
         {
-            List<BuyService.StoreEntry> entries = BuyService.GetStore(t);
+            List<BuyService.StoreEntry> entries = BuyService.GetStore(terminal);
             if (entries.Count == 0) { ChatUtil.Send("Store list unavailable right now."); return; }
             List<string> shown = new List<string>();
-            foreach (var e in entries.OrderBy(x => BuyService.UnitPrice(t, x)))
+            foreach (var e in entries.OrderBy(x => BuyService.UnitPrice(terminal, x)))
             {
-                int sale = BuyService.SalePercent(t, e);
-                string price = BuyService.UnitPrice(t, e).ToString();
+                int sale = BuyService.SalePercent(terminal, e);
+                string price = BuyService.UnitPrice(terminal, e).ToString();
                 string tag = e.IsVehicle ? " (Company only)" : "";
                 shown.Add(sale < 100 ? $"{e.Name} {price} (-{100 - sale}%){tag}" : $"{e.Name} {price}{tag}");
             }
             // The store list is sent six entries per chat message, sorted by current unit price.
             for (int i = 0; i < shown.Count; i += 6)
                 ChatUtil.Send(string.Join(" · ", shown.Skip(i).Take(6)));
-            ChatUtil.Send($"{t.groupCredits} credits.");
+            ChatUtil.Send($"{terminal.groupCredits} credits.");
         }
     }
 }
