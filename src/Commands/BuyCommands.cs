@@ -28,7 +28,7 @@ namespace SimpleSell.Commands
         /// example, 1 sent and 25 pending gives 1 + (25 + 11) / 12 = 1 + 3 = 4.
         /// </summary>
         private static int TotalBatchesEstimate()
-            => _batch.BatchesSent + (PendingItems + 12 - 1) / 12;
+            => _batch.BatchesSent + (PendingItems + BuyService.DropshipCapacity - 1) / BuyService.DropshipCapacity;
 
         private static string BatchStatus()
             => _batch != null
@@ -67,7 +67,7 @@ namespace SimpleSell.Commands
             _batch = new BatchState { Pending = merged };
             int items = PendingItems, credits = merged.Sum(l => l.LineTotal);
             ChatUtil.Send($"Big order: {ReceiptItems(merged)} = {items} items, {credits} credits. "
-                          + $"Sending in {TotalBatchesEstimate()} batches of up to {12}; "
+                          + $"Sending in {TotalBatchesEstimate()} batches of up to {BuyService.DropshipCapacity}; "
                           + "each is charged when sent. /buy cancel stops the rest.");
             Plugin.Logger.LogInfo($"[Buy] batched order started: {ReceiptItems(merged)} ({items} items, {credits} credits)");
             _batch.Routine = CoroutineRunner.Instance.StartCoroutine(BatchLoop());
@@ -386,7 +386,7 @@ namespace SimpleSell.Commands
                 { ChatUtil.Send($"That's {slots} items — batched orders are capped at {ModConfig.MaxBatchedOrderItems.Value} " + "([Buying] MaxBatchedOrderItems). Buy nothing."); return; }
                 if (slots > free && !batching)
                 { ChatUtil.Send($"Dropship can only take {free} more item(s) " +
-                                $"(asked for {slots}; vanilla cap is {12}, " +
+                                $"(asked for {slots}; vanilla cap is {BuyService.DropshipCapacity}, " +
                                 $"{terminal.numberOfItemsInDropship} already on the way). Buy nothing."); return; }
             }
 
