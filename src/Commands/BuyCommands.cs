@@ -52,9 +52,9 @@ namespace SimpleSell.Commands
                 var i = merged.FindIndex(m => m.Entry.ItemIndex == l.Entry.ItemIndex && !m.Entry.IsVehicle);
                 if (i >= 0)
                 {
-                    var x = merged[i];
-                    x.Qty += l.Qty;
-                    merged[i] = x;
+                    var existing = merged[i];
+                    existing.Qty += l.Qty;
+                    merged[i] = existing;
                 }
                 else
                 {
@@ -78,16 +78,16 @@ namespace SimpleSell.Commands
             if (_batch == null) return;
             // _batch is cleared before the coroutine is stopped. This makes BatchLoop's while
             // condition fail and turns any nested CancelBatches call into a no-op.
-            var b = _batch;
+            var batch = _batch;
             _batch = null;
-            if (b.Routine != null) { try { CoroutineRunner.Instance.StopCoroutine(b.Routine); } catch { /* ignore */ } }
-            int left = b.Pending.Sum(l => l.Qty);
+            if (batch.Routine != null) { try { CoroutineRunner.Instance.StopCoroutine(batch.Routine); } catch { /* ignore */ } }
+            int left = batch.Pending.Sum(l => l.Qty);
             // A partly delivered run still becomes the last order, so its code can be saved or
             // reused.
-            if (b.Bought.Count > 0) RecordLastOrder(b.Bought);
+            if (batch.Bought.Count > 0) RecordLastOrder(batch.Bought);
             string line = left > 0
                 ? $"Batched order stopped: {why} {left} item(s) not ordered (not charged). "
-                  + $"{b.BatchesSent} batch(es) already sent ({b.SpentTotal} credits)."
+                  + $"{batch.BatchesSent} batch(es) already sent ({batch.SpentTotal} credits)."
                 : $"Batched order closed: {why}";
             if (announce) ChatUtil.Send(line);
             Plugin.Logger.LogInfo($"[Buy] {line}");
@@ -143,11 +143,11 @@ namespace SimpleSell.Commands
         // One state-machine step: watch for the previous batch, then send the next.
         private static bool BatchStep(Terminal terminal)
         {
-            var b = _batch;
-            ItemDropship ship = UnityEngine.Object.FindObjectOfType<ItemDropship>();
-            if (ship == null) { CancelBatches("no dropship found."); return false; }
+            var batch = _batch;
+            ItemDropship dropship = UnityEngine.Object.FindObjectOfType<ItemDropship>();
+            if (dropship == null) { CancelBatches("no dropship found."); return false; }
 
-            if (b.AwaitingDelivery)
+            if (batch.AwaitingDelivery)
             {
                 // The terminal still holds the items, so this batch has not left yet; keep polling
                 // until the list empties.
@@ -155,35 +155,35 @@ namespace SimpleSell.Commands
                 // Seeing the dropship in flight with closed doors is what marks this batch as
                 // landed. The cases below use that flag to tell a lost batch from one that was
                 // opened.
-                if (ship.deliveringOrder && !ship.shipDoorsOpened) { b.SawLanding = true; return true; }
+                if (dropship.deliveringOrder && !dropship.shipDoorsOpened) { batch.SawLanding = true; return true; }
                 // No doors, no flight and no landing seen means the order is packed but has not
                 // shown up. A consumed signal from FastBuyService counts as delivered, because
                 // those items skip the dropship.
-                if (!ship.shipDoorsOpened && !b.SawLanding && !ship.deliveringOrder
+                if (!dropship.shipDoorsOpened && !batch.SawLanding && !dropship.deliveringOrder
                     && !FastBuyService.TakeConsumedSignal())
                     return true; // order packed, delivery not seen yet
                 // The batch was seen landing, but the doors never opened and it is no longer
                 // delivering. It flew off unopened, and the run moves on to the next batch.
-                if (!ship.shipDoorsOpened && !ship.deliveringOrder && b.SawLanding)
-                    ChatUtil.Send($"Batch {b.BatchesSent} left before anyone opened it — those items were lost (vanilla rule).");
-                b.AwaitingDelivery = false;
-                b.SawLanding = false;
+                if (!dropship.shipDoorsOpened && !dropship.deliveringOrder && batch.SawLanding)
+                    ChatUtil.Send($"Batch {batch.BatchesSent} left before anyone opened it — those items were lost (vanilla rule).");
+                batch.AwaitingDelivery = false;
+                batch.SawLanding = false;
                 // Pending is empty only after the last slice was sent and confirmed delivered. The
                 // order is then recorded, announced and the state cleared, and the loop ends.
-                if (b.Pending.Count == 0)
+                if (batch.Pending.Count == 0)
                 {
-                    string code = RecordLastOrder(b.Bought);
+                    string code = RecordLastOrder(batch.Bought);
                     string saveHint = code != null && ModConfig.ShowOrderCode.Value ? " Reorder: /buy " + code : "";
-                    ChatUtil.Send($"Batched order complete: {ReceiptItems(b.Bought)} for {b.SpentTotal} credits.{saveHint}");
+                    ChatUtil.Send($"Batched order complete: {ReceiptItems(batch.Bought)} for {batch.SpentTotal} credits.{saveHint}");
                     _batch = null;
                     return false;
                 }
             }
 
             // Wait while a cruiser occupies the dropship or the terminal is still busy.
-            if (terminal.vehicleInDropship || ship.deliveringVehicle || terminal.useCreditsCooldown) return true;
+            if (terminal.vehicleInDropship || dropship.deliveringVehicle || terminal.useCreditsCooldown) return true;
             // Let any in-flight delivery land first.
-            if (ship.deliveringOrder && !ship.shipDoorsOpened) return true;
+            if (dropship.deliveringOrder && !dropship.shipDoorsOpened) return true;
 
             // No free slots means something else is already in the dropship; wait rather than
             // fail.
@@ -228,7 +228,7 @@ namespace SimpleSell.Commands
                 // three slices are recorded as a single "x30" line for the receipt and the order
                 // code.
                 int j = _batch.Bought.FindIndex(x => x.Entry.ItemIndex == l.Entry.ItemIndex);
-                if (j >= 0) { var x = _batch.Bought[j]; x.Qty += l.Qty; _batch.Bought[j] = x; }
+                if (j >= 0) { var existing = _batch.Bought[j]; existing.Qty += l.Qty; _batch.Bought[j] = existing; }
                 else _batch.Bought.Add(l);
             }
             if (sent.Count > 0)
@@ -236,8 +236,8 @@ namespace SimpleSell.Commands
                 _batch.BatchesSent++;
                 _batch.SpentTotal += sentCost;
                 _batch.AwaitingDelivery = true;
-                int n = sent.Sum(l => l.Qty);
-                ChatUtil.Send($"Batch {_batch.BatchesSent}/{TotalBatchesEstimate()} sent ({n} items: {ReceiptItems(sent)}) for {sentCost} credits. {credits} left.");
+                int sentItems = sent.Sum(l => l.Qty);
+                ChatUtil.Send($"Batch {_batch.BatchesSent}/{TotalBatchesEstimate()} sent ({sentItems} items: {ReceiptItems(sent)}) for {sentCost} credits. {credits} left.");
                 Plugin.Logger.LogInfo($"[Buy] batch {_batch.BatchesSent} sent: {ReceiptItems(sent)} for {sentCost}");
             }
             if (stopReason != null) { CancelBatches("out of money — " + stopReason); return false; }
@@ -357,7 +357,7 @@ namespace SimpleSell.Commands
                 if (!BuyService.VehicleOrderAllowed(terminal, out string block)) { ChatUtil.Send(block); return; }
                 // A cruiser is always ordered as one unit, whatever quantity was typed, and its
                 // price is taken fresh.
-                var v = lines[0]; v.Qty = 1; v.Unit = BuyService.UnitPrice(terminal, v.Entry); lines[0] = v;
+                var vehicleLine = lines[0]; vehicleLine.Qty = 1; vehicleLine.Unit = BuyService.UnitPrice(terminal, vehicleLine.Entry); lines[0] = vehicleLine;
             }
             else if (terminal.vehicleInDropship)
             { ChatUtil.Send("A cruiser is waiting in the dropship — order other items after it arrives."); return; }
@@ -465,7 +465,7 @@ namespace SimpleSell.Commands
             int end = parts.Length;
             // The legacy form needs at least three parts before it reads a trailing count. "/buy
             // 5" tries to resolve "5" as an item name.
-            if (parts.Length >= 3 && int.TryParse(parts[parts.Length - 1], out int q)) { qty = q; end = parts.Length - 1; }
+            if (parts.Length >= 3 && int.TryParse(parts[parts.Length - 1], out int trailing)) { qty = trailing; end = parts.Length - 1; }
             string name = string.Join(" ", parts, 1, end - 1);
             if (!BuyService.Resolve(store, name, out var entry, out error)) return false;
             lines.Add(new OrderLine { Entry = entry, Qty = qty, Unit = 0 });
@@ -478,11 +478,11 @@ namespace SimpleSell.Commands
             qty = 0;
             if (string.IsNullOrEmpty(token)) return false;
             // Zero is accepted here and rejected later by the quantity check in HandleBuy.
-            if (int.TryParse(token, out int n) && n >= 0) { qty = n; return true; }
-            var m = QtyLeadingNx.Match(token);
-            if (m.Success && int.TryParse(m.Groups[1].Value, out n)) { qty = n; return true; }
-            m = QtyLeadingXN.Match(token);
-            if (m.Success && int.TryParse(m.Groups[1].Value, out n)) { qty = n; return true; }
+            if (int.TryParse(token, out int value) && value >= 0) { qty = value; return true; }
+            var match = QtyLeadingNx.Match(token);
+            if (match.Success && int.TryParse(match.Groups[1].Value, out value)) { qty = value; return true; }
+            match = QtyLeadingXN.Match(token);
+            if (match.Success && int.TryParse(match.Groups[1].Value, out value)) { qty = value; return true; }
             return false;
         }
 
@@ -543,7 +543,7 @@ namespace SimpleSell.Commands
         private static List<OrderLine> WithPrices(Terminal terminal, List<OrderLine> raw)
         {
             var lines = new List<OrderLine>(raw.Count);
-            foreach (var l in raw) { var x = l; lines.Add(new OrderLine { Entry = x.Entry, Qty = x.Qty, Unit = BuyService.UnitPrice(terminal, x.Entry) }); }
+            foreach (var l in raw) { lines.Add(new OrderLine { Entry = l.Entry, Qty = l.Qty, Unit = BuyService.UnitPrice(terminal, l.Entry) }); }
             return lines;
         }
 
@@ -610,8 +610,8 @@ namespace SimpleSell.Commands
             // Nothing bought means no last order is recorded and no code is shown.
             if (done.Count == 0)
             {
-                string name = string.Join(", ", lines.Select(l => $"{l.Entry.Name} x{l.Qty}"));
-                ChatUtil.Send($"The store didn't accept the order for {name}. You still have {left} credits.");
+                string requested = string.Join(", ", lines.Select(l => $"{l.Entry.Name} x{l.Qty}"));
+                ChatUtil.Send($"The store didn't accept the order for {requested}. You still have {left} credits.");
                 return;
             }
 
