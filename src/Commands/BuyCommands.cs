@@ -28,14 +28,14 @@ namespace SimpleSell.Commands
         /// example, 1 sent and 25 pending gives 1 + (25 + 11) / 12 = 1 + 3 = 4.
         /// </summary>
         private static int TotalBatchesEstimate()
-            => _batch.BatchesSent + (PendingItems + 12 - 1) / 12;
+            => _batch.BatchesSent + (PendingItems + BuyService.DropshipCapacity - 1) / BuyService.DropshipCapacity;
 
         private static string BatchStatus()
             => _batch != null
                 ? $"{_batch.BatchesSent}/{TotalBatchesEstimate()} batches sent, {PendingItems} item(s) still queued"
                 : "idle";
 
-        private static void StartBatches(Terminal t, List<OrderLine> lines)
+        private static void StartBatches(Terminal terminal, List<OrderLine> lines)
         {
             if (NetworkManager.Singleton == null || !NetworkManager.Singleton.IsServer)
             {
@@ -52,9 +52,9 @@ namespace SimpleSell.Commands
                 var i = merged.FindIndex(m => m.Entry.ItemIndex == l.Entry.ItemIndex && !m.Entry.IsVehicle);
                 if (i >= 0)
                 {
-                    var x = merged[i];
-                    x.Qty += l.Qty;
-                    merged[i] = x;
+                    var existing = merged[i];
+                    existing.Qty += l.Qty;
+                    merged[i] = existing;
                 }
                 else
                 {
@@ -67,7 +67,7 @@ namespace SimpleSell.Commands
             _batch = new BatchState { Pending = merged };
             int items = PendingItems, credits = merged.Sum(l => l.LineTotal);
             ChatUtil.Send($"Big order: {ReceiptItems(merged)} = {items} items, {credits} credits. "
-                          + $"Sending in {TotalBatchesEstimate()} batches of up to {12}; "
+                          + $"Sending in {TotalBatchesEstimate()} batches of up to {BuyService.DropshipCapacity}; "
                           + "each is charged when sent. /buy cancel stops the rest.");
             Plugin.Logger.LogInfo($"[Buy] batched order started: {ReceiptItems(merged)} ({items} items, {credits} credits)");
             _batch.Routine = CoroutineRunner.Instance.StartCoroutine(BatchLoop());
@@ -78,27 +78,27 @@ namespace SimpleSell.Commands
             if (_batch == null) return;
             // _batch is cleared before the coroutine is stopped. This makes BatchLoop's while
             // condition fail and turns any nested CancelBatches call into a no-op.
-            var b = _batch;
+            var batch = _batch;
             _batch = null;
-            if (b.Routine != null) { try { CoroutineRunner.Instance.StopCoroutine(b.Routine); } catch { /* ignore */ } }
-            int left = b.Pending.Sum(l => l.Qty);
+            if (batch.Routine != null) { try { CoroutineRunner.Instance.StopCoroutine(batch.Routine); } catch { /* ignore */ } }
+            int left = batch.Pending.Sum(l => l.Qty);
             // A partly delivered run still becomes the last order, so its code can be saved or
             // reused.
-            if (b.Bought.Count > 0) RecordLastOrder(b.Bought);
+            if (batch.Bought.Count > 0) RecordLastOrder(batch.Bought);
             string line = left > 0
                 ? $"Batched order stopped: {why} {left} item(s) not ordered (not charged). "
-                  + $"{b.BatchesSent} batch(es) already sent ({b.SpentTotal} credits)."
+                  + $"{batch.BatchesSent} batch(es) already sent ({batch.SpentTotal} credits)."
                 : $"Batched order closed: {why}";
             if (announce) ChatUtil.Send(line);
             Plugin.Logger.LogInfo($"[Buy] {line}");
         }
 
         // Why the run must stop, or null to keep going.
-        private static string CancelReason(Terminal t)
+        private static string CancelReason(Terminal terminal)
         {
             var net = NetworkManager.Singleton;
             if (net == null || !net.IsListening || !net.IsServer) return "lost host/connection.";
-            if (t == null) return "terminal gone.";
+            if (terminal == null) return "terminal gone.";
             var round = StartOfRound.Instance;
             if (round == null) return "game ended.";
             if (round.allPlayersDead) return "everyone is dead.";
@@ -115,9 +115,9 @@ namespace SimpleSell.Commands
             var wait = new WaitForSeconds(0.5f);
             while (_batch != null)
             {
-                Terminal t = BuyService.FindTerminal();
+                Terminal terminal = BuyService.FindTerminal();
                 string reason = null;
-                try { reason = CancelReason(t); }
+                try { reason = CancelReason(terminal); }
                 catch (Exception ex) { reason = "error: " + ex.Message; }
                 if (reason != null)
                 {
@@ -127,7 +127,7 @@ namespace SimpleSell.Commands
                     yield break;
                 }
                 bool keepGoing;
-                try { keepGoing = BatchStep(t); }
+                try { keepGoing = BatchStep(terminal); }
                 catch (Exception ex)
                 {
                     Plugin.Logger.LogError($"[Buy] batch step: {ex}");
@@ -141,53 +141,53 @@ namespace SimpleSell.Commands
         }
 
         // One state-machine step: watch for the previous batch, then send the next.
-        private static bool BatchStep(Terminal t)
+        private static bool BatchStep(Terminal terminal)
         {
-            var b = _batch;
-            ItemDropship ship = UnityEngine.Object.FindObjectOfType<ItemDropship>();
-            if (ship == null) { CancelBatches("no dropship found."); return false; }
+            var batch = _batch;
+            ItemDropship dropship = UnityEngine.Object.FindObjectOfType<ItemDropship>();
+            if (dropship == null) { CancelBatches("no dropship found."); return false; }
 
-            if (b.AwaitingDelivery)
+            if (batch.AwaitingDelivery)
             {
                 // The terminal still holds the items, so this batch has not left yet; keep polling
                 // until the list empties.
-                if (t.orderedItemsFromTerminal.Count > 0) return true; // not sent yet
+                if (terminal.orderedItemsFromTerminal.Count > 0) return true; // not sent yet
                 // Seeing the dropship in flight with closed doors is what marks this batch as
                 // landed. The cases below use that flag to tell a lost batch from one that was
                 // opened.
-                if (ship.deliveringOrder && !ship.shipDoorsOpened) { b.SawLanding = true; return true; }
+                if (dropship.deliveringOrder && !dropship.shipDoorsOpened) { batch.SawLanding = true; return true; }
                 // No doors, no flight and no landing seen means the order is packed but has not
                 // shown up. A consumed signal from FastBuyService counts as delivered, because
                 // those items skip the dropship.
-                if (!ship.shipDoorsOpened && !b.SawLanding && !ship.deliveringOrder
+                if (!dropship.shipDoorsOpened && !batch.SawLanding && !dropship.deliveringOrder
                     && !FastBuyService.TakeConsumedSignal())
                     return true; // order packed, delivery not seen yet
                 // The batch was seen landing, but the doors never opened and it is no longer
                 // delivering. It flew off unopened, and the run moves on to the next batch.
-                if (!ship.shipDoorsOpened && !ship.deliveringOrder && b.SawLanding)
-                    ChatUtil.Send($"Batch {b.BatchesSent} left before anyone opened it — those items were lost (vanilla rule).");
-                b.AwaitingDelivery = false;
-                b.SawLanding = false;
+                if (!dropship.shipDoorsOpened && !dropship.deliveringOrder && batch.SawLanding)
+                    ChatUtil.Send($"Batch {batch.BatchesSent} left before anyone opened it — those items were lost (vanilla rule).");
+                batch.AwaitingDelivery = false;
+                batch.SawLanding = false;
                 // Pending is empty only after the last slice was sent and confirmed delivered. The
                 // order is then recorded, announced and the state cleared, and the loop ends.
-                if (b.Pending.Count == 0)
+                if (batch.Pending.Count == 0)
                 {
-                    string code = RecordLastOrder(b.Bought);
+                    string code = RecordLastOrder(batch.Bought);
                     string saveHint = code != null && ModConfig.ShowOrderCode.Value ? " Reorder: /buy " + code : "";
-                    ChatUtil.Send($"Batched order complete: {ReceiptItems(b.Bought)} for {b.SpentTotal} credits.{saveHint}");
+                    ChatUtil.Send($"Batched order complete: {ReceiptItems(batch.Bought)} for {batch.SpentTotal} credits.{saveHint}");
                     _batch = null;
                     return false;
                 }
             }
 
             // Wait while a cruiser occupies the dropship or the terminal is still busy.
-            if (t.vehicleInDropship || ship.deliveringVehicle || t.useCreditsCooldown) return true;
+            if (terminal.vehicleInDropship || dropship.deliveringVehicle || terminal.useCreditsCooldown) return true;
             // Let any in-flight delivery land first.
-            if (ship.deliveringOrder && !ship.shipDoorsOpened) return true;
+            if (dropship.deliveringOrder && !dropship.shipDoorsOpened) return true;
 
             // No free slots means something else is already in the dropship; wait rather than
             // fail.
-            int free = BuyService.RemainingDropshipSlots(t);
+            int free = BuyService.RemainingDropshipSlots(terminal);
             if (free <= 0) return true;
 
             // Clear the signal before purchasing, so that any signal seen on later ticks can only
@@ -197,20 +197,20 @@ namespace SimpleSell.Commands
             List<(int Index, int Qty)> plan =
                 BatchPlanner.SplitBatch(_batch.Pending.Select(l => l.Qty).ToList(), free);
             var sent = new List<OrderLine>();
-            int sentCost = 0, credits = t.groupCredits;
+            int sentCost = 0, credits = terminal.groupCredits;
             string stopReason = null;
             foreach ((int i, int q) in plan)
             {
                 OrderLine l = _batch.Pending[i];
-                int unit = BuyService.UnitPrice(t, l.Entry);
+                int unit = BuyService.UnitPrice(terminal, l.Entry);
                 // The check uses live credits for each line, so an earlier line in the same slice
                 // is already paid for. A shortfall stops the whole run after the lines already
                 // sent are accounted for.
-                if (unit * q > t.groupCredits) { stopReason = $"{l.Entry.Name} x{q} costs {unit * q}, only {t.groupCredits} credits left."; break; }
+                if (unit * q > terminal.groupCredits) { stopReason = $"{l.Entry.Name} x{q} costs {unit * q}, only {terminal.groupCredits} credits left."; break; }
                 // Leaving the loop without a stopReason keeps the run alive. The remaining
                 // quantities stay in Pending for the next tick.
-                if (t.useCreditsCooldown) break; // terminal busy — try again next tick
-                int cost = BuyService.Purchase(t, l.Entry, q, out credits);
+                if (terminal.useCreditsCooldown) break; // terminal busy — try again next tick
+                int cost = BuyService.Purchase(terminal, l.Entry, q, out credits);
                 if (cost <= 0) { stopReason = $"the store refused {l.Entry.Name} x{q}."; break; }
                 sentCost += cost;
                 sent.Add(new OrderLine { Entry = l.Entry, Qty = q, Unit = unit });
@@ -228,7 +228,7 @@ namespace SimpleSell.Commands
                 // three slices are recorded as a single "x30" line for the receipt and the order
                 // code.
                 int j = _batch.Bought.FindIndex(x => x.Entry.ItemIndex == l.Entry.ItemIndex);
-                if (j >= 0) { var x = _batch.Bought[j]; x.Qty += l.Qty; _batch.Bought[j] = x; }
+                if (j >= 0) { var existing = _batch.Bought[j]; existing.Qty += l.Qty; _batch.Bought[j] = existing; }
                 else _batch.Bought.Add(l);
             }
             if (sent.Count > 0)
@@ -236,8 +236,8 @@ namespace SimpleSell.Commands
                 _batch.BatchesSent++;
                 _batch.SpentTotal += sentCost;
                 _batch.AwaitingDelivery = true;
-                int n = sent.Sum(l => l.Qty);
-                ChatUtil.Send($"Batch {_batch.BatchesSent}/{TotalBatchesEstimate()} sent ({n} items: {ReceiptItems(sent)}) for {sentCost} credits. {credits} left.");
+                int sentItems = sent.Sum(l => l.Qty);
+                ChatUtil.Send($"Batch {_batch.BatchesSent}/{TotalBatchesEstimate()} sent ({sentItems} items: {ReceiptItems(sent)}) for {sentCost} credits. {credits} left.");
                 Plugin.Logger.LogInfo($"[Buy] batch {_batch.BatchesSent} sent: {ReceiptItems(sent)} for {sentCost}");
             }
             if (stopReason != null) { CancelBatches("out of money — " + stopReason); return false; }
@@ -245,8 +245,8 @@ namespace SimpleSell.Commands
         }
 
         // True while a batch runs and the terminal still holds items not yet sent.
-        internal static bool BatchWantsQuickReturn(Terminal t)
-            => _batch != null && t != null && t.orderedItemsFromTerminal.Count > 0;
+        internal static bool BatchWantsQuickReturn(Terminal terminal)
+            => _batch != null && terminal != null && terminal.orderedItemsFromTerminal.Count > 0;
 
         internal static void ResetBatchesSilently(string why)
         {
@@ -260,9 +260,9 @@ namespace SimpleSell.Commands
 
         private static void HandleCredits()
         {
-            Terminal t = BuyService.FindTerminal();
-            if (t == null) { ChatUtil.Send("No terminal found."); return; }
-            ChatUtil.Send($"{t.groupCredits} credits.");
+            Terminal terminal = BuyService.FindTerminal();
+            if (terminal == null) { ChatUtil.Send("No terminal found."); return; }
+            ChatUtil.Send($"{terminal.groupCredits} credits.");
         }
 
         // ---- buy ---------------------------------------------------------------
@@ -281,18 +281,18 @@ namespace SimpleSell.Commands
         // /buy confirm, /buy cancel, /buy save|delete <name>, /buy list.
         private static void HandleBuy(string[] parts)
         {
-            Terminal t = BuyService.FindTerminal();
-            if (t == null) { ChatUtil.Send("No terminal found."); return; }
+            Terminal terminal = BuyService.FindTerminal();
+            if (terminal == null) { ChatUtil.Send("No terminal found."); return; }
 
             // The subcommand is lowercased, so favourite lookups and reserved words are matched
             // without regard to case.
             string sub = parts.Length >= 2 ? parts[1].ToLowerInvariant() : "";
 
-            if (sub == "") { ChatUtil.Send($"{t.groupCredits} credits. Usage: /buy <item> [qty] · /buy 2 stun 2 weed · /buy ORD-code · /buy <fav> · /buy list · /buy help"); return; }
+            if (sub == "") { ChatUtil.Send($"{terminal.groupCredits} credits. Usage: /buy <item> [qty] · /buy 2 stun 2 weed · /buy ORD-code · /buy <fav> · /buy list · /buy help"); return; }
             if (sub == "help") { SendHelp(); return; }
-            if (sub == "list" || sub == "items" || sub == "l") { ListStore(t); ListFavorites(); return; }
+            if (sub == "list" || sub == "items" || sub == "l") { ListStore(terminal); ListFavorites(); return; }
             if (sub == "favs" || sub == "fav" || sub == "favorites" || sub == "favourites") { ListFavorites(); return; }
-            if (sub == "save") { SaveFavorite(t, parts); return; }
+            if (sub == "save") { SaveFavorite(terminal, parts); return; }
             if (sub == "delete" || sub == "del" || sub == "remove" || sub == "rm") { DeleteFavorite(parts); return; }
 
             if (sub == "confirm" || sub == "y")
@@ -306,7 +306,7 @@ namespace SimpleSell.Commands
                 // place it twice.
                 List<OrderLine> pending = _pendingLines;
                 _hasPending = false; _pendingLines = null;
-                ExecuteOrder(t, pending);
+                ExecuteOrder(terminal, pending);
                 return;
             }
 
@@ -329,7 +329,7 @@ namespace SimpleSell.Commands
             if (BatchActive)
             { ChatUtil.Send("A batched order is still being delivered (" + BatchStatus() + "). Wait for it or /buy cancel."); return; }
 
-            List<BuyService.StoreEntry> store = BuyService.GetStore(t);
+            List<BuyService.StoreEntry> store = BuyService.GetStore(terminal);
             if (store.Count == 0) { ChatUtil.Send("Store list unavailable right now."); return; }
 
             // Resolve what to buy: an order code, a favourite, or an inline item list.
@@ -342,7 +342,7 @@ namespace SimpleSell.Commands
             { if (!TryLinesFromCode(fav, store, out raw, out string err)) { ChatUtil.Send("Favourite '" + sub + "': " + err); return; } }
             else if (!TryParseOrder(parts, store, out raw, out string err)) { ChatUtil.Send(err); return; }
 
-            List<OrderLine> lines = WithPrices(t, raw); // unit = catalogue price
+            List<OrderLine> lines = WithPrices(terminal, raw); // unit = catalogue price
             if (!BuyService.AtCompany())
             {
                 string what = lines.Count == 1 ? lines[0].Entry.Name : "Those items";
@@ -354,12 +354,12 @@ namespace SimpleSell.Commands
                 // The cruiser rides the dropship alone.
                 if (lines.Count > 1)
                 { ChatUtil.Send("Order the cruiser alone: /buy cruiser. It can't share a dropship with other items."); return; }
-                if (!BuyService.VehicleOrderAllowed(t, out string block)) { ChatUtil.Send(block); return; }
+                if (!BuyService.VehicleOrderAllowed(terminal, out string block)) { ChatUtil.Send(block); return; }
                 // A cruiser is always ordered as one unit, whatever quantity was typed, and its
                 // price is taken fresh.
-                var v = lines[0]; v.Qty = 1; v.Unit = BuyService.UnitPrice(t, v.Entry); lines[0] = v;
+                var vehicleLine = lines[0]; vehicleLine.Qty = 1; vehicleLine.Unit = BuyService.UnitPrice(terminal, vehicleLine.Entry); lines[0] = vehicleLine;
             }
-            else if (t.vehicleInDropship)
+            else if (terminal.vehicleInDropship)
             { ChatUtil.Send("A cruiser is waiting in the dropship — order other items after it arrives."); return; }
 
             bool batching = ModConfig.BatchLargeOrders.Value;
@@ -379,20 +379,20 @@ namespace SimpleSell.Commands
             int slots = lines.Where(l => !l.Entry.IsVehicle).Sum(l => l.Slots);
             if (slots > 0)
             {
-                int free = BuyService.RemainingDropshipSlots(t);
+                int free = BuyService.RemainingDropshipSlots(terminal);
                 // Above the batch cap the whole order is refused. Below it, an order too big for
                 // the free slots is allowed through to ExecuteOrder, which starts batches.
                 if (batching && slots > ModConfig.MaxBatchedOrderItems.Value)
                 { ChatUtil.Send($"That's {slots} items — batched orders are capped at {ModConfig.MaxBatchedOrderItems.Value} " + "([Buying] MaxBatchedOrderItems). Buy nothing."); return; }
                 if (slots > free && !batching)
                 { ChatUtil.Send($"Dropship can only take {free} more item(s) " +
-                                $"(asked for {slots}; vanilla cap is {12}, " +
-                                $"{t.numberOfItemsInDropship} already on the way). Buy nothing."); return; }
+                                $"(asked for {slots}; vanilla cap is {BuyService.DropshipCapacity}, " +
+                                $"{terminal.numberOfItemsInDropship} already on the way). Buy nothing."); return; }
             }
 
             int total = lines.Sum(l => l.LineTotal);
-            if (total > t.groupCredits)
-            { ChatUtil.Send($"That order costs {total} — you have {t.groupCredits}. Buy nothing."); return; }
+            if (total > terminal.groupCredits)
+            { ChatUtil.Send($"That order costs {total} — you have {terminal.groupCredits}. Buy nothing."); return; }
 
             // Orders at or above the threshold wait for /buy confirm. A new order replaces any
             // earlier pending one.
@@ -400,11 +400,11 @@ namespace SimpleSell.Commands
             {
                 _pendingLines = lines;
                 _hasPending = true;
-                ChatUtil.Send($"{ReceiptItems(lines)} = {total} credits ({t.groupCredits} available). " +
+                ChatUtil.Send($"{ReceiptItems(lines)} = {total} credits ({terminal.groupCredits} available). " +
                               "/buy confirm to order, /buy cancel to drop it.");
                 return;
             }
-            ExecuteOrder(t, lines);
+            ExecuteOrder(terminal, lines);
         }
 
         // Multi-item parser: `[qty] <item> [qty]` repeated. Falls back to the single-item
@@ -418,8 +418,8 @@ namespace SimpleSell.Commands
             // parts[0] is the keyword; the item list starts at index 1.
             for (int i = 1; i < parts.Length; i++)
             {
-                string t = parts[i]?.Trim();
-                if (!string.IsNullOrEmpty(t)) tokens.Add(t);
+                string token = parts[i]?.Trim();
+                if (!string.IsNullOrEmpty(token)) tokens.Add(token);
             }
             if (tokens.Count == 0) { error = "Nothing to buy — try /buy list."; return false; }
             int k = 0;
@@ -465,7 +465,7 @@ namespace SimpleSell.Commands
             int end = parts.Length;
             // The legacy form needs at least three parts before it reads a trailing count. "/buy
             // 5" tries to resolve "5" as an item name.
-            if (parts.Length >= 3 && int.TryParse(parts[parts.Length - 1], out int q)) { qty = q; end = parts.Length - 1; }
+            if (parts.Length >= 3 && int.TryParse(parts[parts.Length - 1], out int trailing)) { qty = trailing; end = parts.Length - 1; }
             string name = string.Join(" ", parts, 1, end - 1);
             if (!BuyService.Resolve(store, name, out var entry, out error)) return false;
             lines.Add(new OrderLine { Entry = entry, Qty = qty, Unit = 0 });
@@ -478,11 +478,11 @@ namespace SimpleSell.Commands
             qty = 0;
             if (string.IsNullOrEmpty(token)) return false;
             // Zero is accepted here and rejected later by the quantity check in HandleBuy.
-            if (int.TryParse(token, out int n) && n >= 0) { qty = n; return true; }
-            var m = QtyLeadingNx.Match(token);
-            if (m.Success && int.TryParse(m.Groups[1].Value, out n)) { qty = n; return true; }
-            m = QtyLeadingXN.Match(token);
-            if (m.Success && int.TryParse(m.Groups[1].Value, out n)) { qty = n; return true; }
+            if (int.TryParse(token, out int value) && value >= 0) { qty = value; return true; }
+            var match = QtyLeadingNx.Match(token);
+            if (match.Success && int.TryParse(match.Groups[1].Value, out value)) { qty = value; return true; }
+            match = QtyLeadingXN.Match(token);
+            if (match.Success && int.TryParse(match.Groups[1].Value, out value)) { qty = value; return true; }
             return false;
         }
 
@@ -540,14 +540,14 @@ namespace SimpleSell.Commands
         }
 
         // Catalogue prices for parsed lines.
-        private static List<OrderLine> WithPrices(Terminal t, List<OrderLine> raw)
+        private static List<OrderLine> WithPrices(Terminal terminal, List<OrderLine> raw)
         {
             var lines = new List<OrderLine>(raw.Count);
-            foreach (var l in raw) { var x = l; lines.Add(new OrderLine { Entry = x.Entry, Qty = x.Qty, Unit = BuyService.UnitPrice(t, x.Entry) }); }
+            foreach (var l in raw) { lines.Add(new OrderLine { Entry = l.Entry, Qty = l.Qty, Unit = BuyService.UnitPrice(terminal, l.Entry) }); }
             return lines;
         }
 
-        private static void ExecuteOrder(Terminal t, List<OrderLine> lines)
+        private static void ExecuteOrder(Terminal terminal, List<OrderLine> lines)
         {
             if (!BuyService.AtCompany())
             {
@@ -555,51 +555,51 @@ namespace SimpleSell.Commands
                 ChatUtil.Send(what + " can only be ordered at the Company. Route there and try again.");
                 return;
             }
-            if (t.useCreditsCooldown)
+            if (terminal.useCreditsCooldown)
             { ChatUtil.Send("The terminal is still processing your last order. Try again in a second."); return; }
 
             // Re-price at the current store prices.
             for (int i = 0; i < lines.Count; i++)
             {
                 var l = lines[i];
-                l.Unit = BuyService.UnitPrice(t, l.Entry);
+                l.Unit = BuyService.UnitPrice(terminal, l.Entry);
                 lines[i] = l;
             }
 
             int total = lines.Sum(l => l.LineTotal);
-            if (total > t.groupCredits)
-            { ChatUtil.Send($"That order costs {total} — you have {t.groupCredits}. Buy nothing."); return; }
+            if (total > terminal.groupCredits)
+            { ChatUtil.Send($"That order costs {total} — you have {terminal.groupCredits}. Buy nothing."); return; }
 
             int slots = lines.Where(l => !l.Entry.IsVehicle).Sum(l => l.Slots);
             // Batching applies only to orders without a vehicle. A cruiser order that does not fit
             // is refused below.
-            if (slots > BuyService.RemainingDropshipSlots(t) && ModConfig.BatchLargeOrders.Value
+            if (slots > BuyService.RemainingDropshipSlots(terminal) && ModConfig.BatchLargeOrders.Value
                 && lines.All(l => !l.Entry.IsVehicle))
-            { StartBatches(t, lines); return; }
-            if (slots > BuyService.RemainingDropshipSlots(t))
-            { ChatUtil.Send($"Dropship can only take {BuyService.RemainingDropshipSlots(t)} more item(s) now. Buy nothing."); return; }
+            { StartBatches(terminal, lines); return; }
+            if (slots > BuyService.RemainingDropshipSlots(terminal))
+            { ChatUtil.Send($"Dropship can only take {BuyService.RemainingDropshipSlots(terminal)} more item(s) now. Buy nothing."); return; }
 
             bool hasVehicle = lines.Any(l => l.Entry.IsVehicle);
-            if (hasVehicle && !BuyService.VehicleOrderAllowed(t, out string vehErr))
+            if (hasVehicle && !BuyService.VehicleOrderAllowed(terminal, out string vehErr))
             { ChatUtil.Send(vehErr); return; }
 
             int spent = 0;
-            int left = t.groupCredits;
+            int left = terminal.groupCredits;
             var done = new List<string>();
             var failed = new List<string>();
             var boughtLines = new List<OrderLine>();
             foreach (var line in lines)
             {
-                if (t.useCreditsCooldown)
+                if (terminal.useCreditsCooldown)
                 { failed.Add($"{line.Entry.Name} x{line.Qty}"); ChatUtil.Send("The terminal is still processing — remaining items were not ordered."); break; }
                 // A refused line does not stop the loop; later lines are still tried and the
                 // refused ones are reported.
-                int cost = BuyService.Purchase(t, line.Entry, line.Qty, out left);
+                int cost = BuyService.Purchase(terminal, line.Entry, line.Qty, out left);
                 if (cost <= 0)
                 {
                     failed.Add($"{line.Entry.Name} x{line.Qty}");
                     Plugin.Logger.LogWarning($"[Buy] refused: {line.Entry.Name} x{line.Qty}, credits {left}, " +
-                                             $"dropship items {t.numberOfItemsInDropship}, vehicleInDropship {t.vehicleInDropship}.");
+                                             $"dropship items {terminal.numberOfItemsInDropship}, vehicleInDropship {terminal.vehicleInDropship}.");
                     continue;
                 }
                 spent += cost;
@@ -610,8 +610,8 @@ namespace SimpleSell.Commands
             // Nothing bought means no last order is recorded and no code is shown.
             if (done.Count == 0)
             {
-                string name = string.Join(", ", lines.Select(l => $"{l.Entry.Name} x{l.Qty}"));
-                ChatUtil.Send($"The store didn't accept the order for {name}. You still have {left} credits.");
+                string requested = string.Join(", ", lines.Select(l => $"{l.Entry.Name} x{l.Qty}"));
+                ChatUtil.Send($"The store didn't accept the order for {requested}. You still have {left} credits.");
                 return;
             }
 
@@ -690,12 +690,12 @@ namespace SimpleSell.Commands
         }
 
         // /buy save <name> — name the last order after placing it.
-        private static void SaveFavorite(Terminal t, string[] parts)
+        private static void SaveFavorite(Terminal terminal, string[] parts)
         {
             if (parts.Length != 3) { ChatUtil.Send("Usage: /buy save <name> (one word: letters, digits, - or _)."); return; }
             string name = parts[2].Trim().ToLowerInvariant();
             if (_lastOrderCode == null) { ChatUtil.Send("No order to save yet — place an order first, then /buy save <name>."); return; }
-            if (!NameUsable(t, name, out string why)) { ChatUtil.Send(why); return; }
+            if (!NameUsable(terminal, name, out string why)) { ChatUtil.Send(why); return; }
             bool existed = FavoriteOrders.TryGet(name, out _);
             FavoriteOrders.Set(name, _lastOrderCode);
             ChatUtil.Send((existed ? "Updated" : "Saved") + " favourite '" + name + "' = " + _lastOrderText
@@ -713,7 +713,7 @@ namespace SimpleSell.Commands
         }
 
         // A favourite name must be one word and not a command word, quantity, order code or item name.
-        internal static bool NameUsable(Terminal t, string name, out string why)
+        internal static bool NameUsable(Terminal terminal, string name, out string why)
         {
             why = null;
             if (!FavoriteOrders.ValidName(name))
@@ -726,7 +726,7 @@ namespace SimpleSell.Commands
             // for an order code.
             if (name.StartsWith("ord") || OrderCode.LooksLikeCode(name))
             { why = "'" + name + "' could be read as an order code (names can't start with 'ord')."; return false; }
-            var store = BuyService.GetStore(t);
+            var store = BuyService.GetStore(terminal);
             // Without a store list, a clash with an item name cannot be ruled out.
             if (store.Count == 0) // can't check without a store list, so refuse
             { why = "Store list unavailable right now, so the name can't be checked. Try again in a moment."; return false; }
@@ -764,22 +764,22 @@ namespace SimpleSell.Commands
             internal List<OrderLine> Bought = new List<OrderLine>();
         }
 
-        private static void ListStore(Terminal t)
+        private static void ListStore(Terminal terminal)
         {
-            List<BuyService.StoreEntry> entries = BuyService.GetStore(t);
+            List<BuyService.StoreEntry> entries = BuyService.GetStore(terminal);
             if (entries.Count == 0) { ChatUtil.Send("Store list unavailable right now."); return; }
             List<string> shown = new List<string>();
-            foreach (var e in entries.OrderBy(x => BuyService.UnitPrice(t, x)))
+            foreach (var e in entries.OrderBy(x => BuyService.UnitPrice(terminal, x)))
             {
-                int sale = BuyService.SalePercent(t, e);
-                string price = BuyService.UnitPrice(t, e).ToString();
+                int sale = BuyService.SalePercent(terminal, e);
+                string price = BuyService.UnitPrice(terminal, e).ToString();
                 string tag = e.IsVehicle ? " (Company only)" : "";
                 shown.Add(sale < 100 ? $"{e.Name} {price} (-{100 - sale}%){tag}" : $"{e.Name} {price}{tag}");
             }
             // The store list is sent six entries per chat message, sorted by current unit price.
             for (int i = 0; i < shown.Count; i += 6)
                 ChatUtil.Send(string.Join(" · ", shown.Skip(i).Take(6)));
-            ChatUtil.Send($"{t.groupCredits} credits.");
+            ChatUtil.Send($"{terminal.groupCredits} credits.");
         }
     }
 }
