@@ -16,22 +16,22 @@ internal static class Whisper
 {
     internal const uint AddTextMessageClientRpcHash = 1568596901u;
 
-    static bool? _ok;
+    static bool? _available;
     internal static bool Available
     {
         get
         {
-            if (_ok == null)
+            if (_available == null)
             {
-                _ok = AccessTools.Method(
+                _available = AccessTools.Method(
                           typeof(HUDManager),
                           "__rpc_handler_" + AddTextMessageClientRpcHash) is not null;
-                if (_ok == false)
+                if (_available == false)
                 {
                     Plugin.Logger.LogWarning("[Whisper] HUDManager has no __rpc_handler_1568596901 in this game build: private messages are disabled (they'd be logged only).");
                 }
             }
-            return _ok.Value;
+            return _available.Value;
         }
     }
 
@@ -81,13 +81,13 @@ internal static class Whisper
             hud.__rpc_exec_stage = NetworkBehaviour.__RpcExecStage.None;
             try
             {
-                var w = hud.__beginSendClientRpc(
+                var writer = hud.__beginSendClientRpc(
                     AddTextMessageClientRpcHash, crp, RpcDelivery.Reliable);
-                bool flag = true;
-                w.WriteValueSafe(in flag, default);
-                w.WriteValueSafe(line, false);
+                bool hasMessage = true;
+                writer.WriteValueSafe(in hasMessage, default);
+                writer.WriteValueSafe(line, false);
                 hud.__endSendClientRpc(
-                    ref w, AddTextMessageClientRpcHash, crp, RpcDelivery.Reliable);
+                    ref writer, AddTextMessageClientRpcHash, crp, RpcDelivery.Reliable);
             }
             finally
             {
