@@ -17,13 +17,13 @@ internal static class Strikes
     /// <summary>Burst window: calls inside it don't earn a new strike.</summary>
     internal const float Burst = 1f;
 
-    private static readonly Dictionary<string, State> _s = new Dictionary<string, State>();
+    private static readonly Dictionary<string, State> _states = new Dictionary<string, State>();
 
     /// <summary>Private lines sent once per offender, not per blocked attempt.</summary>
     private static readonly HashSet<string> _warnedOnce = new HashSet<string>();
     internal static void Reset()
     {
-        _s.Clear();
+        _states.Clear();
         _warnedOnce.Clear();
     }
 
@@ -31,60 +31,60 @@ internal static class Strikes
     /// The offender's SteamId when one is known (verified first, else the
     /// reported one), else the netcode client id.
     /// </summary>
-    private static string Key(string category, ulong sender, PlayerControllerB p)
+    private static string Key(string category, ulong sender, PlayerControllerB player)
     {
         ulong id = TrueSteamId.For(sender);
-        if (id == 0 && p != null)
+        if (id == 0 && player != null)
         {
-            id = p.playerSteamId;
+            id = player.playerSteamId;
         }
         return id != 0 ? $"{category}:steam{id}" : $"{category}:client{sender}";
     }
-    internal static void Offense(ulong sender, PlayerControllerB p, string category,
+    internal static void Offense(ulong sender, PlayerControllerB player, string category,
                                  string rpc, string why, string warning, int limit)
     {
-        var key = Key(category, sender, p);
-        if (!_s.TryGetValue(key, out var s))
+        var key = Key(category, sender, player);
+        if (!_states.TryGetValue(key, out var state))
         {
-            _s[key] = s = new State();
+            _states[key] = state = new State();
         }
 
         float now = Time.realtimeSinceStartup;
-        if (now - s.BurstStart < Burst)
+        if (now - state.BurstStart < Burst)
         {
-            RpcFirewall.Refuse(sender, p, rpc, why + " (same burst)");
+            RpcFirewall.Refuse(sender, player, rpc, why + " (same burst)");
             return;
         }
-        s.BurstStart = now;
+        state.BurstStart = now;
 
-        if (!s.Warned)
+        if (!state.Warned)
         {
-            s.Warned = true;
-            RpcFirewall.Refuse(sender, p, rpc, why + " (first offense: warned privately)");
+            state.Warned = true;
+            RpcFirewall.Refuse(sender, player, rpc, why + " (first offense: warned privately)");
             Whisper.To(sender, warning);
             return;
         }
 
-        s.Count++;
-        if (limit > 0 && s.Count >= limit)
+        state.Count++;
+        if (limit > 0 && state.Count >= limit)
         {
-            RpcFirewall.Forged(sender, p, rpc, $"{why} (attempt {s.Count} after a warning)");
+            RpcFirewall.Forged(sender, player, rpc, $"{why} (attempt {state.Count} after a warning)");
         }
         else
         {
-            RpcFirewall.Refuse(sender, p, rpc,
-                $"{why} (strike {s.Count}" + (limit > 0 ? $"/{limit})" : ")"));
+            RpcFirewall.Refuse(sender, player, rpc,
+                $"{why} (strike {state.Count}" + (limit > 0 ? $"/{limit})" : ")"));
             Whisper.To(sender,
                 limit > 0
-                    ? $"Still blocked ({s.Count}/{limit}). At {limit} you'll be banned from this lobby."
+                    ? $"Still blocked ({state.Count}/{limit}). At {limit} you'll be banned from this lobby."
                     : "Still blocked: vanilla rules are enforced in this lobby.");
         }
     }
 
     /// <summary>A named, private nudge the first time a category acts up - once per offender, not per attempt.</summary>
-    internal static void WarnOnce(ulong sender, PlayerControllerB p, string category, string text)
+    internal static void WarnOnce(ulong sender, PlayerControllerB player, string category, string text)
     {
-        if (_warnedOnce.Add(Key(category, sender, p)))
+        if (_warnedOnce.Add(Key(category, sender, player)))
         {
             Whisper.To(sender, text);
         }
