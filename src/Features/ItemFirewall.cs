@@ -28,11 +28,11 @@ internal static class ItemFirewall
         {
             try
             {
-                if (!RpcFirewall.Remote(out ulong sender, out var p)) return true;
-                float d = RpcFirewall.Dist(p, __instance);
-                if (d <= ModConfig.DeskGuardRange.Value) return true;
-                Strikes.Offense(sender, p, "desk", nameof(DepositItemsDesk.AddObjectToDeskServerRpc),
-                    p == null ? "sender is not a registered player yet" : $"sender is {d:F0} m from the desk",
+                if (!RpcFirewall.Remote(out ulong sender, out var player)) return true;
+                float distance = RpcFirewall.Dist(player, __instance);
+                if (distance <= ModConfig.DeskGuardRange.Value) return true;
+                Strikes.Offense(sender, player, "desk", nameof(DepositItemsDesk.AddObjectToDeskServerRpc),
+                    player == null ? "sender is not a registered player yet" : $"sender is {distance:F0} m from the desk",
                     "Items go on the sell desk by hand in this lobby: beamed deposits are refused.", StrikeLimit);
                 return false;
             }
