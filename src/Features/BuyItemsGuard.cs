@@ -26,9 +26,9 @@ internal static class BuyItemsGuard
     {
         var counts = items.GroupBy(i => i).ToDictionary(g => g.Key, g => g.Count());
         types = counts.Count;
-        int Of(Dictionary<int, int> c) => c.Where(kv => kv.Value > 0)
-                                           .Sum(kv => (int)(term.buyableItemsList[kv.Key].creditsWorth * (RpcFirewall.SalePercent(term, kv.Key) / 100f) * kv.Value));
-        int best = Of(counts);
+        int PriceOf(Dictionary<int, int> c) => c.Where(kv => kv.Value > 0)
+                                                .Sum(kv => (int)(term.buyableItemsList[kv.Key].creditsWorth * (RpcFirewall.SalePercent(term, kv.Key) / 100f) * kv.Value));
+        int best = PriceOf(counts);
         int bundle = RpcFirewall.BundlePrice();
         if (bundle < 0 || BundleItems.Any(i => i >= term.buyableItemsList.Length)) return best;
 
@@ -40,7 +40,7 @@ internal static class BuyItemsGuard
             rest[5] -= b;
             rest[1] -= 4 * b;
             rest[6] -= 4 * b;
-            best = Math.Min(best, b * bundle + Of(rest));
+            best = Math.Min(best, b * bundle + PriceOf(rest));
             types += 1;
         }
         return best;
@@ -50,14 +50,14 @@ internal static class BuyItemsGuard
     {
         try
         {
-            if (!RpcFirewall.Remote(out ulong sender, out var p))
+            if (!RpcFirewall.Remote(out ulong sender, out var player))
             {
                 return true;
             }
 
             string why = null;
             int low = 0;   // honest cost floor of this order, shared by both gates
-            if (p == null)
+            if (player == null)
             {
                 why = "sender is not a registered player yet";
             }
@@ -81,12 +81,11 @@ internal static class BuyItemsGuard
             {
                 low = MinOrderCost(__instance, boughtItems, out int types);
                 // One credit of slack per priced variant for rounding.
-                int d = types;
-                if (newGroupCredits > __instance.groupCredits - low + d)
+                if (newGroupCredits > __instance.groupCredits - low + types)
                 {
                     why = $"order costs at least {low}, but credits would go {__instance.groupCredits} -> {newGroupCredits}";
                 }
-                else if (RpcFirewall.TerminalDist(p, __instance) > ModConfig.TerminalRange.Value)
+                else if (RpcFirewall.TerminalDist(player, __instance) > ModConfig.TerminalRange.Value)
                 {
                     why = "sender is not at the terminal";
                 }
@@ -94,7 +93,7 @@ internal static class BuyItemsGuard
 
             if (why is not null)
             {
-                RpcFirewall.Refuse(sender, p, nameof(Terminal.BuyItemsServerRpc), why);
+                RpcFirewall.Refuse(sender, player, nameof(Terminal.BuyItemsServerRpc), why);
                 RpcFirewall.ToSendStage(__instance);
                 __instance.SyncGroupCreditsClientRpc(__instance.groupCredits, __instance.numberOfItemsInDropship);
                 return false;
@@ -102,11 +101,11 @@ internal static class BuyItemsGuard
 
             if (numItemsInShip != -1 && numItemsInShip < __instance.numberOfItemsInDropship)
             {
-                Plugin.Logger.LogWarning($"[RpcFirewall] {RpcFirewall.Who(sender, p)} reported {numItemsInShip} items in the dropship; host has {__instance.numberOfItemsInDropship}.");
+                Plugin.Logger.LogWarning($"[RpcFirewall] {RpcFirewall.Who(sender, player)} reported {numItemsInShip} items in the dropship; host has {__instance.numberOfItemsInDropship}.");
             }
             if (ModConfig.FirewallLogAllowed.Value)
             {
-                Plugin.Logger.LogInfo($"[RpcFirewall] allowed {nameof(Terminal.BuyItemsServerRpc)} x{boughtItems.Length} (cost {low}) from {RpcFirewall.Who(sender, p)}");
+                Plugin.Logger.LogInfo($"[RpcFirewall] allowed {nameof(Terminal.BuyItemsServerRpc)} x{boughtItems.Length} (cost {low}) from {RpcFirewall.Who(sender, player)}");
             }
             return true;
         }
