@@ -13,13 +13,13 @@ internal static class BuyVehicleGuard
     {
         try
         {
-            if (!RpcFirewall.Remote(out ulong sender, out var p))
+            if (!RpcFirewall.Remote(out ulong sender, out var player))
             {
                 return true;
             }
 
             string why = null;
-            if (p == null)
+            if (player == null)
             {
                 why = "sender is not a registered player yet";
             }
@@ -43,7 +43,7 @@ internal static class BuyVehicleGuard
                 {
                     why = $"vehicle costs {cost}, but credits would go {__instance.groupCredits} -> {newGroupCredits}";
                 }
-                else if (RpcFirewall.TerminalDist(p, __instance) > ModConfig.TerminalRange.Value)
+                else if (RpcFirewall.TerminalDist(player, __instance) > ModConfig.TerminalRange.Value)
                 {
                     why = "sender is not at the terminal";
                 }
@@ -51,7 +51,7 @@ internal static class BuyVehicleGuard
 
             if (why is not null)
             {
-                RpcFirewall.Refuse(sender, p, nameof(Terminal.BuyVehicleServerRpc), why);
+                RpcFirewall.Refuse(sender, player, nameof(Terminal.BuyVehicleServerRpc), why);
                 RpcFirewall.ToSendStage(__instance);
                 __instance.SyncGroupCreditsClientRpc(__instance.groupCredits, __instance.numberOfItemsInDropship);
                 return false;

@@ -15,7 +15,7 @@ internal static class ChangeLevelGuard
     {
         try
         {
-            if (!RpcFirewall.Remote(out ulong sender, out var p))
+            if (!RpcFirewall.Remote(out ulong sender, out var player))
             {
                 return true;
             }
@@ -26,7 +26,7 @@ internal static class ChangeLevelGuard
             }
 
             string why = null;
-            if (p == null)
+            if (player == null)
             {
                 why = "sender is not a registered player yet";
             }
@@ -53,7 +53,7 @@ internal static class ChangeLevelGuard
                 {
                     why = $"credits would rise {term.groupCredits} -> {newGroupCreditsAmount}";
                 }
-                else if (RpcFirewall.TerminalDist(p, term) > ModConfig.TerminalRange.Value)
+                else if (RpcFirewall.TerminalDist(player, term) > ModConfig.TerminalRange.Value)
                 {
                     why = "sender is not at the terminal";
                 }
@@ -61,14 +61,14 @@ internal static class ChangeLevelGuard
 
             if (why is not null)
             {
-                RpcFirewall.Refuse(sender, p, nameof(StartOfRound.ChangeLevelServerRpc), why);
+                RpcFirewall.Refuse(sender, player, nameof(StartOfRound.ChangeLevelServerRpc), why);
                 RpcFirewall.ToSendStage(__instance);
                 __instance.CancelChangeLevelClientRpc(term.groupCredits);
                 return false;
             }
             if (ModConfig.FirewallLogAllowed.Value)
             {
-                Plugin.Logger.LogInfo($"[RpcFirewall] allowed {nameof(StartOfRound.ChangeLevelServerRpc)} -> level {levelID} from {RpcFirewall.Who(sender, p)}");
+                Plugin.Logger.LogInfo($"[RpcFirewall] allowed {nameof(StartOfRound.ChangeLevelServerRpc)} -> level {levelID} from {RpcFirewall.Who(sender, player)}");
             }
             return true;
         }

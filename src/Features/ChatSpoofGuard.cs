@@ -13,21 +13,21 @@ internal static class ChatSpoofGuard
     {
         try
         {
-            if (!RpcFirewall.Remote(out ulong sender, out var p))
+            if (!RpcFirewall.Remote(out ulong sender, out var player))
             {
                 return true;
             }
 
-            if (p == null)
+            if (player == null)
             {
                 RpcFirewall.Refuse(sender, null, nameof(HUDManager.AddPlayerChatMessageServerRpc), "sender is not a registered player yet");
                 chatMessage = "";
                 return false;
             }
-            if (playerId != (int)p.playerClientId)
+            if (playerId != (int)player.playerClientId)
             {
-                RpcFirewall.Forged(sender, p, nameof(HUDManager.AddPlayerChatMessageServerRpc),
-                    $"posted as player #{playerId}, sender is #{p.playerClientId}");
+                RpcFirewall.Forged(sender, player, nameof(HUDManager.AddPlayerChatMessageServerRpc),
+                    $"posted as player #{playerId}, sender is #{player.playerClientId}");
                 chatMessage = "";
                 return false;
             }
@@ -36,7 +36,7 @@ internal static class ChatSpoofGuard
                        : null;
             if (why is not null)
             {
-                RpcFirewall.Refuse(sender, p, nameof(HUDManager.AddPlayerChatMessageServerRpc), why);
+                RpcFirewall.Refuse(sender, player, nameof(HUDManager.AddPlayerChatMessageServerRpc), why);
                 chatMessage = "";
                 return false;
             }

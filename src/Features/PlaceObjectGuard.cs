@@ -14,19 +14,19 @@ internal static class PlaceObjectGuard
     {
         try
         {
-            if (!RpcFirewall.Remote(out ulong sender, out var p))
+            if (!RpcFirewall.Remote(out ulong sender, out var player))
             {
                 return true;
             }
-            if (p == null)
+            if (player == null)
             {
                 RpcFirewall.Refuse(sender, null, nameof(ShipBuildModeManager.PlaceShipObjectServerRpc), "sender is not a registered player yet");
                 return false;
             }
-            if (playerWhoMoved != (int)p.playerClientId)
+            if (playerWhoMoved != (int)player.playerClientId)
             {
-                RpcFirewall.Forged(sender, p, nameof(ShipBuildModeManager.PlaceShipObjectServerRpc),
-                    $"claimed player #{playerWhoMoved}, sender is #{p.playerClientId}");
+                RpcFirewall.Forged(sender, player, nameof(ShipBuildModeManager.PlaceShipObjectServerRpc),
+                    $"claimed player #{playerWhoMoved}, sender is #{player.playerClientId}");
                 return false;
             }
             string why = RpcFirewall.OverRate(sender, "place", 10, 5f) ? "rate limit 10 / 5 s"
@@ -34,7 +34,7 @@ internal static class PlaceObjectGuard
                        : null;
             if (why is not null)
             {
-                RpcFirewall.Refuse(sender, p, nameof(ShipBuildModeManager.PlaceShipObjectServerRpc), why);
+                RpcFirewall.Refuse(sender, player, nameof(ShipBuildModeManager.PlaceShipObjectServerRpc), why);
                 return false;
             }
             return true;

@@ -13,24 +13,24 @@ internal static class StoreObjectGuard
     {
         try
         {
-            if (!RpcFirewall.Remote(out ulong sender, out var p))
+            if (!RpcFirewall.Remote(out ulong sender, out var player))
             {
                 return true;
             }
-            if (p == null)
+            if (player == null)
             {
                 RpcFirewall.Refuse(sender, null, nameof(ShipBuildModeManager.StoreObjectServerRpc), "sender is not a registered player yet");
                 return false;
             }
-            if (playerWhoStored != (int)p.playerClientId)
+            if (playerWhoStored != (int)player.playerClientId)
             {
-                RpcFirewall.Forged(sender, p, nameof(ShipBuildModeManager.StoreObjectServerRpc),
-                    $"claimed player #{playerWhoStored}, sender is #{p.playerClientId}");
+                RpcFirewall.Forged(sender, player, nameof(ShipBuildModeManager.StoreObjectServerRpc),
+                    $"claimed player #{playerWhoStored}, sender is #{player.playerClientId}");
                 return false;
             }
-            if (!RpcFirewall.InShip(p))
+            if (!RpcFirewall.InShip(player))
             {
-                RpcFirewall.Refuse(sender, p, nameof(ShipBuildModeManager.StoreObjectServerRpc), "sender is not in the ship");
+                RpcFirewall.Refuse(sender, player, nameof(ShipBuildModeManager.StoreObjectServerRpc), "sender is not in the ship");
                 return false;
             }
             return true;

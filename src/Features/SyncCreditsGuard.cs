@@ -13,7 +13,7 @@ internal static class SyncCreditsGuard
     {
         try
         {
-            if (!RpcFirewall.Remote(out ulong sender, out var p))
+            if (!RpcFirewall.Remote(out ulong sender, out var player))
             {
                 return true;
             }
@@ -21,7 +21,7 @@ internal static class SyncCreditsGuard
             {
                 return true;
             }  // sell sync: fine
-            RpcFirewall.Refuse(sender, p, nameof(Terminal.SyncGroupCreditsServerRpc),
+            RpcFirewall.Refuse(sender, player, nameof(Terminal.SyncGroupCreditsServerRpc),
                 $"tried to raise credits {__instance.groupCredits} -> {newGroupCredits}");
             RpcFirewall.ToSendStage(__instance);
             __instance.SyncGroupCreditsClientRpc(__instance.groupCredits, __instance.numberOfItemsInDropship);
