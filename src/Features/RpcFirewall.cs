@@ -51,20 +51,20 @@ namespace SimpleSell.Features
 
             // --- Generic sender attribution for every ServerRpc handler of the watched types --------
             int attributed = 0;
-            var prefixHe = new HarmonyMethod(typeof(RpcFirewall), nameof(HandlerPrefix));
+            var prefixParams = new HarmonyMethod(typeof(RpcFirewall), nameof(HandlerPrefix));
             var prefixArgs = new HarmonyMethod(typeof(RpcFirewall), nameof(HandlerPrefixArgs));
-            var finalizerHe = new HarmonyMethod(typeof(RpcFirewall), nameof(HandlerFinalizer));
+            var finalizer = new HarmonyMethod(typeof(RpcFirewall), nameof(HandlerFinalizer));
             foreach (var type in WatchedTypes)
             {
                 foreach (var method in AccessTools.GetDeclaredMethods(type))
                 {
                     if (!method.IsStatic || !method.Name.StartsWith("__rpc_handler_")) continue;
-                    var ps = method.GetParameters();
-                    if (ps.Length != 3) continue;
+                    var parameters = method.GetParameters();
+                    if (parameters.Length != 3) continue;
                     try
                     {
-                        bool toHandler = ps[2].Name == "rpcParams";
-                        harmony.Patch(method, toHandler ? prefixHe : prefixArgs, postfix: null, finalizer: finalizerHe);
+                        bool takesRpcParams = parameters[2].Name == "rpcParams";
+                        harmony.Patch(method, takesRpcParams ? prefixParams : prefixArgs, postfix: null, finalizer: finalizer);
                         attributed++;
                     }
                     catch (Exception e)
@@ -92,7 +92,7 @@ namespace SimpleSell.Features
         {
             __state = _currentSender;
             _currentSender = (__args != null && __args.Length > 2 && __args[2] is __RpcParams rp)
-                ? (ulong?)rp.Server.Receive.SenderClientId : null;
+                ? rp.Server.Receive.SenderClientId : null;
             _consumed = false;
         }
 
@@ -149,8 +149,8 @@ namespace SimpleSell.Features
                 round.ClientPlayerList.TryGetValue(sender, out int idx) &&
                 idx >= 0 && idx < round.allPlayerScripts.Length)
             {
-                var p = round.allPlayerScripts[idx];
-                if (p != null && (p.isPlayerControlled || p.isPlayerDead)) player = p;
+                var candidate = round.allPlayerScripts[idx];
+                if (candidate != null && (candidate.isPlayerControlled || candidate.isPlayerDead)) player = candidate;
             }
             return true;
         }
@@ -178,49 +178,49 @@ namespace SimpleSell.Features
         /// <summary>True when the sender made more than max calls for the key within the last windowSec seconds.</summary>
         internal static bool OverRate(ulong sender, string key, int max, float windowSec)
         {
-            if (!_rate.TryGetValue((sender, key), out var q)) _rate[(sender, key)] = q = new Queue<float>();
+            if (!_rate.TryGetValue((sender, key), out var calls)) _rate[(sender, key)] = calls = new Queue<float>();
             float now = Time.realtimeSinceStartup;
-            while (q.Count > 0 && now - q.Peek() > windowSec) q.Dequeue();
-            q.Enqueue(now);
-            return q.Count > max;
+            while (calls.Count > 0 && now - calls.Peek() > windowSec) calls.Dequeue();
+            calls.Enqueue(now);
+            return calls.Count > max;
         }
 
         /// <summary>Distance from a player to a net object; float.MaxValue when either is gone.</summary>
-        internal static float Dist(PlayerControllerB p, Component c)
-            => p == null || c == null ? float.MaxValue : Vector3.Distance(p.transform.position, c.transform.position);
+        internal static float Dist(PlayerControllerB player, Component target)
+            => player == null || target == null ? float.MaxValue : Vector3.Distance(player.transform.position, target.transform.position);
 
         /// <summary>Nearest distance from a player to any of the given components; float.MaxValue when none exist.</summary>
-        internal static float MinDist(PlayerControllerB p, params Component[] anchors)
+        internal static float MinDist(PlayerControllerB player, params Component[] anchors)
         {
             float best = float.MaxValue;
-            if (p == null || anchors == null) return best;
+            if (player == null || anchors == null) return best;
             foreach (var c in anchors)
-                if (c != null) best = Math.Min(best, Vector3.Distance(p.transform.position, c.transform.position));
+                if (c != null) best = Math.Min(best, Vector3.Distance(player.transform.position, c.transform.position));
             return best;
         }
 
         /// <summary>Distance from a player to the start lever (0 when the lever isn't spawned).</summary>
-        internal static float LeverDist(PlayerControllerB p)
+        internal static float LeverDist(PlayerControllerB player)
         {
             var lever = UnityEngine.Object.FindObjectOfType<StartMatchLever>();
-            return lever == null ? 0f : MinDist(p, lever, lever.triggerScript, lever.leverAnimatorObject);
+            return lever == null ? 0f : MinDist(player, lever, lever.triggerScript, lever.leverAnimatorObject);
         }
 
         /// <summary>Distance from a player to the terminal or its UI screen, whichever is nearer (0 when there is no terminal).</summary>
-        internal static float TerminalDist(PlayerControllerB p, Terminal term)
-            => term == null ? 0f : MinDist(p, term, term.terminalUIScreen);
+        internal static float TerminalDist(PlayerControllerB player, Terminal term)
+            => term == null ? 0f : MinDist(player, term, term.terminalUIScreen);
 
         /// <summary>True when a player is in the ship. The hangar-room flag is used first, then the
         /// inner-room bounds grown by 3 units. When there are no bounds, this is true.</summary>
-        internal static bool InShip(PlayerControllerB p)
+        internal static bool InShip(PlayerControllerB player)
         {
-            if (p == null) return false;
-            if (p.isInHangarShipRoom) return true;
+            if (player == null) return false;
+            if (player.isInHangarShipRoom) return true;
             var inner = StartOfRound.Instance?.shipInnerRoomBounds;
             if (inner == null) return true;
-            var b = inner.bounds;
-            b.Expand(3f);
-            return b.Contains(p.transform.position);
+            var bounds = inner.bounds;
+            bounds.Expand(3f);
+            return bounds.Contains(player.transform.position);
         }
 
         /// <summary>True when a position is inside the ship's inner room, grown by the furniture
@@ -229,25 +229,25 @@ namespace SimpleSell.Features
         {
             var inner = StartOfRound.Instance?.shipInnerRoomBounds;
             if (inner == null) return true;
-            var b = inner.bounds;
-            b.Expand(ModConfig.FurnitureBoundsMargin.Value * 2.0f);
-            return b.Contains(pos);
+            var bounds = inner.bounds;
+            bounds.Expand(ModConfig.FurnitureBoundsMargin.Value * 2.0f);
+            return bounds.Contains(pos);
         }
 
-        internal static string Who(ulong sender, PlayerControllerB p)
-            => $"{(p != null ? p.playerUsername : LobbyGuard.ResolveName(sender))} (client {sender}, steam {SimpleSell.Core.TrueSteamId.For(sender)})";
-        internal static void Refuse(ulong sender, PlayerControllerB p, string rpc, string why)
-            => Plugin.Logger.LogWarning($"[RpcFirewall] REFUSED {rpc} from {Who(sender, p)}: {why}");
+        internal static string Who(ulong sender, PlayerControllerB player)
+            => $"{(player != null ? player.playerUsername : LobbyGuard.ResolveName(sender))} (client {sender}, steam {SimpleSell.Core.TrueSteamId.For(sender)})";
+        internal static void Refuse(ulong sender, PlayerControllerB player, string rpc, string why)
+            => Plugin.Logger.LogWarning($"[RpcFirewall] REFUSED {rpc} from {Who(sender, player)}: {why}");
 
         /// <summary>A call that no legitimate client could send. It is always logged. When auto-ban
         /// is off, it is reported as modded traffic. Otherwise the sender is banned once per session
         /// through LobbyGuard.AutoBan.</summary>
-        internal static void Forged(ulong sender, PlayerControllerB p, string rpc, string why)
+        internal static void Forged(ulong sender, PlayerControllerB player, string rpc, string why)
         {
-            Plugin.Logger.LogWarning($"[RpcFirewall] FORGED {rpc} from {Who(sender, p)}: {why}");
+            Plugin.Logger.LogWarning($"[RpcFirewall] FORGED {rpc} from {Who(sender, player)}: {why}");
             if (!ModConfig.BanForgedRpc.Value) { Plugin.Logger.LogWarning("[RpcFirewall] auto-ban is off ([Firewall] BanForgedRpc = false); flagging only."); LobbyGuard.OnModdedTraffic(sender, "forged " + rpc); return; }
             if (!_banned.Add(sender)) return;
-            LobbyGuard.AutoBan(sender, p, "forged " + rpc + ": " + why);
+            LobbyGuard.AutoBan(sender, player, "forged " + rpc + ": " + why);
         }
 
         /// <summary>Records when a remote sender's lever-pull RPC arrived.</summary>
@@ -262,7 +262,7 @@ namespace SimpleSell.Features
 
         /// <summary>The sender pulled the lever within the acceptance window.</summary>
         internal static bool PulledLeverRecently(ulong sender)
-            => _leverPulledAt.TryGetValue(sender, out float t) && Time.realtimeSinceStartup - t <= ModConfig.LeverPullWindowSeconds.Value;
+            => _leverPulledAt.TryGetValue(sender, out float pulledAt) && Time.realtimeSinceStartup - pulledAt <= ModConfig.LeverPullWindowSeconds.Value;
 
         private static TerminalNode[] Nodes() => Resources.FindObjectsOfTypeAll<TerminalNode>();
 
@@ -279,16 +279,16 @@ namespace SimpleSell.Features
 
         /// <summary>Lowest price of one unlockable among its shop selection node and every store node
         /// selling its slot. Returns -1 when it is not sold anywhere.</summary>
-        internal static int UnlockablePrice(UnlockableItem u, int unlockableId)
+        internal static int UnlockablePrice(UnlockableItem unlockable, int unlockableId)
         {
             int best = -1;
             void Take(TerminalNode n)
             {
                 if (n == null) return;
-                int v = Math.Max(0, n.itemCost);
-                best = best < 0 ? v : Math.Min(best, v);
+                int price = Math.Max(0, n.itemCost);
+                best = best < 0 ? price : Math.Min(best, price);
             }
-            Take(u?.shopSelectionNode);
+            Take(unlockable?.shopSelectionNode);
             foreach (var n in Nodes())
                 if (n != null && n.shipUnlockableID == unlockableId && n.buyUnlockable) Take(n);
             return best;
@@ -297,11 +297,11 @@ namespace SimpleSell.Features
         /// <summary>Price of a vehicle: its catalogue worth and every store node selling that slot.</summary>
         internal static int VehicleBasePrice(Terminal term, int vehicleId)
         {
-            int vehicles = term.buyableVehicles[vehicleId].creditsWorth;
+            int price = term.buyableVehicles[vehicleId].creditsWorth;
             foreach (var n in Nodes())
                 if (n != null && n.buyVehicleIndex == vehicleId)
-                    vehicles = Math.Min(vehicles, Math.Max(0, n.itemCost));
-            return Math.Max(0, vehicles);
+                    price = Math.Min(price, Math.Max(0, n.itemCost));
+            return Math.Max(0, price);
         }
 
         /// <summary>Lowest price among the store nodes with buyItemIndex == -7. Returns -1 when there are none.</summary>
@@ -385,35 +385,35 @@ namespace SimpleSell.Features
         {
             try
             {
-                if (!RpcFirewall.Remote(out ulong sender, out PlayerControllerB p)) return true;
+                if (!RpcFirewall.Remote(out ulong sender, out PlayerControllerB player)) return true;
 
                 if (!RpcFirewall.PulledLeverRecently(sender))
                 {
                     bool nobodyPulled = !RpcFirewall.AnyLeverPullRecently();
 
-                    if (nobodyPulled && p != null && !p.isPlayerDead && ModConfig.BanLeverlessStart.Value)
-                        RpcFirewall.Forged(sender, p, "StartGameServerRpc", "nobody pulled the lever (landing request out of nowhere)");
+                    if (nobodyPulled && player != null && !player.isPlayerDead && ModConfig.BanLeverlessStart.Value)
+                        RpcFirewall.Forged(sender, player, "StartGameServerRpc", "nobody pulled the lever (landing request out of nowhere)");
                     else
-                        RpcFirewall.Refuse(sender, p, "StartGameServerRpc",
+                        RpcFirewall.Refuse(sender, player, "StartGameServerRpc",
                             nobodyPulled
-                                ? "nobody pulled the lever" + (p == null ? " (sender not registered yet)" : p.isPlayerDead ? " (sender is dead)" : " (BanLeverlessStart off)")
+                                ? "nobody pulled the lever" + (player == null ? " (sender not registered yet)" : player.isPlayerDead ? " (sender is dead)" : " (BanLeverlessStart off)")
                                 : "this player did not pull the lever (another player did)");
                     Cancel();
                     return false;
                 }
 
-                string why = p == null ? "sender is not a registered player yet"
-                    : p.isPlayerDead ? "sender is dead"
-                    : !RpcFirewall.InShip(p) ? "sender is not in the ship"
-                    : RpcFirewall.LeverDist(p) > ModConfig.LeverRange.Value ? "sender is not at the lever"
+                string why = player == null ? "sender is not a registered player yet"
+                    : player.isPlayerDead ? "sender is dead"
+                    : !RpcFirewall.InShip(player) ? "sender is not in the ship"
+                    : RpcFirewall.LeverDist(player) > ModConfig.LeverRange.Value ? "sender is not at the lever"
                     : !__instance.inShipPhase ? "ship is not in orbit"
                     : null;
                 if (why == null)
                 {
-                    if (ModConfig.FirewallLogAllowed.Value) Plugin.Logger.LogInfo($"[RpcFirewall] allowed StartGameServerRpc from {RpcFirewall.Who(sender, p)}");
+                    if (ModConfig.FirewallLogAllowed.Value) Plugin.Logger.LogInfo($"[RpcFirewall] allowed StartGameServerRpc from {RpcFirewall.Who(sender, player)}");
                     return true; // a real pull by a registered, living player in the ship
                 }
-                RpcFirewall.Refuse(sender, p, "StartGameServerRpc", why);
+                RpcFirewall.Refuse(sender, player, "StartGameServerRpc", why);
                 Cancel();
                 return false;
             }
@@ -437,16 +437,16 @@ namespace SimpleSell.Features
         {
             try
             {
-                if (!RpcFirewall.Remote(out ulong sender, out PlayerControllerB p)) return true;
-                if (p == null) { RpcFirewall.Refuse(sender, null, "EndGameServerRpc", "sender is not a registered player yet"); return false; }
-                if (playerClientId != (int)p.playerClientId)
+                if (!RpcFirewall.Remote(out ulong sender, out PlayerControllerB player)) return true;
+                if (player == null) { RpcFirewall.Refuse(sender, null, "EndGameServerRpc", "sender is not a registered player yet"); return false; }
+                if (playerClientId != (int)player.playerClientId)
                 {
-                    RpcFirewall.Forged(sender, p, "EndGameServerRpc", $"claimed player #{playerClientId}, sender is #{p.playerClientId}");
+                    RpcFirewall.Forged(sender, player, "EndGameServerRpc", $"claimed player #{playerClientId}, sender is #{player.playerClientId}");
                     return false;
                 }
-                if (!p.isPlayerDead && RpcFirewall.LeverDist(p) > ModConfig.LeverRange.Value)
+                if (!player.isPlayerDead && RpcFirewall.LeverDist(player) > ModConfig.LeverRange.Value)
                 {
-                    RpcFirewall.Refuse(sender, p, "EndGameServerRpc", "sender is alive and not at the lever");
+                    RpcFirewall.Refuse(sender, player, "EndGameServerRpc", "sender is alive and not at the lever");
                     return false;
                 }
                 return true;
@@ -464,9 +464,9 @@ namespace SimpleSell.Features
         {
             try
             {
-                if (!RpcFirewall.Remote(out ulong sender, out PlayerControllerB p)) return true;
-                if (clientId == sender || (p != null && clientId == p.actualClientId)) return true;
-                RpcFirewall.Forged(sender, p, "PlayerLoadedServerRpc", $"reported client {clientId} as loaded");
+                if (!RpcFirewall.Remote(out ulong sender, out PlayerControllerB player)) return true;
+                if (clientId == sender || (player != null && clientId == player.actualClientId)) return true;
+                RpcFirewall.Forged(sender, player, "PlayerLoadedServerRpc", $"reported client {clientId} as loaded");
                 return false;
             }
             catch (Exception e) { Plugin.Logger.LogError($"[PlayerLoadedGuard] {e}"); return true; }
@@ -487,8 +487,8 @@ namespace SimpleSell.Features
         {
             try
             {
-                if (!RpcFirewall.Remote(out ulong sender, out PlayerControllerB p)) return true;
-                RpcFirewall.Forged(sender, p, __originalMethod.Name, "debug RPC sent by a client");
+                if (!RpcFirewall.Remote(out ulong sender, out PlayerControllerB player)) return true;
+                RpcFirewall.Forged(sender, player, __originalMethod.Name, "debug RPC sent by a client");
                 return false;
             }
             catch (Exception e) { Plugin.Logger.LogError($"[DebugRpcGuard] {e}"); return true; }
@@ -504,37 +504,37 @@ namespace SimpleSell.Features
         {
             try
             {
-                if (!RpcFirewall.Remote(out ulong sender, out PlayerControllerB p)) return true;
+                if (!RpcFirewall.Remote(out ulong sender, out PlayerControllerB player)) return true;
                 var term = UnityEngine.Object.FindObjectOfType<Terminal>();
                 var list = __instance.unlockablesList?.unlockables;
                 if (term == null || list == null) return true;
 
                 string why = null;
-                if (p == null) why = "sender is not a registered player yet";
+                if (player == null) why = "sender is not a registered player yet";
                 else if (RpcFirewall.OverRate(sender, "unlockable", 4, 5f)) why = "too many purchases (rate limit 4 / 5 s)";
                 else if (unlockableID < 0 || unlockableID >= list.Count) why = $"no unlockable #{unlockableID}";
                 else
                 {
-                    var u = list[unlockableID];
-                    int price = RpcFirewall.UnlockablePrice(u, unlockableID);
+                    var unlockable = list[unlockableID];
+                    int price = RpcFirewall.UnlockablePrice(unlockable, unlockableID);
 
-                    if (u.hasBeenUnlockedByPlayer || u.alreadyUnlocked) why = u.unlockableName + " is already owned";
+                    if (unlockable.hasBeenUnlockedByPlayer || unlockable.alreadyUnlocked) why = unlockable.unlockableName + " is already owned";
                     else if (newGroupCreditsAmount > term.groupCredits - Math.Max(0, price))
-                        why = $"{u.unlockableName} costs {price}, but credits would go {term.groupCredits} -> {newGroupCreditsAmount}";
-                    else if (RpcFirewall.TerminalDist(p, term) > ModConfig.TerminalRange.Value)
+                        why = $"{unlockable.unlockableName} costs {price}, but credits would go {term.groupCredits} -> {newGroupCreditsAmount}";
+                    else if (RpcFirewall.TerminalDist(player, term) > ModConfig.TerminalRange.Value)
                         why = "sender is not at the terminal";
                     else if (price < 0)
-                        Plugin.Logger.LogWarning($"[RpcFirewall] {RpcFirewall.Who(sender, p)} bought {u.unlockableName}, which no store node sells (allowed, credits not rising).");
-                    else if (!u.alwaysInStock && term.ShipDecorSelection != null && !term.ShipDecorSelection.Exists(n => n != null && n.shipUnlockableID == unlockableID))
-                        Plugin.Logger.LogWarning($"[RpcFirewall] {RpcFirewall.Who(sender, p)} bought {u.unlockableName}, which isn't in today's decor rotation (allowed).");
+                        Plugin.Logger.LogWarning($"[RpcFirewall] {RpcFirewall.Who(sender, player)} bought {unlockable.unlockableName}, which no store node sells (allowed, credits not rising).");
+                    else if (!unlockable.alwaysInStock && term.ShipDecorSelection != null && !term.ShipDecorSelection.Exists(n => n != null && n.shipUnlockableID == unlockableID))
+                        Plugin.Logger.LogWarning($"[RpcFirewall] {RpcFirewall.Who(sender, player)} bought {unlockable.unlockableName}, which isn't in today's decor rotation (allowed).");
                 }
 
                 if (why == null)
                 {
-                    if (ModConfig.FirewallLogAllowed.Value) Plugin.Logger.LogInfo($"[RpcFirewall] allowed {nameof(StartOfRound.BuyShipUnlockableServerRpc)} #{unlockableID} from {RpcFirewall.Who(sender, p)}");
+                    if (ModConfig.FirewallLogAllowed.Value) Plugin.Logger.LogInfo($"[RpcFirewall] allowed {nameof(StartOfRound.BuyShipUnlockableServerRpc)} #{unlockableID} from {RpcFirewall.Who(sender, player)}");
                     return true;
                 }
-                RpcFirewall.Refuse(sender, p, nameof(StartOfRound.BuyShipUnlockableServerRpc), why);
+                RpcFirewall.Refuse(sender, player, nameof(StartOfRound.BuyShipUnlockableServerRpc), why);
                 // Tell the clients the purchase failed. Credits are unchanged, so the broadcast is a harmless sync.
                 RpcFirewall.ToSendStage(__instance);
                 __instance.BuyShipUnlockableClientRpc(term.groupCredits, -1);
@@ -553,17 +553,17 @@ namespace SimpleSell.Features
         {
             try
             {
-                if (!RpcFirewall.Remote(out ulong sender, out PlayerControllerB p)) return true;
+                if (!RpcFirewall.Remote(out ulong sender, out PlayerControllerB player)) return true;
                 var list = __instance.unlockablesList?.unlockables;
                 if (list == null) return true;
-                string why = p == null ? "sender is not a registered player yet"
+                string why = player == null ? "sender is not a registered player yet"
                     : RpcFirewall.OverRate(sender, "storage", 6, 5f) ? "rate limit 6 / 5 s"
                     : unlockableID < 0 || unlockableID >= list.Count ? $"no unlockable #{unlockableID}"
                     : !list[unlockableID].inStorage ? list[unlockableID].unlockableName + " is not in storage"
-                    : RpcFirewall.TerminalDist(p, UnityEngine.Object.FindObjectOfType<Terminal>()) > ModConfig.TerminalRange.Value ? "sender is not at the terminal"
+                    : RpcFirewall.TerminalDist(player, UnityEngine.Object.FindObjectOfType<Terminal>()) > ModConfig.TerminalRange.Value ? "sender is not at the terminal"
                     : null;
                 if (why == null) return true;
-                RpcFirewall.Refuse(sender, p, nameof(StartOfRound.ReturnUnlockableFromStorageServerRpc), why);
+                RpcFirewall.Refuse(sender, player, nameof(StartOfRound.ReturnUnlockableFromStorageServerRpc), why);
                 return false;
             }
             catch (Exception e) { Plugin.Logger.LogError($"[StorageReturnGuard] {e}"); return true; }
