@@ -82,20 +82,20 @@ internal static class LobbyGuard
 
     /// <summary>Auto-ban the sender of a forged suite/mod RPC. Marks them a modded client, so the
     /// normal guard-mode rules apply to anything else they send.</summary>
-    internal static void AutoBan(ulong clientId, PlayerControllerB p, string reason)
+    internal static void AutoBan(ulong clientId, PlayerControllerB player, string reason)
     {
         try
         {
             var nm = NetworkManager.Singleton;
             // Only the host enforces this, and it never bans or kicks itself.
             if (nm == null || !nm.IsHost || clientId == nm.LocalClientId) return;
-            string who = p != null && !string.IsNullOrEmpty(p.playerUsername) ? p.playerUsername : ResolveName(clientId);
+            string who = player != null && !string.IsNullOrEmpty(player.playerUsername) ? player.playerUsername : ResolveName(clientId);
             // Prefer the Steam id verified from the connection; fall back to the one the player claims.
             ulong verified = TrueSteamId.For(clientId);
-            ulong steam = p != null && p.playerSteamId != 0 ? p.playerSteamId : 0UL;
+            ulong claimed = player != null && player.playerSteamId != 0 ? player.playerSteamId : 0UL;
             // The verified id wins over the claimed one. If neither is known, id stays 0 and only
             // a kick follows.
-            ulong id = verified != 0 ? verified : steam;
+            ulong id = verified != 0 ? verified : claimed;
             // Never ban a whitelisted id; the one checked is the id banned, as a claimed id can be forged.
             bool safe = PersistedIdList.Whitelist.Contains(id);
             // A whitelist hit stops the whole step: no ban, no flag and no kick.
@@ -110,10 +110,10 @@ internal static class LobbyGuard
                 PersistedIdList.Bans.Add(id, who + " (auto: forged RPC)");
                 // When the claimed id differs from the verified one, both go on the ban list, so a
                 // rejoin under either id is caught; a whitelisted claimed id stays off it.
-                if (steam != 0 && steam != id && !PersistedIdList.Whitelist.Contains(steam))
-                    PersistedIdList.Bans.Add(steam, who + " (auto: forged RPC, claimed id)");
+                if (claimed != 0 && claimed != id && !PersistedIdList.Whitelist.Contains(claimed))
+                    PersistedIdList.Bans.Add(claimed, who + " (auto: forged RPC, claimed id)");
                 Plugin.Logger.LogWarning($"[RpcFirewall] AUTO-BAN {who} steam {id}"
-                    + (steam != 0 && steam != id ? $" (+claimed {steam})" : "") + $" client {clientId}: {reason}. /unban {who} to lift; [Firewall] BanForgedRpc = false to stop auto-bans.");
+                    + (claimed != 0 && claimed != id ? $" (+claimed {claimed})" : "") + $" client {clientId}: {reason}. /unban {who} to lift; [Firewall] BanForgedRpc = false to stop auto-bans.");
                 ChatUtil.SendPrivate($"⚠ Auto-banned {who}: {reason}. /unban {who} to lift.");
             }
             else
@@ -185,9 +185,9 @@ internal static class LobbyGuard
 
     internal static string ResolveName(ulong clientId)
     {
-        var p = FindByClientId(clientId);
+        var player = FindByClientId(clientId);
         // Falls back to "client N" when the client has no controlled player or its name is empty.
-        return p != null && !string.IsNullOrEmpty(p.playerUsername) ? p.playerUsername : $"client {clientId}";
+        return player != null && !string.IsNullOrEmpty(player.playerUsername) ? player.playerUsername : $"client {clientId}";
     }
 
     internal static PlayerControllerB FindByClientId(ulong clientId)
@@ -269,10 +269,10 @@ internal static class LobbyGuard
             // Does nothing unless this is the host, the player list exists and the ban list is
             // non-empty.
             if (nm == null || !nm.IsHost || sor?.allPlayerScripts == null || PersistedIdList.Bans.Count == 0) return;
-            var on_ship = GameNetworkManager.Instance?.localPlayerController;
+            var localPlayer = GameNetworkManager.Instance?.localPlayerController;
             foreach (var pl in sor.allPlayerScripts)
             {
-                if (pl == null || !pl.isPlayerControlled || pl == on_ship) continue;
+                if (pl == null || !pl.isPlayerControlled || pl == localPlayer) continue;
                 // This check uses only the Steam id the player claims. Players with no Steam id
                 // (0) are skipped.
                 if (pl.playerSteamId == 0 || !PersistedIdList.Bans.Contains(pl.playerSteamId)) continue;
@@ -301,17 +301,17 @@ internal static class LobbyTagFeature
         {
             var lobby = lobbyOverride ?? GameNetworkManager.Instance?.currentLobby;
             if (lobby == null) { ChatUtil.Send("No active lobby.", false); return; }
-            var l = lobby.Value;
+            var current = lobby.Value;
             if (hide)
             {
                 foreach (string key in ModTagKeys)
                 {
-                    string v = l.GetData(key);
+                    string tag = current.GetData(key);
                     // Only non-empty values other than the placeholder are saved, so restoring never
                     // writes an empty tag or the placeholder back.
-                    if (!string.IsNullOrEmpty(v) && v != "f") _saved[key] = v;
+                    if (!string.IsNullOrEmpty(tag) && tag != "f") _saved[key] = tag;
                     // "f" is written whether or not the key had a value before.
-                    l.SetData(key, "f");
+                    current.SetData(key, "f");
                 }
                 Hidden = true;
                 ChatUtil.Send("Lobby now presents as vanilla.", false);
@@ -320,7 +320,7 @@ internal static class LobbyTagFeature
             {
                 // Restores only what a hide saved, then clears the saved copy. Showing without an
                 // earlier hide changes no lobby data.
-                foreach (var kv in _saved) l.SetData(kv.Key, kv.Value);
+                foreach (var kv in _saved) current.SetData(kv.Key, kv.Value);
                 _saved.Clear();
                 Hidden = false;
                 ChatUtil.Send("Lobby mod tag restored.", false);
@@ -337,15 +337,15 @@ internal static class LobbyTagFeature
         {
             var lobbyOpt = GameNetworkManager.Instance?.currentLobby;
             if (lobbyOpt == null) { ChatUtil.Send("⚠ No Steam lobby exists right now — nobody can join or be invited. Vanilla closes it at your first landing, and it stays closed until a new lobby.", false); Plugin.Logger.LogWarning("[LobbyStatus] currentLobby is null."); return; }
-            var l = lobbyOpt.Value;
-            string joinable = l.GetData("joinable"); string vers = l.GetData("vers"); int members = l.MemberCount;
+            var current = lobbyOpt.Value;
+            string joinable = current.GetData("joinable"); string vers = current.GetData("vers"); int members = current.MemberCount;
             // The checks run in order: a refused join is reported before a full lobby, and a lobby
             // counts as full at 4 members.
             string verdict = joinable == "false" ? "joiners WILL be refused"
                            : members >= 4 ? "lobby is FULL (4)"
                            : "a joiner should get in";
             ChatUtil.Send($"Steam lobby: joinable=\"{joinable}\" · members {members}/4 · vers {vers} → {verdict}.", false);
-            Plugin.Logger.LogInfo($"[LobbyStatus] id={l.Id} joinable=\"{joinable}\" members={members} vers=\"{vers}\" " +
+            Plugin.Logger.LogInfo($"[LobbyStatus] id={current.Id} joinable=\"{joinable}\" members={members} vers=\"{vers}\" " +
                                   $"lateJoin={ModConfig.AllowLateJoin.Value} window={LateJoin.InOrbit()}");
         }
         catch (Exception e) { Plugin.Logger.LogError($"[LobbyTagFeature.Status] {e}"); }
@@ -373,12 +373,12 @@ internal static class LobbyTagFeature
                               : "The Steam lobby is already closed (the game has started), so nobody new can join. Marked as " + (mode == "friends" ? "friends only" : "private") + ".", false);
                 return;
             }
-            var l = lobby.Value;
+            var current = lobby.Value;
             switch (mode)
             {
-                case "public": l.SetPublic(); break;
-                case "friends": l.SetFriendsOnly(); break;
-                case "private": l.SetPrivate(); break;
+                case "public": current.SetPublic(); break;
+                case "friends": current.SetFriendsOnly(); break;
+                case "private": current.SetPrivate(); break;
                 // An unknown mode returns before _visibility or the host settings change.
                 default: ChatUtil.Send("Usage: /lobby public | friends | private", false); return;
             }
@@ -475,7 +475,7 @@ internal static class PlayerJoinLog
             if (!System.IO.File.Exists(LogPath) || string.IsNullOrWhiteSpace(query)) return results;
             // Matching ignores case and everything except letters and digits, so "mr bean" finds
             // "Mr.Bean_1".
-            string q = Squash(query);
+            string squashed = Squash(query);
             var seen = new HashSet<ulong>();
             // reverse: most recent entries first
             foreach (var line in System.Linq.Enumerable.Reverse(System.IO.File.ReadAllLines(LogPath)))
@@ -485,7 +485,7 @@ internal static class PlayerJoinLog
                 // up to the first '|'.
                 if (parts.Length < 3) continue;
                 if (!ulong.TryParse(parts[1], out ulong steamId)) continue;
-                if (!Squash(parts[2]).Contains(q)) continue;
+                if (!Squash(parts[2]).Contains(squashed)) continue;
                 // The file is read newest first, so each player appears once, with their latest
                 // name and time.
                 if (!seen.Add(steamId)) continue;
