@@ -332,14 +332,14 @@ namespace SimpleSell.Commands
 
                 // The name is captured before the kick, because the feedback lines below are built
                 // after removal.
-                string name_ = target.playerUsername;
+                string bannedName = target.playerUsername;
                 // The ids are recorded before the kick. If the kick throws, the ban still stands.
                 LobbyGuard.Kick(target.actualClientId);
-                ChatUtil.SendPrivate($"Banned {name_} (steam id {steamId}) — kicked, " +
-                          $"and they can't rejoin. /unban {name_} to lift.{ByLine()}");
+                ChatUtil.SendPrivate($"Banned {bannedName} (steam id {steamId}) — kicked, " +
+                          $"and they can't rejoin. /unban {bannedName} to lift.{ByLine()}");
                 // The host's own feedback goes out as a private message, and the public
                 // announcement is sent only when AnnounceBans is on.
-                if (ModConfig.AnnounceBans.Value) ChatUtil.Send($"{name_} was banned by the host.", true);
+                if (ModConfig.AnnounceBans.Value) ChatUtil.Send($"{bannedName} was banned by the host.", true);
             }
             catch (Exception e) { Plugin.Logger.LogError($"[GuardCommands.Ban] {e}"); }
         }
