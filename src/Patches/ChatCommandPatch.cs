@@ -48,8 +48,8 @@ namespace SimpleSell.Patches
                         return true;
                 }
 
-                string rawWords = System.Linq.Enumerable.FirstOrDefault(cmd.Split(new[] { ' ' }, System.StringSplitOptions.RemoveEmptyEntries)) ?? "";
-                string verb = CommandRouter.CanonicalVerb(rawWords.ToLowerInvariant());
+                string firstWord = System.Linq.Enumerable.FirstOrDefault(cmd.Split(new[] { ' ' }, System.StringSplitOptions.RemoveEmptyEntries)) ?? "";
+                string verb = CommandRouter.CanonicalVerb(firstWord.ToLowerInvariant());
                 // Unknown verbs pass through as ordinary chat.
                 if (verb == null) return true;
                 // Lobby verbs belong to SimpleLobby and are not handled here.
