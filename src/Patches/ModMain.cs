@@ -36,12 +36,11 @@ namespace SimpleSell.Patches
                 if (LobbyBridge.ItemFirewallActive()) return true;
                 if (SaleDisplayAggregator.BatchedSaleInProgress) return true;
 
-                NetworkObject netObj = null;
                 // A reference that can't be resolved is left to the vanilla rpc; the guard only
                 // blocks items it can measure.
-                if (!grabbableObjectNetObject.TryGet(out netObj, null) || netObj == null) return true;
-                var obj = netObj.GetComponent<GrabbableObject>();
-                if (obj == null) return true;
+                if (!grabbableObjectNetObject.TryGet(out var netObj, null) || netObj == null) return true;
+                var item = netObj.GetComponent<GrabbableObject>();
+                if (item == null) return true;
 
                 // Distance from the desk to the item.
                 Vector3 deskPos = __instance.triggerCollider != null
@@ -49,14 +48,14 @@ namespace SimpleSell.Patches
                     : __instance.transform.position;
                 // Range is taken from the centre of the desk's trigger area when it has one, else
                 // from the desk's own position.
-                float dist = Vector3.Distance(obj.transform.position, deskPos);
+                float dist = Vector3.Distance(item.transform.position, deskPos);
 
                 // The range is inclusive: with a range of 10, an item at exactly 10.0 m is allowed
                 // onto the desk.
                 if (dist <= ModConfig.DeskGuardRange.Value) return true;
 
                 // Name the sender if known.
-                DeskGuard.OnDeskBeamBlocked(obj, dist, LobbyBridge.CurrentRemoteSender());
+                DeskGuard.OnDeskBeamBlocked(item, dist, LobbyBridge.CurrentRemoteSender());
                 // The block is reported with the sender when one is known, then the rpc body is
                 // skipped.
                 return false; // item stays where it lies
