@@ -60,7 +60,7 @@ internal static class HostChatPatch
     /// </summary>
     [HarmonyPatch(typeof(HUDManager), "SubmitChat_performed")]
     [HarmonyPrefix]
-    [HarmonyPriority(800)]
+    [HarmonyPriority(Priority.First)]
     private static void Submit(HUDManager __instance)
     {
         // A prefix that never skips vanilla; it only empties the box so vanilla has nothing left

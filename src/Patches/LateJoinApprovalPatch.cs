@@ -15,11 +15,11 @@ namespace SimpleSell.Patches;
 internal static class LateJoinApprovalPatch
 {
     /// <summary>
-    /// Priority 800 runs this prefix ahead of the default-priority ones, so the flag is already
+    /// Priority First runs this prefix ahead of the default-priority ones, so the flag is already
     /// hidden when they run.
     /// </summary>
     [HarmonyPrefix]
-    [HarmonyPriority(800)]
+    [HarmonyPriority(Priority.First)]
     private static void Prefix(GameNetworkManager __instance, out bool __state)
     {
         __state = false; // capture so Postfix knows whether to restore
@@ -48,11 +48,11 @@ internal static class LateJoinApprovalPatch
     }
 
     /// <summary>
-    /// Priority 0 runs this postfix after the others, so they still see the hidden flag and it is
+    /// Priority Last runs this postfix after the others, so they still see the hidden flag and it is
     /// restored last.
     /// </summary>
     [HarmonyPostfix]
-    [HarmonyPriority(0)]
+    [HarmonyPriority(Priority.Last)]
     private static void Postfix(
         GameNetworkManager __instance,
         bool __state,
