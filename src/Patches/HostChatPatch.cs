@@ -98,9 +98,9 @@ internal static class HostChatPatch
             __instance.chatTextField.text = "";
             __instance.AddTextToChatOnServer(text, (int)local.playerClientId);
 
-            string prompt = ModConfig.CommandPrefix.Value;
+            string prefix = ModConfig.CommandPrefix.Value;
             // Commands get no note; other long messages get one, shown only locally.
-            if (!text.StartsWith(prompt) && !text.StartsWith("!") && !text.StartsWith("/"))
+            if (!text.StartsWith(prefix) && !text.StartsWith("!") && !text.StartsWith("/"))
             {
                 ChatUtil.SendRaw(
                     "<color=#8a8a8a>(Only you see that: the game doesn't send chat over 50 characters.)</color>",
