@@ -47,8 +47,7 @@ namespace SimpleSell.Patches
                 ship.timesPlayedWithoutTurningOff = 0;
                 ship.shipLanded = false;
                 // Batched orders: shorten the return so the next batch lands sooner.
-                var batchTerminal = BuyService.FindTerminal();
-                if (BuyCommands.BatchWantsQuickReturn(batchTerminal))
+                if (BuyCommands.BatchWantsQuickReturn(BuyService.FindTerminal()))
                     ship.shipTimer = Mathf.Max(0f, 40f - ModConfig.NextBatchArrivalSeconds.Value);
                 ship.ShipLeaveClientRpc();
 
