@@ -228,8 +228,8 @@ namespace SimpleSell
                     // ----- Scrap info -----
                     case "scrap":
                     {
-                        string sw = parts.Length >= 2 ? parts[1].ToLowerInvariant() : "";
-                        switch (sw)
+                        string scrapSub = parts.Length >= 2 ? parts[1].ToLowerInvariant() : "";
+                        switch (scrapSub)
                         {
                             // "/scrap update" and "/s u" share HandleScrapUpdate, so both accept
                             // the same mode tokens.
@@ -257,13 +257,13 @@ namespace SimpleSell
                         if (topic != "sell" && topic != "simplesell") return false;
                         if (!IsHost())
                         {
-                            string start = LobbyBridge.AltCommandPrefix();
+                            string altPrefix = LobbyBridge.AltCommandPrefix();
                             // The whitelist is a comma list. Blank entries become a lone "/" and
                             // are filtered out by the length test.
                             string slashes = string.Join(", ", LobbyBridge.WhitelistedCommands().Split(',').Select(x => "/" + x.Trim()).Where(x => x.Length > 1));
                             // The alternate prefix is mentioned only when the lobby bridge reports
                             // one.
-                            ChatUtil.Send("SimpleSell, for you: " + (slashes.Length == 0 ? "nothing yet" : slashes) + (string.IsNullOrEmpty(start) ? "" : " (or " + start + " if / doesn't work)"));
+                            ChatUtil.Send("SimpleSell, for you: " + (slashes.Length == 0 ? "nothing yet" : slashes) + (string.IsNullOrEmpty(altPrefix) ? "" : " (or " + altPrefix + " if / doesn't work)"));
                             return true;
                         }
                         ChatUtil.Send("Selling: /sell <amount|quota|all|item [n|all]> · /sell exclude|include|exclusions");
