@@ -297,10 +297,9 @@ namespace SimpleSell
                     // /ss <mod> [switch] — shared namespace command; anything we don't parse is left to other plugins.
                     case "ss":
                     {
-                        FastBuyLogic.SwitchParse ss;
                         // Only /ss forms the parser recognises are claimed. Everything else
                         // returns false for other plugins sharing /ss.
-                        if (!FastBuyLogic.TryParseCommand(parts, out ss)) return false;
+                        if (!FastBuyLogic.TryParseCommand(parts, out _)) return false;
                         // The tournament check is repeated here because "ss" has no canonical verb
                         // and skips the gate above.
                         if (TournamentGate.Active)
