@@ -106,7 +106,7 @@ namespace SimpleSell
                 "Comma-separated item names declared as gear (may include scrap). Gear-listed items show in /gear, organize as equipment, and are excluded from selling, /merge, and /organize scrap. Managed in-game via /gear add|remove.");
             GearSeeded = file.Bind("Gear", "Seeded", false,
                 "Internal flag — do not edit. (One-time seeding of the four weapons into the gear list.)");
-            // Stored weapon sell-exclusions = retired (Round 25). One-time removal, then the gear list is the source of truth.
+            // Stored weapon sell-exclusions are retired. One-time removal, then the gear list is the source of truth.
             WeaponExclusionsMigrated = file.Bind("Gear", "WeaponExclusionsMigrated", false,
                 "Internal flag — do not edit. (One-time removal of the Round 25 weapon sell-exclusions; the gear list is their single source of truth now.)");
             CruiserTransferRange = file.Bind("General", "CruiserTransferRange", 30f,
