@@ -180,9 +180,9 @@ namespace SimpleSell
             {
                 try
                 {
-                    var lobbyFile = ReadCfg(file.ConfigFilePath);
-                    if (lobbyFile.TryGetValue(("Lobby", "DeskGuardRange"), out var desk)) DeskGuardRange.SetSerializedValue(desk);
-                    if (lobbyFile.TryGetValue(("Lobby", "AutoReturnBeamedItems"), out var ret)) AutoReturnBeamedItems.SetSerializedValue(ret);
+                    var fileValues = ReadCfg(file.ConfigFilePath);
+                    if (fileValues.TryGetValue(("Lobby", "DeskGuardRange"), out var deskRange)) DeskGuardRange.SetSerializedValue(deskRange);
+                    if (fileValues.TryGetValue(("Lobby", "AutoReturnBeamedItems"), out var autoReturn)) AutoReturnBeamedItems.SetSerializedValue(autoReturn);
                 }
                 catch (Exception ex) { Plugin.Logger.LogError($"[Config] couldn't copy the old [Lobby] desk settings: {ex.Message}"); }
                 DeskSettingsMoved.Value = true;
@@ -191,18 +191,18 @@ namespace SimpleSell
 
         private static Dictionary<(string section, string key), string> ReadCfg(string path)
         {
-            var d = new Dictionary<(string, string), string>();
-            if (string.IsNullOrEmpty(path) || !File.Exists(path)) return d;
+            var values = new Dictionary<(string, string), string>();
+            if (string.IsNullOrEmpty(path) || !File.Exists(path)) return values;
             string section = "";
             foreach (var raw in File.ReadAllLines(path))
             {
-                string ln = raw.Trim();
-                if (ln.Length == 0 || ln.StartsWith("#") || ln.StartsWith(";")) continue;
-                if (ln.StartsWith("[") && ln.EndsWith("]")) { section = ln.Substring(1, ln.Length - 2).Trim(); continue; }
-                int eq = ln.IndexOf('=');
-                if (eq > 0) d[(section, ln.Substring(0, eq).Trim())] = ln.Substring(eq + 1).Trim();
+                string line = raw.Trim();
+                if (line.Length == 0 || line.StartsWith("#") || line.StartsWith(";")) continue;
+                if (line.StartsWith("[") && line.EndsWith("]")) { section = line.Substring(1, line.Length - 2).Trim(); continue; }
+                int eq = line.IndexOf('=');
+                if (eq > 0) values[(section, line.Substring(0, eq).Trim())] = line.Substring(eq + 1).Trim();
             }
-            return d;
+            return values;
         }
     }
 }
