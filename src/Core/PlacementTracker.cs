@@ -20,7 +20,7 @@ internal static class PlacementTracker {
         public Vector3 Target;
     }
 
-    internal static void Recorded(PlayerControllerB player, GrabbableObject obj) {
+    internal static void RecordPlacement(PlayerControllerB player, GrabbableObject obj) {
         if (player == null || obj == null) return;
         // Pruning runs only once the map holds more than 512 entries, and it only drops entries
         // that are null, held or reparented, so the count can stay above the limit.

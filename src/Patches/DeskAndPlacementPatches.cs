@@ -81,7 +81,7 @@ namespace SimpleSell.Patches
                 // Placements are recorded only on the server; on a client this postfix does
                 // nothing.
                 if (NetworkManager.Singleton != null && NetworkManager.Singleton.IsServer)
-                    PlacementTracker.Recorded(__instance, placeObject);
+                    PlacementTracker.RecordPlacement(__instance, placeObject);
             }
             catch (Exception ex) { Plugin.Logger.LogWarning("[PlacementTracker.Place] " + ex.Message); }
         }
@@ -97,7 +97,7 @@ namespace SimpleSell.Patches
             {
                 // Same server-only rule as placing: a drop is recorded like a placement.
                 if (NetworkManager.Singleton != null && NetworkManager.Singleton.IsServer)
-                    PlacementTracker.Recorded(__instance, dropObject);
+                    PlacementTracker.RecordPlacement(__instance, dropObject);
             }
             catch (Exception ex) { Plugin.Logger.LogWarning("[PlacementTracker.Drop] " + ex.Message); }
         }
